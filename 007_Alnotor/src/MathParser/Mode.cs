@@ -1,0 +1,7 @@
+namespace MathParser
+{
+    /// <summary>
+    /// Angle units for trigonometric evaluation.
+    /// </summary>
+    public enum Mode { RAD, DEG, GRAD };
+}
