@@ -4,7 +4,6 @@ namespace Alnotor.Infrastructure.Forms
     using System.Collections.Generic;
     using System.Windows;
     using System.Windows.Controls;
-    using Microsoft.Windows.Controls;
     using System.Windows.Input;
     using System.IO;
     using System.Media;
@@ -300,10 +299,10 @@ namespace Alnotor.Infrastructure.Forms
                 if (tb == null)
                     return;
 
-                if (ue is Microsoft.Windows.Controls.DataGrid)//нажали Enter на гриде - значит не обрабатываем
+                if (ue is System.Windows.Controls.DataGrid)//нажали Enter на гриде - значит не обрабатываем
                     return;
                 // Inside a DataGrid, Enter is left to the grid.
-                if (ue is FrameworkElement && (ue as FrameworkElement).FindParent<Microsoft.Windows.Controls.DataGrid>() != null)
+                if (ue is FrameworkElement && (ue as FrameworkElement).FindParent<System.Windows.Controls.DataGrid>() != null)
                     return;
                 // Multi-line text boxes keep Enter for new lines.
                 if (tb.AcceptsReturn || (tb.VerticalScrollBarVisibility == ScrollBarVisibility.Visible && tb.TextWrapping == TextWrapping.Wrap))

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Microsoft.Windows.Controls;
 using Alnotor.Infrastructure;
 using Alnotor.Common;
 using Alnotor.MobileSMARTS.Desktop.ViewModels;
