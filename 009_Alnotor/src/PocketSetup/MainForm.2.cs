@@ -11,6 +11,7 @@ using System.Globalization;
 using System.Xml;
 using System.Net;
 
+using Alnotor.Common;
 using Alnotor.Infrastructure;
 using Microsoft.Deployment.Compression;
 using Microsoft.Deployment.Compression.Cab;

@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Xml;
 
+using Alnotor.Common;
 using Alnotor.Infrastructure;
 using Special.Configuration;
 

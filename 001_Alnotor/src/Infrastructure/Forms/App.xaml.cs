@@ -104,23 +104,23 @@ namespace Alnotor.Infrastructure.Forms
                 {
                     string value = GetParameter(PARAM_NAME_NEWAPPMODE);
                     if (string.IsNullOrEmpty(value))
-                        return AppInstanceMode.MST_AIMODE_CLIENT_SERVER;
-                    // "RemoteServer" is not an enum member name; it maps to client-server mode
-                    // here, and NewAppIsRemoteServer reports it separately.
+                        return AppInstanceMode.Server;
+                    // "RemoteServer" maps to client-server mode here, and NewAppIsRemoteServer
+                    // reports it separately.
                     if (String.Compare(NEWAPPMODE_REMOTE_SERVER, value, true) == 0)
-                        return AppInstanceMode.MST_AIMODE_CLIENT_SERVER;
+                        return AppInstanceMode.Server;
                     try
                     {
                         // Unlike StartupType, this parse is case-sensitive, so a name in the wrong
                         // case falls back to client-server.
                         object enumObj = Enum.Parse(typeof(AppInstanceMode), value);
                         if (enumObj == null)
-                            return AppInstanceMode.MST_AIMODE_CLIENT_SERVER;
+                            return AppInstanceMode.Server;
                         return (AppInstanceMode)enumObj;
                     }
                     catch
                     {
-                        return AppInstanceMode.MST_AIMODE_CLIENT_SERVER;
+                        return AppInstanceMode.Server;
                     }
                 }
             }

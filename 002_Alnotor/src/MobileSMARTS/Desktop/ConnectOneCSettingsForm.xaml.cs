@@ -1029,7 +1029,7 @@ namespace Alnotor.MobileSMARTS.Desktop
             }
             catch (Exception ex)
             {
-                Alnotor.Infrastructure.Log.Write("Ошибка загрузки списка доступных промежуточных баз 1С", ex);
+                Alnotor.Log.Write("Ошибка загрузки списка доступных промежуточных баз 1С", ex);
             }
             return result;
         }

@@ -55,9 +55,24 @@ namespace Special.Configuration
             this.fileName = fileName;
         }
 
-        public IEnumerable<ConfigurationSettingsSection> Sections
+        public Dictionary<string, ConfigurationSettingsSection> Sections
         {
-            get { return sections.Values; }
+            get { return sections; }
+        }
+
+        /// <summary>
+        /// The section of that name; a missing one reads as an empty section (not added), so its
+        /// keys read as "".
+        /// </summary>
+        public ConfigurationSettingsSection this[string sectionName]
+        {
+            get
+            {
+                ConfigurationSettingsSection section;
+                if (sections.TryGetValue(sectionName, out section))
+                    return section;
+                return new ConfigurationSettingsSection(sectionName);
+            }
         }
 
         /// <summary>
@@ -139,7 +154,7 @@ namespace Special.Configuration
         void SaveDocument(string fileName)
         {
             var root = xmlDocument["configuration"];
-            foreach (var section in this.Sections)
+            foreach (var section in this.Sections.Values)
             {
                 // Finds the first child element with this name; a section without one gets a new
                 // element appended.
@@ -169,7 +184,7 @@ namespace Special.Configuration
             /// <summary>
             /// Keys compare case-insensitively, so "Port" and "port" are one setting.
             /// </summary>
-            internal ConfigurationSettingsSection(string name) : base(StringComparer.InvariantCultureIgnoreCase)
+            public ConfigurationSettingsSection(string name) : base(StringComparer.InvariantCultureIgnoreCase)
             {
                 this.Name = name;
             }
@@ -198,6 +213,21 @@ namespace Special.Configuration
                 {
                     base[key] = value;
                 }
+            }
+
+            /// <summary>
+            /// "true" (any case) reads as true, another value as false, a missing or empty key as
+            /// defaultValue.
+            /// </summary>
+            public bool GetBoolean(string key, bool defaultValue = false)
+            {
+                string value = this[key];
+                if (value == "")
+                    return defaultValue;
+                bool result;
+                if (bool.TryParse(value.Trim(), out result))
+                    return result;
+                return false;
             }
 
             /// <summary>

@@ -1,0 +1,5 @@
+namespace Alnotor.Infrastructure
+{
+	/// <summary>Told the percentage done while a template is installed.</summary>
+	public delegate void InstallationProcessCallBack(int percent);
+}
