@@ -168,7 +168,7 @@ namespace Alnotor.Infrastructure
 			CopyDirectory(FolderInfo.GetPlatformDataServiceDir(), Folders.DataServicePath);
 		}
 
-		public void UnbindDataServiceToDBFolder()
+		public void UnbindDataServiceFromDBFolder()
 		{
 			if (Directory.Exists(Folders.DataServicePath))
 				Directory.Delete(Folders.DataServicePath, true);
@@ -179,7 +179,7 @@ namespace Alnotor.Infrastructure
 			CopyDirectory(FolderInfo.GetPlatformPrintServiceDir(), Folders.PrintServicePath);
 		}
 
-		public void UnbindPrintServiceToDBFolder()
+		public void UnbindPrintServiceFromDBFolder()
 		{
 			if (Directory.Exists(Folders.PrintServicePath))
 				Directory.Delete(Folders.PrintServicePath, true);
