@@ -8,17 +8,16 @@ namespace Alnotor
 {
 	/// <summary>
 	/// Localised resources. The language file holds lines "source=translation"; a string with no
-	/// translation is shown as written. Images are read from the folder of the language file.
+	/// translation is shown as written. Images are the ones built into this library
+	/// (Alnotor.Core/Resources).
 	/// </summary>
 	public static class LR
 	{
 		static Dictionary<string, string> strings = new Dictionary<string, string>();
-		static string folder;
 
 		public static void Initialize(string path)
 		{
 			strings = new Dictionary<string, string>();
-			folder = Path.GetDirectoryName(Path.GetFullPath(path));
 			if (!File.Exists(path))
 				return;
 			foreach (string line in File.ReadAllLines(path, Encoding.UTF8))
@@ -38,15 +37,22 @@ namespace Alnotor
 			return text;
 		}
 
-		/// <summary>The image file of this name beside the language file, or null when there is none.</summary>
+		/// <summary>The built-in image of this name (e.g. "logotype.png"), or null when there is none.</summary>
 		public static Image GetImage(string name)
 		{
-			string dir = folder ?? AppDomain.CurrentDomain.BaseDirectory;
-			string path = Path.Combine(dir, name);
-			if (!File.Exists(path))
-				return null;
-			using (var stream = new MemoryStream(File.ReadAllBytes(path)))
-				return new Bitmap(stream);
+			using (var stream = typeof(LR).Assembly.GetManifestResourceStream("Alnotor.Resources." + name))
+			{
+				if (stream == null)
+					return null;
+				return new Bitmap(new MemoryStream(ReadAll(stream)));
+			}
+		}
+
+		static byte[] ReadAll(Stream stream)
+		{
+			var memory = new MemoryStream();
+			stream.CopyTo(memory);
+			return memory.ToArray();
 		}
 	}
 }
