@@ -33,9 +33,10 @@ namespace Alnotor.Infrastructure
 			XlsCsv
 		}
 
+		/// <summary>The folder Alnotor.Core.dll was loaded from (its code base, not a shadow copy).</summary>
 		public static string GetPlatformInstallDir()
 		{
-			return Path.GetDirectoryName(typeof(FolderInfo).Assembly.Location);
+			return Path.GetDirectoryName(new Uri(typeof(FolderInfo).Assembly.CodeBase).LocalPath);
 		}
 
 		public static string GetPlatformDataDir()
