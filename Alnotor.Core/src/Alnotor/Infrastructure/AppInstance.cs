@@ -72,6 +72,14 @@ namespace Alnotor.Infrastructure
 			return AppDescription.LoadFromFolder(Folder);
 		}
 
+		/// <summary>A client of the instance's data server (its address from the settings).</summary>
+		public DataStorageService GetDataStorage()
+		{
+			var storage = new DataStorageService();
+			storage.Url = CacheSettings.GetDataServerAddress();
+			return storage;
+		}
+
 		public AppInstance Clone()
 		{
 			var clone = (AppInstance)MemberwiseClone();
