@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace Alnotor.Warehouse
+{
+    /// <summary>
+    /// Действия операции.
+    /// </summary>
+    public class ActionCollection : List<Action>
+    {
+    }
+}

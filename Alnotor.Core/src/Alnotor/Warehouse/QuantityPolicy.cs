@@ -1,0 +1,10 @@
+namespace Alnotor.Warehouse
+{
+    /// <summary>
+    /// Количественная политика; её правила хранятся полями.
+    /// </summary>
+    public class QuantityPolicy : Expandable
+    {
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Alnotor.Warehouse
+{
+    /// <summary>
+    /// Склад конфигурации.
+    /// </summary>
+    public class Warehouse
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+    }
+}
