@@ -36,7 +36,7 @@ namespace Alnotor.DataCollection.Xml
                 throw new ArgumentNullException("obj");
             using (var sw = new Utf8StringWriter())
             {
-                using (XmlWriter writer = XmlWriter.Create(sw, WriterSettings()))
+                using (XmlWriter writer = XmlWriter.Create(sw, WriterSettings(true)))
                 {
                     WriteRoot(writer, obj, null, null);
                 }
@@ -45,8 +45,8 @@ namespace Alnotor.DataCollection.Xml
         }
 
         /// <summary>
-        /// Сериализовать объект в файл и вернуть для каждого записанного составного объекта
-        /// смещение (в байтах) начала его элемента в файле.
+        /// Сериализовать объект в файл (без отступов) и вернуть для каждого записанного составного
+        /// объекта смещение (в байтах) начала его элемента в файле.
         /// </summary>
         public IDictionary<object, uint> SerializeWithIndex(object obj, string fileName)
         {
@@ -54,7 +54,7 @@ namespace Alnotor.DataCollection.Xml
                 throw new ArgumentNullException("obj");
             var index = new Dictionary<object, uint>(new ReferenceComparer());
             using (var stream = new FileStream(fileName, FileMode.Create, FileAccess.Write))
-            using (XmlWriter writer = XmlWriter.Create(stream, WriterSettings()))
+            using (XmlWriter writer = XmlWriter.Create(stream, WriterSettings(false)))
             {
                 WriteRoot(writer, obj, index, stream);
             }
@@ -80,9 +80,10 @@ namespace Alnotor.DataCollection.Xml
 
         #region Запись
 
-        private static XmlWriterSettings WriterSettings()
+        private static XmlWriterSettings WriterSettings(bool indent)
         {
-            return new XmlWriterSettings { Indent = true, Encoding = new UTF8Encoding(false) };
+            // Without indentation an index offset points exactly at the '<' of its element.
+            return new XmlWriterSettings { Indent = indent, Encoding = new UTF8Encoding(false) };
         }
 
         private void WriteRoot(XmlWriter writer, object obj, IDictionary<object, uint> index, Stream stream)
