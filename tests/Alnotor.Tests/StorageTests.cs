@@ -188,5 +188,15 @@ namespace Alnotor.Tests
             Assert.Equal("7", ((Document)serializer.Deserialize("<Document><Склад>7</Склад></Document>")).GetField("Склад"));
             Assert.Throws<SerializationException>(() => serializer.Deserialize("<NoSuchType/>"));
         }
+
+        [Fact]
+        public void ConvertionReadsDecimalCommaOrPointAndEmptyAsDefault()
+        {
+            Assert.Equal(2.5m, Alnotor.DataCollection.Convertion.Convert("2,5", typeof(decimal)));
+            Assert.Equal(2.5m, Alnotor.DataCollection.Convertion.Convert("2.5", typeof(decimal)));
+            Assert.Equal(0, Alnotor.DataCollection.Convertion.Convert(" ", typeof(int)));
+            Assert.Null(Alnotor.DataCollection.Convertion.Convert("", typeof(DateTime?)));
+            Assert.Equal(true, Alnotor.DataCollection.Convertion.Convert("Да", typeof(bool)));
+        }
     }
 }

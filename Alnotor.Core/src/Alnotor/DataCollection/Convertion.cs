@@ -87,6 +87,11 @@ namespace Alnotor.DataCollection
             if (IsNumber(target))
             {
                 str = str.Replace("\u00A0", "").Replace(" ", "");
+                // "2,5" при десятичной точке в культуре — десятичная запятая, а не разделитель
+                // разрядов (иначе получилось бы 25).
+                if (CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == "." && str.IndexOf('.') < 0
+                    && str.IndexOf(',') >= 0 && str.IndexOf(',') == str.LastIndexOf(','))
+                    str = str.Replace(',', '.');
                 try
                 {
                     return System.Convert.ChangeType(str, target, CultureInfo.CurrentCulture);
