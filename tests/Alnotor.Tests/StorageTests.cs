@@ -185,7 +185,9 @@ namespace Alnotor.Tests
                 "<Environment Id=\"e\"><DocumentTypes><DocumentType Name=\"Приход\"/></DocumentTypes></Environment>");
             Assert.Equal("e", env.Id);
             Assert.NotNull(env.DocumentTypes.FindByName("Приход"));
-            Assert.Equal("7", ((Document)serializer.Deserialize("<Document><Склад>7</Склад></Document>")).GetField("Склад"));
+            var handDoc = (Document)serializer.Deserialize("<Document><Склад>7</Склад><CreateDate>2024-03-05 10:00</CreateDate></Document>");
+            Assert.Equal("7", handDoc.GetField("Склад"));
+            Assert.Equal(new DateTime(2024, 3, 5, 10, 0, 0), handDoc.CreateDate);
             Assert.Throws<SerializationException>(() => serializer.Deserialize("<NoSuchType/>"));
         }
 

@@ -158,6 +158,8 @@ namespace Alnotor.DataCollection.Xml
                     throw new SerializationException(string.Format("Неизвестный тип '{0}'.", typeName));
                 return t;
             }
+            if (declared == typeof(object) && !HasElements(element))
+                return typeof(string);
             if (declared == null || declared == typeof(object) || declared.IsInterface || declared.IsAbstract)
                 return typeProvider.Resolve(element.LocalName) ?? declared;
             return declared;
@@ -315,6 +317,19 @@ namespace Alnotor.DataCollection.Xml
             text = text.Trim();
             if (text.Length == 0)
                 return type.IsValueType ? Activator.CreateInstance(type) : null;
+            try
+            {
+                return InvariantFromString(text, type);
+            }
+            catch (FormatException)
+            {
+                // Файлы, написанные вручную, могут держать даты и числа в местном формате.
+                return Convertion.Convert(text, type);
+            }
+        }
+
+        private static object InvariantFromString(string text, Type type)
+        {
             if (type == typeof(DateTime))
                 return XmlConvert.ToDateTime(text, XmlDateTimeSerializationMode.RoundtripKind);
             if (type == typeof(bool))
