@@ -91,6 +91,37 @@ namespace Alnotor.Tests
         }
 
         [Fact]
+        public void UsersGetTheirWarehousesAndGroupsTheirDocumentTypesFromTheEnvironment()
+        {
+            string appId;
+            var connector = NewConnector(out appId);
+            var env = new Alnotor.Warehouse.Environment();
+            env.Warehouses.Add(new Alnotor.Warehouse.Warehouse { Id = "w1", Name = "Основной" });
+            env.DocumentTypes.Add(new DocumentType { Name = "Приход" });
+            env.DocumentTypes.Add(new DocumentType { Name = "Демо", IsDemo = true });
+            env.DocumentTypes.Add(new DocumentType { Name = "Отбор" });
+            connector.SetEnvironment(env);
+            var auth = new Authorization();
+            var user = new User { Id = "u1", Name = "Иванов" };
+            user.WarehouseIds.Add("w1");
+            user.WarehouseIds.Add("w9");
+            auth.Users.Add(user);
+            var group = new UserGroup { Id = "g1" };
+            group.DocumentTypeNames.Add("Приход");
+            group.DocumentTypeNames.Add("Демо");
+            auth.Groups.Add(group);
+            File.WriteAllText(Path.Combine(connector.DataFolder, "Alnotor.Warehouse.Authorization.xml"), StorageConnector.Serializer.Serialize(auth));
+
+            var read = Open(appId);
+            User u = read.GetUsers().FindById("u1");
+            Assert.Equal("Основной", u.GetWarehouse(0).Name);
+            Assert.Null(u.GetWarehouse(1));
+            UserGroup g = read.GetUserGroups()[0];
+            Assert.Equal(new[] { "Приход", "Демо" }, g.GetDocumentTypes(false).Select(t => t.Name));
+            Assert.Equal(new[] { "Приход" }, g.GetDocumentTypes(true).Select(t => t.Name));
+        }
+
+        [Fact]
         public void ProductsAreUploadedWithAndWithoutOverwrite()
         {
             string appId;

@@ -14,6 +14,10 @@ namespace Alnotor.Warehouse
         /// Другое имя, по которому тип узнаётся в именах файлов обмена.
         /// </summary>
         public string Alias { get; set; }
+        /// <summary>
+        /// Демонстрационный тип (скрывается настройкой клиента hideDemoDocumentTypes).
+        /// </summary>
+        public bool IsDemo { get; set; }
 
         /// <summary>
         /// Дополнительные поля шапки документа.

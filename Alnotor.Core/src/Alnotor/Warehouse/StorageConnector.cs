@@ -63,6 +63,11 @@ namespace Alnotor.Warehouse
         /// </summary>
         public Alnotor.Licensing.LicenseExternalSystem ExternalSystemInfo { get; private set; }
 
+        /// <summary>
+        /// Учётные данные, с которыми открыто хранилище; null для хранилища в папке экземпляра.
+        /// </summary>
+        public System.Net.ICredentials Credentials { get; set; }
+
         public void SetExternalSystemInfo(Alnotor.Licensing.LicenseExternalSystem info)
         {
             ExternalSystemInfo = info;
@@ -406,16 +411,33 @@ namespace Alnotor.Warehouse
             return Load<DeviceInfoCollection>(DevicesFileName) ?? new DeviceInfoCollection();
         }
 
+        /// <summary>
+        /// Пользователи; их склады (User.GetWarehouse) берутся из конфигурации.
+        /// </summary>
         public UserCollection GetUsers()
         {
             Authorization auth = Load<Authorization>(AuthorizationFileName);
-            return auth == null ? new UserCollection() : auth.Users;
+            if (auth == null)
+                return new UserCollection();
+            WarehouseCollection warehouses = GetEnvironment().Warehouses;
+            foreach (User user in auth.Users)
+                user.SetWarehouses(warehouses);
+            return auth.Users;
         }
 
+        /// <summary>
+        /// Группы пользователей; их типы документов (UserGroup.GetDocumentTypes) берутся из
+        /// конфигурации.
+        /// </summary>
         public UserGroupCollection GetUserGroups()
         {
             Authorization auth = Load<Authorization>(AuthorizationFileName);
-            return auth == null ? new UserGroupCollection() : auth.Groups;
+            if (auth == null)
+                return new UserGroupCollection();
+            DocumentTypeCollection types = GetEnvironment().DocumentTypes;
+            foreach (UserGroup group in auth.Groups)
+                group.SetDocumentTypes(types);
+            return auth.Groups;
         }
 
         public ServerEvents GetServerEvents()
