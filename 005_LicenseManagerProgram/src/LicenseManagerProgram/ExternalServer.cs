@@ -26,6 +26,11 @@ namespace LicenseManagerProgram
         public ExternalServer()
         {
             serializer = new XmlSerializer();
+            // The setting "licenseServiceUrls" of the program's .config (addresses separated by
+            // ';') replaces the list above.
+            string urls = System.Configuration.ConfigurationManager.AppSettings["licenseServiceUrls"];
+            if (!string.IsNullOrEmpty(urls))
+                services = urls.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList();
         }
 
         private LicenseService CreateServerConnection(string proxyUrl)

@@ -12,7 +12,7 @@ using Alnotor.Licensing;
 using Alnotor.Licensing.LM;
 using Alnotor.Warehouse;
 using Alnotor.Infrastructure;
-using Alnotor.Licensing.LicenseManager;
+using static Alnotor.Licensing.LicenseManager;
 
 
 namespace LicenseManagerProgram
