@@ -8,6 +8,7 @@ using Alnotor.Licensing;
 using Alnotor.Licensing.LM;
 using Alnotor.Warehouse;
 using Log = Alnotor.Log;
+using LicenseManager = Alnotor.Licensing.LicenseManager;
 
 namespace LicenseManagerProgram
 {
