@@ -415,9 +415,10 @@ namespace Alnotor.Licensing.LM
 			get
 			{
 				// Checked in this order, so multiple licences are reported even for a licensed
-				// terminal. For unlicensed data, RemoteData hides the broken-file message.
+				// terminal. For unlicensed data, RemoteData hides the broken-file message. Broken
+				// files count for no app, so they are not reported as another product's licence.
 				if (Banned) return "Данный терминал забанен";
-				if (DifferentApp) return "Обнаружена лицензия от другого продукта";
+				if (DifferentApp && !Broken) return "Обнаружена лицензия от другого продукта";
 				if (OutOfDate) return "Срок действия лицензии истек";
 				if (MultiFile) return "Данный терминал имеет несколько лицензий. Перейдите в расширенный режим для просмотра подробной информации.";
 				if (!Licensed)
