@@ -89,6 +89,11 @@ namespace LicenseManagerProgram
 				e.Value = date == DateTime.MaxValue ? "бессрочно" : date == DateTime.MinValue ? "" : date.ToString("dd.MM.yyyy");
 				e.FormattingApplied = true;
 			}
+			if (e.Value is bool)
+			{
+				e.Value = (bool)e.Value ? "да" : "";
+				e.FormattingApplied = true;
+			}
 			var view = grid.Rows[e.RowIndex].DataBoundItem as LicensingView;
 			if (view != null)
 				e.CellStyle.ForeColor = view.Licensed ? Color.DarkGreen : Color.DarkRed;

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Alnotor.Licensing;
 using Alnotor.Warehouse;
 using System.IO;
+using Environment = System.Environment;
 
 namespace LicenseManagerProgram
 {
