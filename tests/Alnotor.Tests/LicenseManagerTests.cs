@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -13,6 +12,7 @@ using Alnotor.Infrastructure;
 using Alnotor.Licensing;
 using Alnotor.Licensing.LM;
 using Alnotor.Warehouse;
+using Special.Configuration;
 using Xunit;
 
 namespace Alnotor.Tests
@@ -185,7 +185,7 @@ namespace Alnotor.Tests
 		}
 
 		/// <summary>Runs action; closes the message box it shows and returns that box's caption.</summary>
-		static string CloseMessageBoxDuring(Action action)
+		static string CloseMessageBoxDuring(System.Action action)
 		{
 			string caption = null;
 			var timer = new System.Windows.Forms.Timer { Interval = 200 };
@@ -209,12 +209,11 @@ namespace Alnotor.Tests
 		/// <summary>Points the licence service setting of this process's .config at url.</summary>
 		static void SetLicenseServiceUrls(string url)
 		{
-			var map = new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
-			var config = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
-			config.AppSettings.Settings.Remove("licenseServiceUrls");
-			config.AppSettings.Settings.Add("licenseServiceUrls", url);
-			config.Save();
-			ConfigurationManager.RefreshSection("appSettings");
+			var config = new ConfigurationFile(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+			var section = new ConfigurationFile.ConfigurationSettingsSection("appSettings");
+			section["licenseServiceUrls"] = url;
+			config.Join(section);
+			config.SaveDocument();
 		}
 
 		static int FreePort()

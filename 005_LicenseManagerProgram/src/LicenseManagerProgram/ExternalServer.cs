@@ -28,7 +28,7 @@ namespace LicenseManagerProgram
             serializer = new XmlSerializer();
             // The setting "licenseServiceUrls" of the program's .config (addresses separated by
             // ';') replaces the list above.
-            string urls = System.Configuration.ConfigurationManager.AppSettings["licenseServiceUrls"];
+            string urls = new Special.Configuration.ConfigurationFile(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile)["appSettings"]["licenseServiceUrls"];
             if (!string.IsNullOrEmpty(urls))
                 services = urls.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList();
         }
