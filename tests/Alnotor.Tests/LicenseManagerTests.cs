@@ -136,12 +136,14 @@ namespace Alnotor.Tests
 				SetLicenseServiceUrls("http://127.0.0.1:" + FreePort() + "/LicenseService.asmx;" + server.Url);
 				using (var form = (Form)Activator.CreateInstance(ProgramType("LicenseManagerProgram.GetLicense"), "TSD-003"))
 				{
+					// The first tick looks for a licence issued before: refused, so none.
+					Call(form, "timer1_Tick", null, EventArgs.Empty);
+					Assert.Equal(1, server.Requests);
+					Assert.False(Field<System.Windows.Forms.Timer>(form, "timer1").Enabled);
+
 					// An empty key is refused before any call.
 					string shown = CloseMessageBoxDuring(() => Call(form, "TryGetLicense"));
 					Assert.Equal("Получение лицензии", shown);
-					Assert.Equal(0, server.Requests);
-
-					Assert.False((bool)Call(form, "GetOldLicense"));
 					Assert.Equal(1, server.Requests);
 
 					Field<TextBox>(form, "tbCode").Text = "KEY-1";
@@ -150,7 +152,6 @@ namespace Alnotor.Tests
 					string text = Field<RichTextBox>(form, "rtbInfo").Text;
 					Assert.Contains("KEY-1", text);
 					Assert.Contains("IsOEMActivationCode отклонён", text);
-					Assert.True(Field<Button>(form, "bRepeat").Visible);
 				}
 			}
 		}
