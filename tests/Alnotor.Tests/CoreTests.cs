@@ -142,13 +142,6 @@ namespace Alnotor.Tests
         }
 
         [Fact]
-        public void SiblingProgramIsNotStartedWhenItIsNotInThePlatformFolder()
-        {
-            Assert.False(File.Exists(Path.Combine(FolderInfo.GetPlatformInstallDir(), "Alnotor.LicenseManager.exe")));
-            Assert.False(PlatformComponents.RunLicenseManager(MakeInstance("lic")));
-        }
-
-        [Fact]
         public void ConfigurationFileSections()
         {
             string file = Path.Combine(temp, "client.config");

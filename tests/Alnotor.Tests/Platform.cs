@@ -1,6 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Xunit;
+
+// Tests share process-wide state (the platform data folder variable, the selected instance): run them one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Alnotor.Tests
 {
