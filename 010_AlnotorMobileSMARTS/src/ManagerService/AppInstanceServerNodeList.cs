@@ -33,7 +33,8 @@ namespace Alnotor.MobileSMARTS.ManagerService
         public AppInstanceServerNode Add(AppInstance inst)
         {
             AppInstanceServerNode lAppServers = AppInstanceServerNode.CreateNode(inst);
-            _list.Add(lAppServers);
+            lock (_list)
+                _list.Add(lAppServers);
             return lAppServers;
         }
 
@@ -47,12 +48,13 @@ namespace Alnotor.MobileSMARTS.ManagerService
         /// </summary>
         public AppInstanceServerNode FindById(string appInstId)
         {
-            return _list.Find(
-                delegate(AppInstanceServerNode node)
-                {
-                    return node.Instance.Id == appInstId;
-                }
-                );
+            lock (_list)
+                return _list.Find(
+                    delegate(AppInstanceServerNode node)
+                    {
+                        return node.Instance.Id == appInstId;
+                    }
+                    );
         }
 
         public void RemoveAt(int idx)

@@ -417,7 +417,8 @@ namespace Alnotor.MobileSMARTS.ManagerService
                                              };
                         ThreadPool.QueueUserWorkItem(threadMeth, i);
                     }
-                    WaitHandle.WaitAll(arrWait);
+                    if (arrWait.Length > 0)
+                        WaitHandle.WaitAll(arrWait);
 
 
                     _appsMonitor.UpdateWatchers(appInstances);
