@@ -10,6 +10,8 @@ using Xunit;
 namespace Alnotor.Tests
 {
     /// <summary>The instance's storage (StorageConnector, ComBasedStorageAccessProvider) and its XmlSerializer.</summary>
+    /// <remarks>Shares CoreTests' collection: both set the platform data folder variable.</remarks>
+    [Collection("Platform data folder")]
     public class StorageTests
     {
         /// <summary>A connector on a new instance registered in a temp folder.</summary>
