@@ -75,7 +75,8 @@ namespace Alnotor.Tests
 		[Fact]
 		public void MainWindowListsTheStorageTerminalsWithTheirState()
 		{
-			NewInstance();
+			var app = NewInstance();
+			Assert.Equal(app.Id, ((AppInstance)Call(typeof(Program), "SearchAppInstance", app.Id)).Id);
 			using (var form = (Form)Activator.CreateInstance(ProgramType("LicenseManagerProgram.MainForm")))
 			{
 				var views = Field<DataGridView>(form, "grid").Rows.Cast<DataGridViewRow>().Select(r => (LicensingView)r.DataBoundItem).ToList();
