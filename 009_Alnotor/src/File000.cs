@@ -495,6 +495,7 @@ namespace Alnotor
         /// Marshal, so fields must not be reordered, resized or added without matching
         /// _nHeaderSize.
         /// </summary>
+        [StructLayout(LayoutKind.Sequential, Pack = 4)]
         public struct HEADERDATA
         {
             public uint signature;

@@ -58,6 +58,11 @@ namespace System.Devices
 			File.Copy(localFile, GetLocalPath(devicePath), overwrite);
 		}
 
+		public void CopyFileFromDevice(string devicePath, string localFile, bool overwrite)
+		{
+			File.Copy(GetLocalPath(devicePath), localFile, overwrite);
+		}
+
 		/// <summary>Copies one file to another place on the terminal.</summary>
 		public void CopyFile(string existingDevicePath, string newDevicePath, bool overwrite)
 		{

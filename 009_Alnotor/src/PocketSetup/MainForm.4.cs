@@ -2,11 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.Devices;
 using Alnotor.Warehouse;
-using Alnotor.Warehouse.TerminalHost;
-using Alnotor.Warehouse.DeviceSetup;
-using Alnotor.Warehouse.ConfiguredDevice;
-using Alnotor.Warehouse.Synchronization;
-using Alnotor.Warehouse.Terminal;
 
 namespace Alnotor.PocketSetup
 {

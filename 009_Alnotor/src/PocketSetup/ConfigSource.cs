@@ -1,0 +1,12 @@
+namespace Alnotor.PocketSetup
+{
+    /// <summary>
+    /// Откуда берется конфигурация клиента ТСД
+    /// </summary>
+    public enum ConfigSource
+    {
+        Folder,
+        Server,
+        AppId
+    }
+}
