@@ -205,11 +205,11 @@ namespace Alnotor.PocketSetup
             bool fEnabled = true;
 
             // With no current environment, setup is allowed only when the selected item is the
-            // no-configuration entry.
+            // no-configuration entry, or when nothing is chosen (Setup then asks whether to go on).
             if ((object)currentEnvironment == null)
             {
-                ConfigItem item = (ConfigItem)chooseConfigComboBox.SelectedItem;
-                if (item.Text != _strNoConfiguration)
+                ConfigItem item = chooseConfigComboBox.SelectedItem as ConfigItem;
+                if (item != null && item.Text != _strNoConfiguration)
                 {
                     fEnabled = false;
                 }

@@ -758,7 +758,7 @@ namespace Alnotor.PocketSetup
                     pForm.Show();
                     // These three steps run in this order while the progress form is open.
                     this.SetupCommonConfigXml(refdev, concatPath, configEndPath, docEndPath, pForm);
-                    this.LoadConfigXml(presetFileName, refdev, concatPath, configEndPath, docEndPath, pForm);
+                    this.SetupAddinConfigXml(presetFileName, refdev, concatPath, configEndPath, docEndPath, pForm);
                     this.SetupCommonAddins(refdev, concatPath, configEndPath, docEndPath, pForm);
 
                     pForm.Close();
@@ -878,6 +878,11 @@ namespace Alnotor.PocketSetup
                     MessageBox.Show("Ошибка установки. " + ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 }
                 #endregion
+            }
+            catch (Exception ex)
+            {
+                Log.Write("Ошибка установки", ex);
+                MessageBox.Show(ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
             finally
             {
