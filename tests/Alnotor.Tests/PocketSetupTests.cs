@@ -104,6 +104,7 @@ namespace Alnotor.Tests
             string folder = Path.Combine(temp, "instance");
             Directory.CreateDirectory(folder);
             var instance = new AppInstance { Id = Guid.NewGuid().ToString(), AppId = "MobileSMARTS", Name = "Склад 1", Folder = folder };
+            instance.SaveSettings(AppInstanceSettings.CreateNewForLocalDB(null));
             new AppsManager().AddInstance(instance);
             Common.Serializer.Serialize(new Warehouse.Environment { OwnerUserName = "Иванов", LastUpdate = new DateTime(2024, 5, 1), Comment = "Склад" }, Path.Combine(folder, "Alnotor.Warehouse.Environment.xml"));
             Common.Serializer.Serialize(new Warehouse.Authorization(), Path.Combine(folder, "Alnotor.Warehouse.Authorization.xml"));

@@ -115,20 +115,17 @@ namespace Alnotor.PocketSetup
             this.waitLabel.Font = new Font(this.Font.FontFamily, 11F);
             this.waitLabel.Text = "Терминал не подключен. Подключите терминал и установите соединение при помощи ActiveSync или Центра устройств Windows Mobile.";
             this.waitLabel.TextAlign = ContentAlignment.MiddleCenter;
-            this.activeSyncLinkLabel.Location = new Point(40, 230);
-            this.activeSyncLinkLabel.Size = new Size(620, 20);
+            this.activeSyncLinkLabel.Location = new Point(200, 230);
+            this.activeSyncLinkLabel.Size = new Size(400, 20);
             this.activeSyncLinkLabel.Text = "Скачать ActiveSync (Windows XP)";
-            this.activeSyncLinkLabel.TextAlign = ContentAlignment.MiddleCenter;
             this.activeSyncLinkLabel.LinkClicked += new LinkLabelLinkClickedEventHandler(this.activeSyncLinkLabel_LinkClicked);
-            this.deviceManager32LinkLabel.Location = new Point(40, 255);
-            this.deviceManager32LinkLabel.Size = new Size(620, 20);
+            this.deviceManager32LinkLabel.Location = new Point(200, 255);
+            this.deviceManager32LinkLabel.Size = new Size(400, 20);
             this.deviceManager32LinkLabel.Text = "Скачать Центр устройств Windows Mobile (32 бит)";
-            this.deviceManager32LinkLabel.TextAlign = ContentAlignment.MiddleCenter;
             this.deviceManager32LinkLabel.LinkClicked += new LinkLabelLinkClickedEventHandler(this.deviceManager32LinkLabel_LinkClicked);
-            this.deviceManager64LinkLabel.Location = new Point(40, 280);
-            this.deviceManager64LinkLabel.Size = new Size(620, 20);
+            this.deviceManager64LinkLabel.Location = new Point(200, 280);
+            this.deviceManager64LinkLabel.Size = new Size(400, 20);
             this.deviceManager64LinkLabel.Text = "Скачать Центр устройств Windows Mobile (64 бит)";
-            this.deviceManager64LinkLabel.TextAlign = ContentAlignment.MiddleCenter;
             this.deviceManager64LinkLabel.LinkClicked += new LinkLabelLinkClickedEventHandler(this.deviceManager64LinkLabel_LinkClicked);
             // 
             // androidPanel
@@ -142,11 +139,10 @@ namespace Alnotor.PocketSetup
             this.androidLabel.Font = new Font(this.Font.FontFamily, 11F);
             this.androidLabel.Text = "Подключен терминал Android. Клиент на него устанавливается из его магазина приложений.";
             this.androidLabel.TextAlign = ContentAlignment.MiddleCenter;
-            this.linkLabel1.Location = new Point(40, 230);
-            this.linkLabel1.Size = new Size(620, 20);
+            this.linkLabel1.Location = new Point(200, 230);
+            this.linkLabel1.Size = new Size(400, 20);
             this.linkLabel1.Text = "Подробнее: alnotor.ru";
             this.linkLabel1.LinkArea = new LinkArea(12, 10);
-            this.linkLabel1.TextAlign = ContentAlignment.MiddleCenter;
             this.linkLabel1.LinkClicked += new LinkLabelLinkClickedEventHandler(this.LinkClicked);
             // 
             // mainPanel
@@ -404,6 +400,7 @@ namespace Alnotor.PocketSetup
             this.setupButton.Location = new Point(472, 500);
             this.setupButton.Size = new Size(110, 28);
             this.setupButton.Text = "Установить";
+            this.setupButton.Enabled = false;
             this.setupButton.Click += new System.EventHandler(this.setupButton_Click);
             this.exitButton.Location = new Point(590, 500);
             this.exitButton.Size = new Size(98, 28);
