@@ -1,260 +1,170 @@
 using System;
-using System.Collections.Generic;
+using System.Diagnostics;
 using System.Devices;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Windows.Forms;
-using Alnotor.Infrastructure;
-using Alnotor.PocketSetup;
+using System.Text;
 using Xunit;
 
 namespace Alnotor.Tests
 {
     /// <summary>
-    /// 009 PocketSetup: the form runs in this process (under xvfb-run) on a terminal stand-in (a temp
-    /// folder named by ALNOTOR_RAPI_DEVICE) and a platform data folder with one installed instance.
+    /// 009 PocketSetup: its window is played by tests/PocketSetupDriver (a process of its own, under
+    /// xvfb-run) on a terminal stand-in (a temp folder named by ALNOTOR_RAPI_DEVICE) and a platform
+    /// data folder of its own; the terminal's folder and registry file are read back here.
     /// </summary>
     public class PocketSetupTests : IDisposable
     {
-        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        static readonly string DriverDir = Path.Combine(Platform.Root, "tests", "PocketSetupDriver", "bin");
 
         readonly string temp = Path.Combine(Path.GetTempPath(), "p009-" + Guid.NewGuid().ToString("N"));
-        readonly string deviceFolder;
-        readonly string dataFolder;
-        readonly List<string> dialogs = new List<string>();
-        readonly HashSet<Form> answered = new HashSet<Form>();
-        Func<string, DialogResult> answer = text => DialogResult.Yes;
-        readonly Timer dialogTimer = new Timer { Interval = 50 };
+        readonly string terminal;
+        readonly RemoteDevice device;
 
         public PocketSetupTests()
         {
-            deviceFolder = Path.Combine(temp, "terminal");
-            dataFolder = Path.Combine(temp, "data");
-            Directory.CreateDirectory(deviceFolder);
-            Directory.CreateDirectory(dataFolder);
-            System.Environment.SetEnvironmentVariable(RemoteDeviceManager.DeviceFolderVariable, null);
-            System.Environment.SetEnvironmentVariable(Warehouse.AndroidDevice.DeviceFolderVariable, null);
-            System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, dataFolder);
-
-            // Message boxes are answered as they open, and their texts kept.
-            dialogTimer.Tick += (s, e) =>
-            {
-                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible).ToArray())
-                {
-                    if (!answered.Add(box))
-                        continue;
-                    string text = (string)box.GetType().GetField("msgbox_text", Private).GetValue(box);
-                    dialogs.Add(text);
-                    box.DialogResult = answer(text);
-                }
-            };
-            dialogTimer.Start();
+            terminal = Path.Combine(temp, "terminal");
+            Directory.CreateDirectory(terminal);
+            device = new RemoteDevice(terminal);
         }
 
         public void Dispose()
         {
-            dialogTimer.Dispose();
-            System.Environment.SetEnvironmentVariable(RemoteDeviceManager.DeviceFolderVariable, null);
-            System.Environment.SetEnvironmentVariable(Warehouse.AndroidDevice.DeviceFolderVariable, null);
-            System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, null);
             try { Directory.Delete(temp, true); } catch { }
         }
 
-        static T Get<T>(object form, string field)
+        /// <summary>Runs the driver's steps; the terminal is connected unless told otherwise.</summary>
+        string Drive(string steps, bool connected = true, string android = null)
         {
-            return (T)form.GetType().GetField(field, Private).GetValue(form);
-        }
-
-        static object Call(object form, string method, params object[] args)
-        {
-            try
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(DriverDir, "PocketSetupDriver.exe") + "\" " + steps)
             {
-                return form.GetType().GetMethod(method, Private).Invoke(form, args);
-            }
-            catch (TargetInvocationException ex)
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                StandardOutputEncoding = Encoding.UTF8,
+            };
+            info.EnvironmentVariables.Remove(RemoteDeviceManager.DeviceFolderVariable);
+            info.EnvironmentVariables.Remove(Warehouse.AndroidDevice.DeviceFolderVariable);
+            if (connected)
+                info.EnvironmentVariables[RemoteDeviceManager.DeviceFolderVariable] = terminal;
+            if (android != null)
+                info.EnvironmentVariables[Warehouse.AndroidDevice.DeviceFolderVariable] = android;
+            info.EnvironmentVariables["ALNOTOR_DATA_DIR"] = Path.Combine(temp, "data");
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (var p = Process.Start(info))
             {
-                throw ex.InnerException;
+                var error = p.StandardError.ReadToEndAsync();
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(120000), "driver did not end");
+                Assert.True(p.ExitCode == 0, output + error.Result);
+                return output;
             }
         }
 
-        static void Tick(MainForm form)
+        string Instance
         {
-            Call(form, "timer1_Tick", form, EventArgs.Empty);
+            get { return "\"instance=" + Path.Combine(temp, "instance") + "\""; }
         }
 
-        MainForm OpenForm(params string[] args)
+        static string InstanceId(string output)
         {
-            var form = new MainForm(args);
-            form.Show();
-            Get<Timer>(form, "timer1").Enabled = false; // ticks are made by the test
-            return form;
+            return output.Split('\n').Single(l => l.StartsWith("instance: ")).Substring(10).Trim();
         }
 
-        RemoteDevice ConnectTerminal()
-        {
-            System.Environment.SetEnvironmentVariable(RemoteDeviceManager.DeviceFolderVariable, deviceFolder);
-            return new RemoteDevice(deviceFolder);
-        }
-
-        /// <summary>An installed instance (registered in the data folder) whose configuration is in its folder.</summary>
-        AppInstance InstallInstance()
-        {
-            string folder = Path.Combine(temp, "instance");
-            Directory.CreateDirectory(folder);
-            var instance = new AppInstance { Id = Guid.NewGuid().ToString(), AppId = "MobileSMARTS", Name = "Склад 1", Folder = folder };
-            instance.SaveSettings(AppInstanceSettings.CreateNewForLocalDB(null));
-            new AppsManager().AddInstance(instance);
-            Common.Serializer.Serialize(new Warehouse.Environment { OwnerUserName = "Иванов", LastUpdate = new DateTime(2024, 5, 1), Comment = "Склад" }, Path.Combine(folder, "Alnotor.Warehouse.Environment.xml"));
-            Common.Serializer.Serialize(new Warehouse.Authorization(), Path.Combine(folder, "Alnotor.Warehouse.Authorization.xml"));
-            return instance;
-        }
-
-        string ReadDevice(RemoteDevice device, string path)
+        string ReadDevice(string path)
         {
             return File.ReadAllText(device.GetLocalPath(path));
         }
 
         [Fact]
-        public void NoticesTerminalWhenTheSettingNamesAFolder()
+        public void SaysNoTerminalUntilTheSettingNamesOne()
         {
-            using (var form = OpenForm())
-            {
-                Tick(form);
-                Assert.True(Get<Panel>(form, "waitPanel").Visible);
-                Assert.False(Get<Panel>(form, "mainPanel").Visible);
-
-                ConnectTerminal();
-                Tick(form);
-                Assert.False(Get<Panel>(form, "waitPanel").Visible);
-                Assert.True(Get<Panel>(form, "mainPanel").Visible);
-
-                System.Environment.SetEnvironmentVariable(RemoteDeviceManager.DeviceFolderVariable, null);
-                System.Environment.SetEnvironmentVariable(Warehouse.AndroidDevice.DeviceFolderVariable, deviceFolder);
-                Tick(form);
-                Assert.True(Get<Panel>(form, "androidPanel").Visible);
-                Assert.False(Get<Panel>(form, "mainPanel").Visible);
-            }
+            Assert.Contains("panel: wait", Drive("tick", connected: false));
+            Assert.Contains("panel: main", Drive("tick"));
+            Assert.Contains("panel: android", Drive("tick", connected: false, android: terminal));
         }
 
         [Fact]
         public void ShowsAndCopiesTheDeviceCodeFromTheTerminalRegistry()
         {
-            RemoteDevice device = ConnectTerminal();
-            using (var form = OpenForm())
-            {
-                Tick(form);
-                Assert.StartsWith("Код не получен!", Get<TextBox>(form, "deviceCodeTextBox").Text);
-                Assert.False(Get<Button>(form, "copyToBufferButton").Enabled);
+            string output = Drive("tick code");
+            Assert.Contains("code: Код не получен!", output);
+            Assert.DoesNotContain("copy: True", output);
 
-                device.DeviceRegistryLocalMachine.CreateSubKey(@"SOFTWARE\Apps\Alnotor MobileSMARTS").SetValue("DeviceId", "0011AABB-42");
-                Call(form, "getDeviceCodeButton_Click", form, EventArgs.Empty);
-                Assert.Equal("0011AABB-42", Get<TextBox>(form, "deviceCodeTextBox").Text);
-                Assert.True(Get<Button>(form, "copyToBufferButton").Enabled);
-
-                Call(form, "copyToBufferButton_Click", form, EventArgs.Empty);
-                Assert.Equal("0011AABB-42", Clipboard.GetText());
-            }
+            device.DeviceRegistryLocalMachine.CreateSubKey(@"SOFTWARE\Apps\Alnotor MobileSMARTS").SetValue("DeviceId", "0011AABB-42");
+            output = Drive("tick copy");
+            Assert.Contains("code: 0011AABB-42", output);
+            Assert.Contains("clipboard: 0011AABB-42", output);
         }
 
         [Fact]
         public void InstallsClientConfigPresetAutorunAndRegistryOnTheTerminal()
         {
-            AppInstance instance = InstallInstance();
-            RemoteDevice device = ConnectTerminal();
-            using (var form = OpenForm())
-            {
-                Tick(form); // the only installed instance is chosen
-                Assert.Equal("Иванов", Get<Label>(form, "configAuthorLabel").Text);
-                Get<ComboBox>(form, "presetsBox").SelectedItem = "Windows Mobile";
-
-                Call(form, "Setup");
-                Assert.Contains("Установка успешно завершена.", dialogs);
-            }
+            string output = Drive(Instance + " tick \"preset=Windows Mobile\" setup");
+            string id = InstanceId(output);
+            Assert.Contains("config: Склад 1 / Иванов", output);
+            Assert.Contains("dialog: Установка успешно завершена.", output);
 
             string app = @"\Program Files\Other";
             Assert.True(device.DeviceFileExists(app + @"\MobileSMARTS.exe"));
-            string config = ReadDevice(device, app + @"\MobileSMARTS.exe.config");
-            Assert.Contains(instance.Id, config);      // applicationId
-            Assert.Contains("keyboard", config);      // the preset's scanner section
-            Assert.Equal("Windows Mobile", ReadDevice(device, app + @"\MobileSMARTS.preset").Trim());
+            string config = ReadDevice(app + @"\MobileSMARTS.exe.config");
+            Assert.Contains("\"applicationId\" value=\"" + id + "\"", config);
+            Assert.Contains("keyboard", config); // the preset's scanner section
+            Assert.Equal("Windows Mobile", ReadDevice(app + @"\MobileSMARTS.preset").Trim());
             Assert.Equal(Path.Combine(app, "MobileSMARTS.exe"), device.DeviceRegistryLocalMachine.OpenSubKey("Init").GetValue("Launch94", null));
             Assert.Equal(0, device.DeviceRegistryCurrentUser.OpenSubKey(@"ControlPanel\Volume").GetValue("Key", null));
-            Assert.True(device.DeviceFileExists(app + @"\Documents"));
-            Assert.Contains("Иванов", ReadDevice(device, app + @"\Documents\" + instance.Id + @"\Alnotor.Warehouse.Environment.xml"));
-            Assert.True(device.DeviceFileExists(app + @"\Documents\" + instance.Id + @"\appInfo.xml"));
-            Assert.Contains("start " + app, File.ReadAllText(deviceFolder + ".processes.log"));
+            Assert.Contains("Иванов", ReadDevice(Path.Combine(app + @"\Documents\" + id, "Alnotor.Warehouse.Environment.xml")));
+            Assert.Contains(id, ReadDevice(Path.Combine(app + @"\Documents\" + id, "appInfo.xml")));
+            Assert.Contains("start " + app, File.ReadAllText(terminal + ".processes.log"));
         }
 
         [Fact]
         public void PresetWithRootInstallsTheRebrandedCab()
         {
             foreach (string made in new[] { "Alnotor20Adapted.x86.cab", "install20.Adapted.ini" })
-                File.Delete(Path.Combine(Application.StartupPath, made));
-            InstallInstance();
-            RemoteDevice device = ConnectTerminal();
-            using (var form = OpenForm())
-            {
-                Tick(form);
-                Get<ComboBox>(form, "presetsBox").SelectedItem = "Windows CE (Adapted)";
-                Call(form, "Setup");
-            }
+                File.Delete(Path.Combine(DriverDir, made));
+
+            string output = Drive(Instance + " tick \"preset=Windows CE (Adapted)\" setup");
+            Assert.Contains("dialog: Установка успешно завершена.", output);
 
             Assert.True(device.DeviceFileExists(@"\Program Files\Adapted\MobileSMARTS.exe"));
             Assert.False(device.DeviceFileExists(@"\Program Files\Other"));
-            var appKey = device.DeviceRegistryLocalMachine.OpenSubKey(@"SOFTWARE\Apps\Alnotor MobileSMARTS");
-            Assert.Equal(@"\Program Files\Adapted\MobileSMARTS.exe", appKey.GetValue("Path", null));
-            Assert.Contains("landscape", ReadDevice(device, @"\Program Files\Adapted\MobileSMARTS.exe.config"));
+            Assert.Equal(@"\Program Files\Adapted\MobileSMARTS.exe", device.DeviceRegistryLocalMachine.OpenSubKey(@"SOFTWARE\Apps\Alnotor MobileSMARTS").GetValue("Path", null));
+            Assert.Contains("landscape", ReadDevice(@"\Program Files\Adapted\MobileSMARTS.exe.config"));
 
-            // The new cab's manifest was rewritten through File000 with a 100-byte header.
-            Type header = typeof(MainForm).Assembly.GetType("Alnotor.File000+HEADERDATA");
-            Assert.Equal(100, Marshal.SizeOf(header));
+            // The new cab's manifest (.000) was read and written again by File000.
             string unpacked = Path.Combine(temp, "cab");
-            new Microsoft.Deployment.Compression.Cab.CabInfo(Path.Combine(Application.StartupPath, "Alnotor20Adapted.x86.cab")).Unpack(unpacked);
-            string manifest = System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(Directory.GetFiles(unpacked, "*.000").Single()));
-            Assert.StartsWith("MSCE", manifest);
-            Assert.Contains(@"\Program Files\Adapted\MobileSMARTS.exe", manifest);
-            Assert.DoesNotContain("Other", manifest);
+            new Microsoft.Deployment.Compression.Cab.CabInfo(Path.Combine(DriverDir, "Alnotor20Adapted.x86.cab")).Unpack(unpacked);
+            byte[] manifest = File.ReadAllBytes(Directory.GetFiles(unpacked, "*.000").Single());
+            string text = Encoding.ASCII.GetString(manifest);
+            Assert.StartsWith("MSCE", text);
+            Assert.Equal(manifest.Length, BitConverter.ToInt32(manifest, 8)); // cbLength
+            Assert.Contains(@"\Program Files\Adapted\MobileSMARTS.exe", text);
+            Assert.DoesNotContain("Other", text);
         }
 
         [Fact]
         public void WithNoConfigurationChosenInstallSaysSoAndWritesNothing()
         {
-            RemoteDevice device = ConnectTerminal();
-            using (var form = OpenForm())
-            {
-                Tick(form); // no instance installed: nothing is chosen
-                Get<ComboBox>(form, "presetsBox").SelectedItem = "Windows Mobile";
-                Assert.True(Get<Button>(form, "setupButton").Enabled);
-                string registry = File.ReadAllText(deviceFolder + ".registry.xml");
+            Drive("tick"); // the terminal is noticed once
+            string registry = File.ReadAllText(terminal + ".registry.xml");
 
-                answer = text => DialogResult.No;
-                Call(form, "Setup");
+            string output = Drive("tick \"preset=Windows Mobile\" answer=No setup");
 
-                Assert.StartsWith("Не выбрана конфигурация клиента ТСД.", dialogs.Single());
-                Assert.Empty(Directory.GetFileSystemEntries(deviceFolder));
-                Assert.Equal(registry, File.ReadAllText(deviceFolder + ".registry.xml"));
-            }
+            Assert.Contains("setup: True", output);
+            Assert.Contains("dialog: Не выбрана конфигурация клиента ТСД.", output);
+            Assert.Empty(Directory.GetFileSystemEntries(terminal));
+            Assert.Equal(registry, File.ReadAllText(terminal + ".registry.xml"));
         }
 
         [Fact]
         public void SetupErrorReachesTheUserAndTheFormStays()
         {
-            InstallInstance();
-            ConnectTerminal();
-            using (var form = OpenForm())
-            {
-                Tick(form);
-                Get<ComboBox>(form, "presetsBox").SelectedItem = "Windows Mobile";
-                Get<TextBox>(form, "checkConnectionBox").Text = "0";
+            string output = Drive(Instance + " tick \"preset=Windows Mobile\" text=checkConnectionBox=0 setup");
 
-                Call(form, "Setup");
-
-                Assert.Equal("Неверное число секунд для проверки соединения.", dialogs.Single());
-                Assert.True(Get<Button>(form, "setupButton").Enabled);
-                Assert.Empty(Directory.GetFileSystemEntries(deviceFolder));
-            }
+            Assert.Contains("dialog: Неверное число секунд для проверки соединения.", output);
+            Assert.EndsWith("setup: True", output.Trim());
+            Assert.Empty(Directory.GetFileSystemEntries(terminal));
         }
     }
 }
