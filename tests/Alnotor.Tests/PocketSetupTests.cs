@@ -1,0 +1,170 @@
+using System;
+using System.Diagnostics;
+using System.Devices;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+namespace Alnotor.Tests
+{
+    /// <summary>
+    /// 009 PocketSetup: its window is played by tests/PocketSetupDriver (a process of its own, under
+    /// xvfb-run) on a terminal stand-in (a temp folder named by ALNOTOR_RAPI_DEVICE) and a platform
+    /// data folder of its own; the terminal's folder and registry file are read back here.
+    /// </summary>
+    public class PocketSetupTests : IDisposable
+    {
+        static readonly string DriverDir = Path.Combine(Platform.Root, "tests", "PocketSetupDriver", "bin");
+
+        readonly string temp = Path.Combine(Path.GetTempPath(), "p009-" + Guid.NewGuid().ToString("N"));
+        readonly string terminal;
+        readonly RemoteDevice device;
+
+        public PocketSetupTests()
+        {
+            terminal = Path.Combine(temp, "terminal");
+            Directory.CreateDirectory(terminal);
+            device = new RemoteDevice(terminal);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(temp, true); } catch { }
+        }
+
+        /// <summary>Runs the driver's steps; the terminal is connected unless told otherwise.</summary>
+        string Drive(string steps, bool connected = true, string android = null)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(DriverDir, "PocketSetupDriver.exe") + "\" " + steps)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                StandardOutputEncoding = Encoding.UTF8,
+            };
+            info.EnvironmentVariables.Remove(RemoteDeviceManager.DeviceFolderVariable);
+            info.EnvironmentVariables.Remove(Warehouse.AndroidDevice.DeviceFolderVariable);
+            if (connected)
+                info.EnvironmentVariables[RemoteDeviceManager.DeviceFolderVariable] = terminal;
+            if (android != null)
+                info.EnvironmentVariables[Warehouse.AndroidDevice.DeviceFolderVariable] = android;
+            info.EnvironmentVariables["ALNOTOR_DATA_DIR"] = Path.Combine(temp, "data");
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (var p = Process.Start(info))
+            {
+                var error = p.StandardError.ReadToEndAsync();
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(120000), "driver did not end");
+                Assert.True(p.ExitCode == 0, output + error.Result);
+                return output;
+            }
+        }
+
+        string Instance
+        {
+            get { return "\"instance=" + Path.Combine(temp, "instance") + "\""; }
+        }
+
+        static string InstanceId(string output)
+        {
+            return output.Split('\n').Single(l => l.StartsWith("instance: ")).Substring(10).Trim();
+        }
+
+        string ReadDevice(string path)
+        {
+            return File.ReadAllText(device.GetLocalPath(path));
+        }
+
+        [Fact]
+        public void SaysNoTerminalUntilTheSettingNamesOne()
+        {
+            Assert.Contains("panel: wait", Drive("tick", connected: false));
+            Assert.Contains("panel: main", Drive("tick"));
+            Assert.Contains("panel: android", Drive("tick", connected: false, android: terminal));
+        }
+
+        [Fact]
+        public void ShowsAndCopiesTheDeviceCodeFromTheTerminalRegistry()
+        {
+            string output = Drive("tick code");
+            Assert.Contains("code: Код не получен!", output);
+            Assert.DoesNotContain("copy: True", output);
+
+            device.DeviceRegistryLocalMachine.CreateSubKey(@"SOFTWARE\Apps\Alnotor MobileSMARTS").SetValue("DeviceId", "0011AABB-42");
+            output = Drive("tick copy");
+            Assert.Contains("code: 0011AABB-42", output);
+            Assert.Contains("clipboard: 0011AABB-42", output);
+        }
+
+        [Fact]
+        public void InstallsClientConfigPresetAutorunAndRegistryOnTheTerminal()
+        {
+            string output = Drive(Instance + " tick \"preset=Windows Mobile\" setup");
+            string id = InstanceId(output);
+            Assert.Contains("config: Склад 1 / Иванов", output);
+            Assert.Contains("dialog: Установка успешно завершена.", output);
+
+            string app = @"\Program Files\Other";
+            Assert.True(device.DeviceFileExists(app + @"\MobileSMARTS.exe"));
+            string config = ReadDevice(app + @"\MobileSMARTS.exe.config");
+            Assert.Contains("\"applicationId\" value=\"" + id + "\"", config);
+            Assert.Contains("keyboard", config); // the preset's scanner section
+            Assert.Equal("Windows Mobile", ReadDevice(app + @"\MobileSMARTS.preset").Trim());
+            Assert.Equal(Path.Combine(app, "MobileSMARTS.exe"), device.DeviceRegistryLocalMachine.OpenSubKey("Init").GetValue("Launch94", null));
+            Assert.Equal(0, device.DeviceRegistryCurrentUser.OpenSubKey(@"ControlPanel\Volume").GetValue("Key", null));
+            Assert.Contains("Иванов", ReadDevice(Path.Combine(app + @"\Documents\" + id, "Alnotor.Warehouse.Environment.xml")));
+            Assert.Contains(id, ReadDevice(Path.Combine(app + @"\Documents\" + id, "appInfo.xml")));
+            Assert.Contains("start " + app, File.ReadAllText(terminal + ".processes.log"));
+        }
+
+        [Fact]
+        public void PresetWithRootInstallsTheRebrandedCab()
+        {
+            foreach (string made in new[] { "Alnotor20Adapted.x86.cab", "install20.Adapted.ini" })
+                File.Delete(Path.Combine(DriverDir, made));
+
+            string output = Drive(Instance + " tick \"preset=Windows CE (Adapted)\" setup");
+            Assert.Contains("dialog: Установка успешно завершена.", output);
+
+            Assert.True(device.DeviceFileExists(@"\Program Files\Adapted\MobileSMARTS.exe"));
+            Assert.False(device.DeviceFileExists(@"\Program Files\Other"));
+            Assert.Equal(@"\Program Files\Adapted\MobileSMARTS.exe", device.DeviceRegistryLocalMachine.OpenSubKey(@"SOFTWARE\Apps\Alnotor MobileSMARTS").GetValue("Path", null));
+            Assert.Contains("landscape", ReadDevice(@"\Program Files\Adapted\MobileSMARTS.exe.config"));
+
+            // The new cab's manifest (.000) was read and written again by File000.
+            string unpacked = Path.Combine(temp, "cab");
+            new Microsoft.Deployment.Compression.Cab.CabInfo(Path.Combine(DriverDir, "Alnotor20Adapted.x86.cab")).Unpack(unpacked);
+            byte[] manifest = File.ReadAllBytes(Directory.GetFiles(unpacked, "*.000").Single());
+            string text = Encoding.ASCII.GetString(manifest);
+            Assert.StartsWith("MSCE", text);
+            Assert.Equal(manifest.Length, BitConverter.ToInt32(manifest, 8)); // cbLength
+            Assert.Contains(@"\Program Files\Adapted\MobileSMARTS.exe", text);
+            Assert.DoesNotContain("Other", text);
+        }
+
+        [Fact]
+        public void WithNoConfigurationChosenInstallSaysSoAndWritesNothing()
+        {
+            Drive("tick"); // the terminal is noticed once
+            string registry = File.ReadAllText(terminal + ".registry.xml");
+
+            string output = Drive("tick \"preset=Windows Mobile\" answer=No setup");
+
+            Assert.Contains("setup: True", output);
+            Assert.Contains("dialog: Не выбрана конфигурация клиента ТСД.", output);
+            Assert.Empty(Directory.GetFileSystemEntries(terminal));
+            Assert.Equal(registry, File.ReadAllText(terminal + ".registry.xml"));
+        }
+
+        [Fact]
+        public void SetupErrorReachesTheUserAndTheFormStays()
+        {
+            string output = Drive(Instance + " tick \"preset=Windows Mobile\" text=checkConnectionBox=0 setup");
+
+            Assert.Contains("dialog: Неверное число секунд для проверки соединения.", output);
+            Assert.EndsWith("setup: True", output.Trim());
+            Assert.Empty(Directory.GetFileSystemEntries(terminal));
+        }
+    }
+}
