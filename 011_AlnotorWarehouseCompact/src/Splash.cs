@@ -8,6 +8,7 @@ using Alnotor.Infrastructure;
 using System.IO;
 using System.Threading;
 using Alnotor.Compact.Core;
+using Label = System.Windows.Forms.Label;
 
 namespace Alnotor.Warehouse.Compact
 {

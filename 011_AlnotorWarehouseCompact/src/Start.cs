@@ -9,6 +9,7 @@ using Alnotor.Warehouse.Compact;
 using System.Threading;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using MessageBox = System.Windows.Forms.MessageBox;
 
 namespace Alnotor.Warehouse.Compact
 {

@@ -1,0 +1,56 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using Alnotor.CompactForms;
+
+namespace Alnotor.Warehouse.Compact
+{
+	/// <summary>
+	/// Shows why the start or the opening of a database failed (Session["errorMessage"]).
+	/// "Повторить" closes it to try the same database again; "Другая база" forgets the chosen
+	/// database (Session["selectedApp"]) so that the choice is asked again.
+	/// </summary>
+	public class ShowErrorForm : Form
+	{
+		public ShowErrorForm()
+		{
+			Font = new Font("Tahoma", 9F);
+			BackColor = SystemColors.Window;
+
+			System.Windows.Forms.Label titleLabel = new System.Windows.Forms.Label();
+			titleLabel.Dock = DockStyle.Top;
+			titleLabel.Height = 40;
+			titleLabel.Font = new Font("Tahoma", 10F, FontStyle.Bold);
+			titleLabel.ForeColor = Color.DarkRed;
+			titleLabel.TextAlign = ContentAlignment.MiddleCenter;
+			titleLabel.Text = LR.Get("Ошибка");
+
+			System.Windows.Forms.Label messageLabel = new System.Windows.Forms.Label();
+			messageLabel.Dock = DockStyle.Fill;
+			messageLabel.TextAlign = ContentAlignment.MiddleCenter;
+			messageLabel.Text = FormStack.Session["errorMessage"] as string ?? LR.Get("Ошибка запуска приложения.");
+
+			Button retryButton = new Button();
+			retryButton.Text = LR.Get("Повторить");
+			retryButton.Dock = DockStyle.Bottom;
+			retryButton.Height = 30;
+			retryButton.Click += delegate { Close(); };
+
+			Button otherButton = new Button();
+			otherButton.Text = LR.Get("Другая база");
+			otherButton.Dock = DockStyle.Bottom;
+			otherButton.Height = 30;
+			otherButton.Click += delegate
+			{
+				FormStack.Session["selectedApp"] = null;
+				Close();
+			};
+
+			Controls.Add(messageLabel);
+			Controls.Add(titleLabel);
+			Controls.Add(retryButton);
+			Controls.Add(otherButton);
+			AcceptButton = retryButton;
+		}
+	}
+}
