@@ -680,7 +680,7 @@ namespace Alnotor.Warehouse.Compact
         private bool BeginOnLoginUserHandler()
         {
             startOnLoginHandler = false;
-            if (String.IsNullOrEmpty(MainApp.CurrentGroup.OnStartHandlerName)) return false;
+            if (MainApp.CurrentGroup == null || String.IsNullOrEmpty(MainApp.CurrentGroup.OnStartHandlerName)) return false;
             Operation oper = Environment.Operations.FindByName(MainApp.CurrentGroup.OnStartHandlerName);
 
             if ((oper == null) || (oper.Actions == null) || (oper.Actions.Count == 0))
