@@ -149,7 +149,13 @@ namespace Alnotor.Warehouse.Compact
 				storage.SelectCurrentApp(info.Id);
 				Environment.Users = storage.GetUsers();
 				groups = storage.GetUserGroups() ?? new UserGroupCollection();
-				storage.GetEnvironment();
+				// The configuration's document types are the operations of the main menu.
+				OperationCollection operations = new OperationCollection();
+				foreach (DocumentType type in storage.GetEnvironment().DocumentTypes)
+				{
+					operations.Add(new Operation { Name = type.Name });
+				}
+				Environment.Operations = operations;
 				DataStorage = storage;
 				CurrentApp = info;
 				return true;

@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Serialization;
+using Alnotor.Infrastructure;
+using Alnotor.Warehouse;
+using Xunit;
+
+namespace Alnotor.Tests
+{
+    /// <summary>
+    /// The PC client (011) run as a user runs it: on the test's X display (xvfb-run), typed into
+    /// and clicked with xdotool, on instances registered in a temp data folder (ALNOTOR_DATA_DIR).
+    /// </summary>
+    public class CompactClientTests : IDisposable
+    {
+        readonly string root = Path.Combine(Path.GetTempPath(), "p011-" + Guid.NewGuid().ToString("N"));
+        Process client;
+        string mainWindow;
+
+        public void Dispose()
+        {
+            if (client != null && !client.HasExited)
+            {
+                client.Kill();
+                client.WaitForExit(5000);
+            }
+            try { Directory.Delete(root, true); } catch { }
+        }
+
+        [Fact]
+        public void IdOpensTheInstanceAndTheUserReachesTheMainMenu()
+        {
+            Register(MakeInstance("inst1", "База 1", "Иванов", "Петров"), MakeInstance("inst2", "База 2", "Сидоров", "Кузнецов"));
+            StartClient("/id inst1");
+
+            string screen = WaitFor("Вход в систему");
+            Assert.DoesNotContain("Выберите базу", screen);
+
+            Type("999");
+            Assert.Contains("Вход в систему", WaitFor("Пользователь не найден."));
+
+            Type("123");
+            WaitFor("Выберите склад");
+            Key("Down", "Return");
+
+            screen = WaitFor("Сменить базу");
+            Assert.Contains("\"Иванов\"", screen);
+            Assert.Contains("\"Склад Юг\"", screen);
+            Assert.Contains("\"Приход\"", screen);
+
+            Click("Выход");
+            Assert.True(client.WaitForExit(30000), "the client did not close");
+            Assert.Equal(0, client.ExitCode);
+        }
+
+        [Fact]
+        public void WithoutIdTheUserChoosesTheInstanceAndLogsInByBarcode()
+        {
+            Register(MakeInstance("inst1", "База 1", "Иванов", "Петров"), MakeInstance("inst2", "База 2", "Сидоров", "Кузнецов"));
+            StartClient("");
+
+            WaitFor("Выберите базу");
+            Key("Down", "Return");
+            WaitFor("Вход в систему");
+
+            Type("2000002");
+            string screen = WaitFor("Сменить базу");
+            Assert.Contains("\"Кузнецов\"", screen);
+            Assert.Contains("\"Склад Север\"", screen);
+        }
+
+        [Fact]
+        public void AnInstanceWhoseDataCannotBeReadShowsTheError()
+        {
+            AppInstance instance = MakeInstance("inst1", "База 1", "Иванов", "Петров");
+            File.WriteAllText(Path.Combine(instance.Folder, StorageConnector.AuthorizationFileName), "<Authorization><Users>");
+            Register(instance);
+            StartClient("/id inst1");
+
+            Assert.Contains("База 1", WaitFor("Повторить"));
+        }
+
+        /// <summary>
+        /// An instance folder with two warehouses, two operations and two users: the first one
+        /// (password 123, barcode 2000001) works in both warehouses, the second (password 456,
+        /// barcode 2000002) in the first only.
+        /// </summary>
+        AppInstance MakeInstance(string id, string name, string firstUser, string secondUser)
+        {
+            string folder = Path.Combine(root, id);
+            Directory.CreateDirectory(folder);
+
+            var environment = new Alnotor.Warehouse.Environment();
+            environment.Warehouses.Add(new Alnotor.Warehouse.Warehouse { Id = "W1", Name = "Склад Север" });
+            environment.Warehouses.Add(new Alnotor.Warehouse.Warehouse { Id = "W2", Name = "Склад Юг" });
+            environment.DocumentTypes.Add(new DocumentType { Name = "Приход" });
+            environment.DocumentTypes.Add(new DocumentType { Name = "Инвентаризация" });
+            File.WriteAllText(Path.Combine(folder, StorageConnector.EnvironmentFileName), StorageConnector.Serializer.Serialize(environment));
+
+            var authorization = new Authorization();
+            var first = new User { Id = "1", Name = firstUser, Password = Md5("123"), Barcode = "2000001" };
+            first.WarehouseIds.Add("W1");
+            first.WarehouseIds.Add("W2");
+            var second = new User { Id = "2", Name = secondUser, Password = Md5("456"), Barcode = "2000002" };
+            second.WarehouseIds.Add("W1");
+            authorization.Users.Add(first);
+            authorization.Users.Add(second);
+            File.WriteAllText(Path.Combine(folder, StorageConnector.AuthorizationFileName), StorageConnector.Serializer.Serialize(authorization));
+
+            return new AppInstance { Id = id, Name = name, Folder = folder };
+        }
+
+        void Register(params AppInstance[] instances)
+        {
+            string dataDir = Path.Combine(root, "data");
+            Directory.CreateDirectory(dataDir);
+            var serializer = new XmlSerializer(typeof(List<AppInstance>), new XmlRootAttribute("AppInstances"));
+            using (var stream = File.Create(Path.Combine(dataDir, AppsManager.ListFileName)))
+                serializer.Serialize(stream, instances.ToList());
+        }
+
+        static string Md5(string text)
+        {
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+                return string.Concat(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
+        }
+
+        void StartClient(string args)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Platform.Bin, "Alnotor.Warehouse.Compact.exe") + "\" " + args) { UseShellExecute = false };
+            info.EnvironmentVariables["ALNOTOR_DATA_DIR"] = Path.Combine(root, "data");
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            client = Process.Start(info);
+        }
+
+        /// <summary>Waits until a window of the client is named so; returns the names of all its windows.</summary>
+        string WaitFor(string name, int timeoutMs = 60000)
+        {
+            var watch = Stopwatch.StartNew();
+            string tree = "";
+            while (watch.ElapsedMilliseconds < timeoutMs)
+            {
+                Assert.False(client.HasExited, "the client ended; last screen: " + tree);
+                if (mainWindow == null)
+                    mainWindow = Tool("xdotool", "search --name \"^Mobile SMARTS PC$\"").Split('\n')[0].Trim();
+                if (mainWindow != "")
+                {
+                    tree = Tool("xwininfo", "-tree -id " + mainWindow);
+                    if (tree.Contains("\"" + name + "\""))
+                        return tree;
+                }
+                else
+                    mainWindow = null;
+                Thread.Sleep(300);
+            }
+            throw new TimeoutException("no window \"" + name + "\"; last screen: " + tree);
+        }
+
+        void Type(string text)
+        {
+            Tool("xdotool", "windowfocus --sync " + mainWindow);
+            Tool("xdotool", "type --delay 50 " + text);
+            Key("Return");
+        }
+
+        void Key(params string[] keys)
+        {
+            Tool("xdotool", "windowfocus --sync " + mainWindow);
+            foreach (string key in keys)
+                Tool("xdotool", "key " + key);
+        }
+
+        void Click(string name)
+        {
+            string line = Tool("xwininfo", "-tree -id " + mainWindow).Split('\n').First(l => l.Contains("\"" + name + "\""));
+            string window = line.Trim().Split(' ')[0];
+            Tool("xdotool", "mousemove --window " + window + " 5 5 click 1");
+        }
+
+        static string Tool(string file, string args)
+        {
+            var info = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var p = Process.Start(info))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
+        }
+    }
+}
