@@ -4,7 +4,6 @@ namespace Alnotor.Infrastructure.Forms
     using System.Collections.Generic;
     using System.Windows;
     using System.Windows.Controls;
-    using Microsoft.Windows.Controls;
     using System.Windows.Input;
     using System.IO;
     using System.Media;
@@ -105,23 +104,23 @@ namespace Alnotor.Infrastructure.Forms
                 {
                     string value = GetParameter(PARAM_NAME_NEWAPPMODE);
                     if (string.IsNullOrEmpty(value))
-                        return AppInstanceMode.MST_AIMODE_CLIENT_SERVER;
-                    // "RemoteServer" is not an enum member name; it maps to client-server mode
-                    // here, and NewAppIsRemoteServer reports it separately.
+                        return AppInstanceMode.Server;
+                    // "RemoteServer" maps to client-server mode here, and NewAppIsRemoteServer
+                    // reports it separately.
                     if (String.Compare(NEWAPPMODE_REMOTE_SERVER, value, true) == 0)
-                        return AppInstanceMode.MST_AIMODE_CLIENT_SERVER;
+                        return AppInstanceMode.Server;
                     try
                     {
                         // Unlike StartupType, this parse is case-sensitive, so a name in the wrong
                         // case falls back to client-server.
                         object enumObj = Enum.Parse(typeof(AppInstanceMode), value);
                         if (enumObj == null)
-                            return AppInstanceMode.MST_AIMODE_CLIENT_SERVER;
+                            return AppInstanceMode.Server;
                         return (AppInstanceMode)enumObj;
                     }
                     catch
                     {
-                        return AppInstanceMode.MST_AIMODE_CLIENT_SERVER;
+                        return AppInstanceMode.Server;
                     }
                 }
             }
@@ -300,10 +299,10 @@ namespace Alnotor.Infrastructure.Forms
                 if (tb == null)
                     return;
 
-                if (ue is Microsoft.Windows.Controls.DataGrid)//нажали Enter на гриде - значит не обрабатываем
+                if (ue is System.Windows.Controls.DataGrid)//нажали Enter на гриде - значит не обрабатываем
                     return;
                 // Inside a DataGrid, Enter is left to the grid.
-                if (ue is FrameworkElement && (ue as FrameworkElement).FindParent<Microsoft.Windows.Controls.DataGrid>() != null)
+                if (ue is FrameworkElement && (ue as FrameworkElement).FindParent<System.Windows.Controls.DataGrid>() != null)
                     return;
                 // Multi-line text boxes keep Enter for new lines.
                 if (tb.AcceptsReturn || (tb.VerticalScrollBarVisibility == ScrollBarVisibility.Visible && tb.TextWrapping == TextWrapping.Wrap))
