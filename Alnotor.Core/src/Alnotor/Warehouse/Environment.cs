@@ -74,5 +74,13 @@ namespace Alnotor.Warehouse
         /// Операция, выполняемая при выходе из клиента; null, если её нет.
         /// </summary>
         public static Operation OnExitHandler { get; set; }
+
+        /// <summary>
+        /// Версия среды исполнения .NET, в которой работает клиент.
+        /// </summary>
+        public static Version Version
+        {
+            get { return System.Environment.Version; }
+        }
     }
 }
