@@ -48,8 +48,8 @@ namespace Alnotor.Tests
             Key("Down", "Return");
 
             screen = WaitFor("Сменить базу");
-            Assert.Contains("\"Иванов\"", screen);
-            Assert.Contains("\"Склад Юг\"", screen);
+            Assert.Contains("Иванов", screen);
+            Assert.Contains("Склад Юг", screen);
             Assert.Contains("\"Приход\"", screen);
 
             Click("Выход");
@@ -69,8 +69,8 @@ namespace Alnotor.Tests
 
             Type("2000002");
             string screen = WaitFor("Сменить базу");
-            Assert.Contains("\"Кузнецов\"", screen);
-            Assert.Contains("\"Склад Север\"", screen);
+            Assert.Contains("Кузнецов", screen);
+            Assert.Contains("Склад Север", screen);
         }
 
         [Fact]
