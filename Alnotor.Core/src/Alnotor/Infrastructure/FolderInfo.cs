@@ -52,10 +52,10 @@ namespace Alnotor.Infrastructure
 			return Path.Combine(GetPlatformInstallDir(), "Alnotor.MobileSMARTS.ServerAdmin.exe");
 		}
 
-		/// <summary>The Mobile SMARTS server (the manager service) of the platform.</summary>
+		/// <summary>The Mobile SMARTS server (the manager service) of the platform, in the bin/ of its site ManagerService.</summary>
 		public static string GetPlatformServerExe()
 		{
-			return Path.Combine(GetPlatformInstallDir(), "Alnotor.MobileSMARTS.ManagerService.dll");
+			return Path.Combine(Path.Combine(Path.Combine(GetPlatformInstallDir(), "ManagerService"), "bin"), "Alnotor.MobileSMARTS.ManagerService.dll");
 		}
 
 		public static string GetPlatformDataServiceDir()
