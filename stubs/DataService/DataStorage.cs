@@ -1,8 +1,11 @@
 // Stand-in for the Mobile SMARTS data web service (DataStorage.asmx) that 010's manager starts for
-// each database and initialises with the serialised database instance; 009 and 002 call it too.
+// each database and initialises with the serialised database instance; 009 (GetEnvironment,
+// GetAuthorization) and 002 (GetVersion) call it too. It answers from that database's data folder.
 using System;
+using System.IO;
 using System.Web.Services;
 using Alnotor.Infrastructure;
+using Alnotor.Warehouse;
 
 namespace Alnotor.MobileSMARTS.DataService
 {
@@ -10,28 +13,22 @@ namespace Alnotor.MobileSMARTS.DataService
 	public class DataStorage : WebService
 	{
 		private static readonly object _lock = new object();
-		private static string _appInstance;
-
-		/// <summary>The serialised database instance this server was initialised with, or null.</summary>
-		internal static string AppInstanceXml
-		{
-			get { lock( _lock ) return _appInstance; }
-		}
+		private static AppInstance _appInstance;
 
 		[WebMethod]
 		public void InitializeService( string strAppInstance )
 		{
-			if( string.IsNullOrEmpty( strAppInstance ) )
-				throw new ArgumentException( "Не передано описание базы данных." );
+			AppInstance instance = ReadInstance( strAppInstance );
 			lock( _lock )
-				_appInstance = strAppInstance;
+				_appInstance = instance;
 		}
 
 		/// <summary>True while the service is initialised with a database.</summary>
 		[WebMethod]
 		public bool CheckConnection( string xml )
 		{
-			return AppInstanceXml != null;
+			lock( _lock )
+				return _appInstance != null;
 		}
 
 		[WebMethod]
@@ -45,6 +42,51 @@ namespace Alnotor.MobileSMARTS.DataService
 		public string GetVersion()
 		{
 			return AssemblyFileInfo.GetFileVersion( typeof( DataStorage ).Assembly, false );
+		}
+
+		/// <summary>The database's configuration (Alnotor.Warehouse.Environment) as XML.</summary>
+		[WebMethod]
+		public string GetEnvironment( string strAppInstance )
+		{
+			StorageConnector connector = Connect( strAppInstance );
+			return StorageConnector.Serializer.Serialize( connector.GetEnvironment() );
+		}
+
+		/// <summary>The database's users and groups (Alnotor.Warehouse.Authorization) as XML; null when it has none.</summary>
+		[WebMethod]
+		public string GetAuthorization( string strAppInstance )
+		{
+			AppInstance instance = GetInstance( strAppInstance );
+			string path = Path.Combine( instance.Folders.MainDataFolder, StorageConnector.AuthorizationFileName );
+			return File.Exists( path ) ? File.ReadAllText( path ) : null;
+		}
+
+		/// <summary>The instance passed, else the one the service was initialised with.</summary>
+		private static AppInstance GetInstance( string strAppInstance )
+		{
+			if( !string.IsNullOrEmpty( strAppInstance ) )
+				return ReadInstance( strAppInstance );
+			lock( _lock )
+			{
+				if( _appInstance == null )
+					throw new InvalidOperationException( "Сервер данных не инициализирован." );
+				return _appInstance;
+			}
+		}
+
+		private static StorageConnector Connect( string strAppInstance )
+		{
+			var connector = new StorageConnector();
+			connector.SelectCurrentApp( GetInstance( strAppInstance ).Id );
+			return connector;
+		}
+
+		private static AppInstance ReadInstance( string xml )
+		{
+			if( string.IsNullOrEmpty( xml ) )
+				throw new ArgumentException( "Не передано описание базы данных." );
+			using( var reader = new StringReader( xml ) )
+				return ( AppInstance ) new System.Xml.Serialization.XmlSerializer( typeof( AppInstance ) ).Deserialize( reader );
 		}
 	}
 }
