@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using System.Web.Services;
+using Alnotor.Common;
 using Alnotor.Infrastructure;
 using Alnotor.Warehouse;
 
@@ -49,7 +50,7 @@ namespace Alnotor.MobileSMARTS.DataService
 		public string GetEnvironment( string strAppInstance )
 		{
 			StorageConnector connector = Connect( strAppInstance );
-			return StorageConnector.Serializer.Serialize( connector.GetEnvironment() );
+			return ToClientXml( connector.GetEnvironment() );
 		}
 
 		/// <summary>The database's users and groups (Alnotor.Warehouse.Authorization) as XML; null when it has none.</summary>
@@ -58,7 +59,24 @@ namespace Alnotor.MobileSMARTS.DataService
 		{
 			AppInstance instance = GetInstance( strAppInstance );
 			string path = Path.Combine( instance.Folders.MainDataFolder, StorageConnector.AuthorizationFileName );
-			return File.Exists( path ) ? File.ReadAllText( path ) : null;
+			if( !File.Exists( path ) )
+				return null;
+			return ToClientXml( StorageConnector.Serializer.Deserialize( File.ReadAllText( path ) ) );
+		}
+
+		/// <summary>The object as the clients read it back (Alnotor.Common.Serializer).</summary>
+		private static string ToClientXml( object obj )
+		{
+			string file = Path.GetTempFileName();
+			try
+			{
+				Serializer.Serialize( obj, file );
+				return File.ReadAllText( file );
+			}
+			finally
+			{
+				File.Delete( file );
+			}
 		}
 
 		/// <summary>The instance passed, else the one the service was initialised with.</summary>
