@@ -1418,10 +1418,10 @@ namespace Alnotor.MobileSMARTS
                 var _rows = e.Rows;
                 if (_rows != null)
                 {
-// ReSharper disable once RedundantAssignment
-                    bool process = uploadTableProcessor.OnPostTable(uploadTableInfo, ref _rows);
-                    // The rows are handed to OnPostTable by reference, but the result is neither
-                    // used nor written back to e.Rows. Only e.Handled is set.
+                    // The rows are handed to OnPostTable by reference; the rows it leaves are the
+                    // ones the provider stores.
+                    uploadTableProcessor.OnPostTable(uploadTableInfo, ref _rows);
+                    e.Rows = _rows;
                     e.Handled = true; // Handled
                 }
             }

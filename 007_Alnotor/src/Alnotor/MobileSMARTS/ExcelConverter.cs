@@ -335,8 +335,12 @@ namespace Alnotor.MobileSMARTS
 
         public IWorkbook GetWorkbook(string strFileName)
         {
-            var workbook = WorkbookFactory.Create(strFileName);
-            return workbook;
+            // Read through a stream that is closed at once: the file stays free to be written over.
+            using (var stream = new FileStream(strFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                var workbook = WorkbookFactory.Create(stream);
+                return workbook;
+            }
         }
 
         /// <summary>
@@ -1204,6 +1208,17 @@ namespace Alnotor.MobileSMARTS
         }
         private bool endOfSource;
         protected override bool EndOfSource { get { return endOfSource; } }
+
+        /// <summary>
+        /// Sheet rows are not text lines: each call moves on by one row and gives no text, so the
+        /// text read loops (document templates) end with the sheet.
+        /// </summary>
+        protected override object ReadNextExchangerRawData(bool readNull = true)
+        {
+            int rowIndex;
+            ReadValues(null, readNull, out rowIndex);
+            return null;
+        }
 
         private IList ReadValues(string address, bool readNull, out int rowIndex)
         {

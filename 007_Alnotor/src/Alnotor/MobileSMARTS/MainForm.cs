@@ -259,10 +259,10 @@ namespace Alnotor.MobileSMARTS
 				string uploadFolder = cf.AppSettings["uploadFolder"];
 				try
 				{
-					// This sets the field, not the property, because no converter exists yet. A
-					// parse failure keeps the previous value, and SetExchangeFormat later sets the
-					// format again from the same key.
-					currentFormat = (ExchangeFormat)Enum.Parse(typeof(ExchangeFormat), cf.AppSettings["exchangeformat"]);
+					// This sets the field, not the property, because no converter exists yet. The
+					// config holds the lowercase names, so case is ignored. A parse failure keeps the
+					// previous value, and SetExchangeFormat later sets the format again from the same key.
+					currentFormat = (ExchangeFormat)Enum.Parse(typeof(ExchangeFormat), cf.AppSettings["exchangeformat"], true);
 				}
 				catch { }
 
@@ -1124,10 +1124,9 @@ namespace Alnotor.MobileSMARTS
         AddMessage(DateTime.Now.ToString("dd.MM.yy HH:mm:ss"), false);
 
       HideInfoPanel();
-      // Both operations are started back to back; completion is reported through
-      // synchronizer_WorkCompleted.
-      synchronizer.BeginUpload();
-      synchronizer.BeginDownload();
+      // Upload and then download run one after the other on one thread; completion is reported
+      // once, through synchronizer_WorkCompleted.
+      synchronizer.BeginSynchronize();
     }
 
     /// <summary>

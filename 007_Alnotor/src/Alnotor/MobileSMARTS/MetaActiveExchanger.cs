@@ -4,24 +4,6 @@ using Alnotor.Warehouse;
 
 namespace Alnotor.MobileSMARTS
 {
-    #region exchanger's structure
-
-    /// <summary>
-    /// Событие изменение статуса
-    /// </summary>
-    /// <param name="sender"></param>
-    /// <param name="e"></param>
-    public delegate void ProgressEventHandler(object sender, ProgressInfo e);
-
-    /// <summary>
-    /// Событие по завершении обработки
-    /// </summary>
-    /// <param name="sender"></param>
-    /// <param name="e"></param>
-    public delegate void WorkCompletedEventHandler(object sender, WorkCompleteInfo e);
-
-    #endregion
-
     #region exchanger's interface
 
     /// <summary>

@@ -1148,6 +1148,34 @@ namespace Alnotor.MobileSMARTS
                 
         public void BeginSynchronize()
         {
+            System.Threading.Thread thread = new Thread(new ThreadStart(Synchronize));
+            thread.Start();
+        }
+
+        /// <summary>
+        /// Выгрузка, затем загрузка; WorkCompleted один раз, по окончании обеих.
+        /// </summary>
+        public void Synchronize()
+        {
+            try
+            {
+                isBusy = true;
+                System.Threading.Thread.CurrentThread.CurrentCulture = CultureInfo;
+                UploadInternal(true);
+                DownloadInternal(true);
+            }
+            catch (Exception e)
+            {
+                Log.Write(e);
+                OnWorkCompleted(e, "Synchronize");
+                return;
+            }
+            finally
+            {
+                isBusy = false;
+            }
+
+            OnWorkCompleted(null, "Synchronize");
         }
 
         public void BeginUpload()

@@ -25,6 +25,9 @@ namespace Alnotor.Data.Convertion
 
         protected override List<string> LoadTemplateForTable(string filename)
         {
+            // Without a template no element is known as a row, so reading finds no rows.
+            rootRowElement = "";
+            schemaForTable = null;
             if (!File.Exists(filename))
                 return null;
 
@@ -199,6 +202,37 @@ namespace Alnotor.Data.Convertion
                 currentPos++;
                 return data;
             }
+            return null;
+        }
+
+        /// <summary>
+        /// Products, cells and pallets are read like tables: rows are the elements named like the
+        /// template's isMSRow element, values its {placeholders}.
+        /// </summary>
+        protected override List<string> LoadTemplateForCells(string filename)
+        {
+            return LoadTemplateForTable(filename);
+        }
+
+        protected override List<string> LoadTemplateForProducts(string filename, out int rowIndex)
+        {
+            rowIndex = 0;
+            return LoadTemplateForTable(filename);
+        }
+
+        protected override IList GeneralReadNextRow(out int rowIndex, bool readNull = true)
+        {
+            rowIndex = -1;
+            return ReadNextRowForTable(readNull);
+        }
+
+        /// <summary>
+        /// An XML file has no text lines: each call moves on by one row and gives no text, so the
+        /// text read loops (document templates) end with the rows.
+        /// </summary>
+        protected override object ReadNextExchangerRawData(bool readNull = true)
+        {
+            ReadNextRowForTable(readNull);
             return null;
         }
 
