@@ -203,15 +203,15 @@ namespace Alnotor.MobileSMARTS
                     {
                         // A closing "#" moves on to the next template section only when sections
                         // are being counted and the fallback DeclaredItems section is not in use.
-                        // This line reads the section at the current index and then moves the
-                        // index forward.
+                        // Past the last section there is none, and data that follows starts a
+                        // DeclaredItems section of its own.
                         if (line.Length == 1)
                         {
                             // обрабатывем закрывающую секцию ############
                             // нас больше не интересуют поля и позиции этой секции
                             if (curSectionIndex >= 0 && !declaredItemsSection)
                             {
-                                section = docTemplate.Sections[curSectionIndex++];
+                                section = docTemplate.Sections[++curSectionIndex];
                             }
                         }
                             // начало секции
