@@ -970,7 +970,14 @@ namespace Alnotor.MobileSMARTS
       }
 
 			// Если программа находится в памяти, то переходим на нее
-			int hWnd = FindWindow(null, "Утилита Excel и CSV обмена");
+			int hWnd = 0;
+			// Off Windows (Mono) there is no user32 to ask, and no other window is looked for.
+			try
+			{
+				hWnd = FindWindow(null, "Утилита Excel и CSV обмена");
+			}
+			catch (EntryPointNotFoundException) { }
+			catch (DllNotFoundException) { }
 			// If a window with this exact title already exists, it is brought up and 0 is
 			// returned. Any mode given on this command line is then ignored.
 			if (hWnd != 0)
@@ -1208,7 +1215,7 @@ namespace Alnotor.MobileSMARTS
       richTextBox.Select(richTextBox.TextLength, 0);
       richTextBox.SelectionColor = Color.Red;
       richTextBox.SelectionFont = new Font(richTextBox.Font, FontStyle.Bold);
-      richTextBox.AppendText(msg + Environment.NewLine);
+      richTextBox.AppendText(msg + System.Environment.NewLine);
       richTextBox.ScrollToCaret();
     }
 
