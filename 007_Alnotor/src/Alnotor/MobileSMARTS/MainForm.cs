@@ -389,9 +389,10 @@ namespace Alnotor.MobileSMARTS
 				if (consoleMode != ConsoleMode.None)
 				{
 					// In console mode the form starts minimized and out of the taskbar. The tray
-					// icon appears unless "notray" was passed.
-					WindowState = FormWindowState.Minimized;
+					// icon appears unless "notray" was passed. The taskbar flag goes first: it
+					// recreates the window, and a minimized window (Mono on X) is never shown again.
 					ShowInTaskbar = false;
+					WindowState = FormWindowState.Minimized;
 					notifyIcon.Visible = consoleShowInTray;
 				}
 				else
