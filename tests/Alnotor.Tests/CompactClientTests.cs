@@ -34,8 +34,8 @@ namespace Alnotor.Tests
         [Fact]
         public void IdOpensTheInstanceAndTheUserReachesTheMainMenu()
         {
-            Register(MakeInstance("inst1", "База 1", "Иванов", "Петров"), MakeInstance("inst2", "База 2", "Сидоров", "Кузнецов"));
-            StartClient("/id inst1");
+            Register(MakeInstance("base1", "База 1"), MakeInstance("base2", "База 2"));
+            StartClient("/id base1");
 
             string screen = WaitFor("Вход в систему");
             Assert.DoesNotContain("Выберите базу", screen);
@@ -60,7 +60,9 @@ namespace Alnotor.Tests
         [Fact]
         public void WithoutIdTheUserChoosesTheInstanceAndLogsInByBarcode()
         {
-            Register(MakeInstance("inst1", "База 1", "Иванов", "Петров"), MakeInstance("inst2", "База 2", "Сидоров", "Кузнецов"));
+            AppInstance empty = MakeInstance("base1", "База 1");
+            File.Delete(Path.Combine(empty.Folder, StorageConnector.AuthorizationFileName));
+            Register(empty, MakeInstance("base2", "База 2"));
             StartClient("");
 
             WaitFor("Выберите базу");
@@ -69,49 +71,34 @@ namespace Alnotor.Tests
 
             Type("2000002");
             string screen = WaitFor("Сменить базу");
-            Assert.Contains("Кузнецов", screen);
+            Assert.Contains("Петров", screen);
             Assert.Contains("Склад Север", screen);
         }
 
         [Fact]
         public void AnInstanceWhoseDataCannotBeReadShowsTheError()
         {
-            AppInstance instance = MakeInstance("inst1", "База 1", "Иванов", "Петров");
+            AppInstance instance = MakeInstance("base1", "База 1");
             File.WriteAllText(Path.Combine(instance.Folder, StorageConnector.AuthorizationFileName), "<Authorization><Users>");
             Register(instance);
-            StartClient("/id inst1");
+            StartClient("/id base1");
 
             Assert.Contains("База 1", WaitFor("Повторить"));
         }
 
         /// <summary>
-        /// An instance folder with two warehouses, two operations and two users: the first one
-        /// (password 123, barcode 2000001) works in both warehouses, the second (password 456,
-        /// barcode 2000002) in the first only.
+        /// A copy of the README's example instance: warehouses "Склад Север" and "Склад Юг",
+        /// operations "Приход", "Подбор заказа", "Инвентаризация"; users "Иванов" (password 123,
+        /// barcode 2000001, both warehouses) and "Петров" (password 456, barcode 2000002,
+        /// "Склад Север" only).
         /// </summary>
-        AppInstance MakeInstance(string id, string name, string firstUser, string secondUser)
+        AppInstance MakeInstance(string id, string name)
         {
             string folder = Path.Combine(root, id);
             Directory.CreateDirectory(folder);
-
-            var environment = new Alnotor.Warehouse.Environment();
-            environment.Warehouses.Add(new Alnotor.Warehouse.Warehouse { Id = "W1", Name = "Склад Север" });
-            environment.Warehouses.Add(new Alnotor.Warehouse.Warehouse { Id = "W2", Name = "Склад Юг" });
-            environment.DocumentTypes.Add(new DocumentType { Name = "Приход" });
-            environment.DocumentTypes.Add(new DocumentType { Name = "Инвентаризация" });
-            File.WriteAllText(Path.Combine(folder, StorageConnector.EnvironmentFileName), StorageConnector.Serializer.Serialize(environment));
-
-            var authorization = new Authorization();
-            var first = new User { Id = "1", Name = firstUser, Password = Md5("123"), Barcode = "2000001" };
-            first.WarehouseIds.Add("W1");
-            first.WarehouseIds.Add("W2");
-            var second = new User { Id = "2", Name = secondUser, Password = Md5("456"), Barcode = "2000002" };
-            second.WarehouseIds.Add("W1");
-            authorization.Users.Add(first);
-            authorization.Users.Add(second);
-            File.WriteAllText(Path.Combine(folder, StorageConnector.AuthorizationFileName), StorageConnector.Serializer.Serialize(authorization));
-
-            return new AppInstance { Id = id, Name = name, Folder = folder };
+            foreach (string file in Directory.GetFiles(Path.Combine(Platform.Root, "011_AlnotorWarehouseCompact", "example", "base")))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            return new AppInstance { Id = id, Name = name, AppId = "MobileSMARTS.Warehouse", Folder = folder };
         }
 
         void Register(params AppInstance[] instances)
@@ -121,12 +108,6 @@ namespace Alnotor.Tests
             var serializer = new XmlSerializer(typeof(List<AppInstance>), new XmlRootAttribute("AppInstances"));
             using (var stream = File.Create(Path.Combine(dataDir, AppsManager.ListFileName)))
                 serializer.Serialize(stream, instances.ToList());
-        }
-
-        static string Md5(string text)
-        {
-            using (var md5 = System.Security.Cryptography.MD5.Create())
-                return string.Concat(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
         }
 
         void StartClient(string args)
