@@ -20,6 +20,7 @@ namespace Alnotor.Tests
         readonly string root = Path.Combine(Path.GetTempPath(), "p011-" + Guid.NewGuid().ToString("N"));
         Process client;
         string mainWindow;
+        bool splashSeen;
 
         public void Dispose()
         {
@@ -38,6 +39,7 @@ namespace Alnotor.Tests
             StartClient("/id base1");
 
             string screen = WaitFor("Вход в систему");
+            Assert.True(splashSeen, "no splash before the login");
             Assert.DoesNotContain("Выберите базу", screen);
 
             Type("999");
@@ -51,6 +53,7 @@ namespace Alnotor.Tests
             Assert.Contains("Иванов", screen);
             Assert.Contains("Склад Юг", screen);
             Assert.Contains("\"Приход\"", screen);
+            Assert.Equal("", Splash());
 
             Click("Выход");
             Assert.True(client.WaitForExit(30000), "the client did not close");
@@ -118,14 +121,21 @@ namespace Alnotor.Tests
             client = Process.Start(info);
         }
 
+        static string Splash()
+        {
+            return Tool("xdotool", "search --name \"^MobileSMARTS$\"").Trim();
+        }
+
         /// <summary>Waits until a window of the client is named so; returns the names of all its windows.</summary>
-        string WaitFor(string name, int timeoutMs = 60000)
+        string WaitFor(string name, int timeoutMs = 30000)
         {
             var watch = Stopwatch.StartNew();
             string tree = "";
             while (watch.ElapsedMilliseconds < timeoutMs)
             {
                 Assert.False(client.HasExited, "the client ended; last screen: " + tree);
+                if (Splash() != "")
+                    splashSeen = true;
                 if (mainWindow == null)
                     mainWindow = Tool("xdotool", "search --name \"^Mobile SMARTS PC$\"").Split('\n')[0].Trim();
                 if (mainWindow != "")
@@ -134,9 +144,9 @@ namespace Alnotor.Tests
                     if (tree.Contains("\"" + name + "\""))
                         return tree;
                 }
-                else
+                if (tree == "")
                     mainWindow = null;
-                Thread.Sleep(300);
+                Thread.Sleep(20);
             }
             throw new TimeoutException("no window \"" + name + "\"; last screen: " + tree);
         }
