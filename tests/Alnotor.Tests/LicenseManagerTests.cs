@@ -170,13 +170,15 @@ namespace Alnotor.Tests
 			var list = (System.Collections.IList)Activator.CreateInstance(listType);
 			foreach (var l in licences) list.Add(l);
 
-			var pick = (Form)Activator.CreateInstance(ProgramType("LicenseManagerProgram.terminalWithoutLicense"), list);
-			pick.Show();
-			var view = Field<ListView>(pick, "terminalList");
-			Assert.Equal(2, view.Items.Count);
-			view.Items[1].Selected = true;
-			Call(pick, "GoSelect_Click", null, EventArgs.Empty);
-			Assert.Equal("TSD-003", pick.GetType().GetProperty("TerminalId").GetValue(pick));
+			using (var pick = (Form)Activator.CreateInstance(ProgramType("LicenseManagerProgram.terminalWithoutLicense"), list))
+			{
+				pick.Show();
+				var view = Field<ListView>(pick, "terminalList");
+				Assert.Equal(2, view.Items.Count);
+				view.Items[1].Selected = true;
+				Call(pick, "GoSelect_Click", null, EventArgs.Empty);
+				Assert.Equal("TSD-003", pick.GetType().GetProperty("TerminalId").GetValue(pick));
+			}
 
 			using (var help = (Form)Activator.CreateInstance(ProgramType("LicenseManagerProgram.helpInformation")))
 			{
@@ -204,7 +206,7 @@ namespace Alnotor.Tests
 			};
 			timer.Start();
 			action();
-			timer.Stop();
+			timer.Dispose();
 			return caption;
 		}
 
