@@ -144,6 +144,14 @@ namespace Alnotor.Tests
         }
 
         [Fact]
+        public void ServerInstanceWithNoServerLeavesNoConfigurationAndNoSetup()
+        {
+            string output = Drive("\"serverinstance=" + Path.Combine(temp, "instance") + "\" tick wait=3000 \"preset=Windows Mobile\"");
+
+            Assert.EndsWith("config: Склад 1 / \nchoose: True\nsetup: False", output.Trim().Replace("\r", ""));
+        }
+
+        [Fact]
         public void WithNoConfigurationChosenInstallSaysSoAndWritesNothing()
         {
             Drive("tick"); // the terminal is noticed once

@@ -11,7 +11,9 @@ namespace Alnotor.Tests
     /// Plays the user of PocketSetup's window, in its own process so that the program's folder
     /// (Application.StartupPath) is this one, where the presets and setup files are laid. Each
     /// argument is one step: "instance=FOLDER" (registers an installed instance "Склад 1" whose
-    /// configuration is in FOLDER, and prints its id), "tick" (the timer looks for a terminal), "preset=NAME", "code" (the
+    /// configuration is in FOLDER, and prints its id), "serverinstance=FOLDER" (the same, reached
+    /// through a Mobile SMARTS server at 127.0.0.1 on a port where none listens), "wait=MS" (events
+    /// are handled for MS milliseconds), "tick" (the timer looks for a terminal), "preset=NAME", "code" (the
     /// get-code button), "copy" (the copy button), "confignone" (nothing chosen as configuration),
     /// "text=FIELD=VALUE", "answer=Yes|No" (how message boxes are answered from then on), "setup"
     /// (the install button). After each step it prints the state: "panel", "code", "setup", and each
@@ -53,7 +55,12 @@ namespace Alnotor.Tests
                 string value = step.Contains("=") ? step.Substring(step.IndexOf('=') + 1) : "";
                 switch (step.Split('=')[0])
                 {
-                    case "instance": Console.WriteLine("instance: " + InstallInstance(value)); continue;
+                    case "instance": Console.WriteLine("instance: " + InstallInstance(value, false)); continue;
+                    case "serverinstance": Console.WriteLine("instance: " + InstallInstance(value, true)); continue;
+                    case "wait":
+                        for (DateTime end = DateTime.Now.AddMilliseconds(int.Parse(value)); DateTime.Now < end; System.Threading.Thread.Sleep(20))
+                            Application.DoEvents();
+                        break;
                     case "tick": Call(form, "timer1_Tick", form, EventArgs.Empty); break;
                     case "preset": Get<ComboBox>(form, "presetsBox").SelectedItem = value; break;
                     case "code": Call(form, "getDeviceCodeButton_Click", form, EventArgs.Empty); break;
@@ -73,6 +80,7 @@ namespace Alnotor.Tests
                 Console.WriteLine("code: " + Get<TextBox>(form, "deviceCodeTextBox").Text);
                 Console.WriteLine("copy: " + Get<Button>(form, "copyToBufferButton").Enabled);
                 Console.WriteLine("config: " + Get<ComboBox>(form, "chooseConfigComboBox").Text + " / " + Get<Label>(form, "configAuthorLabel").Text);
+                Console.WriteLine("choose: " + Get<ComboBox>(form, "chooseConfigComboBox").Enabled);
                 Console.WriteLine("setup: " + Get<Button>(form, "setupButton").Enabled);
             }
 
@@ -81,11 +89,21 @@ namespace Alnotor.Tests
             return 0;
         }
 
-        static string InstallInstance(string folder)
+        static string InstallInstance(string folder, bool server)
         {
             System.IO.Directory.CreateDirectory(folder);
             var instance = new Infrastructure.AppInstance { Id = Guid.NewGuid().ToString(), AppId = "MobileSMARTS", Name = "Склад 1", Folder = folder };
-            instance.SaveSettings(Infrastructure.AppInstanceSettings.CreateNewForLocalDB(null));
+            var settings = Infrastructure.AppInstanceSettings.CreateNewForLocalDB(null);
+            if (server)
+            {
+                var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                listener.Start();
+                settings.ServerSettings.DataService.Port = (ushort)((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                settings.Mode = Infrastructure.AppInstanceMode.RemoteServer;
+                settings.MSServerAddress = "127.0.0.1";
+            }
+            instance.SaveSettings(settings);
             new Infrastructure.AppsManager().AddInstance(instance);
             Common.Serializer.Serialize(new Warehouse.Environment { OwnerUserName = "Иванов", LastUpdate = new DateTime(2024, 5, 1), Comment = "Склад" }, System.IO.Path.Combine(folder, "Alnotor.Warehouse.Environment.xml"));
             Common.Serializer.Serialize(new Warehouse.Authorization(), System.IO.Path.Combine(folder, "Alnotor.Warehouse.Authorization.xml"));
