@@ -116,6 +116,9 @@ namespace Alnotor.Tests
             Assert.Contains("Иванов", ReadDevice(Path.Combine(app + @"\Documents\" + id, "Alnotor.Warehouse.Environment.xml")));
             Assert.Contains(id, ReadDevice(Path.Combine(app + @"\Documents\" + id, "appInfo.xml")));
             Assert.Contains("start " + app, File.ReadAllText(terminal + ".processes.log"));
+
+            // Connected again, the terminal's model is taken from the preset it was installed with.
+            Assert.Contains("preset: Windows Mobile", Drive("tick"));
         }
 
         [Fact]

@@ -16,7 +16,7 @@ namespace Alnotor.Tests
     /// are handled for MS milliseconds), "tick" (the timer looks for a terminal), "preset=NAME", "code" (the
     /// get-code button), "copy" (the copy button), "confignone" (nothing chosen as configuration),
     /// "text=FIELD=VALUE", "answer=Yes|No" (how message boxes are answered from then on), "setup"
-    /// (the install button). After each step it prints the state: "panel", "code", "setup", and each
+    /// (the install button). After each step it prints the state: "panel", "preset", "code", "setup", and each
     /// message box as "dialog: TEXT". Arguments after "--" are the program's own (e.g. /id ID).
     /// </summary>
     static class Program
@@ -77,6 +77,7 @@ namespace Alnotor.Tests
                 Application.DoEvents();
                 string panel = Get<Panel>(form, "mainPanel").Visible ? "main" : Get<Panel>(form, "androidPanel").Visible ? "android" : Get<Panel>(form, "waitPanel").Visible ? "wait" : "none";
                 Console.WriteLine("panel: " + panel);
+                Console.WriteLine("preset: " + Get<ComboBox>(form, "presetsBox").Text);
                 Console.WriteLine("code: " + Get<TextBox>(form, "deviceCodeTextBox").Text);
                 Console.WriteLine("copy: " + Get<Button>(form, "copyToBufferButton").Enabled);
                 Console.WriteLine("config: " + Get<ComboBox>(form, "chooseConfigComboBox").Text + " / " + Get<Label>(form, "configAuthorLabel").Text);
