@@ -340,7 +340,7 @@ namespace Alnotor.PocketSetup
             this.checkConnectionBox.Text = "30";
             this.delayConnectionLabel.Location = new Point(0, 82);
             this.delayConnectionLabel.Size = new Size(190, 16);
-            this.delayConnectionLabel.Text = "Задержка первой проверки, сек:";
+            this.delayConnectionLabel.Text = "Задержка проверки, сек:";
             this.delayConnectionBox.Location = new Point(190, 78);
             this.delayConnectionBox.Size = new Size(130, 20);
             this.delayConnectionBox.Maximum = 3600;
@@ -354,10 +354,10 @@ namespace Alnotor.PocketSetup
             this.syncOnlineBox.Maximum = 86400;
             this.syncOnlineBox.Enabled = false;
             this.syncTimeBox.Location = new Point(0, 130);
-            this.syncTimeBox.Size = new Size(160, 20);
-            this.syncTimeBox.Text = "Синхронизировать время";
-            this.blockBox.Location = new Point(160, 130);
-            this.blockBox.Size = new Size(160, 20);
+            this.syncTimeBox.Size = new Size(170, 20);
+            this.syncTimeBox.Text = "Синхронизация времени";
+            this.blockBox.Location = new Point(172, 130);
+            this.blockBox.Size = new Size(165, 20);
             this.blockBox.Text = "Блокировка терминала";
             this.processLogBox.Location = new Point(340, 104);
             this.processLogBox.Size = new Size(160, 20);
