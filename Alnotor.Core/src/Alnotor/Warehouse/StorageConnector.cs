@@ -487,13 +487,41 @@ namespace Alnotor.Warehouse
         }
 
         /// <summary>
-        /// Выгрузить базу на подключенный терминал.
+        /// Выгрузить базу на подключенный терминал: синхронизатор платформы
+        /// (Alnotor.MobileSMARTS.Synchronizer.dll в папке платформы) выгружает папку данных
+        /// экземпляра вместе с её appInfo.xml. Ошибка выгрузки выбрасывается.
         /// </summary>
         public void UploadBase()
         {
-            string deviceId = GetConnectedDeviceId();
-            if (string.IsNullOrEmpty(deviceId))
-                throw new InvalidOperationException("Терминал не подключен.");
+            if (currentApp == null)
+                throw new InvalidOperationException("Не выбран экземпляр приложения.");
+            string library = Path.Combine(FolderInfo.GetPlatformInstallDir(), "Alnotor.MobileSMARTS.Synchronizer.dll");
+            if (!File.Exists(library))
+                throw new FileNotFoundException("Синхронизатор Mobile SMARTS не установлен.", library);
+            AppsManager.SaveObjectToFile(currentApp.CreateAppInstanceInfo(true), Path.Combine(DataFolder, "appInfo.xml"));
+
+            Type type = System.Reflection.Assembly.LoadFrom(library).GetType("Alnotor.MobileSMARTS.Synchronizer", true);
+            object synchronizer = Activator.CreateInstance(type);
+            type.GetProperty("DefaultFolder").SetValue(synchronizer, DataFolder, null);
+            var completed = new UploadCompleted();
+            var workCompleted = type.GetEvent("WorkCompleted");
+            workCompleted.AddEventHandler(synchronizer, Delegate.CreateDelegate(workCompleted.EventHandlerType, completed, typeof(UploadCompleted).GetMethod("OnWorkCompleted")));
+            type.GetMethod("Upload", Type.EmptyTypes).Invoke(synchronizer, null);
+            if (completed.Error != null)
+                throw completed.Error;
+        }
+
+        /// <summary>
+        /// Итог выгрузки, который синхронизатор сообщает событием WorkCompleted (WorkCompleteInfo.Result - ошибка или null).
+        /// </summary>
+        private class UploadCompleted
+        {
+            public Exception Error;
+
+            public void OnWorkCompleted(object sender, EventArgs info)
+            {
+                Error = info.GetType().GetProperty("Result").GetValue(info, null) as Exception;
+            }
         }
 
         #endregion
