@@ -391,7 +391,7 @@ namespace Alnotor.Infrastructure.Forms
             return ret;
         }
 
-        private class NativeMethods
+        internal class NativeMethods
         {
             /// <summary>
             /// Posting to this handle sends the message to all top-level windows.

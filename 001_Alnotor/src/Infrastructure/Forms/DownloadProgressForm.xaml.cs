@@ -60,7 +60,7 @@ namespace Alnotor.Infrastructure.Forms
         {
             _wc.DownloadFileCompleted += wc_DownloadFileCompleted;
             _wc.DownloadProgressChanged += wc_DownloadProgressChanged;
-            _wc.DownloadFileAsync(new Uri(url), destFile, DownloadFileType.MobileSmartsPlatform);
+            _wc.DownloadFileAsync(new Uri(url), destFile, fileType);
         }
 
         private void wc_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)

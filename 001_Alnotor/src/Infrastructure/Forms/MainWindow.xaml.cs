@@ -137,7 +137,7 @@ namespace Alnotor.Infrastructure.Forms
         }
         else
         {
-          settings.Mode = App.StartupInfo.NewAppMode.Value;
+          settings.Mode = App.StartupInfo.NewAppMode;
         }
       }
 
