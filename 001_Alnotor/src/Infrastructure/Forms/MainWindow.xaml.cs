@@ -60,6 +60,7 @@ namespace Alnotor.Infrastructure.Forms
       try
       {
         AddTemplateFromCommandLine();
+        UpdateDBByTemplate();
       }
       catch (Exception ex)
       {
@@ -279,7 +280,7 @@ namespace Alnotor.Infrastructure.Forms
       }
 
 
-      var templateReference = adtr;
+      var templateReference = adtr ?? new AppDescriptionTemplateReference(App.StartupInfo.TemplatePath);
       string message = "";
       Mouse.OverrideCursor = Cursors.Wait;
       var updated = templateReference.UpdateByTemplate(instance, true, false, null, out message);

@@ -1,0 +1,118 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading;
+using Alnotor.Infrastructure;
+using Xunit;
+
+namespace Alnotor.Tests
+{
+    /// <summary>
+    /// 001, the database manager (WPF, not run here): the non-WPF classes its jobs call, as its
+    /// handlers call them. Each test gets its own platform data folder.
+    /// </summary>
+    [Collection("Platform data folder")]
+    public class DatabaseManagerTests : IDisposable
+    {
+        readonly string temp = Path.Combine(Path.GetTempPath(), "p001-" + Path.GetRandomFileName());
+
+        public DatabaseManagerTests()
+        {
+            Directory.CreateDirectory(temp);
+            Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, Path.Combine(temp, "data"));
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, null);
+            try { Directory.Delete(temp, true); } catch { }
+        }
+
+        AppInstance MakeInstance(string name)
+        {
+            string folder = Path.Combine(temp, name);
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(Path.Combine(Platform.Root, "sample", "instance")))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            return new AppInstance { Id = Guid.NewGuid().ToString(), Name = name, AppId = "MobileSMARTS.Warehouse", Folder = folder };
+        }
+
+        /// <summary>AddNewWindow.FinishCreating: a folder or a remote connection joins the installed template of its application only by the template's rules.</summary>
+        [Fact]
+        public void TemplateAdmitsFoldersOfItsApplicationAndCompleteConnections()
+        {
+            var manager = new AppsManager();
+            ZipFile.CreateFromDirectory(MakeInstance("tmpl").Folder, Path.Combine(manager.GetTemplatesPath(), "warehouse.mstmpl"));
+            var template = Assert.Single(manager.GetAppTemplateList());
+
+            var folder = MakeInstance("base");
+            Assert.True(AppInstance.InstallByFolder(folder, folder.GetSettings(), template));
+            folder.AppId = "Other.App";
+            Assert.False(AppInstance.InstallByFolder(folder, folder.GetSettings(), template));
+            var empty = new AppInstance { Id = "e", Name = "empty", AppId = "MobileSMARTS.Warehouse", Folder = Path.Combine(temp, "none") };
+            Assert.False(AppInstance.InstallByFolder(empty, AppInstanceSettings.CreateNewForLocalDB(template.AppDescription), template));
+
+            var remote = AppInstanceSettings.CreateNewForRemoteConnection();
+            Assert.False(AppInstance.InstallByRemoteConnection(empty, remote, template));
+            remote.MSServerAddress = "127.0.0.1:18100";
+            remote.ServerAppInstanceId = "base1";
+            Assert.True(AppInstance.InstallByRemoteConnection(empty, remote, template));
+        }
+
+        /// <summary>MainWindow.Window_Loaded: an update is offered only when the description the setting points at names a newer platform.</summary>
+        [Fact]
+        public void PlatformUpdateIsOfferedOnlyForANewerVersion()
+        {
+            Assert.Null(CheckUpdate.IsPlatformUpdateAvaible());
+
+            string file = Path.Combine(temp, "update.xml");
+            string format = "<SoftwareVersionDescription><Version>{0}</Version><FilePath>http://127.0.0.1/MobileSMARTS.msi</FilePath><Description>Новое</Description></SoftwareVersionDescription>";
+            File.WriteAllText(file, string.Format(format, "99.1"));
+            var update = CheckUpdate.IsPlatformUpdateAvaible(new Uri(file).AbsoluteUri);
+            Assert.Equal("http://127.0.0.1/MobileSMARTS.msi", update.FilePath);
+            Assert.Equal("Новое", update.Description);
+
+            File.WriteAllText(file, string.Format(format, PlatformComponents.GetMsiPlatformVersion()));
+            Assert.Null(CheckUpdate.IsPlatformUpdateAvaible(new Uri(file).AbsoluteUri));
+        }
+
+        /// <summary>MainWindow.OpenLicManager_Click: the licence manager of the platform folder starts for the selected instance.</summary>
+        [Fact]
+        public void LicenceManagerStartsForTheInstance()
+        {
+            var instance = MakeInstance("lic");
+            new AppsManager().AddInstance(instance);
+
+            Assert.True(PlatformComponents.RunLicenseManager(instance));
+            int pid = 0;
+            for (int i = 0; i < 50 && pid == 0; i++)
+            {
+                Thread.Sleep(100);
+                pid = FindProcess("Alnotor.LicenseManager.exe", instance.Id);
+            }
+            Assert.NotEqual(0, pid);
+            try { Process.GetProcessById(pid).Kill(); } catch { }
+        }
+
+        /// <summary>The process whose command line holds both texts (0 when there is none).</summary>
+        static int FindProcess(string exe, string text)
+        {
+            foreach (string dir in Directory.GetDirectories("/proc"))
+            {
+                int pid;
+                if (!int.TryParse(Path.GetFileName(dir), out pid))
+                    continue;
+                try
+                {
+                    string cmd = File.ReadAllText(Path.Combine(dir, "cmdline"));
+                    if (cmd.Contains(exe) && cmd.Contains(text))
+                        return pid;
+                }
+                catch { }
+            }
+            return 0;
+        }
+    }
+}
