@@ -64,5 +64,16 @@ namespace Alnotor.Infrastructure
 		{
 			return (AppDescription)serializer.Deserialize(stream);
 		}
+
+		/// <summary>Writes into folder the AppDescription.xml of an instance of a Mobile SMARTS server (for a remote connection).</summary>
+		public static void SaveFromServer(string folder, string serverAddress, string serverAppInstanceId)
+		{
+			var service = ManagerService.CreateManagerService(serverAddress);
+			byte[] content = service.GetServerAppDescriptionFileById(serverAppInstanceId);
+			if (content == null)
+				throw new FileNotFoundException(string.Format("Сервер '{0}' не дал описания базы '{1}'.", serverAddress, serverAppInstanceId));
+			Directory.CreateDirectory(folder);
+			File.WriteAllBytes(Path.Combine(folder, FileName), content);
+		}
 	}
 }

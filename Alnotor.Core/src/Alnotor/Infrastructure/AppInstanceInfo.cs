@@ -1,4 +1,3 @@
-using System.IO;
 using System.Xml.Serialization;
 
 namespace Alnotor.Infrastructure
@@ -49,12 +48,12 @@ namespace Alnotor.Infrastructure
 		[XmlIgnore]
 		public AppInstance AppInstance { get; set; }
 
-		static readonly XmlSerializer serializer = new XmlSerializer(typeof(AppInstanceInfo));
-
+		/// <summary>Reads what AppsManager.SaveObjectToString wrote.</summary>
 		public static AppInstanceInfo Deserialize(string xml)
 		{
-			using (var reader = new StringReader(xml))
-				return (AppInstanceInfo)serializer.Deserialize(reader);
+			var serializer = new Alnotor.DataCollection.Xml.XmlSerializer();
+			serializer.TypeProvider.Add(typeof(AppInstanceInfo));
+			return (AppInstanceInfo)serializer.Deserialize(xml);
 		}
 
 		public override string ToString()

@@ -142,20 +142,20 @@ namespace Alnotor.Infrastructure
 			Set(localValues, key, value);
 		}
 
-		/// <summary>The address of the data server (DataStorage.asmx) the instance works with.</summary>
+		/// <summary>
+		/// The address of the data server (DataStorage.asmx) the instance works with: on this
+		/// computer at the port of ServerSettings, or for a remote connection the one its server
+		/// reports for the instance.
+		/// </summary>
 		public string GetDataServerAddress()
 		{
-			string host = "127.0.0.1";
-			if (RemoteServerMode && !string.IsNullOrEmpty(MSServerAddress))
+			if (RemoteServerMode)
 			{
-				Uri uri;
-				if (Uri.TryCreate(MSServerAddress, UriKind.Absolute, out uri))
-					host = uri.Host;
-				else
-					host = MSServerAddress.Split(':', '/')[0];
+				var service = ManagerService.CreateManagerService(MSServerAddress);
+				return AppInstanceInfo.Deserialize(service.GetServerAppInstanceById(ServerAppInstanceId)).DataServerUrl;
 			}
 			int port = HasServerSettings && ServerSettings.DataService != null ? ServerSettings.DataService.Port : 0;
-			var ub = new UriBuilder("http", host, port, "/MobileSMARTS/DataStorage.asmx");
+			var ub = new UriBuilder("http", "127.0.0.1", port, "/MobileSMARTS/DataStorage.asmx");
 			return ub.ToString();
 		}
 

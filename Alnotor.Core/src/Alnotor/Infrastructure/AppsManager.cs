@@ -127,19 +127,15 @@ namespace Alnotor.Infrastructure
 				return new AppInstanceCollection((List<AppInstance>)listSerializer.Deserialize(stream));
 		}
 
+		/// <summary>Writes the object as the platform's XML (Alnotor.DataCollection.Xml.XmlSerializer), as terminals and clients read it.</summary>
 		public static void SaveObjectToFile(object obj, string fileName)
 		{
-			File.WriteAllText(fileName, SaveObjectToString(obj), Encoding.UTF8);
+			File.WriteAllText(fileName, SaveObjectToString(obj), new UTF8Encoding(false));
 		}
 
 		public static string SaveObjectToString(object obj)
 		{
-			var serializer = new XmlSerializer(obj.GetType());
-			using (var writer = new StringWriter())
-			{
-				serializer.Serialize(writer, obj);
-				return writer.ToString();
-			}
+			return new Alnotor.DataCollection.Xml.XmlSerializer().Serialize(obj);
 		}
 	}
 }
