@@ -59,6 +59,7 @@ namespace Alnotor.Tests
         {
             var instance = MakeInstance("srv");
             new AppsManager().AddInstance(instance);
+            File.Delete(Path.Combine(instance.Folder, "settings.xml"));
             var settings = instance.GetSettings();
             Assert.True(settings.FolderMode);
             settings.Mode = AppInstanceMode.Server;

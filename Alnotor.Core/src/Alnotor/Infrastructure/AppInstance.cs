@@ -54,10 +54,13 @@ namespace Alnotor.Infrastructure
 			get { return Path.Combine(Folder, AppInstanceSettings.FileName); }
 		}
 
-		/// <summary>Reads settings.xml of the instance folder afresh.</summary>
+		/// <summary>Reads settings.xml of the instance folder afresh; a folder without one is a local database (as 001 takes such a folder).</summary>
 		public AppInstanceSettings GetSettings()
 		{
-			cacheSettings = AppInstanceSettings.LoadSettings(SettingsPath);
+			if (File.Exists(SettingsPath))
+				cacheSettings = AppInstanceSettings.LoadSettings(SettingsPath);
+			else
+				cacheSettings = AppInstanceSettings.CreateNewForLocalDB(null);
 			return cacheSettings;
 		}
 
