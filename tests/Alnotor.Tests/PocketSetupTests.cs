@@ -116,6 +116,9 @@ namespace Alnotor.Tests
             Assert.Contains("Иванов", ReadDevice(Path.Combine(app + @"\Documents\" + id, "Alnotor.Warehouse.Environment.xml")));
             Assert.Contains(id, ReadDevice(Path.Combine(app + @"\Documents\" + id, "appInfo.xml")));
             Assert.Contains("start " + app, File.ReadAllText(terminal + ".processes.log"));
+
+            // Connected again, the terminal's model is taken from the preset it was installed with.
+            Assert.Contains("preset: Windows Mobile", Drive("tick"));
         }
 
         [Fact]
@@ -141,6 +144,14 @@ namespace Alnotor.Tests
             Assert.Equal(manifest.Length, BitConverter.ToInt32(manifest, 8)); // cbLength
             Assert.Contains(@"\Program Files\Adapted\MobileSMARTS.exe", text);
             Assert.DoesNotContain("Other", text);
+        }
+
+        [Fact]
+        public void ServerInstanceWithNoServerLeavesNoConfigurationAndNoSetup()
+        {
+            string output = Drive("\"serverinstance=" + Path.Combine(temp, "instance") + "\" tick wait=3000 \"preset=Windows Mobile\"");
+
+            Assert.EndsWith("config: Склад 1 / \nchoose: True\nsetup: False", output.Trim().Replace("\r", ""));
         }
 
         [Fact]
