@@ -110,12 +110,27 @@ namespace System.Devices
 			return (ulong)new FileInfo(GetLocalPath(devicePath)).Length;
 		}
 
+		/// <summary>The time (UTC) a file was last written.</summary>
+		public DateTime GetLastWriteTime(string devicePath)
+		{
+			return File.GetLastWriteTimeUtc(GetLocalPath(devicePath));
+		}
+
 		/// <summary>Starts a program on the terminal: the program file must exist there.</summary>
 		public void CreateProcess(string applicationName, string commandLine, ProcessCreationFlags flags, bool waitForExit, string currentDirectory)
 		{
 			if (!File.Exists(GetLocalPath(applicationName)))
 				throw new FileNotFoundException(applicationName);
 			File.AppendAllText(ProcessLogFile, string.Format("start {0} {1}\n", applicationName, commandLine));
+		}
+
+		/// <summary>The programs (.exe paths) running on the terminal: those started on it (they never exit here).</summary>
+		public string[] GetProcesses()
+		{
+			if (!File.Exists(ProcessLogFile))
+				return new string[0];
+			return File.ReadAllLines(ProcessLogFile).Where(l => l.StartsWith("start "))
+				.Select(l => l.Substring(6, l.IndexOf(".exe", StringComparison.OrdinalIgnoreCase) + 4 - 6)).Distinct().ToArray();
 		}
 
 		/// <summary>Calls a function of a DLL on the terminal: the DLL must exist there.</summary>
