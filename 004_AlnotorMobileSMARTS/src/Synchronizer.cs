@@ -9,9 +9,7 @@ using System.Xml;
 using Alnotor.DataCollection.Xml;
 
 using Alnotor.Warehouse;
-using Alnotor.Warehouse.Documents.Actions;
 using Alnotor.DataCollection.DataAccess;
-using Alnotor.DataCollection.DataAccess.Adapters;
 using Alnotor.Licensing;
 
 using ICSharpCode.SharpZipLib.Zip;
@@ -38,7 +36,24 @@ namespace Alnotor.MobileSMARTS
         private ITerminal terminal;
 
         [System.Runtime.InteropServices.DllImport("shlwapi.dll", EntryPoint = "PathIsNetworkPath")]
-        private static extern bool PathIsNetworkPath(string pszPath);
+        private static extern bool ShellPathIsNetworkPath(string pszPath);
+
+        // Off Windows (Mono) there is no shlwapi to ask: a UNC path is a network path.
+        private static bool PathIsNetworkPath(string pszPath)
+        {
+            try
+            {
+                return ShellPathIsNetworkPath(pszPath);
+            }
+            catch (DllNotFoundException)
+            {
+                return pszPath.StartsWith(@"\\") || pszPath.StartsWith("//");
+            }
+            catch (EntryPointNotFoundException)
+            {
+                return pszPath.StartsWith(@"\\") || pszPath.StartsWith("//");
+            }
+        }
 
         IDictionary _terminalFolders = new Hashtable();
 
