@@ -129,7 +129,8 @@ namespace Alnotor.Infrastructure
 
 		public static void SaveObjectToFile(object obj, string fileName)
 		{
-			File.WriteAllText(fileName, SaveObjectToString(obj), Encoding.UTF8);
+			using (var writer = new StreamWriter(fileName, false, Encoding.UTF8))
+				new XmlSerializer(obj.GetType()).Serialize(writer, obj);
 		}
 
 		public static string SaveObjectToString(object obj)
