@@ -1451,7 +1451,7 @@ namespace Alnotor.MobileSMARTS
             string tempFile = null;
             try
             {
-                if (!terminal.DeviceDirectoryExists(strRemoteFile))
+                if (!terminal.DeviceFileExists(strRemoteFile))
                 {
                     return true;
                 }
@@ -1488,7 +1488,7 @@ namespace Alnotor.MobileSMARTS
         private bool IsNeedCopyToTerminal(string strLocalFile, string strRemoteFile)
         {
             if (!File.Exists(strLocalFile)) return false;
-            if (!terminal.DeviceDirectoryExists(strRemoteFile)) return true;
+            if (!terminal.DeviceFileExists(strRemoteFile)) return true;
 
             FileInfo localFileInfo = new FileInfo(strLocalFile);
             long localFileSize = localFileInfo.Length;
@@ -1995,13 +1995,13 @@ namespace Alnotor.MobileSMARTS
             try
             {
                 if (!CheckExchangeFolder()) 
-                    return;
+                    { OnWorkCompleted(null, "Synchronize"); return; }
                 
                 isBusy = true; 
                 
                 AppInstanceInfo appInfo = GetAppInfoForConnectedTerminal();
                 if (appInfo == null)
-                    return;
+                    { OnWorkCompleted(null, "Synchronize"); return; }
                 
                 // The license is checked once here. DownloadInternal and UploadInternal are then
                 // called with checkLicense false, so they reuse the demo flag set now.
