@@ -32,6 +32,9 @@ namespace Alnotor.Infrastructure
 
 			public ushort Port { get; set; }
 
+			/// <summary>The password of the account the server runs under (set in the server admin, 003).</summary>
+			public string ImpersonatePassword { get; set; }
+
 			public bool IsEqualTo(WebServiceSettings other)
 			{
 				if (other == null)

@@ -297,6 +297,8 @@ namespace Alnotor.Infrastructure
 			var el = parent.OwnerDocument.CreateElement(name);
 			el.SetAttribute("Enabled", service.Enabled ? "true" : "false");
 			el.SetAttribute("Port", service.Port.ToString(CultureInfo.InvariantCulture));
+			if (service.ImpersonatePassword != null)
+				el.SetAttribute("ImpersonatePassword", service.ImpersonatePassword);
 			parent.AppendChild(el);
 		}
 
@@ -309,6 +311,8 @@ namespace Alnotor.Infrastructure
 			ushort port;
 			if (ushort.TryParse(el.GetAttribute("Port"), NumberStyles.Integer, CultureInfo.InvariantCulture, out port))
 				service.Port = port;
+			if (el.HasAttribute("ImpersonatePassword"))
+				service.ImpersonatePassword = el.GetAttribute("ImpersonatePassword");
 			return service;
 		}
 
