@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Alnotor.Collections;
 
 namespace Alnotor.MobileSMARTS.ServerAdmin
 {
