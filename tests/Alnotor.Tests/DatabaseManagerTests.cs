@@ -4,7 +4,9 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading;
+using System.Devices;
 using Alnotor.Infrastructure;
+using Alnotor.Warehouse;
 using Xunit;
 
 namespace Alnotor.Tests
@@ -21,12 +23,12 @@ namespace Alnotor.Tests
         public DatabaseManagerTests()
         {
             Directory.CreateDirectory(temp);
-            Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, Path.Combine(temp, "data"));
+            System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, Path.Combine(temp, "data"));
         }
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, null);
+            System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, null);
             try { Directory.Delete(temp, true); } catch { }
         }
 
@@ -94,6 +96,45 @@ namespace Alnotor.Tests
             }
             Assert.NotEqual(0, pid);
             try { Process.GetProcessById(pid).Kill(); } catch { }
+        }
+
+        /// <summary>
+        /// MainWindow.UploadBase_Click: the selected instance's base goes onto the connected terminal
+        /// (the Windows CE stand-in, a folder named by ALNOTOR_RAPI_DEVICE) through the platform's
+        /// synchronizer; with no terminal the upload fails with its reason.
+        /// </summary>
+        [Fact]
+        public void UploadBasePutsTheInstanceOnTheTerminal()
+        {
+            var instance = MakeInstance("upload");
+            new AppsManager().AddInstance(instance);
+            File.WriteAllText(Path.Combine(instance.Folder, StorageConnector.EnvironmentFileName), StorageConnector.Serializer.Serialize(new Alnotor.Warehouse.Environment { Id = "env1" }));
+            string terminal = Path.Combine(temp, "terminal");
+            string client = Path.Combine(terminal, "Program Files", "MobileSMARTS");
+            Directory.CreateDirectory(client);
+            File.WriteAllText(Path.Combine(client, "MobileSMARTS.exe"), "");
+            File.WriteAllText(Path.Combine(client, "MobileSMARTS.exe.config"), "<configuration><appSettings /></configuration>");
+            var device = new RemoteDevice(terminal);
+            device.DeviceRegistryLocalMachine.CreateSubKey(@"SOFTWARE\Apps\Alnotor MobileSMARTS").SetValue("InstallDir", @"\Program Files\MobileSMARTS");
+            var connector = new StorageConnector();
+            connector.SelectCurrentApp(instance.Id);
+
+            System.Environment.SetEnvironmentVariable(RemoteDeviceManager.DeviceFolderVariable, null);
+            var error = Assert.ThrowsAny<Exception>(() => connector.UploadBase());
+            Assert.Contains("Не удалось установить соединение с терминалом", error.Message);
+
+            System.Environment.SetEnvironmentVariable(RemoteDeviceManager.DeviceFolderVariable, terminal);
+            try
+            {
+                connector.UploadBase();
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable(RemoteDeviceManager.DeviceFolderVariable, null);
+            }
+            string db = @"\Program Files\MobileSMARTS\Documents\" + instance.Id + @"\";
+            Assert.Contains("env1", File.ReadAllText(device.GetLocalPath(db + StorageConnector.EnvironmentFileName)));
+            Assert.Contains(instance.Id, File.ReadAllText(device.GetLocalPath(db + "appInfo.xml")));
         }
 
         /// <summary>The process whose command line holds both texts (0 when there is none).</summary>
