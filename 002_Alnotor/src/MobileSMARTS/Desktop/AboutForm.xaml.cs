@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Threading;
+using Alnotor.Infrastructure;
 
 namespace Alnotor.MobileSMARTS.Desktop
 {

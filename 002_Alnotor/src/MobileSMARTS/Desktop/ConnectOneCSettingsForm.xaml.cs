@@ -1050,11 +1050,11 @@ namespace Alnotor.MobileSMARTS.Desktop
                 {
                     if (bs.Version == "8.1")
                     {
-                        basesFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"1C\1Cv81\ibases.v8i");
+                        basesFilePath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), @"1C\1Cv81\ibases.v8i");
                     }
                     else
                     {
-                        basesFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"1C\1CEStart\ibases.v8i");
+                        basesFilePath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), @"1C\1CEStart\ibases.v8i");
                     }
                 }
 
@@ -1207,7 +1207,7 @@ namespace Alnotor.MobileSMARTS.Desktop
 
             // Fields are seeded from the stored connector only before the first edit. The old
             // values stay null after that, so any later OK counts as changed.
-            if (customFolderBase == null && customServer == null && customRef == null && oldHandling == null)
+            if (customFolderBase == null && customServer == null && customRef == null && customHandlingName == null)
             {
                 if (OneCInfo != null && OneCInfo.Connector != null)
                 {

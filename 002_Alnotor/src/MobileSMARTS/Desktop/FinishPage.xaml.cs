@@ -126,7 +126,7 @@ namespace Alnotor.MobileSMARTS.Desktop
             System.Diagnostics.ProcessStartInfo psi = new ProcessStartInfo()
             {
                 FileName = onecStart,
-                Arguments = String.Format("enterprise {3}\"{4}\" /N\"{0}\";/P\"{1}\" /execute\"{2}\"",
+                Arguments = String.Format("enterprise {3}\"{4}\" /N\"{0}\";/P\"{1}\" /execute\"{2}\" /c\"{5}|{6}\"",
                     user, pass, processingFile, ocBase.IsServer ? "/s" : "/f", ocBase.ConnectionString, App.Instance.Id, App.Instance.Folders.BackupPath)
             };
 

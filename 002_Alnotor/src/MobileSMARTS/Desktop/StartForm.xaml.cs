@@ -256,7 +256,7 @@ namespace Alnotor.MobileSMARTS.Desktop
                 FileName = executableFilePath,
                 Arguments =
                     string.Format(
-                        "enterprise {0}\"{1}\" /N\"{2}\";/P\"{3}\" /execute\"{4}\"",
+                        "enterprise {0}\"{1}\" /N\"{2}\";/P\"{3}\" /execute\"{4}\" /c\"{5}|{6}\"",
                         oneCBase.IsServer ? "/s" : "/f",
                         oneCBase.ConnectionString,
                         userName, password,

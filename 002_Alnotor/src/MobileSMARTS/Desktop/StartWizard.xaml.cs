@@ -1,9 +1,5 @@
-using Alnotor.Excel;
 using Alnotor.Infrastructure;
 using Alnotor.MobileSMARTS.Desktop;
-using Alnotor.MobileSMARTS.Desktop.Cells;
-using Alnotor.MobileSMARTS.Desktop.Connectors.MSC1C;
-using Alnotor.MobileSMARTS.Desktop.Connectors.MTConnect;
 using Alnotor.MobileSMARTS.Desktop.ViewModels;
 using System;
 using System.Collections.Generic;
