@@ -28,6 +28,8 @@ namespace Alnotor.MobileSMARTS.Desktop.ViewModels
             _strName = settingsValueNode.Name;
             _strValue = Convert.ToString(settingsValueNode.Value);
             AutoDefineType();
+            // Setting the type raised a change; a loaded item has nothing unsaved yet.
+            Clearing();
         }
 
         /// <summary>
