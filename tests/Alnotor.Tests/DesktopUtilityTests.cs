@@ -16,6 +16,7 @@ namespace Alnotor.Tests
     public class DesktopUtilityTests : IDisposable
     {
         readonly string temp = Path.Combine(Path.GetTempPath(), "desktop-" + Path.GetRandomFileName());
+        readonly string configHome = System.Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
         public DesktopUtilityTests()
         {
@@ -26,7 +27,7 @@ namespace Alnotor.Tests
         public void Dispose()
         {
             System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, null);
-            System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+            System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
             Directory.Delete(temp, true);
         }
 
