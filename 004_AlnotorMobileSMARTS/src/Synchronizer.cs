@@ -9,9 +9,7 @@ using System.Xml;
 using Alnotor.DataCollection.Xml;
 
 using Alnotor.Warehouse;
-using Alnotor.Warehouse.Documents.Actions;
 using Alnotor.DataCollection.DataAccess;
-using Alnotor.DataCollection.DataAccess.Adapters;
 using Alnotor.Licensing;
 
 using ICSharpCode.SharpZipLib.Zip;
@@ -38,7 +36,24 @@ namespace Alnotor.MobileSMARTS
         private ITerminal terminal;
 
         [System.Runtime.InteropServices.DllImport("shlwapi.dll", EntryPoint = "PathIsNetworkPath")]
-        private static extern bool PathIsNetworkPath(string pszPath);
+        private static extern bool ShellPathIsNetworkPath(string pszPath);
+
+        // Off Windows (Mono) there is no shlwapi to ask: a UNC path is a network path.
+        private static bool PathIsNetworkPath(string pszPath)
+        {
+            try
+            {
+                return ShellPathIsNetworkPath(pszPath);
+            }
+            catch (DllNotFoundException)
+            {
+                return pszPath.StartsWith(@"\\") || pszPath.StartsWith("//");
+            }
+            catch (EntryPointNotFoundException)
+            {
+                return pszPath.StartsWith(@"\\") || pszPath.StartsWith("//");
+            }
+        }
 
         IDictionary _terminalFolders = new Hashtable();
 
@@ -1436,7 +1451,7 @@ namespace Alnotor.MobileSMARTS
             string tempFile = null;
             try
             {
-                if (!terminal.DeviceDirectoryExists(strRemoteFile))
+                if (!terminal.DeviceFileExists(strRemoteFile))
                 {
                     return true;
                 }
@@ -1473,7 +1488,7 @@ namespace Alnotor.MobileSMARTS
         private bool IsNeedCopyToTerminal(string strLocalFile, string strRemoteFile)
         {
             if (!File.Exists(strLocalFile)) return false;
-            if (!terminal.DeviceDirectoryExists(strRemoteFile)) return true;
+            if (!terminal.DeviceFileExists(strRemoteFile)) return true;
 
             FileInfo localFileInfo = new FileInfo(strLocalFile);
             long localFileSize = localFileInfo.Length;
@@ -1980,13 +1995,13 @@ namespace Alnotor.MobileSMARTS
             try
             {
                 if (!CheckExchangeFolder()) 
-                    return;
+                    { OnWorkCompleted(null, "Synchronize"); return; }
                 
                 isBusy = true; 
                 
                 AppInstanceInfo appInfo = GetAppInfoForConnectedTerminal();
                 if (appInfo == null)
-                    return;
+                    { OnWorkCompleted(null, "Synchronize"); return; }
                 
                 // The license is checked once here. DownloadInternal and UploadInternal are then
                 // called with checkLicense false, so they reuse the demo flag set now.
