@@ -75,7 +75,8 @@ namespace Alnotor.Tests
 		[Fact]
 		public void MainWindowListsTheStorageTerminalsWithTheirState()
 		{
-			NewInstance();
+			var app = NewInstance();
+			Assert.Equal(app.Id, ((AppInstance)Call(typeof(Program), "SearchAppInstance", app.Id)).Id);
 			using (var form = (Form)Activator.CreateInstance(ProgramType("LicenseManagerProgram.MainForm")))
 			{
 				var views = Field<DataGridView>(form, "grid").Rows.Cast<DataGridViewRow>().Select(r => (LicensingView)r.DataBoundItem).ToList();
@@ -169,13 +170,15 @@ namespace Alnotor.Tests
 			var list = (System.Collections.IList)Activator.CreateInstance(listType);
 			foreach (var l in licences) list.Add(l);
 
-			var pick = (Form)Activator.CreateInstance(ProgramType("LicenseManagerProgram.terminalWithoutLicense"), list);
-			pick.Show();
-			var view = Field<ListView>(pick, "terminalList");
-			Assert.Equal(2, view.Items.Count);
-			view.Items[1].Selected = true;
-			Call(pick, "GoSelect_Click", null, EventArgs.Empty);
-			Assert.Equal("TSD-003", pick.GetType().GetProperty("TerminalId").GetValue(pick));
+			using (var pick = (Form)Activator.CreateInstance(ProgramType("LicenseManagerProgram.terminalWithoutLicense"), list))
+			{
+				pick.Show();
+				var view = Field<ListView>(pick, "terminalList");
+				Assert.Equal(2, view.Items.Count);
+				view.Items[1].Selected = true;
+				Call(pick, "GoSelect_Click", null, EventArgs.Empty);
+				Assert.Equal("TSD-003", pick.GetType().GetProperty("TerminalId").GetValue(pick));
+			}
 
 			using (var help = (Form)Activator.CreateInstance(ProgramType("LicenseManagerProgram.helpInformation")))
 			{
@@ -203,7 +206,7 @@ namespace Alnotor.Tests
 			};
 			timer.Start();
 			action();
-			timer.Stop();
+			timer.Dispose();
 			return caption;
 		}
 

@@ -259,10 +259,10 @@ namespace Alnotor.MobileSMARTS
 				string uploadFolder = cf.AppSettings["uploadFolder"];
 				try
 				{
-					// This sets the field, not the property, because no converter exists yet. A
-					// parse failure keeps the previous value, and SetExchangeFormat later sets the
-					// format again from the same key.
-					currentFormat = (ExchangeFormat)Enum.Parse(typeof(ExchangeFormat), cf.AppSettings["exchangeformat"]);
+					// This sets the field, not the property, because no converter exists yet. The
+					// config holds the lowercase names, so case is ignored. A parse failure keeps the
+					// previous value, and SetExchangeFormat later sets the format again from the same key.
+					currentFormat = (ExchangeFormat)Enum.Parse(typeof(ExchangeFormat), cf.AppSettings["exchangeformat"], true);
 				}
 				catch { }
 
@@ -389,9 +389,10 @@ namespace Alnotor.MobileSMARTS
 				if (consoleMode != ConsoleMode.None)
 				{
 					// In console mode the form starts minimized and out of the taskbar. The tray
-					// icon appears unless "notray" was passed.
-					WindowState = FormWindowState.Minimized;
+					// icon appears unless "notray" was passed. The taskbar flag goes first: it
+					// recreates the window, and a minimized window (Mono on X) is never shown again.
 					ShowInTaskbar = false;
+					WindowState = FormWindowState.Minimized;
 					notifyIcon.Visible = consoleShowInTray;
 				}
 				else
@@ -970,7 +971,14 @@ namespace Alnotor.MobileSMARTS
       }
 
 			// Если программа находится в памяти, то переходим на нее
-			int hWnd = FindWindow(null, "Утилита Excel и CSV обмена");
+			int hWnd = 0;
+			// Off Windows (Mono) there is no user32 to ask, and no other window is looked for.
+			try
+			{
+				hWnd = FindWindow(null, "Утилита Excel и CSV обмена");
+			}
+			catch (EntryPointNotFoundException) { }
+			catch (DllNotFoundException) { }
 			// If a window with this exact title already exists, it is brought up and 0 is
 			// returned. Any mode given on this command line is then ignored.
 			if (hWnd != 0)
@@ -1124,10 +1132,9 @@ namespace Alnotor.MobileSMARTS
         AddMessage(DateTime.Now.ToString("dd.MM.yy HH:mm:ss"), false);
 
       HideInfoPanel();
-      // Both operations are started back to back; completion is reported through
-      // synchronizer_WorkCompleted.
-      synchronizer.BeginUpload();
-      synchronizer.BeginDownload();
+      // Upload and then download run one after the other on one thread; completion is reported
+      // once, through synchronizer_WorkCompleted.
+      synchronizer.BeginSynchronize();
     }
 
     /// <summary>
@@ -1209,7 +1216,7 @@ namespace Alnotor.MobileSMARTS
       richTextBox.Select(richTextBox.TextLength, 0);
       richTextBox.SelectionColor = Color.Red;
       richTextBox.SelectionFont = new Font(richTextBox.Font, FontStyle.Bold);
-      richTextBox.AppendText(msg + Environment.NewLine);
+      richTextBox.AppendText(msg + System.Environment.NewLine);
       richTextBox.ScrollToCaret();
     }
 

@@ -1,0 +1,186 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Serialization;
+using Alnotor.Infrastructure;
+using Alnotor.Warehouse;
+using Xunit;
+
+namespace Alnotor.Tests
+{
+    /// <summary>
+    /// The PC client (011) run as a user runs it: on the test's X display (xvfb-run), typed into
+    /// and clicked with xdotool, on instances registered in a temp data folder (ALNOTOR_DATA_DIR).
+    /// </summary>
+    public class CompactClientTests : IDisposable
+    {
+        readonly string root = Path.Combine(Path.GetTempPath(), "p011-" + Guid.NewGuid().ToString("N"));
+        Process client;
+        string mainWindow;
+        bool splashSeen;
+
+        public void Dispose()
+        {
+            if (client != null && !client.HasExited)
+            {
+                client.Kill();
+                client.WaitForExit(5000);
+            }
+            try { Directory.Delete(root, true); } catch { }
+        }
+
+        [Fact]
+        public void IdOpensTheInstanceAndTheUserReachesTheMainMenu()
+        {
+            Register(MakeInstance("base1", "База 1"), MakeInstance("base2", "База 2"));
+            StartClient("/id base1");
+
+            string screen = WaitFor("Вход в систему");
+            Assert.True(splashSeen, "no splash before the login");
+            Assert.DoesNotContain("Выберите базу", screen);
+
+            Type("999");
+            Assert.Contains("Вход в систему", WaitFor("Пользователь не найден."));
+
+            Type("123");
+            WaitFor("Выберите склад");
+            Key("Down", "Return");
+
+            screen = WaitFor("Сменить базу");
+            Assert.Contains("Иванов", screen);
+            Assert.Contains("Склад Юг", screen);
+            Assert.Contains("\"Приход\"", screen);
+            Assert.Equal("", Splash());
+
+            Click("Выход");
+            Assert.True(client.WaitForExit(30000), "the client did not close");
+            Assert.Equal(0, client.ExitCode);
+        }
+
+        [Fact]
+        public void WithoutIdTheUserChoosesTheInstanceAndLogsInByBarcode()
+        {
+            AppInstance empty = MakeInstance("base1", "База 1");
+            File.Delete(Path.Combine(empty.Folder, StorageConnector.AuthorizationFileName));
+            Register(empty, MakeInstance("base2", "База 2"));
+            StartClient("");
+
+            WaitFor("Выберите базу");
+            Key("Down", "Return");
+            WaitFor("Вход в систему");
+
+            Type("2000002");
+            string screen = WaitFor("Сменить базу");
+            Assert.Contains("Петров", screen);
+            Assert.Contains("Склад Север", screen);
+        }
+
+        [Fact]
+        public void AnInstanceWhoseDataCannotBeReadShowsTheError()
+        {
+            AppInstance instance = MakeInstance("base1", "База 1");
+            File.WriteAllText(Path.Combine(instance.Folder, StorageConnector.AuthorizationFileName), "<Authorization><Users>");
+            Register(instance);
+            StartClient("/id base1");
+
+            Assert.Contains("База 1", WaitFor("Повторить"));
+        }
+
+        /// <summary>
+        /// A copy of the README's example instance: warehouses "Склад Север" and "Склад Юг",
+        /// operations "Приход", "Подбор заказа", "Инвентаризация"; users "Иванов" (password 123,
+        /// barcode 2000001, both warehouses) and "Петров" (password 456, barcode 2000002,
+        /// "Склад Север" only).
+        /// </summary>
+        AppInstance MakeInstance(string id, string name)
+        {
+            string folder = Path.Combine(root, id);
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(Path.Combine(Platform.Root, "011_AlnotorWarehouseCompact", "example", "base")))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            return new AppInstance { Id = id, Name = name, AppId = "MobileSMARTS.Warehouse", Folder = folder };
+        }
+
+        void Register(params AppInstance[] instances)
+        {
+            string dataDir = Path.Combine(root, "data");
+            Directory.CreateDirectory(dataDir);
+            var serializer = new XmlSerializer(typeof(List<AppInstance>), new XmlRootAttribute("AppInstances"));
+            using (var stream = File.Create(Path.Combine(dataDir, AppsManager.ListFileName)))
+                serializer.Serialize(stream, instances.ToList());
+        }
+
+        void StartClient(string args)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Platform.Bin, "Alnotor.Warehouse.Compact.exe") + "\" " + args) { UseShellExecute = false };
+            info.EnvironmentVariables["ALNOTOR_DATA_DIR"] = Path.Combine(root, "data");
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            client = Process.Start(info);
+        }
+
+        static string Splash()
+        {
+            return Tool("xdotool", "search --name \"^MobileSMARTS$\"").Trim();
+        }
+
+        /// <summary>Waits until a window of the client is named so; returns the names of all its windows.</summary>
+        string WaitFor(string name, int timeoutMs = 30000)
+        {
+            var watch = Stopwatch.StartNew();
+            string tree = "";
+            while (watch.ElapsedMilliseconds < timeoutMs)
+            {
+                Assert.False(client.HasExited, "the client ended; last screen: " + tree);
+                if (Splash() != "")
+                    splashSeen = true;
+                if (mainWindow == null)
+                    mainWindow = Tool("xdotool", "search --name \"^Mobile SMARTS PC$\"").Split('\n')[0].Trim();
+                if (mainWindow != "")
+                {
+                    tree = Tool("xwininfo", "-tree -id " + mainWindow);
+                    if (tree.Contains("\"" + name + "\""))
+                        return tree;
+                }
+                if (tree == "")
+                    mainWindow = null;
+                Thread.Sleep(20);
+            }
+            throw new TimeoutException("no window \"" + name + "\"; last screen: " + tree);
+        }
+
+        void Type(string text)
+        {
+            Tool("xdotool", "windowfocus --sync " + mainWindow);
+            Tool("xdotool", "type --delay 50 " + text);
+            Key("Return");
+        }
+
+        void Key(params string[] keys)
+        {
+            Tool("xdotool", "windowfocus --sync " + mainWindow);
+            foreach (string key in keys)
+                Tool("xdotool", "key " + key);
+        }
+
+        void Click(string name)
+        {
+            string line = Tool("xwininfo", "-tree -id " + mainWindow).Split('\n').First(l => l.Contains("\"" + name + "\""));
+            string window = line.Trim().Split(' ')[0];
+            Tool("xdotool", "mousemove --window " + window + " 5 5 click 1");
+        }
+
+        static string Tool(string file, string args)
+        {
+            var info = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var p = Process.Start(info))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
+        }
+    }
+}
