@@ -135,6 +135,11 @@ namespace Alnotor.MobileSMARTS
 			// Необходимо для поддержки Конструктора форм
 			//
 			InitializeComponent();
+			// In console mode the form is out of the taskbar from the start: changing that once the
+			// window exists recreates the window, which on Mono loads the form (and starts the
+			// exchange) a second time.
+			if (consoleMode != ConsoleMode.None)
+				ShowInTaskbar = false;
 
 			errorImage = LoadImageFromResource("ErrorCircle.png");
 			okImage = LoadImageFromResource("OKShield.png");
@@ -389,10 +394,9 @@ namespace Alnotor.MobileSMARTS
 				if (consoleMode != ConsoleMode.None)
 				{
 					// In console mode the form starts minimized and out of the taskbar. The tray
-					// icon appears unless "notray" was passed. The taskbar flag goes first: it
-					// recreates the window, and a minimized window (Mono on X) is never shown again.
-					ShowInTaskbar = false;
+					// icon appears unless "notray" was passed.
 					WindowState = FormWindowState.Minimized;
+					ShowInTaskbar = false;
 					notifyIcon.Visible = consoleShowInTray;
 				}
 				else
