@@ -25,9 +25,9 @@ namespace Alnotor.Tests
         /// <summary>A registered instance (sample/instance) whose XlsCsv folder holds the shipped templates and the exe's config.</summary>
         class Instance
         {
-            public string Id, Folder, Xls, Upload, Download;
+            public string Id, Folder, Xls, Upload, Download, Config;
 
-            public Instance()
+            public Instance(bool inProcess = false)
             {
                 System.Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
                 if (string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable(FolderInfo.DataDirVariable)))
@@ -46,13 +46,15 @@ namespace Alnotor.Tests
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     File.Copy(file, target);
                 }
-                File.Copy(Path.Combine(Platform.Bin, Exe + ".config"), Path.Combine(Xls, Exe + ".config"));
+                // The program reads "<its exe>.config" in the XlsCsv folder: run in this process (MainForm), that is the test host's name.
+                Config = Path.Combine(Xls, Path.GetFileName(inProcess ? Application.ExecutablePath : Exe) + ".config");
+                File.Copy(Path.Combine(Platform.Bin, Exe + ".config"), Config);
                 new AppsManager().AddInstance(new AppInstance { Id = Id, Name = "xlscsv test", AppId = "MobileSMARTS.Warehouse", Folder = Folder });
             }
 
             public void Set(string key, string value)
             {
-                string path = Path.Combine(Xls, Exe + ".config");
+                string path = Config;
                 var xml = new XmlDocument();
                 xml.Load(path);
                 ((XmlElement)xml.SelectSingleNode("//appSettings/add[@key='" + key + "']")).SetAttribute("value", value);
@@ -62,7 +64,7 @@ namespace Alnotor.Tests
             public string Get(string key)
             {
                 var xml = new XmlDocument();
-                xml.Load(Path.Combine(Xls, Exe + ".config"));
+                xml.Load(Config);
                 return ((XmlElement)xml.SelectSingleNode("//appSettings/add[@key='" + key + "']")).GetAttribute("value");
             }
 
@@ -268,14 +270,14 @@ namespace Alnotor.Tests
         [Fact]
         public void ExchangeParamsDialogSavesToTheConfig()
         {
-            var inst = new Instance();
+            var inst = new Instance(true);
             WithMainForm(inst, form => Click<ExchangeParamsForm>(form, "exchangeParamsItem_Click", dialog =>
             {
                 dialog.CurrentFormat = ExchangeFormat.CsvComma;
                 dialog.CheckLine = "#####";
                 dialog.NotDeleteCompletedDocuments = true;
                 dialog.OverwriteExistingCells = false;
-                dialog.DialogResult = DialogResult.OK;
+                ((Button)dialog.AcceptButton).PerformClick();
                 return true;
             }));
             Assert.Equal("csvcomma", inst.Get("exchangeformat"));
@@ -287,7 +289,7 @@ namespace Alnotor.Tests
         [Fact]
         public void TerminalIdDialogSaysNoTerminalIsConnected()
         {
-            var inst = new Instance();
+            var inst = new Instance(true);
             string shown = null;
             WithMainForm(inst, form => Click<TerminalIdForm>(form, "codeMenuItem_Click", dialog =>
             {
