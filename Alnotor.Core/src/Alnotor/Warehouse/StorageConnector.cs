@@ -128,7 +128,12 @@ namespace Alnotor.Warehouse
         /// </summary>
         public string GetConnectedDeviceId()
         {
-            return null;
+            // The terminal connected here is the Android device stand-in, when there is one.
+            if (!AndroidDevice.IsAndroidDeviceConnected())
+                return null;
+            var device = new AndroidDevice();
+            device.Connect();
+            return device.GetDeviceId();
         }
 
         #endregion
