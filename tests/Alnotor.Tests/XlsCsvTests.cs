@@ -286,17 +286,34 @@ namespace Alnotor.Tests
             Assert.Equal("False", inst.Get("overwriteCells"));
         }
 
-        [Fact]
-        public void TerminalIdDialogSaysNoTerminalIsConnected()
+        static string TerminalIdShown(Instance inst)
         {
-            var inst = new Instance(true);
             string shown = null;
             WithMainForm(inst, form => Click<TerminalIdForm>(form, "codeMenuItem_Click", dialog =>
             {
                 shown = dialog.Controls.OfType<TextBox>().Single().Text;
                 return !string.IsNullOrEmpty(shown);
             }));
-            Assert.Equal("Установите и запустите программу ТСД", shown);
+            return shown;
+        }
+
+        [Fact]
+        public void TerminalIdDialogShowsTheConnectedTerminalOrSaysNoneIs()
+        {
+            var inst = new Instance(true);
+            string device = Path.Combine(inst.Folder, "android");
+            Directory.CreateDirectory(device);
+            File.WriteAllText(device + ".id", "TSD-42");
+            try
+            {
+                System.Environment.SetEnvironmentVariable(AndroidDevice.DeviceFolderVariable, device);
+                Assert.Equal("TSD-42", TerminalIdShown(inst));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable(AndroidDevice.DeviceFolderVariable, null);
+            }
+            Assert.Equal("Установите и запустите программу ТСД", TerminalIdShown(inst));
         }
     }
 }
