@@ -134,7 +134,7 @@ namespace Alnotor.Tests
 			using (var server = new RefusingServer())
 			{
 				// The first address is dead: the next one in the list is tried.
-				SetLicenseServiceUrls("http://127.0.0.1:" + FreePort() + "/LicenseService.asmx;" + server.Url);
+				SetLicenseServiceUrls("http://127.0.0.1:" + Platform.FreePort() + "/LicenseService.asmx;" + server.Url);
 				using (var form = (Form)Activator.CreateInstance(ProgramType("LicenseManagerProgram.GetLicense"), "TSD-003"))
 				{
 					// The first tick looks for a licence issued before: refused, so none.
@@ -220,15 +220,6 @@ namespace Alnotor.Tests
 			config.SaveDocument();
 		}
 
-		static int FreePort()
-		{
-			var l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
-		}
-
 		/// <summary>The licence service stand-in (bin/LicenseServiceStub.exe) on a free loopback port.</summary>
 		sealed class RefusingServer : IDisposable
 		{
@@ -237,7 +228,7 @@ namespace Alnotor.Tests
 
 			public RefusingServer()
 			{
-				int port = FreePort();
+				int port = Platform.FreePort();
 				Url = "http://127.0.0.1:" + port + "/LicenseService.asmx";
 				var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Platform.Bin, "LicenseServiceStub.exe") + "\" --port " + port) { UseShellExecute = false, RedirectStandardOutput = true };
 				process = Process.Start(info);

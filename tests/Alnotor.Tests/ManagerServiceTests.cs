@@ -10,6 +10,7 @@ using Alnotor.DataCollection.Xml;
 using Alnotor.Infrastructure;
 using Alnotor.MobileSMARTS;
 using Xunit;
+using static Alnotor.Tests.Platform;
 
 namespace Alnotor.Tests
 {
@@ -50,42 +51,6 @@ namespace Alnotor.Tests
             try { Directory.Delete(temp, true); } catch { }
         }
 
-        static ushort FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return (ushort)port;
-        }
-
-        static bool Listening(int port)
-        {
-            try
-            {
-                using (var client = new TcpClient())
-                {
-                    client.Connect("127.0.0.1", port);
-                    return true;
-                }
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
-        }
-
-        static void WaitFor(Func<bool> condition, string what)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.Elapsed > TimeSpan.FromSeconds(90))
-                    throw new TimeoutException(what);
-                Thread.Sleep(300);
-            }
-        }
-
         /// <summary>A registered local-server instance whose data and print servers use the given ports.</summary>
         AppInstance MakeInstance(string id, ushort dataPort, ushort printPort)
         {
@@ -110,11 +75,7 @@ namespace Alnotor.Tests
         void StartManager()
         {
             ushort port = FreePort();
-            var info = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} / \"{2}\"", Path.Combine(Platform.Bin, "Cassini.exe"), port, Path.Combine(Platform.Bin, "ManagerService"))) { UseShellExecute = false };
-            info.EnvironmentVariables["MONO_PATH"] = Platform.Bin;
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            host = Process.Start(info);
-            WaitFor(() => Listening(port), "manager service host");
+            host = StartManagerHost(port);
             manager = ManagerService.CreateManagerService("127.0.0.1:" + port);
         }
 

@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 // Tests share process-wide state (the platform data folder variable, the selected instance): run them one at a time.
@@ -35,6 +38,52 @@ namespace Alnotor.Tests
                 }
                 return p.ExitCode;
             }
+        }
+        public static ushort FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return (ushort)port;
+        }
+
+        public static bool Listening(int port)
+        {
+            try
+            {
+                using (var client = new TcpClient())
+                {
+                    client.Connect("127.0.0.1", port);
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        public static void WaitFor(Func<bool> condition, string what)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.Elapsed > TimeSpan.FromSeconds(90))
+                    throw new TimeoutException(what);
+                Thread.Sleep(300);
+            }
+        }
+
+        /// <summary>The README's start of the manager service: mono bin/Cassini.exe &lt;port&gt; / bin/ManagerService; returns once it listens.</summary>
+        public static Process StartManagerHost(ushort port)
+        {
+            var info = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} / \"{2}\"", Path.Combine(Bin, "Cassini.exe"), port, Path.Combine(Bin, "ManagerService"))) { UseShellExecute = false };
+            info.EnvironmentVariables["MONO_PATH"] = Bin;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            var host = Process.Start(info);
+            WaitFor(() => Listening(port), "manager service host");
+            return host;
         }
     }
 }

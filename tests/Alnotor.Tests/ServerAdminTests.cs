@@ -8,6 +8,7 @@ using System.Threading;
 using Alnotor.Infrastructure;
 using Alnotor.MobileSMARTS.ServerAdmin.ServerTree;
 using Xunit;
+using static Alnotor.Tests.Platform;
 
 namespace Alnotor.Tests
 {
@@ -42,42 +43,6 @@ namespace Alnotor.Tests
             try { Directory.Delete(temp, true); } catch { }
         }
 
-        static ushort FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return (ushort)port;
-        }
-
-        static bool Listening(int port)
-        {
-            try
-            {
-                using (var client = new TcpClient())
-                {
-                    client.Connect("127.0.0.1", port);
-                    return true;
-                }
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
-        }
-
-        static void WaitFor(Func<bool> condition, string what)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.Elapsed > TimeSpan.FromSeconds(90))
-                    throw new TimeoutException(what);
-                Thread.Sleep(300);
-            }
-        }
-
         AppInstance Register(string id, AppInstanceMode mode)
         {
             string folder = Path.Combine(temp, id);
@@ -100,11 +65,7 @@ namespace Alnotor.Tests
         ushort StartManager()
         {
             ushort port = FreePort();
-            var info = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} / \"{2}\"", Path.Combine(Platform.Bin, "Cassini.exe"), port, Path.Combine(Platform.Bin, "ManagerService"))) { UseShellExecute = false };
-            info.EnvironmentVariables["MONO_PATH"] = Platform.Bin;
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            host = Process.Start(info);
-            WaitFor(() => Listening(port), "manager service host");
+            host = StartManagerHost(port);
             proxy = ManagerService.CreateManagerService("127.0.0.1:" + port);
             proxy.InitializeService(null);
             return port;
