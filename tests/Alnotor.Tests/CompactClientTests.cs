@@ -19,15 +19,36 @@ namespace Alnotor.Tests
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "p011-" + Guid.NewGuid().ToString("N"));
         Process client;
+        Process xClient;
         string mainWindow;
         bool splashSeen;
 
+        /// <summary>
+        /// Xvfb resets when its last client leaves and refuses connections until it is done, so
+        /// one client (xprop) stays connected for the test: the program and xdotool then connect.
+        /// </summary>
+        public CompactClientTests()
+        {
+            var watch = Stopwatch.StartNew();
+            do
+            {
+                var info = new ProcessStartInfo("xprop", "-root -spy WM_NAME") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+                xClient = Process.Start(info);
+                if (xClient.StandardOutput.ReadLine() != null)
+                    return;
+                xClient.WaitForExit();
+            } while (watch.ElapsedMilliseconds < 10000);
+        }
+
         public void Dispose()
         {
-            if (client != null && !client.HasExited)
+            foreach (Process p in new[] { client, xClient })
             {
-                client.Kill();
-                client.WaitForExit(5000);
+                if (p != null && !p.HasExited)
+                {
+                    p.Kill();
+                    p.WaitForExit(5000);
+                }
             }
             try { Directory.Delete(root, true); } catch { }
         }
