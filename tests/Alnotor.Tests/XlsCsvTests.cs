@@ -80,10 +80,11 @@ namespace Alnotor.Tests
                 return connector;
             }
 
-            /// <summary>The environment the upload takes from the upload folder: one document type, one warehouse.</summary>
+            /// <summary>The environment the upload takes from the upload folder: a document type without alias, one with, one warehouse.</summary>
             public void WriteEnvironment()
             {
                 var env = new Alnotor.Warehouse.Environment { Id = "env", Name = "Склад" };
+                env.DocumentTypes.Add(new DocumentType { Name = "Подбор заказа" });
                 env.DocumentTypes.Add(new DocumentType { Name = "Приход", Alias = "Incoming" });
                 env.Warehouses.Add(new Alnotor.Warehouse.Warehouse { Id = "W1", Name = "Основной" });
                 File.WriteAllText(Path.Combine(Upload, "Alnotor.Warehouse.Environment.xml"), StorageConnector.Serializer.Serialize(env));
@@ -163,6 +164,20 @@ namespace Alnotor.Tests
             Assert.Equal(9m, docs.Single(d => d.Name == "Incoming 4").DeclaredItems.Single().DeclaredQuantity);
             Assert.Empty(Directory.GetFiles(inst.Upload, "Прих*"));
             Assert.Equal(2, Directory.GetFiles(Path.Combine(inst.Upload, "Архив")).Length);
+        }
+
+        [Fact]
+        public void UploadXmlTakesTheEnvironmentFileAsConfigurationNotAsADocument()
+        {
+            var inst = new Instance();
+            inst.Set("exchangeformat", "xml");
+            inst.WriteEnvironment();
+            File.WriteAllText(Path.Combine(inst.Upload, "Приход 8.xml"), "<Documents><Document /></Documents>");
+
+            Assert.Equal(0, inst.Run("upload"));
+
+            Assert.Equal("Приход", inst.Storage().GetDocuments(null, false).Single(d => d.Name == "Приход 8").DocumentTypeName);
+            Assert.True(File.Exists(Path.Combine(inst.Upload, "Alnotor.Warehouse.Environment.xml")));
         }
 
         [Fact]

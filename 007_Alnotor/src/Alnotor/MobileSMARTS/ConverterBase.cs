@@ -1592,7 +1592,8 @@ namespace Alnotor.MobileSMARTS
                 {
                     // Не братся в расчет номенклатуры и Ячейки
                     string pathFileNameLow = pathFileName.ToLower();
-                    if (pathFileNameLow == cellsFileName || pathFileNameLow == palletsFileName || pathFileNameLow == productsFileName)
+                    if (pathFileNameLow == cellsFileName || pathFileNameLow == palletsFileName || pathFileNameLow == productsFileName
+                        || string.Compare(Path.GetFileName(pathFileName), Synchronizer.environmentFileName, true) == 0)
                         continue;
 
                     // Проверяем есть такой справочник, если есть, то исключаем.
@@ -2200,8 +2201,8 @@ namespace Alnotor.MobileSMARTS
                     {
                         // The type is matched by substring on either name or alias, ignoring case,
                         // and the first match in collection order wins. A file "Order_2" matches a
-                        // type named "Order".
-                        if (fileName.ToLower().Contains(dt.Name.ToLower()) || fileName.ToLower().Contains(dt.Alias.ToLower()))
+                        // type named "Order". A type without an alias is matched by its name alone.
+                        if (fileName.ToLower().Contains(dt.Name.ToLower()) || (!string.IsNullOrEmpty(dt.Alias) && fileName.ToLower().Contains(dt.Alias.ToLower())))
                         {
                             docType = dt;
                             break;
