@@ -151,6 +151,25 @@ namespace Alnotor.Tests
         }
 
         [Fact]
+        public void ProductsBookComesBackAsZipAndGoesOutFromIt()
+        {
+            NewSynchronizer().Upload();
+            File.Delete(Path.Combine(instance, "Alnotor.Warehouse.ProductsBook.xml"));
+            File.Delete(Path.Combine(instance, "products.ver"));
+
+            NewSynchronizer().Download(); // an instance with no catalogue takes the terminal's, zipped
+            foreach (string file in new[] { "Alnotor.Warehouse.ProductsBook.xml", "products.ver" })
+                File.Delete(Path.Combine(instance, file));
+            device.DeleteFile(Db + @"\Alnotor.Warehouse.ProductsBook.xml");
+            NewSynchronizer().Upload();
+
+            Assert.True(File.Exists(Path.Combine(instance, "ProductsBook.zip")));
+            Assert.Contains("Молоко", File.ReadAllText(device.GetLocalPath(Db + @"\Alnotor.Warehouse.ProductsBook.xml")));
+            Assert.Equal(new[] { "Upload", "Download", "Upload" }, completed);
+            Assert.Null(result);
+        }
+
+        [Fact]
         public void SynchronizeDownloadsThenUploadsAndGetTerminalIdReadsTheTerminal()
         {
             var doc = new Document { Id = "d3", Name = "Приход 3", DocumentTypeName = "Приход", Finished = true };
