@@ -4,6 +4,7 @@ using System.Devices;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Alnotor.Infrastructure;
 using Xunit;
 
 namespace Alnotor.Tests
@@ -144,6 +145,43 @@ namespace Alnotor.Tests
             Assert.Equal(manifest.Length, BitConverter.ToInt32(manifest, 8)); // cbLength
             Assert.Contains(@"\Program Files\Adapted\MobileSMARTS.exe", text);
             Assert.DoesNotContain("Other", text);
+        }
+
+        [Fact]
+        public void ServerInstanceTakesItsConfigurationFromItsDataServer()
+        {
+            // The README's 010 start: the manager service starts the instance's data server (the DataService stand-in).
+            string folder = Path.Combine(temp, "server-base");
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(Path.Combine(Platform.Root, "009_Alnotor", "example", "base")))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            ushort managerPort = Platform.FreePort(), dataPort = Platform.FreePort();
+            System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, Path.Combine(temp, "data"));
+            Process host = null;
+            ManagerService manager = null;
+            try
+            {
+                var instance = new AppInstance { Id = "ps-server", Name = "Склад", AppId = "MobileSMARTS.Warehouse", Folder = folder };
+                var settings = instance.GetSettings();
+                settings.Mode = AppInstanceMode.Server;
+                settings.ServerSettings = new AppInstanceServerSettings();
+                settings.ServerSettings.DataService.Port = dataPort;
+                instance.SaveSettings(settings);
+                new AppsManager().AddInstance(instance);
+                host = Platform.StartManagerHost(managerPort);
+                manager = ManagerService.CreateManagerService("127.0.0.1:" + managerPort);
+                manager.InitializeService(null);
+                Platform.WaitFor(() => Platform.Listening(dataPort), "data server");
+
+                Assert.EndsWith("config: Склад / Иванов", Drive("wait=5000 -- /id ps-server").Split('\n').Single(l => l.StartsWith("config: ")));
+            }
+            finally
+            {
+                try { if (manager != null) manager.DisposeService(); } catch { }
+                if (host != null && !host.HasExited)
+                    host.Kill();
+                System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, null);
+            }
         }
 
         [Fact]

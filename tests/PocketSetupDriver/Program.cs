@@ -101,8 +101,7 @@ namespace Alnotor.Tests
                 listener.Start();
                 settings.ServerSettings.DataService.Port = (ushort)((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
                 listener.Stop();
-                settings.Mode = Infrastructure.AppInstanceMode.RemoteServer;
-                settings.MSServerAddress = "127.0.0.1";
+                settings.Mode = Infrastructure.AppInstanceMode.Server;
             }
             instance.SaveSettings(settings);
             new Infrastructure.AppsManager().AddInstance(instance);

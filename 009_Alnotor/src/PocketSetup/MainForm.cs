@@ -759,7 +759,7 @@ namespace Alnotor.PocketSetup
                     pForm.Show();
                     // These three steps run in this order while the progress form is open.
                     this.SetupCommonConfigXml(refdev, concatPath, configEndPath, docEndPath, pForm);
-                    this.SetupAddinConfigXml(presetFileName, refdev, concatPath, configEndPath, docEndPath, pForm);
+                    this.LoadConfigXml(presetFileName, refdev, concatPath, configEndPath, docEndPath, pForm);
                     this.SetupCommonAddins(refdev, concatPath, configEndPath, docEndPath, pForm);
 
                     pForm.Close();
