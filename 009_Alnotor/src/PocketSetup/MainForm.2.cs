@@ -503,7 +503,7 @@ namespace Alnotor.PocketSetup
 				{
 					try
 					{
-						SetupAddinConfigXml(addinFile, rapi, remoteAppPath, localDbPath, remoteDbPath, pform);
+						LoadConfigXml(addinFile, rapi, remoteAppPath, localDbPath, remoteDbPath, pform);
 					}
 					catch
 					{
@@ -1082,12 +1082,12 @@ namespace Alnotor.PocketSetup
 		private void SetupCommonConfigXml(RemoteDevice rapi, string remoteAppPath, string localDbPath, string remoteDbPath, ProcessForm form)
 		{
 			string configPath = Path.Combine(Application.StartupPath, "MobileSMARTS.exe.xml");
-			SetupAddinConfigXml(configPath, rapi, remoteAppPath, localDbPath, remoteDbPath, form);
+			LoadConfigXml(configPath, rapi, remoteAppPath, localDbPath, remoteDbPath, form);
 
 			// The instance's own Client Installer config is applied after the common one, so its
 			// registry values overwrite matching ones.
 			configPath = Path.Combine(localDbPath, "Client Installer\\MobileSMARTS.exe.xml");
-			SetupAddinConfigXml(configPath, rapi, remoteAppPath, localDbPath, remoteDbPath, form);
+			LoadConfigXml(configPath, rapi, remoteAppPath, localDbPath, remoteDbPath, form);
 		}
 
 		private byte[] ConvertHexString(string hexString)
