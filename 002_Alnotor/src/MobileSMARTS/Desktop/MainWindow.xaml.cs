@@ -7,7 +7,8 @@ namespace Alnotor.MobileSMARTS.Desktop
 {
     /// <summary>
     /// The main window: a ModalDialogsTrain that starts with StartForm; every form is opened on
-    /// top of it by ApplicationCommands.Open and closed by ApplicationCommands.Close.
+    /// top of it by ApplicationCommands.Open and closed by ApplicationCommands.Close. The menu opens
+    /// the forms that StartForm has no link to (About is StartForm's "Подробнее").
     /// </summary>
     public partial class MainWindow : Window
     {
@@ -47,11 +48,6 @@ namespace Alnotor.MobileSMARTS.Desktop
         private void SettingsEditor_Click(object sender, RoutedEventArgs e)
         {
             Open(new SettingsEditor() { Title = "Редактор настроек" });
-        }
-
-        private void About_Click(object sender, RoutedEventArgs e)
-        {
-            Open(new AboutForm());
         }
     }
 }
