@@ -147,7 +147,7 @@ namespace Alnotor.Tests
             return Tool("xdotool", "search --name \"^MobileSMARTS$\"").Trim();
         }
 
-        /// <summary>Waits until a window of the client is named so; returns the names of all its windows.</summary>
+        /// <summary>Waits until the client's main window is shown (keys can go to it) and holds a window named so; returns the names of all its windows.</summary>
         string WaitFor(string name, int timeoutMs = 30000)
         {
             var watch = Stopwatch.StartNew();
@@ -158,7 +158,7 @@ namespace Alnotor.Tests
                 if (Splash() != "")
                     splashSeen = true;
                 if (mainWindow == null)
-                    mainWindow = Tool("xdotool", "search --name \"^Mobile SMARTS PC$\"").Split('\n')[0].Trim();
+                    mainWindow = Tool("xdotool", "search --onlyvisible --name \"^Mobile SMARTS PC$\"").Split('\n')[0].Trim();
                 if (mainWindow != "")
                 {
                     tree = Tool("xwininfo", "-tree -id " + mainWindow);
