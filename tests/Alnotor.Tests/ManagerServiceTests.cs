@@ -157,6 +157,23 @@ namespace Alnotor.Tests
         }
 
         [Fact]
+        public void AnInstanceRegisteredOrRemovedLaterStartsOrStopsItsServers()
+        {
+            StartManager();
+            manager.InitializeService(null);
+            Thread.Sleep(1000); // the first scan finds no instance
+
+            ushort dataPort = FreePort(), printPort = FreePort();
+            var instance = MakeInstance("base1", dataPort, printPort);
+            WaitForStatus(manager.GetDataServerStatus, "base1", WebServerStatus.StatusCode.Active);
+            WaitForStatus(manager.GetPrintServerStatus, "base1", WebServerStatus.StatusCode.Active);
+
+            new AppsManager().RemoveInstance(instance);
+            WaitFor(() => !Listening(dataPort) && !Listening(printPort), "servers of the removed instance stopped");
+            Assert.Null(manager.GetServerAppInstanceById("base1"));
+        }
+
+        [Fact]
         public void PrintServiceTurnedOffInSettingsStopsItsServer()
         {
             ushort dataPort = FreePort(), printPort = FreePort();
