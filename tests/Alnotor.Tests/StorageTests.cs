@@ -12,14 +12,26 @@ namespace Alnotor.Tests
     /// <summary>The instance's storage (StorageConnector, ComBasedStorageAccessProvider) and its XmlSerializer.</summary>
     /// <remarks>Shares CoreTests' collection: both set the platform data folder variable.</remarks>
     [Collection("Platform data folder")]
-    public class StorageTests
+    public class StorageTests : IDisposable
     {
-        /// <summary>A connector on a new instance registered in a temp folder.</summary>
-        static StorageConnector NewConnector(out string appId)
+        readonly string temp = Path.Combine(Path.GetTempPath(), "alnotor-storage-" + Guid.NewGuid().ToString("N"));
+
+        public StorageTests()
         {
-            if (string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable(FolderInfo.DataDirVariable)))
-                System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, Path.Combine(Path.GetTempPath(), "alnotor-tests-" + Guid.NewGuid().ToString("N")));
-            var app = new AppInstance { Id = Guid.NewGuid().ToString(), Name = "storage test", Folder = Path.Combine(Path.GetTempPath(), "alnotor-storage-" + Guid.NewGuid().ToString("N")) };
+            Directory.CreateDirectory(temp);
+            System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, Path.Combine(temp, "data"));
+        }
+
+        public void Dispose()
+        {
+            System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, null);
+            Directory.Delete(temp, true);
+        }
+
+        /// <summary>A connector on a new instance registered in a temp folder.</summary>
+        StorageConnector NewConnector(out string appId)
+        {
+            var app = new AppInstance { Id = Guid.NewGuid().ToString(), Name = "storage test", Folder = Path.Combine(temp, Guid.NewGuid().ToString("N")) };
             Directory.CreateDirectory(app.Folder);
             new AppsManager().AddInstance(app);
             appId = app.Id;
