@@ -162,10 +162,13 @@ namespace Alnotor.Tests
 
             // productsIndex.txt gives each product's offset in the book file.
             string folder = provider.Connector.DataFolder;
-            string line = File.ReadAllLines(Path.Combine(folder, "productsIndex.txt")).Single(l => l.StartsWith("2;"));
             byte[] book = File.ReadAllBytes(Path.Combine(folder, "Alnotor.Warehouse.ProductsBook.xml"));
-            string at = System.Text.Encoding.UTF8.GetString(book, int.Parse(line.Substring(2)), 20);
-            Assert.StartsWith("<Product><Id>2</Id>", at);
+            foreach (string id in new[] { "1", "2" })
+            {
+                string line = File.ReadAllLines(Path.Combine(folder, "productsIndex.txt")).Single(l => l.StartsWith(id + ";"));
+                string at = System.Text.Encoding.UTF8.GetString(book, int.Parse(line.Substring(2)), 20);
+                Assert.StartsWith("<Product><Id>" + id + "</Id>", at);
+            }
 
             provider.BeginUploadProductsArr(schema, false, true);
             provider.AddProductToUploadArr(new object[] { "1", "Молоко 2,5%", "460001", "x", "" });

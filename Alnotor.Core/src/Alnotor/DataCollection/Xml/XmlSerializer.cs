@@ -98,6 +98,9 @@ namespace Alnotor.DataCollection.Xml
             Type type = value.GetType();
             if (index != null && !IsSimple(type) && !index.ContainsKey(value))
             {
+                // The writer holds back the '>' of an open start tag until the next content.
+                if (writer.WriteState == WriteState.Element)
+                    writer.WriteString(string.Empty);
                 writer.Flush();
                 index.Add(value, (uint)stream.Position);
             }
