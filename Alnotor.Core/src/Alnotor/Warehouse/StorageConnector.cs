@@ -223,12 +223,6 @@ namespace Alnotor.Warehouse
             ProductsBook.Current = GetProducts();
         }
 
-        public PalletCollection GetPallets()
-        {
-            PalletsBook book = Load<PalletsBook>(PalletsBookFileName);
-            return book == null ? new PalletCollection() : book.Pallets;
-        }
-
         public void SetPallets(PalletCollection pallets)
         {
             var book = new PalletsBook();
@@ -300,15 +294,6 @@ namespace Alnotor.Warehouse
                 result.Add(doc);
             }
             return result;
-        }
-
-        /// <summary>
-        /// Документ по идентификатору; null, если его нет.
-        /// </summary>
-        public Document GetDocument(string id)
-        {
-            string file = FindDocumentFile(id);
-            return file == null ? null : LoadDocument(file);
         }
 
         /// <summary>
