@@ -12,14 +12,26 @@ namespace Alnotor.Tests
     /// <summary>The instance's storage (StorageConnector, ComBasedStorageAccessProvider) and its XmlSerializer.</summary>
     /// <remarks>Shares CoreTests' collection: both set the platform data folder variable.</remarks>
     [Collection("Platform data folder")]
-    public class StorageTests
+    public class StorageTests : IDisposable
     {
-        /// <summary>A connector on a new instance registered in a temp folder.</summary>
-        static StorageConnector NewConnector(out string appId)
+        readonly string temp = Path.Combine(Path.GetTempPath(), "alnotor-storage-" + Guid.NewGuid().ToString("N"));
+
+        public StorageTests()
         {
-            if (string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable(FolderInfo.DataDirVariable)))
-                System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, Path.Combine(Path.GetTempPath(), "alnotor-tests-" + Guid.NewGuid().ToString("N")));
-            var app = new AppInstance { Id = Guid.NewGuid().ToString(), Name = "storage test", Folder = Path.Combine(Path.GetTempPath(), "alnotor-storage-" + Guid.NewGuid().ToString("N")) };
+            Directory.CreateDirectory(temp);
+            System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, Path.Combine(temp, "data"));
+        }
+
+        public void Dispose()
+        {
+            System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, null);
+            Directory.Delete(temp, true);
+        }
+
+        /// <summary>A connector on a new instance registered in a temp folder.</summary>
+        StorageConnector NewConnector(out string appId)
+        {
+            var app = new AppInstance { Id = Guid.NewGuid().ToString(), Name = "storage test", Folder = Path.Combine(temp, Guid.NewGuid().ToString("N")) };
             Directory.CreateDirectory(app.Folder);
             new AppsManager().AddInstance(app);
             appId = app.Id;
@@ -150,10 +162,13 @@ namespace Alnotor.Tests
 
             // productsIndex.txt gives each product's offset in the book file.
             string folder = provider.Connector.DataFolder;
-            string line = File.ReadAllLines(Path.Combine(folder, "productsIndex.txt")).Single(l => l.StartsWith("2;"));
             byte[] book = File.ReadAllBytes(Path.Combine(folder, "Alnotor.Warehouse.ProductsBook.xml"));
-            string at = System.Text.Encoding.UTF8.GetString(book, int.Parse(line.Substring(2)), 20);
-            Assert.StartsWith("<Product><Id>2</Id>", at);
+            foreach (string id in new[] { "1", "2" })
+            {
+                string line = File.ReadAllLines(Path.Combine(folder, "productsIndex.txt")).Single(l => l.StartsWith(id + ";"));
+                string at = System.Text.Encoding.UTF8.GetString(book, int.Parse(line.Substring(2)), 20);
+                Assert.StartsWith("<Product><Id>" + id + "</Id>", at);
+            }
 
             provider.BeginUploadProductsArr(schema, false, true);
             provider.AddProductToUploadArr(new object[] { "1", "Молоко 2,5%", "460001", "x", "" });
