@@ -26,6 +26,8 @@ namespace Alnotor.Tests
         /// <summary>
         /// Xvfb resets when its last client leaves and refuses connections until it is done, so
         /// one client (xprop) stays connected for the test: the program and xdotool then connect.
+        /// The test process connects too (once, while xprop holds the display), so that the end
+        /// of this test leaves no reset to the forms other tests open in this process.
         /// </summary>
         public CompactClientTests()
         {
@@ -35,7 +37,10 @@ namespace Alnotor.Tests
                 var info = new ProcessStartInfo("xprop", "-root -spy WM_NAME") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
                 xClient = Process.Start(info);
                 if (xClient.StandardOutput.ReadLine() != null)
+                {
+                    try { System.Windows.Forms.Screen.PrimaryScreen.ToString(); } catch { }
                     return;
+                }
                 xClient.WaitForExit();
             } while (watch.ElapsedMilliseconds < 10000);
         }
