@@ -105,7 +105,7 @@ namespace Alnotor.Tests
         }
 
         [Fact]
-        public void AnInstanceWhoseDataCannotBeReadShowsTheError()
+        public void AnInstanceWhoseDataCannotBeReadShowsTheErrorAndIsOpenedAgainOnRetry()
         {
             AppInstance instance = MakeInstance("base1", "База 1");
             File.WriteAllText(Path.Combine(instance.Folder, StorageConnector.AuthorizationFileName), "<Authorization><Users>");
@@ -113,6 +113,10 @@ namespace Alnotor.Tests
             StartClient("/id base1");
 
             Assert.Contains("База 1", WaitFor("Повторить"));
+
+            File.Copy(Path.Combine(Platform.Root, "011_AlnotorWarehouseCompact", "example", "base", StorageConnector.AuthorizationFileName), Path.Combine(instance.Folder, StorageConnector.AuthorizationFileName), true);
+            Click("Повторить");
+            WaitFor("Вход в систему");
         }
 
         /// <summary>

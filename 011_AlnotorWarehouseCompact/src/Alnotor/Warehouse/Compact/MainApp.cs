@@ -138,7 +138,8 @@ namespace Alnotor.Warehouse.Compact
 
 		/// <summary>
 		/// Opens the instance's storage and loads its users, user groups and operations. False,
-		/// with the reason in Session["errorMessage"], when it cannot be opened.
+		/// with the reason in Session["errorMessage"] and the instance in Session["selectedApp"]
+		/// (for ShowErrorForm's retry), when it cannot be opened.
 		/// </summary>
 		public static bool SelectApp(AppInstanceInfo info)
 		{
@@ -164,6 +165,7 @@ namespace Alnotor.Warehouse.Compact
 			{
 				Log.Write("MainApp.SelectApp", e);
 				FormStack.Session["errorMessage"] = string.Format(LR.Get("Не удалось открыть базу \"{0}\": {1}"), info.Name, e.Message);
+				FormStack.Session["selectedApp"] = info;
 				return false;
 			}
 		}
