@@ -171,7 +171,7 @@ namespace Alnotor.Tests
                 host = Platform.StartManagerHost(managerPort);
                 manager = ManagerService.CreateManagerService("127.0.0.1:" + managerPort);
                 manager.InitializeService(null);
-                Platform.WaitFor(() => Platform.Listening(dataPort), "data server");
+                Platform.WaitFor(() => ((WebServerStatus)new Alnotor.DataCollection.Xml.XmlSerializer().Deserialize(manager.GetDataServerStatus("ps-server"))).Code == WebServerStatus.StatusCode.Active, "data server active");
 
                 Assert.EndsWith("config: Склад / Иванов", Drive("wait=5000 -- /id ps-server").Split('\n').Single(l => l.StartsWith("config: ")));
             }
