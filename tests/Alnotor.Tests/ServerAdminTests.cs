@@ -19,64 +19,22 @@ namespace Alnotor.Tests
     /// manager service as the Windows service hosting it would.
     /// </summary>
     [Collection("Platform data folder")]
-    public class ServerAdminTests : IDisposable
+    public class ServerAdminTests : ManagerServiceTestBase
     {
-        readonly string temp = Path.Combine(Path.GetTempPath(), "p003-" + Path.GetRandomFileName());
-        Process host;
-        ManagerService proxy;
-
-        public ServerAdminTests()
-        {
-            Directory.CreateDirectory(temp);
-            Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, Path.Combine(temp, "data"));
-        }
-
-        public void Dispose()
-        {
-            try { if (proxy != null) proxy.DisposeService(); } catch { }
-            if (host != null && !host.HasExited)
-            {
-                host.Kill();
-                host.WaitForExit(10000);
-            }
-            Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, null);
-            try { Directory.Delete(temp, true); } catch { }
-        }
-
-        AppInstance Register(string id, AppInstanceMode mode)
-        {
-            string folder = Path.Combine(temp, id);
-            Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(Path.Combine(Platform.Root, "sample", "instance")))
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            var instance = new AppInstance { Id = id, Name = id, AppId = "MobileSMARTS.Warehouse", Folder = folder };
-            var settings = instance.GetSettings();
-            settings.Mode = mode;
-            settings.ServerSettings = new AppInstanceServerSettings();
-            settings.ServerSettings.DataService.Port = FreePort();
-            settings.ServerSettings.PrintService.Enabled = true;
-            settings.ServerSettings.PrintService.Port = FreePort();
-            instance.SaveSettings(settings);
-            new AppsManager().AddInstance(instance);
-            return instance;
-        }
-
         /// <summary>The manager service on a free port, initialised; its port.</summary>
-        ushort StartManager()
+        ushort StartInitializedManager()
         {
-            ushort port = FreePort();
-            host = StartManagerHost(port);
-            proxy = ManagerService.CreateManagerService("127.0.0.1:" + port);
-            proxy.InitializeService(null);
+            ushort port = StartManager();
+            service.InitializeService(null);
             return port;
         }
 
         [Fact]
         public void StartsStopsAndReadsTheDataAndPrintServersOfADatabase()
         {
-            Register("base1", AppInstanceMode.Server);
-            Register("local", AppInstanceMode.Database);
-            MainServerSettings.Current.Port = StartManager();
+            Register("base1", AppInstanceMode.Server, FreePort(), FreePort());
+            Register("local", AppInstanceMode.Database, FreePort(), FreePort());
+            MainServerSettings.Current.Port = StartInitializedManager();
             var manager = new LocalServerManager();
 
             // The tree: only the database in local server mode.
@@ -107,11 +65,11 @@ namespace Alnotor.Tests
         [Fact]
         public void SavedSettingsReachTheManagerService()
         {
-            Register("base1", AppInstanceMode.Server);
+            Register("base1", AppInstanceMode.Server, FreePort(), FreePort());
             MainServerSettings.Current.Port = FreePort();
             var manager = new LocalServerManager();
             var node = new ServerAppTreeNode(manager.GetServerApps().Single());
-            ushort port = StartManager();
+            ushort port = StartInitializedManager();
             Assert.Throws<WebException>(() => manager.GetDataServiceStatus(node.Instance));
 
             // The main server settings: saved, then the manager's reference follows them.
