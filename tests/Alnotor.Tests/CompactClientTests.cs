@@ -127,11 +127,7 @@ namespace Alnotor.Tests
         /// </summary>
         AppInstance MakeInstance(string id, string name)
         {
-            string folder = Path.Combine(root, id);
-            Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(Path.Combine(Platform.Root, "011_AlnotorWarehouseCompact", "example", "base")))
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            return new AppInstance { Id = id, Name = name, AppId = "MobileSMARTS.Warehouse", Folder = folder };
+            return Platform.CopyInstance(Path.Combine(root, id), id, name, Path.Combine(Platform.Root, "011_AlnotorWarehouseCompact", "example", "base"));
         }
 
         void Register(params AppInstance[] instances)

@@ -27,11 +27,7 @@ namespace Alnotor.Tests
 
         AppInstance MakeInstance(string id)
         {
-            string folder = Path.Combine(temp, id);
-            Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(Path.Combine(Platform.Root, "sample", "instance")))
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            return new AppInstance { Id = id, Name = id, AppId = "MobileSMARTS.Warehouse", Folder = folder };
+            return Platform.CopyInstance(Path.Combine(temp, id), id);
         }
 
         [Fact]

@@ -34,11 +34,7 @@ namespace Alnotor.Tests
 
         AppInstance MakeInstance(string name)
         {
-            string folder = Path.Combine(temp, name);
-            Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(Path.Combine(Platform.Root, "sample", "instance")))
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            return new AppInstance { Id = Guid.NewGuid().ToString(), Name = name, AppId = "MobileSMARTS.Warehouse", Folder = folder };
+            return Platform.CopyInstance(Path.Combine(temp, name), Guid.NewGuid().ToString(), name);
         }
 
         /// <summary>AddNewWindow.FinishCreating: a folder or a remote connection joins the installed template of its application only by the template's rules.</summary>

@@ -34,11 +34,7 @@ namespace Alnotor.Tests
         /// <summary>A registered instance (the sample one) in the temp folder.</summary>
         AppInstance MakeInstance()
         {
-            string folder = Path.Combine(temp, "base");
-            Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(Path.Combine(Platform.Root, "sample", "instance")))
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            var instance = new AppInstance { Id = "desk", Name = "desk", AppId = "MobileSMARTS.Warehouse", Folder = folder };
+            var instance = Platform.CopyInstance(Path.Combine(temp, "base"), "desk");
             new AppsManager().AddInstance(instance);
             return instance;
         }

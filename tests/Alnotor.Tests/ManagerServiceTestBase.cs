@@ -37,11 +37,7 @@ namespace Alnotor.Tests
         /// <summary>A registered copy of sample/instance in the given mode whose data and print servers use the given ports.</summary>
         protected AppInstance Register(string id, AppInstanceMode mode, ushort dataPort, ushort printPort)
         {
-            string folder = Path.Combine(temp, id);
-            Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(Path.Combine(Root, "sample", "instance")))
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            var instance = new AppInstance { Id = id, Name = id, AppId = "MobileSMARTS.Warehouse", Folder = folder };
+            var instance = CopyInstance(Path.Combine(temp, id), id);
             var settings = instance.GetSettings();
             settings.Mode = mode;
             settings.ServerSettings = new AppInstanceServerSettings();

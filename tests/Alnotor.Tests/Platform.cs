@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Alnotor.Infrastructure;
 using Xunit;
 
 // Tests share process-wide state (the platform data folder variable, the selected instance): run them one at a time.
@@ -39,6 +40,15 @@ namespace Alnotor.Tests
                 return p.ExitCode;
             }
         }
+        /// <summary>An instance of the warehouse application in <paramref name="folder"/>, holding a copy of the files of <paramref name="source"/> (sample/instance when null); not registered.</summary>
+        public static AppInstance CopyInstance(string folder, string id, string name = null, string source = null)
+        {
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(source ?? Path.Combine(Root, "sample", "instance")))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            return new AppInstance { Id = id, Name = name ?? id, AppId = "MobileSMARTS.Warehouse", Folder = folder };
+        }
+
         public static ushort FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -38,8 +38,6 @@ namespace Alnotor.Tests
                 Upload = Path.Combine(Xls, "На терминал");
                 Download = Path.Combine(Xls, "С терминала");
                 Directory.CreateDirectory(Upload);
-                foreach (string file in Directory.GetFiles(Path.Combine(Platform.Root, "sample", "instance")))
-                    File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
                 foreach (string file in Directory.GetFiles(Path.Combine(Platform.Bin, "XlsCsv"), "*", SearchOption.AllDirectories))
                 {
                     string target = Path.Combine(Xls, file.Substring(Path.Combine(Platform.Bin, "XlsCsv").Length + 1));
@@ -49,7 +47,7 @@ namespace Alnotor.Tests
                 // The program reads "<its exe>.config" in the XlsCsv folder: run in this process (MainForm), that is the test host's name.
                 Config = Path.Combine(Xls, Path.GetFileName(inProcess ? Application.ExecutablePath : Exe) + ".config");
                 File.Copy(Path.Combine(Platform.Bin, Exe + ".config"), Config);
-                new AppsManager().AddInstance(new AppInstance { Id = Id, Name = "xlscsv test", AppId = "MobileSMARTS.Warehouse", Folder = Folder });
+                new AppsManager().AddInstance(Platform.CopyInstance(Folder, Id, "xlscsv test"));
             }
 
             public void Set(string key, string value)
