@@ -480,7 +480,7 @@ namespace Alnotor.MobileSMARTS.ManagerService
                 Log.Write(String.Format("Перезапуск сервера данных '{0}'", _appInst.Name));
                 string lSettings = _appInst.Serialize();
 
-                DataServiceWebClient lDataService = new DataServiceWebClient("localhost", _dataServer.Port);
+                DataServiceWebClient lDataService = new DataServiceWebClient("localhost", server.Port);
                 lDataService.Timeout = _waitServiceRespondTimeout;
                 lDataService.InitializeService(lSettings);
                 Log.Write(String.Format("Сервера данных '{0}' перезапущен", _appInst.Name));
@@ -488,7 +488,7 @@ namespace Alnotor.MobileSMARTS.ManagerService
             catch (Exception ex)
             {
                 Log.Write(String.Format("Ошибка перезапуска сервера данных '{0}'. Сервер будет остановлен.", _appInst.Name), ex);
-                _dataServer.Stop();
+                server.Stop();
                 _dataServerStarted = false;
             }
         }
@@ -500,7 +500,7 @@ namespace Alnotor.MobileSMARTS.ManagerService
                 Log.Write(String.Format("Перезапуск сервера печати '{0}'", _appInst.Name));
                 string lSettings = _appInst.Serialize();
 
-                PrintingServiceWebClient lPrintService = new PrintingServiceWebClient("localhost", _printServer.Port);
+                PrintingServiceWebClient lPrintService = new PrintingServiceWebClient("localhost", server.Port);
                 lPrintService.Timeout = _waitServiceRespondTimeout;
 
                 lPrintService.InitializeService(lSettings);
@@ -509,7 +509,7 @@ namespace Alnotor.MobileSMARTS.ManagerService
             catch (Exception ex)
             {
                 Log.Write(String.Format("Ошибка перезапуска сервера печати '{0}'. Сервер будет остановлен.", _appInst.Name), ex);
-                _printServer.Stop();
+                server.Stop();
                 _printServerStarted = false;
             }
         }
@@ -703,6 +703,7 @@ namespace Alnotor.MobileSMARTS.ManagerService
                 }
 
                 _dataServer.Stop();
+                _dataServer = null;
                 _dataServerStarted = false;
 
                 Log.Write(String.Format("Сервер данных базы данных '{0}' остановлен", this.Instance.Name));
@@ -817,6 +818,7 @@ namespace Alnotor.MobileSMARTS.ManagerService
                 }
                 Log.Write(String.Format("Остановка сервера печати базы данных '{0}'", this.Instance.Name));
                 _printServer.Stop();
+                _printServer = null;
                 Log.Write(String.Format("Сервер печати базы данных '{0}' остановлен", this.Instance.Name));
                 _printServerStarted = false;
             }
