@@ -102,22 +102,30 @@ namespace Cassini
 
 		private void OnProcessExited(object sender, EventArgs e)
 		{
+			// Raised under the lock of the Process object, which Start and Stop take (HasExited,
+			// WaitForExit) while they hold _lock: waiting for _lock here could deadlock with them.
+			ThreadPool.QueueUserWorkItem(delegate { Restart(sender); });
+		}
+
+		private void Restart(object sender)
+		{
 			lock (_lock)
 			{
 				if (_stopping || sender != _process)
 					return;
 				_process = null;
-			}
 
-			// The host went down by itself (its application was unloaded): start it again and let the
-			// owner initialise the fresh service.
-			try
-			{
-				Start();
-			}
-			catch
-			{
-				return;
+				// The host went down by itself (its application was unloaded): start it again (under
+				// the lock, so that a Stop meanwhile is not undone) and let the owner initialise the
+				// fresh service.
+				try
+				{
+					Start();
+				}
+				catch
+				{
+					return;
+				}
 			}
 
 			ServerRestartEventHandler handler = OnServerRestart;
