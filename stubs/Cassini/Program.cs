@@ -1,15 +1,16 @@
 // Stand-in for the in-house Cassini web host: the small ASP.NET host that Cassini.Server starts in a
 // process of its own. It serves one folder as an ASP.NET application at a virtual path on a loopback
 // port, and the mapped folders as plain files below it.
-//   mono Cassini.exe <port> <virtual path> <folder> [<version>] [<name>=<folder> ...]
-// The directory of Cassini.exe must be on MONO_PATH (Cassini.Server sets it; started by hand the
-// host starts itself again with it), so that the application's domain can load the host type.
+//   MONO_PATH=<directory of Cassini.exe> mono Cassini.exe <port> <virtual path> <folder> [<version>] [<name>=<folder> ...]
+// The directory of Cassini.exe must be on MONO_PATH (Cassini.Server sets it), so that the
+// application's domain can load the host type. A host that Cassini.Server started ends when the
+// process that started it ends.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
@@ -18,6 +19,12 @@ namespace Cassini
 {
 	public static class Program
 	{
+		/// <summary>Set by Cassini.Server to its process id for the hosts it starts.</summary>
+		public const string ParentVariable = "CASSINI_PARENT_PID";
+
+		[DllImport("libc")]
+		private static extern int getppid();
+
 		public static int Main(string[] args)
 		{
 			if (args.Length < 3)
@@ -26,15 +33,13 @@ namespace Cassini
 				return 2;
 			}
 
-			string exe = typeof(Program).Assembly.Location;
-			string monoPath = Environment.GetEnvironmentVariable("MONO_PATH") ?? "";
-			if (Array.IndexOf(monoPath.Split(Path.PathSeparator), Path.GetDirectoryName(exe)) < 0)
-				return RunAgainWithMonoPath(exe, args);
+			string parent = Environment.GetEnvironmentVariable(ParentVariable);
+			if (!string.IsNullOrEmpty(parent))
+				new Thread(delegate() { WaitForParent(int.Parse(parent)); }) { IsBackground = true }.Start();
 
 			int port = int.Parse(args[0]);
 			string vpath = "/" + args[1].Trim('/');
 			string folder = Path.GetFullPath(args[2]);
-			string version = args.Length > 3 && args[3].IndexOf('=') < 0 ? args[3] : "";
 			var mapped = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 			for (int i = 3; i < args.Length; i++)
 			{
@@ -54,32 +59,22 @@ namespace Cassini
 			while (true)
 			{
 				HttpListenerContext context = listener.GetContext();
-				ThreadPool.QueueUserWorkItem(delegate { Serve(host, context, version, mapped); });
+				ThreadPool.QueueUserWorkItem(delegate { Serve(host, context, mapped); });
 			}
 		}
 
-		private static int RunAgainWithMonoPath(string exe, string[] args)
+		/// <summary>Ends this host once its parent has ended (it is then given another parent).</summary>
+		private static void WaitForParent(int parent)
 		{
-			var quoted = new List<string> { "\"" + exe + "\"" };
-			foreach (string a in args)
-				quoted.Add("\"" + a.Replace("\"", "\\\"") + "\"");
-			var info = new ProcessStartInfo("mono", string.Join(" ", quoted)) { UseShellExecute = false };
-			string old = Environment.GetEnvironmentVariable("MONO_PATH");
-			info.EnvironmentVariables["MONO_PATH"] = string.IsNullOrEmpty(old) ? Path.GetDirectoryName(exe) : Path.GetDirectoryName(exe) + Path.PathSeparator + old;
-			using (Process p = Process.Start(info))
-			{
-				p.WaitForExit();
-				return p.ExitCode;
-			}
+			while (getppid() == parent)
+				Thread.Sleep(500);
+			Environment.Exit(4);
 		}
 
-		private static void Serve(AppHost host, HttpListenerContext context, string version, Dictionary<string, string> mapped)
+		private static void Serve(AppHost host, HttpListenerContext context, Dictionary<string, string> mapped)
 		{
 			try
 			{
-				if (!string.IsNullOrEmpty(version))
-					context.Response.Headers["Server"] = "Cassini/" + version;
-
 				string path = context.Request.Url.AbsolutePath;
 				foreach (KeyValuePair<string, string> map in mapped)
 				{

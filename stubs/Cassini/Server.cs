@@ -67,6 +67,7 @@ namespace Cassini
 
 				var info = new ProcessStartInfo("mono", string.Join(" ", args)) { UseShellExecute = false };
 				info.EnvironmentVariables["MONO_PATH"] = Path.GetDirectoryName(exe);
+				info.EnvironmentVariables[Program.ParentVariable] = Process.GetCurrentProcess().Id.ToString();
 
 				Process process = Process.Start(info);
 				process.EnableRaisingEvents = true;
