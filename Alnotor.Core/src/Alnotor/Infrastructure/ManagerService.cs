@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.Web.Services;
 using System.Web.Services.Protocols;
+using System.Xml.Linq;
 using System.Xml.Serialization;
 
 namespace Alnotor.Infrastructure
@@ -17,10 +19,16 @@ namespace Alnotor.Infrastructure
 
 		/// <summary>
 		/// The address is the service's URL, or "host[:port]" of the server that hosts
-		/// ManagerService.asmx at its root.
+		/// ManagerService.asmx at its root; none (a local-server database) is this computer's
+		/// service, at the port of MainServerSettings.xml in the platform's data folder (default 10500).
 		/// </summary>
 		public static ManagerService CreateManagerService( string address )
 		{
+			if( string.IsNullOrEmpty( address ) )
+			{
+				string file = Path.Combine( FolderInfo.GetPlatformDataDir(), "MainServerSettings.xml" );
+				address = "127.0.0.1:" + ( File.Exists( file ) ? XDocument.Load( file ).Root.Element( "Port" ).Value : "10500" );
+			}
 			string url = address.Trim();
 			if( url.IndexOf( "://", StringComparison.Ordinal ) < 0 )
 				url = "http://" + url;
