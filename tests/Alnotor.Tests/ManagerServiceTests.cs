@@ -9,6 +9,7 @@ using System.Web.Services.Protocols;
 using Alnotor.DataCollection.Xml;
 using Alnotor.Infrastructure;
 using Alnotor.MobileSMARTS;
+using Alnotor.MobileSMARTS.ServerAdmin.ServerTree;
 using Xunit;
 using static Alnotor.Tests.Platform;
 
@@ -33,21 +34,17 @@ namespace Alnotor.Tests
         }
 
         [Fact]
-        public void GetVersionAndPingAnswer()
-        {
-            StartManager();
-            service.Ping();
-            string dll = Path.Combine(Platform.Bin, "ManagerService", "bin", "Alnotor.MobileSMARTS.ManagerService.dll");
-            Assert.Equal(FileVersionInfo.GetVersionInfo(dll).ProductVersion, service.GetVersion());
-        }
-
-        [Fact]
         public void InitializeServiceStartsTheServersOfEachInstanceAndDisposeStopsThem()
         {
             ushort[] ports = { FreePort(), FreePort(), FreePort(), FreePort() };
             var first = Register("base1", AppInstanceMode.Server, ports[0], ports[1]);
             Register("base2", AppInstanceMode.Server, ports[2], ports[3]);
-            StartManager();
+            MainServerSettings.Current.Port = StartManager();
+            MainServerSettings.Current.Save();
+
+            // 002's About of a local-server base (no MSServerAddress): this computer's service, at 003's port.
+            string dll = Path.Combine(Platform.Bin, "ManagerService", "bin", "Alnotor.MobileSMARTS.ManagerService.dll");
+            Assert.Equal(FileVersionInfo.GetVersionInfo(dll).ProductVersion, ManagerService.CreateManagerService(first.GetSettings().MSServerAddress).GetVersion());
 
             service.InitializeService(null);
             foreach (string id in new[] { "base1", "base2" })
@@ -79,18 +76,23 @@ namespace Alnotor.Tests
         public void StopAndStartOfOneServerAndItsStatusFollows()
         {
             ushort dataPort = FreePort(), printPort = FreePort();
-            Register("base1", AppInstanceMode.Server, dataPort, printPort);
+            var instance = Register("base1", AppInstanceMode.Server, dataPort, printPort);
             StartManager();
             service.InitializeService(null);
             WaitForStatus(service.GetDataServerStatus, "base1", WebServerStatus.StatusCode.Active);
             WaitForStatus(service.GetPrintServerStatus, "base1", WebServerStatus.StatusCode.Active);
 
+            // As 003 binds the data service to the base's folder (a copy of the platform's, which here is
+            // bin/, not the test's folder) and restarts it: served from there.
+            Process.Start("cp", string.Format("-r \"{0}\" \"{1}\"", Path.Combine(Bin, "DataService"), instance.Folders.DataServicePath)).WaitForExit();
+            File.WriteAllText(Path.Combine(instance.Folders.DataServicePath, "probe.txt"), "base1");
             service.StopDataServer("base1");
             WaitForStatus(service.GetDataServerStatus, "base1", WebServerStatus.StatusCode.Inactive);
             Assert.False(Listening(dataPort));
             Assert.Equal(WebServerStatus.StatusCode.Active, Code(service.GetPrintServerStatus("base1")));
             service.StartDataServer("base1");
             WaitForStatus(service.GetDataServerStatus, "base1", WebServerStatus.StatusCode.Active);
+            Assert.Equal("base1", new WebClient().DownloadString("http://127.0.0.1:" + dataPort + "/MobileSMARTS/probe.txt"));
 
             service.StopPrintServer("base1");
             WaitForStatus(service.GetPrintServerStatus, "base1", WebServerStatus.StatusCode.Inactive);
