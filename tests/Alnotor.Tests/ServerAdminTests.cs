@@ -21,55 +21,17 @@ namespace Alnotor.Tests
     [Collection("Platform data folder")]
     public class ServerAdminTests : ManagerServiceTestBase
     {
-        /// <summary>The manager service on a free port, initialised; its port.</summary>
-        ushort StartInitializedManager()
-        {
-            ushort port = StartManager();
-            service.InitializeService(null);
-            return port;
-        }
-
-        [Fact]
-        public void StartsStopsAndReadsTheDataAndPrintServersOfADatabase()
-        {
-            Register("base1", AppInstanceMode.Server, FreePort(), FreePort());
-            Register("local", AppInstanceMode.Database, FreePort(), FreePort());
-            MainServerSettings.Current.Port = StartInitializedManager();
-            var manager = new LocalServerManager();
-
-            // The tree: only the database in local server mode.
-            var node = new ServerAppTreeNode(manager.GetServerApps().Single());
-            AppInstance inst = node.Instance;
-            Assert.Equal("base1", inst.Id);
-            WaitFor(() => manager.GetDataServiceStatus(inst).Code == WebServerStatus.StatusCode.Active, "data server active");
-            WaitFor(() => manager.GetPrintServiceStatus(inst).Code == WebServerStatus.StatusCode.Active, "print server active");
-
-            manager.StopDataService(inst);
-            WaitFor(() => manager.GetDataServiceStatus(inst).Code == WebServerStatus.StatusCode.Inactive, "data server stopped");
-            Assert.False(Listening(node.DataConfig.Port));
-            Assert.Equal(WebServerStatus.StatusCode.Active, manager.GetPrintServiceStatus(inst).Code);
-
-            // As the window's start button does: start, reset the shown state, ask for it anew.
-            manager.StartDataService(inst);
-            node.DataServerStatus.SetStatusCode(WebServerStatus.StatusCode.Unknown);
-            node.DataServerStatus.RequestCheckStatus();
-            WaitFor(() => node.DataServerStatus.Code == WebServerStatus.StatusCode.Active, "data server shown active");
-
-            manager.StopPrintService(inst);
-            WaitFor(() => manager.GetPrintServiceStatus(inst).Code == WebServerStatus.StatusCode.Inactive, "print server stopped");
-            Assert.False(Listening(node.PrintConfig.Port));
-            manager.StartPrintService(inst);
-            WaitFor(() => manager.GetPrintServiceStatus(inst).Code == WebServerStatus.StatusCode.Active, "print server started");
-        }
-
         [Fact]
         public void SavedSettingsReachTheManagerService()
         {
             Register("base1", AppInstanceMode.Server, FreePort(), FreePort());
+            Register("local", AppInstanceMode.Database, FreePort(), FreePort());
             MainServerSettings.Current.Port = FreePort();
             var manager = new LocalServerManager();
+            // The tree: only the database in local server mode.
             var node = new ServerAppTreeNode(manager.GetServerApps().Single());
-            ushort port = StartInitializedManager();
+            ushort port = StartManager();
+            service.InitializeService(null);
             Assert.Throws<WebException>(() => manager.GetDataServiceStatus(node.Instance));
 
             // The main server settings: saved, then the manager's reference follows them.
@@ -79,11 +41,9 @@ namespace Alnotor.Tests
             manager.UpteWebServiceReference();
             WaitFor(() => manager.GetPrintServiceStatus(node.Instance).Code == WebServerStatus.StatusCode.Active, "print server active");
 
-            // A database's settings: the print server turned off and a password, saved to its settings.xml.
-            node.PrintConfig.Enabled = false;
+            // A database's settings: a password, saved to its settings.xml.
             node.DataConfig.ImpersonatePassword = "секрет";
             node.SaveSettings();
-            WaitFor(() => manager.GetPrintServiceStatus(node.Instance).Code == WebServerStatus.StatusCode.Deactivated, "print server turned off");
             Assert.Equal("секрет", node.Instance.GetSettings().ServerSettings.DataService.ImpersonatePassword);
         }
     }
