@@ -265,7 +265,10 @@ namespace Alnotor.Warehouse.Compact
             this.SuspendLayout();
             mainMenu1.MenuItems.Add(menuItem1);
             menuItem1.Text = Alnotor.LR.Get("Меню");
+            System.Drawing.Size size = Size;
             Menu = mainMenu1;
+            // Mono sets the designer's client size again with the menu: keep the configured one
+            Size = size;
             this.ResumeLayout();
         }
 
