@@ -48,6 +48,17 @@ namespace Alnotor.Warehouse
         }
 
         /// <summary>
+        /// Операции конфигурации с их действиями (клиент загружает их в Operations); null, если их нет.
+        /// </summary>
+        public OperationCollection OperationList { get; set; }
+
+        /// <summary>
+        /// Имена операций, выполняемых при запуске и при выходе клиента (OnStartHandler, OnExitHandler).
+        /// </summary>
+        public string OnStartHandlerName { get; set; }
+        public string OnExitHandlerName { get; set; }
+
+        /// <summary>
         /// Пользователи загруженной конфигурации.
         /// </summary>
         public static UserCollection Users

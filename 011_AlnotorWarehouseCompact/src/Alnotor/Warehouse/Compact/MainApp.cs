@@ -150,13 +150,17 @@ namespace Alnotor.Warehouse.Compact
 				storage.SelectCurrentApp(info.Id);
 				Environment.Users = storage.GetUsers();
 				groups = storage.GetUserGroups() ?? new UserGroupCollection();
-				// The configuration's document types are the operations of the main menu.
-				OperationCollection operations = new OperationCollection();
-				foreach (DocumentType type in storage.GetEnvironment().DocumentTypes)
+				// The configuration's operations, and one for each document type that has none of its name.
+				Environment environment = storage.GetEnvironment();
+				OperationCollection operations = environment.OperationList ?? new OperationCollection();
+				foreach (DocumentType type in environment.DocumentTypes)
 				{
-					operations.Add(new Operation { Name = type.Name });
+					if (operations.FindByName(type.Name) == null)
+						operations.Add(new Operation { Name = type.Name });
 				}
 				Environment.Operations = operations;
+				Environment.OnStartHandler = operations.FindByName(environment.OnStartHandlerName);
+				Environment.OnExitHandler = operations.FindByName(environment.OnExitHandlerName);
 				DataStorage = storage;
 				CurrentApp = info;
 				return true;
