@@ -38,10 +38,7 @@ namespace Alnotor.Warehouse.Compact
 					actionsList.Items.Add(action.Name);
 			}
 
-			Button doneButton = new Button();
-			doneButton.Text = LR.Get("Готово");
-			doneButton.Dock = DockStyle.Bottom;
-			doneButton.Height = 30;
+			Button doneButton = MainForm.NewButton(LR.Get("Готово"));
 			doneButton.Click += delegate { Close(); };
 
 			Controls.Add(actionsList);

@@ -44,16 +44,10 @@ namespace Alnotor.Warehouse.Compact
 			errorLabel.ForeColor = Color.DarkRed;
 			errorLabel.TextAlign = ContentAlignment.MiddleCenter;
 
-			Button loginButton = new Button();
-			loginButton.Text = LR.Get("Войти");
-			loginButton.Dock = DockStyle.Bottom;
-			loginButton.Height = 30;
+			Button loginButton = MainForm.NewButton(LR.Get("Войти"));
 			loginButton.Click += delegate { TryLogin(); };
 
-			Button exitButton = new Button();
-			exitButton.Text = LR.Get("Выход");
-			exitButton.Dock = DockStyle.Bottom;
-			exitButton.Height = 30;
+			Button exitButton = MainForm.NewButton(LR.Get("Выход"));
 			exitButton.Click += delegate
 			{
 				FormStack.Session["currentUser"] = null;

@@ -73,7 +73,7 @@ namespace Alnotor.Warehouse.Compact
 			FillUserLabelContent();
 		}
 
-		private static Button NewButton(string text)
+		internal static Button NewButton(string text)
 		{
 			Button button = new Button();
 			button.Text = text;

@@ -30,16 +30,10 @@ namespace Alnotor.Warehouse.Compact
 			messageLabel.TextAlign = ContentAlignment.MiddleCenter;
 			messageLabel.Text = FormStack.Session["errorMessage"] as string ?? LR.Get("Ошибка запуска приложения.");
 
-			Button retryButton = new Button();
-			retryButton.Text = LR.Get("Повторить");
-			retryButton.Dock = DockStyle.Bottom;
-			retryButton.Height = 30;
+			Button retryButton = MainForm.NewButton(LR.Get("Повторить"));
 			retryButton.Click += delegate { Close(); };
 
-			Button otherButton = new Button();
-			otherButton.Text = LR.Get("Другая база");
-			otherButton.Dock = DockStyle.Bottom;
-			otherButton.Height = 30;
+			Button otherButton = MainForm.NewButton(LR.Get("Другая база"));
 			otherButton.Click += delegate
 			{
 				FormStack.Session["selectedApp"] = null;
