@@ -1,3 +1,5 @@
+// Stand-in for the client's action engine, which is not rebuilt: it only keeps which operations
+// are running (ActionForm shows them), it carries out no action.
 using System;
 using System.Collections.Generic;
 
@@ -32,11 +34,6 @@ namespace Alnotor.Warehouse.Compact
 		public bool Working { get; private set; }
 
 		/// <summary>
-		/// Raised when the application stops.
-		/// </summary>
-		public event EventHandler<ActionEventArgs> Stopped;
-
-		/// <summary>
 		/// Makes the application current.
 		/// </summary>
 		public void Start()
@@ -50,26 +47,15 @@ namespace Alnotor.Warehouse.Compact
 
 		public void Stop(ActionEventArgs e)
 		{
-			if (!Remove())
-				return;
-			if (Stopped != null)
-				Stopped(this, e);
+			StopSilent();
 		}
 
-		/// <summary>
-		/// Stops without raising Stopped.
-		/// </summary>
 		public void StopSilent()
-		{
-			Remove();
-		}
-
-		private bool Remove()
 		{
 			Working = false;
 			lock (running)
 			{
-				return running.Remove(this);
+				running.Remove(this);
 			}
 		}
 	}
