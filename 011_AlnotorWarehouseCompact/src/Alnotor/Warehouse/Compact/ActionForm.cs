@@ -1,3 +1,5 @@
+// Stand-in for the client's action engine screen, which is not rebuilt: it runs no action, it
+// shows the operation and its actions until "Готово" (see ActionsApplication).
 using System;
 using System.Drawing;
 using System.Windows.Forms;
