@@ -7,8 +7,9 @@ using Alnotor.CompactForms;
 namespace Alnotor.Warehouse.Compact
 {
 	/// <summary>
-	/// Main menu: who works in which warehouse, the instance's operations, and the buttons to
-	/// change the user, change the database (Session["ChangeApp"]) or exit (Session["EndApp"]).
+	/// Main menu: who works in which warehouse, the instance's operations (for a user of a group,
+	/// those of the group's document types), and the buttons to change the user, change the
+	/// database (Session["ChangeApp"]) or exit (Session["EndApp"]).
 	/// Choosing an operation runs it in ActionForm.
 	/// </summary>
 	public class MainForm : Form
@@ -65,6 +66,9 @@ namespace Alnotor.Warehouse.Compact
 
 			foreach (Operation operation in Environment.Operations)
 			{
+				// A user of a group sees the group's document types (BaseForm.PreloadDocs).
+				if (MainApp.CurrentGroup != null && !DocumentStorage.Descriptions.Exists(t => t.Name == operation.Name))
+					continue;
 				operations.Add(operation);
 				operationsList.Items.Add(operation.Name);
 			}
