@@ -547,7 +547,7 @@ namespace Alnotor.Warehouse.Compact
                 string passwordHash = MultiUserManager.DomainPasswordHash;
                 if (!string.IsNullOrEmpty(login) && !string.IsNullOrEmpty(passwordHash))
                 {
-                    var user = Environment.Users.FindByBarcode(passwordHash);
+                    var user = Environment.Users.FindByPassword(passwordHash).Find(u => u.Name == login);
                     if (user != null)
                     {
                         Alnotor.CompactForms.FormStack.Session["currentUser"] = user;
@@ -591,6 +591,7 @@ namespace Alnotor.Warehouse.Compact
             }
             if (MainApp.AllowMultiLogin && MainApp.CurrentUser != null) 
             {
+                MultiUserManager.ChangeUser(currentUser);
                 return;
             }
             if (MultiUserManager.MainDomain.Id == AppDomain.CurrentDomain.Id)

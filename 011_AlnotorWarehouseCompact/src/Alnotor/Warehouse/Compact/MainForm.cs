@@ -43,7 +43,13 @@ namespace Alnotor.Warehouse.Compact
 			};
 
 			Button changeUserButton = NewButton(LR.Get("Сменить пользователя"));
-			changeUserButton.Click += delegate { Close(); };
+			changeUserButton.Click += delegate
+			{
+				if (MainApp.AllowMultiLogin)
+					((BaseForm)FormStack.OwnerForm).ShowChangeUserUI();
+				else
+					Close();
+			};
 			Button changeAppButton = NewButton(LR.Get("Сменить базу"));
 			changeAppButton.Click += delegate
 			{

@@ -1,16 +1,22 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Alnotor.CompactForms;
 
 namespace Alnotor.Warehouse.Compact
 {
 	/// <summary>
 	/// Several users working one after another in one running program (the "allowMultiLogin"
-	/// setting). Each user session is a run of Start.Main2 in its own application domain; the
-	/// data the sessions share (arguments, who is logged in, in which instance) is kept as data
-	/// of the main domain.
+	/// setting). Each user session is a run of Start.Main2: the first in the main domain, each
+	/// later one in its own application domain and thread; the data the sessions share
+	/// (arguments, who is logged in, in which instance) is kept as data of the main domain.
 	/// </summary>
 	public static class MultiUserManager
 	{
+		private static readonly List<Thread> sessions = new List<Thread>();
+
 		public static string[] Args;
 
 		/// <summary>
@@ -43,7 +49,8 @@ namespace Alnotor.Warehouse.Compact
 		}
 
 		/// <summary>
-		/// Set when a session ended to let another user log in.
+		/// Set once a user switch started another user's session (ChangeUser): a session started
+		/// then opens the instance of DomainAppId.
 		/// </summary>
 		public static bool ChangedUser
 		{
@@ -109,40 +116,91 @@ namespace Alnotor.Warehouse.Compact
 		}
 
 		/// <summary>
-		/// Asks the previous session's window to hide itself now that this one is shown.
+		/// Asks the previous session's window to hide itself now that this one is shown; this
+		/// session's window in turn hides when a later session sends the command, and closes
+		/// when the program closes (CloseAllDomains).
 		/// </summary>
 		public static void SendHideCommand()
 		{
-			MainDomain.SetData("HideDomainId", AppDomain.CurrentDomain.Id);
+			int id = AppDomain.CurrentDomain.Id;
+			MainDomain.SetData("HideDomainId", id);
+			Form window = FormStack.OwnerForm;
+			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+			timer.Interval = 200;
+			timer.Tick += delegate
+			{
+				if (CloseAllDomains)
+				{
+					timer.Stop();
+					window.Close();
+				}
+				else if (window.Visible && (int)MainDomain.GetData("HideDomainId") != id)
+					window.Hide();
+			};
+			timer.Start();
 		}
 
 		/// <summary>
-		/// Runs user sessions, each in a new application domain, until the program is closed
-		/// or a session ends without a change of user.
+		/// Starts the session of the user who logged in to this one: the new session opens this
+		/// instance (DomainAppId) and logs the user in (DomainUsername, DomainPasswordHash).
+		/// </summary>
+		public static void ChangeUser(User user)
+		{
+			UpdateUserInfo(user.Name, user.Id, MainApp.CurrentApp.Id);
+			MainDomain.SetData("PasswordHash", user.Password);
+			ChangedUser = true;
+			MainDomain.DoCallBack(StartSession);
+		}
+
+		/// <summary>
+		/// Runs the first user's session here; returns when it and every session started by a
+		/// user switch have ended.
 		/// </summary>
 		public static void ControlMainCycle(string[] args)
 		{
-			AppDomain mainDomain = AppDomain.CurrentDomain;
-			int session = 0;
-			while (!CloseAllDomains)
+			Main2Method.Invoke(null, new object[] { args });
+			while (true)
 			{
-				ChangedUser = false;
-				AppDomain domain = AppDomain.CreateDomain("MobileSMARTS user " + (++session), null, mainDomain.SetupInformation);
+				Thread session;
+				lock (sessions)
+				{
+					if (sessions.Count == 0)
+						return;
+					session = sessions[0];
+					sessions.RemoveAt(0);
+				}
+				session.Join();
+			}
+		}
+
+		/// <summary>
+		/// Runs Main2 in a new application domain on a new thread (called in the main domain).
+		/// </summary>
+		private static void StartSession()
+		{
+			AppDomain mainDomain = AppDomain.CurrentDomain;
+			mainDomain.SetData("FirstUserLogin", false);
+			Thread session = new Thread(delegate()
+			{
+				AppDomain domain = AppDomain.CreateDomain("MobileSMARTS user", null, mainDomain.SetupInformation);
 				try
 				{
 					domain.SetData("MainDomain", mainDomain);
-					domain.SetData("Args", args);
+					domain.SetData("Args", Args);
 					SessionRunner runner = (SessionRunner)domain.CreateInstanceAndUnwrap(typeof(SessionRunner).Assembly.FullName, typeof(SessionRunner).FullName);
-					runner.Run(Main2Method.DeclaringType.AssemblyQualifiedName, Main2Method.Name, args);
+					runner.Run(Main2Method.DeclaringType.AssemblyQualifiedName, Main2Method.Name, Args);
 				}
 				finally
 				{
 					AppDomain.Unload(domain);
 				}
-				mainDomain.SetData("FirstUserLogin", false);
-				if (!ChangedUser)
-					break;
+			});
+			session.SetApartmentState(ApartmentState.STA);
+			lock (sessions)
+			{
+				sessions.Add(session);
 			}
+			session.Start();
 		}
 
 		private static bool GetBool(string name)
@@ -160,6 +218,7 @@ namespace Alnotor.Warehouse.Compact
 			{
 				Type type = Type.GetType(typeName, true);
 				MethodInfo method = type.GetMethod(methodName, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
+				Main2Method = method; // MainApp.AllowMultiLogin holds in the session too
 				method.Invoke(null, new object[] { args });
 			}
 		}
