@@ -64,8 +64,10 @@ namespace Alnotor.Tests
             Register(MakeInstance("base1", "База 1"), MakeInstance("base2", "База 2"));
             StartClient("/id base1");
 
-            string screen = WaitFor("Вход в систему");
-            Assert.True(splashSeen, "no splash before the login");
+            string screen = WaitFor("Начало смены");
+            Assert.True(splashSeen, "no splash before the start operation");
+            Click("Готово");
+            screen = WaitFor("Вход в систему");
             Assert.DoesNotContain("Выберите базу", screen);
 
             Type("999");
@@ -87,21 +89,62 @@ namespace Alnotor.Tests
         }
 
         [Fact]
-        public void WithoutIdTheUserChoosesTheInstanceAndLogsInByBarcode()
+        public void WithoutIdTheUserChoosesTheInstanceLogsInByBarcodeAndSeesHisGroupsTypes()
         {
             AppInstance empty = MakeInstance("base1", "База 1");
             File.Delete(Path.Combine(empty.Folder, StorageConnector.AuthorizationFileName));
             Register(empty, MakeInstance("base2", "База 2"));
-            StartClient("");
+            StartClient("", "<add key=\"hideDemoDocumentTypes\" value=\"true\" />");
 
             WaitFor("Выберите базу");
             Key("Down", "Return");
+            WaitFor("Начало смены");
+            Click("Готово");
             WaitFor("Вход в систему");
 
             Type("2000002");
+            WaitFor("Вход кладовщика");
+            Click("Готово");
             string screen = WaitFor("Сменить базу");
             Assert.Contains("Петров", screen);
             Assert.Contains("Склад Север", screen);
+            Assert.Contains("\"Приход\"", screen);
+
+            // The last type of the menu is the first, "Приход", whose operation shows its actions.
+            Key("End", "Return");
+            WaitFor("Готово");
+            Click("Готово");
+            WaitFor("Сменить базу");
+        }
+
+        [Fact]
+        public void WithMultiLoginAnotherUserGetsHisOwnSessionAndExitEndsBoth()
+        {
+            Register(MakeInstance("base1", "База 1"));
+            StartClient("/id base1", "<add key=\"allowMultiLogin\" value=\"true\" /><add key=\"screenwidth\" value=\"400\" /><add key=\"screenheight\" value=\"500\" />");
+
+            Assert.Contains("400x500+0+0", WaitFor("Начало смены"));
+            Click("Готово");
+            WaitFor("Вход в систему");
+            Type("123");
+            WaitFor("Выберите склад");
+            Key("Return");
+            WaitFor("Сменить пользователя");
+            string ivanov = mainWindow;
+
+            Click("Сменить пользователя");
+            WaitFor("Вход в систему");
+            Type("2000002");
+            WaitFor("Начало смены");
+            Click("Готово");
+            WaitFor("Вход кладовщика");
+            Click("Готово");
+            Assert.Contains("Петров", WaitFor("Сменить базу"));
+            Assert.DoesNotContain(ivanov, Tool("xdotool", "search --onlyvisible --name \"^Mobile SMARTS PC$\""));
+
+            Click("Выход");
+            Assert.True(client.WaitForExit(30000), "the client did not close");
+            Assert.Equal(0, client.ExitCode);
         }
 
         [Fact]
@@ -116,14 +159,15 @@ namespace Alnotor.Tests
 
             File.Copy(Path.Combine(Platform.Root, "011_AlnotorWarehouseCompact", "example", "base", StorageConnector.AuthorizationFileName), Path.Combine(instance.Folder, StorageConnector.AuthorizationFileName), true);
             Click("Повторить");
-            WaitFor("Вход в систему");
+            WaitFor("Начало смены");
         }
 
         /// <summary>
         /// A copy of the README's example instance: warehouses "Склад Север" and "Склад Юг",
-        /// operations "Приход", "Подбор заказа", "Инвентаризация"; users "Иванов" (password 123,
-        /// barcode 2000001, both warehouses) and "Петров" (password 456, barcode 2000002,
-        /// "Склад Север" only).
+        /// types "Приход" (its operation has actions), "Подбор заказа", "Инвентаризация" (demo), the start
+        /// operation "Начало смены"; users "Иванов" (password 123, barcode 2000001, both warehouses,
+        /// every type) and "Петров" (password 456, barcode 2000002, "Склад Север" only, group with the
+        /// login operation "Вход кладовщика" and the types "Приход", "Инвентаризация").
         /// </summary>
         AppInstance MakeInstance(string id, string name)
         {
@@ -139,11 +183,16 @@ namespace Alnotor.Tests
                 serializer.Serialize(stream, instances.ToList());
         }
 
-        void StartClient(string args)
+        /// <summary>Starts a copy of the client (its libraries from bin/) whose .config holds the given appSettings.</summary>
+        void StartClient(string args, string settings = "")
         {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Platform.Bin, "Alnotor.Warehouse.Compact.exe") + "\" " + args) { UseShellExecute = false };
+            string exe = Path.Combine(root, "Alnotor.Warehouse.Compact.exe");
+            File.Copy(Path.Combine(Platform.Bin, "Alnotor.Warehouse.Compact.exe"), exe);
+            File.WriteAllText(exe + ".config", "<configuration><appSettings>" + settings + "</appSettings></configuration>");
+            var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false };
             info.EnvironmentVariables["ALNOTOR_DATA_DIR"] = Path.Combine(root, "data");
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["MONO_PATH"] = Platform.Bin;
             client = Process.Start(info);
         }
 
@@ -152,7 +201,7 @@ namespace Alnotor.Tests
             return Tool("xdotool", "search --name \"^MobileSMARTS$\"").Trim();
         }
 
-        /// <summary>Waits until the client's main window is shown (keys can go to it) and holds a window named so; returns the names of all its windows.</summary>
+        /// <summary>Waits until a shown main window of the client (keys can go to it) holds a window named so; returns the names of all its windows.</summary>
         string WaitFor(string name, int timeoutMs = 30000)
         {
             var watch = Stopwatch.StartNew();
@@ -162,16 +211,13 @@ namespace Alnotor.Tests
                 Assert.False(client.HasExited, "the client ended; last screen: " + tree);
                 if (Splash() != "")
                     splashSeen = true;
-                if (mainWindow == null)
-                    mainWindow = Tool("xdotool", "search --onlyvisible --name \"^Mobile SMARTS PC$\"").Split('\n')[0].Trim();
-                if (mainWindow != "")
+                foreach (string window in Tool("xdotool", "search --onlyvisible --name \"^Mobile SMARTS PC$\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
                 {
+                    mainWindow = window;
                     tree = Tool("xwininfo", "-tree -id " + mainWindow);
                     if (tree.Contains("\"" + name + "\""))
                         return tree;
                 }
-                if (tree == "")
-                    mainWindow = null;
                 Thread.Sleep(20);
             }
             throw new TimeoutException("no window \"" + name + "\"; last screen: " + tree);
