@@ -16,8 +16,6 @@ namespace Microsoft.Deployment.Compression.Cab
 			this.path = Path.GetFullPath(path);
 		}
 
-		public string FullName { get { return path; } }
-
 		/// <summary>Extracts every file of the cabinet into the folder, creating it when missing.</summary>
 		public void Unpack(string destDirectory)
 		{

@@ -20,15 +20,12 @@ namespace System.Devices
 			root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
 		}
 
-		/// <summary>The local folder that holds the terminal's file system.</summary>
-		public string RootFolder { get { return root; } }
-
 		internal string RegistryFile { get { return root + ".registry.xml"; } }
 
 		internal string ProcessLogFile { get { return root + ".processes.log"; } }
 
 		/// <summary>Local path of a device path; each existing part is found without regard to case.</summary>
-		public string GetLocalPath(string devicePath)
+		private string GetLocalPath(string devicePath)
 		{
 			string result = root;
 			foreach (string part in (devicePath ?? "").Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries))

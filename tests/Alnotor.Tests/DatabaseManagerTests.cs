@@ -128,9 +128,9 @@ namespace Alnotor.Tests
             {
                 System.Environment.SetEnvironmentVariable(RemoteDeviceManager.DeviceFolderVariable, null);
             }
-            string db = @"\Program Files\MobileSMARTS\Documents\" + instance.Id + @"\";
-            Assert.Contains("env1", File.ReadAllText(device.GetLocalPath(db + StorageConnector.EnvironmentFileName)));
-            Assert.Contains(instance.Id, File.ReadAllText(device.GetLocalPath(db + "appInfo.xml")));
+            string db = Path.Combine(client, "Documents", instance.Id);
+            Assert.Contains("env1", File.ReadAllText(Path.Combine(db, StorageConnector.EnvironmentFileName)));
+            Assert.Contains(instance.Id, File.ReadAllText(Path.Combine(db, "appInfo.xml")));
         }
 
         /// <summary>The process whose command line holds both texts (0 when there is none).</summary>

@@ -74,7 +74,7 @@ namespace Alnotor.Tests
 
         string ReadDevice(string path)
         {
-            return File.ReadAllText(device.GetLocalPath(path));
+            return File.ReadAllText(terminal + path.Replace('\\', Path.DirectorySeparatorChar));
         }
 
         [Fact]

@@ -82,6 +82,11 @@ namespace Alnotor.Tests
             device.CopyFileToDevice(file, Db + @"\" + fileName, true);
         }
 
+        string Local(string file)
+        {
+            return terminal + (Db + file).Replace('\\', Path.DirectorySeparatorChar);
+        }
+
         Synchronizer NewSynchronizer()
         {
             var sync = new Synchronizer { DefaultFolder = instance };
@@ -117,7 +122,7 @@ namespace Alnotor.Tests
 
             Assert.Contains("Файл таблицы 'Цены.xml' не требует обновления.", messages);
             Assert.Contains("Файл 'open.xml' не требует обновления.", messages);
-            Assert.Contains("<States>", File.ReadAllText(device.GetLocalPath(Db + @"\open.xml")));
+            Assert.Contains("<States>", File.ReadAllText(Local(@"\open.xml")));
             Assert.Single(File.ReadAllLines(terminal + ".processes.log"));
         }
 
@@ -164,7 +169,7 @@ namespace Alnotor.Tests
             NewSynchronizer().Upload();
 
             Assert.True(File.Exists(Path.Combine(instance, "ProductsBook.zip")));
-            Assert.Contains("Молоко", File.ReadAllText(device.GetLocalPath(Db + @"\Alnotor.Warehouse.ProductsBook.xml")));
+            Assert.Contains("Молоко", File.ReadAllText(Local(@"\Alnotor.Warehouse.ProductsBook.xml")));
             Assert.Equal(new[] { "Upload", "Download", "Upload" }, completed);
             Assert.Null(result);
         }
@@ -173,7 +178,7 @@ namespace Alnotor.Tests
         public void SynchronizeDownloadsThenUploadsAndGetTerminalIdReadsTheTerminal()
         {
             var doc = new Document { Id = "d3", Name = "Приход 3", DocumentTypeName = "Приход", Finished = true };
-            Directory.CreateDirectory(device.GetLocalPath(Db));
+            Directory.CreateDirectory(Local(""));
             SaveOnTerminal(doc, "d3.xml");
             var sync = NewSynchronizer();
 
