@@ -1995,13 +1995,20 @@ namespace Alnotor.MobileSMARTS
             try
             {
                 if (!CheckExchangeFolder()) 
-                    { OnWorkCompleted(null, "Synchronize"); return; }
+                {
+                    OnWorkCompleted(null, "Synchronize");
+                    return;
+                }
                 
                 isBusy = true; 
                 
+                Connect();
                 AppInstanceInfo appInfo = GetAppInfoForConnectedTerminal();
                 if (appInfo == null)
-                    { OnWorkCompleted(null, "Synchronize"); return; }
+                {
+                    OnWorkCompleted(null, "Synchronize");
+                    return;
+                }
                 
                 // The license is checked once here. DownloadInternal and UploadInternal are then
                 // called with checkLicense false, so they reuse the demo flag set now.

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Devices;
 using System.IO;
-using System.Linq;
 using Alnotor.Infrastructure;
 using Alnotor.Warehouse;
 using Xunit;
@@ -206,9 +205,8 @@ namespace Alnotor.Tests
             sync.Synchronize();
 
             Assert.Equal(new[] { "Upload", "Download", "GetTerminalId", "Synchronize" }, completed);
-            foreach (object r in results.Take(3))
+            foreach (object r in results)
                 Assert.Contains("Не удалось установить соединение с терминалом", ((Exception)r).Message);
-            Assert.Contains(messages, m => m.StartsWith("Ошибка определения папки обмена для подключенного ТСД. Не удалось установить соединение с терминалом"));
         }
     }
 }
