@@ -101,7 +101,9 @@ namespace Alnotor.Tests
         [Fact]
         public void InstallsClientConfigPresetAutorunAndRegistryOnTheTerminal()
         {
-            string output = Drive(Instance + " tick \"preset=Windows Mobile\" setup");
+            // The install writes the form's values into the program's config template: start from the one built.
+            File.Copy(Path.Combine(Platform.Root, "009_Alnotor", "SetupFiles", "MobileSMARTS.exe.config"), Path.Combine(DriverDir, "MobileSMARTS.exe.config"), true);
+            string output = Drive(Instance + " tick \"preset=Windows Mobile\" text=checkConnectionBox=45 setup");
             string id = InstanceId(output);
             Assert.Contains("config: Склад 1 / Иванов", output);
             Assert.Contains("dialog: Установка успешно завершена.", output);
@@ -111,6 +113,7 @@ namespace Alnotor.Tests
             string config = ReadDevice(app + @"\MobileSMARTS.exe.config");
             Assert.Contains("\"applicationId\" value=\"" + id + "\"", config);
             Assert.Contains("keyboard", config); // the preset's scanner section
+            Assert.Contains("\"checkConnectionInterval\" value=\"45\"", config); // typed in the form
             Assert.Equal("Windows Mobile", ReadDevice(app + @"\MobileSMARTS.preset").Trim());
             Assert.Equal(Path.Combine(app, "MobileSMARTS.exe"), device.DeviceRegistryLocalMachine.OpenSubKey("Init").GetValue("Launch94", null));
             Assert.Equal(0, device.DeviceRegistryCurrentUser.OpenSubKey(@"ControlPanel\Volume").GetValue("Key", null));

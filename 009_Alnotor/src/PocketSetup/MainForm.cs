@@ -80,6 +80,14 @@ namespace Alnotor.PocketSetup
             {
                 onsyncsec = this.syncOnlineBox.Value.ToString();
             }
+            // Extra sections read from the loaded configs are merged in before the form values are
+            // written, so the values typed in the form win.
+            foreach (ConfigurationFile.ConfigurationSettingsSection sec in differentSections)
+                config.Join(sec);
+
+            foreach (ConfigurationFile.ConfigurationSettingsSection sec in differentDeviceSections)
+                config.Join(sec);
+
             #region MainSave
             string wsurl = this.FormatWebServiceAddress(true);
             config.AppSettings["webService"] = wsurl;
@@ -253,14 +261,6 @@ namespace Alnotor.PocketSetup
             if (!String.IsNullOrEmpty(askAboutAutorun))
                 config.AppSettings["askAboutAutorun"] = askAboutAutorun;
             #endregion
-
-            // Extra sections read from the loaded configs are merged in after the form values are
-            // written.
-            foreach (ConfigurationFile.ConfigurationSettingsSection sec in differentSections)
-                config.Join(sec);
-
-            foreach (ConfigurationFile.ConfigurationSettingsSection sec in differentDeviceSections)
-                config.Join(sec);
 
             config.SaveDocument();
             return true;
