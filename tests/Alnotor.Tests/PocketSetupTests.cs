@@ -126,6 +126,18 @@ namespace Alnotor.Tests
         }
 
         [Fact]
+        public void FolderChosenAsConfigurationIsInstalled()
+        {
+            string folder = Platform.CopyInstance(Path.Combine(temp, "config"), "config", source: Path.Combine(Platform.Root, "009_Alnotor", "example", "base")).Folder;
+
+            string output = Drive(Instance + " tick \"preset=Windows Mobile\" \"folder=" + folder + "\" setup");
+
+            Assert.Contains("config: " + folder + " / Иванов", output);
+            Assert.Contains("dialog: Установка успешно завершена.", output);
+            Assert.Contains("Приемка и отгрузка", ReadDevice(@"\Program Files\Other\Documents\Alnotor.Warehouse.Environment.xml"));
+        }
+
+        [Fact]
         public void PresetWithRootInstallsTheRebrandedCab()
         {
             foreach (string made in new[] { "Alnotor20Adapted.x86.cab", "install20.Adapted.ini" })

@@ -14,7 +14,7 @@ namespace Alnotor.Tests
     /// configuration is in FOLDER, and prints its id), "serverinstance=FOLDER" (the same, reached
     /// through a Mobile SMARTS server at 127.0.0.1 on a port where none listens), "wait=MS" (events
     /// are handled for MS milliseconds), "tick" (the timer looks for a terminal), "preset=NAME", "code" (the
-    /// get-code button), "copy" (the copy button), "confignone" (nothing chosen as configuration),
+    /// get-code button), "copy" (the copy button), "folder=PATH" ("<Выберите конфигурацию>", its folder dialog answered with PATH),
     /// "text=FIELD=VALUE", "answer=Yes|No" (how message boxes are answered from then on), "setup"
     /// (the install button). After each step it prints the state: "panel", "preset", "code", "setup", and each
     /// message box as "dialog: TEXT". Arguments after "--" are the program's own (e.g. /id ID).
@@ -31,14 +31,22 @@ namespace Alnotor.Tests
             string[] programArgs = split < 0 ? new string[0] : args.Skip(split + 1).ToArray();
 
             DialogResult answer = DialogResult.Yes;
+            string folder = null;
             var answered = new HashSet<Form>();
             var dialogTimer = new Timer { Interval = 50 };
             dialogTimer.Tick += (s, e) =>
             {
-                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible).ToArray())
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => (f.GetType().Name == "MessageBoxForm" || f.GetType().Name == "DialogForm") && f.Visible).ToArray())
                 {
                     if (!answered.Add(box))
                         continue;
+                    if (box.GetType().Name == "DialogForm")
+                    {
+                        object dialog = box.GetType().GetField("owner", Private).GetValue(box);
+                        dialog.GetType().GetField("selectedPath", Private).SetValue(dialog, folder);
+                        box.DialogResult = DialogResult.OK;
+                        continue;
+                    }
                     Console.WriteLine("dialog: " + ((string)box.GetType().GetField("msgbox_text", Private).GetValue(box)).Replace("\n", " "));
                     box.DialogResult = answer;
                 }
@@ -68,7 +76,10 @@ namespace Alnotor.Tests
                         Call(form, "copyToBufferButton_Click", form, EventArgs.Empty);
                         Console.WriteLine("clipboard: " + Clipboard.GetText());
                         break;
-                    case "confignone": Get<ComboBox>(form, "chooseConfigComboBox").SelectedIndex = -1; break;
+                    case "folder":
+                        folder = value;
+                        Get<ComboBox>(form, "chooseConfigComboBox").SelectedIndex = Get<ComboBox>(form, "chooseConfigComboBox").Items.Count - 1;
+                        break;
                     case "text": Get<Control>(form, value.Split('=')[0]).Text = value.Split('=')[1]; break;
                     case "answer": answer = (DialogResult)Enum.Parse(typeof(DialogResult), value); break;
                     case "setup": Call(form, "setupButton_Click", form, EventArgs.Empty); break;

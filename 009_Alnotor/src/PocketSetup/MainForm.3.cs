@@ -913,12 +913,26 @@ namespace Alnotor.PocketSetup
             }
             else if (item.Text == _strSelectConfiguration)
             {
+                FolderBrowserDialog dialog = new FolderBrowserDialog();
+                // Mono's dialog takes OK with no folder chosen.
+                if (dialog.ShowDialog(this) == DialogResult.OK && !string.IsNullOrEmpty(dialog.SelectedPath))
+                {
+                    var folderItem = new ConfigItem(dialog.SelectedPath, ConfigSource.Folder, dialog.SelectedPath);
+                    chooseConfigComboBox.Items.Insert(chooseConfigComboBox.Items.Count - 1, folderItem);
+                    // Mono keeps the selected index, now the new item's, and raises no change.
+                    if (chooseConfigComboBox.SelectedItem == folderItem)
+                        chooseConfigComboBox_SelectedIndexChanged(sender, e);
+                    else
+                        chooseConfigComboBox.SelectedItem = folderItem;
+                }
             }
             else
             {
                 switch (item.Source)
                 {
                     case ConfigSource.Folder:
+                        _mode = Mode.Folder;
+                        _strPath = item.FullDirPath;
                         LoadCurrentEnvironment(item.FullDirPath);
                         CheckSetupAvaibility();
                         break;
@@ -930,6 +944,7 @@ namespace Alnotor.PocketSetup
 
                     case ConfigSource.AppId:
                         {
+                            _mode = Mode.AppId;
                             Infrastructure.AppsManager apps = new Infrastructure.AppsManager();
                             var app = apps.FindById(item.AppInstanceId);
                             var settings = app.GetSettings();
