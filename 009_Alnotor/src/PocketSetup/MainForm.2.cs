@@ -44,7 +44,7 @@ namespace Alnotor.PocketSetup
 					configPath = documentsPath;
 				}
 
-				if (configItem.Text == _strNoConfiguration)
+				if (configItem == null || configItem.Text == _strNoConfiguration)
 				{
 					return true;
 				}
