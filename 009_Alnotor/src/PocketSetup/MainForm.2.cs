@@ -728,12 +728,7 @@ namespace Alnotor.PocketSetup
 					remotePath = "\\ItsUtils.dll";
 				}
 
-				string codeBase = this.GetType().Assembly.CodeBase;
-				if (codeBase.StartsWith("file:///"))
-				{
-					codeBase = codeBase.Substring("file:///".Length);
-				}
-				string assemblyDir = Path.GetDirectoryName(codeBase);
+				string assemblyDir = Path.GetDirectoryName(this.GetType().Assembly.Location);
 				string localPath = Path.Combine(assemblyDir, "itsutils.dl_");
 
 				if (!File.Exists(localPath))
