@@ -115,7 +115,7 @@ namespace Alnotor.Tests
             Assert.Contains("keyboard", config); // the preset's scanner section
             Assert.Contains("\"checkConnectionInterval\" value=\"45\"", config); // typed in the form
             Assert.Equal("Windows Mobile", ReadDevice(app + @"\MobileSMARTS.preset").Trim());
-            Assert.Equal(Path.Combine(app, "MobileSMARTS.exe"), device.DeviceRegistryLocalMachine.OpenSubKey("Init").GetValue("Launch94", null));
+            Assert.Equal(app + @"\MobileSMARTS.exe", device.DeviceRegistryLocalMachine.OpenSubKey("Init").GetValue("Launch94", null));
             Assert.Equal(0, device.DeviceRegistryCurrentUser.OpenSubKey(@"ControlPanel\Volume").GetValue("Key", null));
             Assert.Contains("Иванов", ReadDevice(Path.Combine(app + @"\Documents\" + id, "Alnotor.Warehouse.Environment.xml")));
             Assert.Contains(id, ReadDevice(Path.Combine(app + @"\Documents\" + id, "appInfo.xml")));

@@ -257,7 +257,7 @@ namespace Alnotor.PocketSetup
 				}
 				else
 				{
-					initKey.SetValue("Launch94", Path.Combine(strRemoteAppPath, "MobileSMARTS.exe"));
+					initKey.SetValue("Launch94", strRemoteAppPath + "\\MobileSMARTS.exe");
 				}
 				return true;
 			}

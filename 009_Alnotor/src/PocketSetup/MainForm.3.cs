@@ -325,14 +325,12 @@ namespace Alnotor.PocketSetup
                         foreach (string f in subfiles)
                         {
                             // Keeps the path relative to the source folder so the folder tree is
-                            // rebuilt under "to". The leading backslash is removed because
-                            // Path.Combine would treat a rooted second part as the whole result
-                            // and drop "to".
-                            string p = f.Substring(from.Length);
+                            // rebuilt under "to", its parts joined with the terminal's backslash.
+                            string p = f.Substring(from.Length).Replace(Path.DirectorySeparatorChar, '\\');
                             if (p.StartsWith("\\"))
                                 p = p.Substring(1);
 
-                            string f1 = Path.Combine(to, p);
+                            string f1 = to.TrimEnd('\\') + "\\" + p;
 
                             if (form != null)
                             {
