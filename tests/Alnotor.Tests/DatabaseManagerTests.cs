@@ -37,6 +37,55 @@ namespace Alnotor.Tests
             return Platform.CopyInstance(Path.Combine(temp, name), Guid.NewGuid().ToString(), name);
         }
 
+        /// <summary>MainWindow's list, AddNewWindow and "Удалить": an instance registered is found by its id and folder, and is gone once removed.</summary>
+        [Fact]
+        public void RegisteredInstanceIsFoundByIdAndByFolder()
+        {
+            var instance = Platform.CopyInstance(Path.Combine(temp, "base1"), "base1");
+            new AppsManager().AddInstance(instance);
+            MakeInstance("other");
+
+            var instances = new AppsManager().GetAppInstances(true);
+            Assert.Equal(instance.Folder, instances.FindById("BASE1").Folder);
+            string sub = Path.Combine(instance.Folder, "XlsCsv");
+            Assert.Equal("base1", instances.FindByFolder(instance.Folder + "/", false).Id);
+            Assert.Equal("base1", instances.FindByFolder(sub, true).Id);
+            Assert.Null(instances.FindByFolder(sub, false));
+            Assert.Null(instances.FindByFolder(Path.Combine(temp, "other"), true));
+            Assert.Equal("base1 (2)", new AppsManager().GenerateUniqueAppInstanceName("base1"));
+
+            new AppsManager().RemoveInstance(instance);
+            Assert.Null(new AppsManager().FindById("base1"));
+        }
+
+        /// <summary>AddNewWindow from a template, then UpdateDBWindow: the template's files replace the instance's, which are kept in a backup.</summary>
+        [Fact]
+        public void TemplateMakesAndUpdatesAnInstance()
+        {
+            var manager = new AppsManager();
+            string source = MakeInstance("tmpl").Folder;
+            File.WriteAllText(Path.Combine(source, "data.txt"), "v1");
+            ZipFile.CreateFromDirectory(source, Path.Combine(manager.GetTemplatesPath(), "warehouse.mstmpl"));
+
+            var template = Assert.Single(manager.GetAppTemplateList());
+            AppInstanceSettings settings;
+            var instance = AppInstance.CreateFromTemplate(manager, template, out settings);
+            TemplateInstallCallbacks callbacks;
+            Assert.True(template.InstallByTemplate(instance, settings, null, out callbacks));
+            Assert.Equal("v1", File.ReadAllText(Path.Combine(instance.Folder, "data.txt")));
+            Assert.False(template.InstallByTemplate(instance, settings, null, out callbacks));
+
+            settings.Mode = AppInstanceMode.Server;
+            instance.SaveSettings(settings);
+            File.WriteAllText(Path.Combine(instance.Folder, "data.txt"), "changed");
+            string message;
+            Assert.True(template.UpdateByTemplate(instance, true, false, null, out message));
+            Assert.Equal("v1", File.ReadAllText(Path.Combine(instance.Folder, "data.txt")));
+            Assert.True(instance.GetSettings().LocalServerMode);
+            string backup = Assert.Single(Directory.GetDirectories(instance.Folders.BackupPath));
+            Assert.Equal("changed", File.ReadAllText(Path.Combine(backup, "data.txt")));
+        }
+
         /// <summary>AddNewWindow.FinishCreating: a folder or a remote connection joins the installed template of its application only by the template's rules.</summary>
         [Fact]
         public void TemplateAdmitsFoldersOfItsApplicationAndCompleteConnections()
