@@ -55,6 +55,8 @@ namespace LicenseManagerProgram
 					result.Add(new LicensingView(device));
 					continue;
 				}
+				// The row shows and asks for the stored code, whatever the licence file's spelling.
+				own.ForEach(d => d.DeviceId = device.DeviceId);
 				var view = new LicensingView(own[0]);
 				view.Devices.AddRange(own.Skip(1));
 				result.Add(view);

@@ -4,7 +4,8 @@ namespace Alnotor.Warehouse
 {
     /// <summary>
     /// Сведения об устройстве (терминале): кто на нём работает, когда оно отзывалось,
-    /// лицензировано ли. Прочие сведения хранятся полями.
+    /// лицензировано ли. Прочие сведения хранятся полями. Licensed в файле не хранится:
+    /// его ставит StorageConnector.GetDevices по файлам лицензий.
     /// </summary>
     public class DeviceInfo : Expandable
     {
@@ -15,6 +16,6 @@ namespace Alnotor.Warehouse
         public string WarehouseId { get; set; }
         public string BatteryStatus { get; set; }
         public DateTime LastInfoTime { get; set; }
-        public bool Licensed { get; set; }
+        public bool Licensed { get; internal set; }
     }
 }

@@ -396,9 +396,25 @@ namespace Alnotor.Warehouse
 
         #region Устройства, пользователи, события
 
+        /// <summary>
+        /// Устройства; лицензировано то, для кого есть подписанный файл лицензии в папках лицензий.
+        /// </summary>
         public DeviceInfoCollection GetDevices()
         {
-            return Load<DeviceInfoCollection>(DevicesFileName) ?? new DeviceInfoCollection();
+            DeviceInfoCollection devices = Load<DeviceInfoCollection>(DevicesFileName) ?? new DeviceInfoCollection();
+            string[] folders = { currentApp.Folders.PlatformLicenseDir, currentApp.Folders.LicenseFolder };
+            foreach (DeviceInfo device in devices)
+            {
+                try
+                {
+                    Alnotor.Licensing.LicenseManager.CheckLicense(folders, device.DeviceId, currentApp, "", "", Alnotor.Licensing.LicenseManager.DeviceType.Full, false);
+                    device.Licensed = true;
+                }
+                catch (Alnotor.Licensing.MissingDeviceIdException)
+                {
+                }
+            }
+            return devices;
         }
 
         /// <summary>
