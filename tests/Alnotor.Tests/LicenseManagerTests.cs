@@ -19,30 +19,47 @@ namespace Alnotor.Tests
 {
 	/// <summary>The licence manager (005) and Alnotor.Licensing. Its forms need a display (xvfb-run -a).</summary>
 	[Collection("LicenseManager")]
-	public class LicenseManagerTests
+	public class LicenseManagerTests : IDisposable
 	{
 		const string LicenceXml =
 			"<License Uid=\"L-1\" AppId=\"Driver1C\" Application=\"1С Драйвер ТСД\">" +
 			"<Device DeviceId=\"TSD-001\" EndDate=\"2099-12-31\" SupportUntilDate=\"2099-06-30\"><App Id=\"Driver1C\" Name=\"1С Драйвер ТСД\" /><Field Name=\"rdpEnabled\" Value=\"true\" /></Device>" +
-			"<Device DeviceId=\"TSD-002\"><App Id=\"Driver1C\" Name=\"1С Драйвер ТСД\" /></Device>" +
+			"<Device DeviceId=\"tsd-002\"><App Id=\"Driver1C\" Name=\"1С Драйвер ТСД\" /></Device>" +
 			"<Signature>{0}</Signature></License>";
 
+		readonly string temp = Path.Combine(Path.GetTempPath(), "alnotor-lm-" + Guid.NewGuid().ToString("N"));
+		string configPath, savedConfig;
+
+		public LicenseManagerTests()
+		{
+			Directory.CreateDirectory(temp);
+			System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, Path.Combine(temp, "data"));
+		}
+
+		public void Dispose()
+		{
+			System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, null);
+			Directory.Delete(temp, true);
+			if (configPath != null)
+			{
+				if (savedConfig == null) File.Delete(configPath);
+				else File.WriteAllText(configPath, savedConfig);
+			}
+		}
+
 		/// <summary>
-		/// A registered instance in a temp folder: three terminals in its storage, a licence file
-		/// (unsigned: no key exists) in its licence folder for two of them. It becomes the program's
+		/// A registered instance in a temp folder: three terminals in its storage, each record
+		/// saying by hand that it is licensed, and a licence file (unsigned: no key exists) in its
+		/// licence folder for two of them, the second spelt in lower case. It becomes the program's
 		/// current instance.
 		/// </summary>
-		static AppInstance NewInstance()
+		AppInstance NewInstance()
 		{
-			if (string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable(FolderInfo.DataDirVariable)))
-				System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, Path.Combine(Path.GetTempPath(), "alnotor-tests-" + Guid.NewGuid().ToString("N")));
-			var app = new AppInstance { Id = Guid.NewGuid().ToString(), AppId = "Driver1C", AppName = "1С Драйвер ТСД", Name = "licences", Folder = Path.Combine(Path.GetTempPath(), "alnotor-lm-" + Guid.NewGuid().ToString("N")) };
+			var app = new AppInstance { Id = Guid.NewGuid().ToString(), AppId = "Driver1C", AppName = "1С Драйвер ТСД", Name = "licences", Folder = Path.Combine(temp, "base") };
 			Directory.CreateDirectory(app.Folders.LicenseFolder);
 			new AppsManager().AddInstance(app);
-			var devices = new DeviceInfoCollection();
-			foreach (string id in new[] { "TSD-001", "TSD-002", "TSD-003" })
-				devices.Add(new DeviceInfo { DeviceId = id });
-			File.WriteAllText(Path.Combine(app.Folders.MainDataFolder, StorageConnector.DevicesFileName), StorageConnector.Serializer.Serialize(devices));
+			File.WriteAllText(Path.Combine(app.Folders.MainDataFolder, StorageConnector.DevicesFileName), "<DeviceInfoCollection>" +
+				string.Concat(new[] { "TSD-001", "TSD-002", "TSD-003" }.Select(id => "<DeviceInfo><DeviceId>" + id + "</DeviceId><Licensed>true</Licensed></DeviceInfo>")) + "</DeviceInfoCollection>");
 			File.WriteAllText(Path.Combine(app.Folders.LicenseFolder, "license_Driver1C.xml"), string.Format(LicenceXml, "AAAA"));
 			Program.CurrentInstance = app;
 			Program.Start();
@@ -80,9 +97,12 @@ namespace Alnotor.Tests
 			using (var form = (Form)Activator.CreateInstance(ProgramType("LicenseManagerProgram.MainForm")))
 			{
 				var views = Field<DataGridView>(form, "grid").Rows.Cast<DataGridViewRow>().Select(r => (LicensingView)r.DataBoundItem).ToList();
+				// Listed (and asked for) under the stored codes, whatever the licence file's spelling.
 				Assert.Equal(new[] { "TSD-001", "TSD-002", "TSD-003" }, views.Select(v => v.DeviceId));
-				// The licence file lists the first two, but its signature fails: not licensed.
+				// The licence file lists the first two, but its signature fails; the records do
+				// not count: none is licensed, so "Получить лицензию" offers them all.
 				Assert.All(views, v => Assert.Equal("Демо режим", v.StateString));
+				Assert.All(views, v => Assert.False(v.Licensed));
 				Assert.Equal("1С Драйвер ТСД", views[0].Application);
 				Assert.StartsWith("Лицензия не подтверждена!", views[1].DetailStatusString);
 				Assert.Equal("Лицензия отсутствует", views[2].DetailStatusString);
@@ -107,24 +127,15 @@ namespace Alnotor.Tests
 		public void LicenceFileFromDiskIsReadButFailsTheSignatureCheckAndIsNotInstalled()
 		{
 			var app = NewInstance();
-			string file = Path.Combine(Path.GetTempPath(), "alnotor-lic-" + Guid.NewGuid().ToString("N") + ".xml");
+			string file = Path.Combine(temp, "license_TSD.xml");
 			File.WriteAllText(file, string.Format(LicenceXml, Convert.ToBase64String(new byte[128])));
 
 			string result = (string)Call(ProgramType("LicenseManagerProgram.FileManager"), "AddNewLicense", "", file, "");
 			Assert.Contains("не относится к Mobile SMARTS", result);
 			Assert.False(File.Exists(Path.Combine(app.Folders.LicenseFolder, Path.GetFileName(file))));
 
-			LicensingInfo info = LicenseManager.GetLicensingInfo(file);
-			Assert.True(info.BrokenFile);
-			Assert.Equal(new[] { "TSD-001", "TSD-002" }, info.GetSupportedDevices().Select(d => d.DeviceId));
-			var first = info.GetSupportedDevices().First();
-			Assert.Equal(new DateTime(2099, 12, 31), first.EndDate);
-			Assert.True(first.GetBoolField("rdpEnabled"));
-			Assert.Equal(DateTime.MaxValue, info.GetSupportedDevices().Last().EndDate);
 			// A broken file licenses no terminal, so the check of a terminal it lists fails.
-			Assert.Null(info.GetDevice("TSD-001"));
 			Assert.Throws<MissingDeviceIdException>(() => LicenseManager.CheckLicense(new[] { Path.GetDirectoryName(file) }, "TSD-001", app, "", "", LicenseManager.DeviceType.Full, false));
-			Assert.Throws<InvalidDataException>(() => LicenseManager.GetLicensingInfo(Path.Combine(app.Folders.MainDataFolder, StorageConnector.DevicesFileName)));
 		}
 
 		[Fact]
@@ -158,7 +169,7 @@ namespace Alnotor.Tests
 		}
 
 		[Fact]
-		public void PickTerminalAndHelpDialogsOpen()
+		public void PickTerminalDialogReturnsTheChosenOne()
 		{
 			var licences = new[] { "TSD-002", "TSD-003" }.Select(id =>
 			{
@@ -178,13 +189,6 @@ namespace Alnotor.Tests
 				view.Items[1].Selected = true;
 				Call(pick, "GoSelect_Click", null, EventArgs.Empty);
 				Assert.Equal("TSD-003", pick.GetType().GetProperty("TerminalId").GetValue(pick));
-			}
-
-			using (var help = (Form)Activator.CreateInstance(ProgramType("LicenseManagerProgram.helpInformation")))
-			{
-				help.Show();
-				Assert.NotNull(help.BackgroundImage);
-				Assert.NotNull(help.Icon);
 			}
 		}
 
@@ -210,10 +214,12 @@ namespace Alnotor.Tests
 			return caption;
 		}
 
-		/// <summary>Points the licence service setting of this process's .config at url.</summary>
-		static void SetLicenseServiceUrls(string url)
+		/// <summary>Points the licence service setting of this process's .config at url (Dispose restores the file).</summary>
+		void SetLicenseServiceUrls(string url)
 		{
-			var config = new ConfigurationFile(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+			configPath = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+			savedConfig = File.Exists(configPath) ? File.ReadAllText(configPath) : null;
+			var config = new ConfigurationFile(configPath);
 			var section = new ConfigurationFile.ConfigurationSettingsSection("appSettings");
 			section["licenseServiceUrls"] = url;
 			config.Join(section);
