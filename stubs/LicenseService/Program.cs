@@ -4,7 +4,7 @@
 // GetExistedLicense, GetLicense, GetLicenseForOEM) with a SOAP fault: it never issues a licence.
 // It serves SOAP itself over HttpListener: this machine's xsp4 (mono-xsp4 4.2 on Mono 6.8) does
 // not start (TypeLoadException on Mono.Security types).
-// Start: mono bin/LicenseServiceStub.exe [--address 127.0.0.1] [--port 8091]
+// Start: mono bin/LicenseServiceStub.exe [--port 8091] (on 127.0.0.1)
 using System;
 using System.IO;
 using System.Net;
@@ -24,7 +24,6 @@ namespace Alnotor.Stubs.LicenseService
 			int port = 8091;
 			for (int i = 0; i < args.Length - 1; i++)
 			{
-				if (args[i] == "--address") address = args[i + 1];
 				if (args[i] == "--port") port = int.Parse(args[i + 1]);
 			}
 

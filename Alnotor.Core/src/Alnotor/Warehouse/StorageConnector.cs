@@ -59,18 +59,13 @@ namespace Alnotor.Warehouse
         }
 
         /// <summary>
-        /// Внешняя система (программа), от имени которой работает подключение.
-        /// </summary>
-        public Alnotor.Licensing.LicenseExternalSystem ExternalSystemInfo { get; private set; }
-
-        /// <summary>
         /// Учётные данные, с которыми открыто хранилище; null для хранилища в папке экземпляра.
         /// </summary>
         public System.Net.ICredentials Credentials { get; set; }
 
         public void SetExternalSystemInfo(Alnotor.Licensing.LicenseExternalSystem info)
         {
-            ExternalSystemInfo = info;
+            // Nothing of the storage depends on the external system.
         }
 
         #region Экземпляр приложения
