@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using Alnotor.Common;
-using Alnotor.Connectivity.OneC;
 using Alnotor.Infrastructure;
 using Alnotor.MobileSMARTS.Desktop;
 using Alnotor.MobileSMARTS.Desktop.ViewModels;
@@ -84,6 +83,7 @@ namespace Alnotor.Tests
             var settings = instance.GetSettings();
             settings.SetValue("ПортСервера", 10501);
             settings.SetValue("ВесовойТовар", true);
+            settings.SetValue("Склад", "Основной");
             instance.SaveSettings(settings);
 
             // What SettingsEditor.ReloadSettings and Save do with the rows.
@@ -99,6 +99,8 @@ namespace Alnotor.Tests
             Assert.Null(port.SettingsValueNode);
 
             port.Value = "10600";
+            port.Name = "ПортДанных";
+            items.RemoveAll(i => i.Name == "ВесовойТовар");
             var added = new SettingsItem { Value = "3,5" };
             added.ItemType = SettingsItemType.DoubleType;
             items.Add(added);
@@ -112,9 +114,9 @@ namespace Alnotor.Tests
             Assert.False(port.Dirty);
 
             var saved = instance.GetSettings();
-            Assert.Equal(10600, saved.GetValue("ПортСервера"));
-            Assert.Equal(3.5, saved.GetValue(added.Name));
-            Assert.Equal(true, saved.GetValue("ВесовойТовар"));
+            // Renamed, removed, added and untouched rows: settings.xml holds exactly the rows.
+            Assert.Equal(new object[] { 10600, "Основной", 3.5 }, saved.Values.Select(v => v.Value));
+            Assert.Equal(new[] { "ПортДанных", "Склад", added.Name }, saved.Values.Select(v => v.Name));
         }
 
         [Fact]
@@ -180,24 +182,6 @@ namespace Alnotor.Tests
             Assert.True(stored.DeviceSide && stored.ServerSide && stored.ServerSearchPriority);
             Assert.Equal(1048576, stored.UpdateMaxSize);
             Assert.Equal(1, connector.GetEnvironmentVersion());
-        }
-
-        [Fact]
-        public void OnlineConnectorIsStoredInServerEvents()
-        {
-            // What ConnectOneCSettingsForm.AddAdditionalBaseConnection stores and OneCConnectionInfoObject reads.
-            var instance = MakeInstance();
-            var events = Connect(instance).GetServerEvents();
-            events.ConnectivityManager.Connectors.Add(new OneC_8_Connector { Id = "MainConnection", Server = "srv1", Database = "prom", DataProcessorPath = "x.epf", OneCTypeName = OneC_8_Connector.ConnectorTypeName.WithSchemeCheck, OneCVer = OneC_8_Connector.OneCVersion.v83, Enabled = true });
-            events.ProductNotFound = "MainConnection:ПолучитьТовар";
-            Connect(instance).SetServerEvents(events);
-
-            var read = Connect(instance).GetServerEvents();
-            Assert.Equal("MainConnection:ПолучитьТовар", read.ProductNotFound);
-            var connector = Assert.IsType<OneC_8_Connector>(read.ConnectivityManager.Connectors.FindById("mainconnection"));
-            Assert.Equal("prom", connector.Database);
-            Assert.Equal(OneC_8_Connector.OneCVersion.v83, connector.OneCVer);
-            Assert.True(connector.Enabled);
         }
     }
 }

@@ -93,8 +93,10 @@ namespace Alnotor.Infrastructure
 			}
 		}
 
+		/// <summary>The stored values become exactly nodes (what the settings editor shows).</summary>
 		public void SetValues(IEnumerable<SettingsValueNode> nodes)
 		{
+			values.Clear();
 			foreach (var node in nodes)
 				Set(values, node.Name, node.Value);
 		}

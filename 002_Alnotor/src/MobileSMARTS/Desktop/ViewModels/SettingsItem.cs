@@ -171,6 +171,10 @@ namespace Alnotor.MobileSMARTS.Desktop.ViewModels
                     _settingsValueNode = new SettingsValueNode(_strName, typedValue);
                     RaisePropertyChanged(() => IsNewItem);
                 }
+                else if (_settingsValueNode.Name != _strName) {
+                    // A node's name cannot change: a renamed item saves as a node of its new name.
+                    _settingsValueNode = new SettingsValueNode(_strName, typedValue);
+                }
                 else {
                     _settingsValueNode.Value = typedValue;
                 }
