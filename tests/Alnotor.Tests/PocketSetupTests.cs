@@ -74,7 +74,7 @@ namespace Alnotor.Tests
 
         string ReadDevice(string path)
         {
-            return File.ReadAllText(device.GetLocalPath(path));
+            return File.ReadAllText(terminal + path.Replace('\\', Path.DirectorySeparatorChar));
         }
 
         [Fact]
@@ -101,7 +101,9 @@ namespace Alnotor.Tests
         [Fact]
         public void InstallsClientConfigPresetAutorunAndRegistryOnTheTerminal()
         {
-            string output = Drive(Instance + " tick \"preset=Windows Mobile\" setup");
+            // The install writes the form's values into the program's config template: start from the one built.
+            File.Copy(Path.Combine(Platform.Root, "009_Alnotor", "SetupFiles", "MobileSMARTS.exe.config"), Path.Combine(DriverDir, "MobileSMARTS.exe.config"), true);
+            string output = Drive(Instance + " tick \"preset=Windows Mobile\" text=checkConnectionBox=45 setup");
             string id = InstanceId(output);
             Assert.Contains("config: Склад 1 / Иванов", output);
             Assert.Contains("dialog: Установка успешно завершена.", output);
@@ -111,8 +113,9 @@ namespace Alnotor.Tests
             string config = ReadDevice(app + @"\MobileSMARTS.exe.config");
             Assert.Contains("\"applicationId\" value=\"" + id + "\"", config);
             Assert.Contains("keyboard", config); // the preset's scanner section
+            Assert.Contains("\"checkConnectionInterval\" value=\"45\"", config); // typed in the form
             Assert.Equal("Windows Mobile", ReadDevice(app + @"\MobileSMARTS.preset").Trim());
-            Assert.Equal(Path.Combine(app, "MobileSMARTS.exe"), device.DeviceRegistryLocalMachine.OpenSubKey("Init").GetValue("Launch94", null));
+            Assert.Equal(app + @"\MobileSMARTS.exe", device.DeviceRegistryLocalMachine.OpenSubKey("Init").GetValue("Launch94", null));
             Assert.Equal(0, device.DeviceRegistryCurrentUser.OpenSubKey(@"ControlPanel\Volume").GetValue("Key", null));
             Assert.Contains("Иванов", ReadDevice(Path.Combine(app + @"\Documents\" + id, "Alnotor.Warehouse.Environment.xml")));
             Assert.Contains(id, ReadDevice(Path.Combine(app + @"\Documents\" + id, "appInfo.xml")));
@@ -120,6 +123,18 @@ namespace Alnotor.Tests
 
             // Connected again, the terminal's model is taken from the preset it was installed with.
             Assert.Contains("preset: Windows Mobile", Drive("tick"));
+        }
+
+        [Fact]
+        public void FolderChosenAsConfigurationIsInstalled()
+        {
+            string folder = Platform.CopyInstance(Path.Combine(temp, "config"), "config", source: Path.Combine(Platform.Root, "009_Alnotor", "example", "base")).Folder;
+
+            string output = Drive(Instance + " tick \"preset=Windows Mobile\" \"folder=" + folder + "\" setup");
+
+            Assert.Contains("config: " + folder + " / Иванов", output);
+            Assert.Contains("dialog: Установка успешно завершена.", output);
+            Assert.Contains("Приемка и отгрузка", ReadDevice(@"\Program Files\Other\Documents\Alnotor.Warehouse.Environment.xml"));
         }
 
         [Fact]
