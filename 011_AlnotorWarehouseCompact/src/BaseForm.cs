@@ -265,7 +265,10 @@ namespace Alnotor.Warehouse.Compact
             this.SuspendLayout();
             mainMenu1.MenuItems.Add(menuItem1);
             menuItem1.Text = Alnotor.LR.Get("Меню");
+            System.Drawing.Size size = Size;
             Menu = mainMenu1;
+            // Mono sets the designer's client size again with the menu: keep the configured one
+            Size = size;
             this.ResumeLayout();
         }
 
@@ -544,7 +547,7 @@ namespace Alnotor.Warehouse.Compact
                 string passwordHash = MultiUserManager.DomainPasswordHash;
                 if (!string.IsNullOrEmpty(login) && !string.IsNullOrEmpty(passwordHash))
                 {
-                    var user = Environment.Users.FindByBarcode(passwordHash);
+                    var user = Environment.Users.FindByPassword(passwordHash).Find(u => u.Name == login);
                     if (user != null)
                     {
                         Alnotor.CompactForms.FormStack.Session["currentUser"] = user;
@@ -588,6 +591,7 @@ namespace Alnotor.Warehouse.Compact
             }
             if (MainApp.AllowMultiLogin && MainApp.CurrentUser != null) 
             {
+                MultiUserManager.ChangeUser(currentUser);
                 return;
             }
             if (MultiUserManager.MainDomain.Id == AppDomain.CurrentDomain.Id)

@@ -59,18 +59,13 @@ namespace Alnotor.Warehouse
         }
 
         /// <summary>
-        /// Внешняя система (программа), от имени которой работает подключение.
-        /// </summary>
-        public Alnotor.Licensing.LicenseExternalSystem ExternalSystemInfo { get; private set; }
-
-        /// <summary>
         /// Учётные данные, с которыми открыто хранилище; null для хранилища в папке экземпляра.
         /// </summary>
         public System.Net.ICredentials Credentials { get; set; }
 
         public void SetExternalSystemInfo(Alnotor.Licensing.LicenseExternalSystem info)
         {
-            ExternalSystemInfo = info;
+            // Nothing of the storage depends on the external system.
         }
 
         #region Экземпляр приложения
@@ -396,9 +391,25 @@ namespace Alnotor.Warehouse
 
         #region Устройства, пользователи, события
 
+        /// <summary>
+        /// Устройства; лицензировано то, для кого есть подписанный файл лицензии в папках лицензий.
+        /// </summary>
         public DeviceInfoCollection GetDevices()
         {
-            return Load<DeviceInfoCollection>(DevicesFileName) ?? new DeviceInfoCollection();
+            DeviceInfoCollection devices = Load<DeviceInfoCollection>(DevicesFileName) ?? new DeviceInfoCollection();
+            string[] folders = { currentApp.Folders.PlatformLicenseDir, currentApp.Folders.LicenseFolder };
+            foreach (DeviceInfo device in devices)
+            {
+                try
+                {
+                    Alnotor.Licensing.LicenseManager.CheckLicense(folders, device.DeviceId, currentApp, "", "", Alnotor.Licensing.LicenseManager.DeviceType.Full, false);
+                    device.Licensed = true;
+                }
+                catch (Alnotor.Licensing.MissingDeviceIdException)
+                {
+                }
+            }
+            return devices;
         }
 
         /// <summary>

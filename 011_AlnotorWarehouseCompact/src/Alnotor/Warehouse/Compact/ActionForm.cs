@@ -1,3 +1,5 @@
+// Stand-in for the client's action engine screen, which is not rebuilt: it runs no action, it
+// shows the operation and its actions until "Готово" (see ActionsApplication).
 using System;
 using System.Drawing;
 using System.Windows.Forms;
@@ -38,10 +40,7 @@ namespace Alnotor.Warehouse.Compact
 					actionsList.Items.Add(action.Name);
 			}
 
-			Button doneButton = new Button();
-			doneButton.Text = LR.Get("Готово");
-			doneButton.Dock = DockStyle.Bottom;
-			doneButton.Height = 30;
+			Button doneButton = MainForm.NewButton(LR.Get("Готово"));
 			doneButton.Click += delegate { Close(); };
 
 			Controls.Add(actionsList);

@@ -7,8 +7,9 @@ using Alnotor.CompactForms;
 namespace Alnotor.Warehouse.Compact
 {
 	/// <summary>
-	/// Main menu: who works in which warehouse, the instance's operations, and the buttons to
-	/// change the user, change the database (Session["ChangeApp"]) or exit (Session["EndApp"]).
+	/// Main menu: who works in which warehouse, the instance's operations (for a user of a group,
+	/// those of the group's document types), and the buttons to change the user, change the
+	/// database (Session["ChangeApp"]) or exit (Session["EndApp"]).
 	/// Choosing an operation runs it in ActionForm.
 	/// </summary>
 	public class MainForm : Form
@@ -42,7 +43,13 @@ namespace Alnotor.Warehouse.Compact
 			};
 
 			Button changeUserButton = NewButton(LR.Get("Сменить пользователя"));
-			changeUserButton.Click += delegate { Close(); };
+			changeUserButton.Click += delegate
+			{
+				if (MainApp.AllowMultiLogin)
+					((BaseForm)FormStack.OwnerForm).ShowChangeUserUI();
+				else
+					Close();
+			};
 			Button changeAppButton = NewButton(LR.Get("Сменить базу"));
 			changeAppButton.Click += delegate
 			{
@@ -65,6 +72,9 @@ namespace Alnotor.Warehouse.Compact
 
 			foreach (Operation operation in Environment.Operations)
 			{
+				// A user of a group sees the group's document types (BaseForm.PreloadDocs).
+				if (MainApp.CurrentGroup != null && !DocumentStorage.Descriptions.Exists(t => t.Name == operation.Name))
+					continue;
 				operations.Add(operation);
 				operationsList.Items.Add(operation.Name);
 			}
@@ -73,7 +83,7 @@ namespace Alnotor.Warehouse.Compact
 			FillUserLabelContent();
 		}
 
-		private static Button NewButton(string text)
+		internal static Button NewButton(string text)
 		{
 			Button button = new Button();
 			button.Text = text;
