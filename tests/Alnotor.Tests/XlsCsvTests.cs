@@ -8,6 +8,7 @@ using System.Xml;
 using Alnotor.Infrastructure;
 using Alnotor.MobileSMARTS;
 using Alnotor.Warehouse;
+using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using Xunit;
@@ -183,7 +184,20 @@ namespace Alnotor.Tests
         {
             var inst = new Instance();
             inst.Set("exchangeformat", "csv");
-            inst.Set("output_exchangeformat", "xlsx|xml|csv");
+            inst.Set("output_exchangeformat", "xlsx|xls|xml|csv");
+            // An .xls download template: the shipped .xlsx one written as Excel 97-2003.
+            IWorkbook xlsx, xls = new HSSFWorkbook();
+            using (var stream = File.OpenRead(Path.Combine(inst.Xls, "Templates", "Download", "Документ.xlsx")))
+                xlsx = WorkbookFactory.Create(stream);
+            ISheet from = xlsx.GetSheetAt(0), to = xls.CreateSheet();
+            foreach (IRow row in from)
+                foreach (ICell cell in row)
+                    if (cell.CellType == CellType.Formula)
+                        to.GetRow(row.RowNum).CreateCell(cell.ColumnIndex).SetCellFormula(cell.CellFormula);
+                    else
+                        (to.GetRow(row.RowNum) ?? to.CreateRow(row.RowNum)).CreateCell(cell.ColumnIndex).SetCellValue(cell.StringCellValue);
+            using (var stream = File.Create(Path.Combine(inst.Xls, "Templates", "Download", "Документ.xls")))
+                xls.Write(stream);
             var storage = inst.Storage();
             var env = new Alnotor.Warehouse.Environment { Id = "env" };
             env.DocumentTypes.Add(new DocumentType { Name = "Приход" });
@@ -201,14 +215,18 @@ namespace Alnotor.Tests
             var xml = new XmlDocument();
             xml.Load(Path.Combine(inst.Download, "Приход 1.xml"));
             Assert.Equal("P1,P2,P3", string.Join(",", xml.SelectNodes("//Item/@ProductId").Cast<XmlAttribute>().Select(a => a.Value)));
-            IWorkbook book;
-            using (var stream = File.OpenRead(Path.Combine(inst.Download, "Приход 1.xlsx")))
-                book = WorkbookFactory.Create(stream);
-            ISheet sheet = book.GetSheetAt(0);
-            Assert.Equal("Приход 1", sheet.GetRow(0).GetCell(2).StringCellValue);
-            Assert.Equal(new[] { "P1", "P2", "P3" }, Enumerable.Range(4, 3).Select(r => sheet.GetRow(r).GetCell(1).StringCellValue));
-            // The total under the item row covers every item row once the rows are inserted.
-            Assert.Equal("SUM(E5:E7)", sheet.GetRow(7).GetCell(4).CellFormula);
+            foreach (string ext in new[] { ".xlsx", ".xls" })
+            {
+                IWorkbook book;
+                using (var stream = File.OpenRead(Path.Combine(inst.Download, "Приход 1" + ext)))
+                    book = WorkbookFactory.Create(stream);
+                ISheet sheet = book.GetSheetAt(0);
+                Assert.Equal("Приход 1", sheet.GetRow(0).GetCell(2).StringCellValue);
+                Assert.Equal(new[] { "P1", "P2", "P3" }, Enumerable.Range(4, 3).Select(r => sheet.GetRow(r).GetCell(1).StringCellValue));
+                // The total under the item row covers every item row once the rows are inserted; the quantities there are numbers.
+                Assert.Equal("SUM(E5:E7)", sheet.GetRow(7).GetCell(4).CellFormula);
+                Assert.Equal(6, Enumerable.Range(4, 3).Sum(r => sheet.GetRow(r).GetCell(4).NumericCellValue));
+            }
         }
 
         [Fact]

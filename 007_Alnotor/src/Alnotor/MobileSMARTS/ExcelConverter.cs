@@ -676,7 +676,7 @@ namespace Alnotor.MobileSMARTS
 
         /// <summary>
         /// Replaces each text cell with its evaluated template. The result keeps its type: dates,
-        /// booleans and doubles are written as typed cell values, everything else as text.
+        /// booleans, doubles and decimals are written as typed cell values, everything else as text.
         /// </summary>
         private void ProcessRow(IRow row)
         {
@@ -697,7 +697,7 @@ namespace Alnotor.MobileSMARTS
                         var convert = Convert.ToBoolean(value);
                         cell.SetCellValue(convert);
                     }
-                    else if (value is double)
+                    else if (value is double || value is decimal)
                     {
                         var convert = Convert.ToDouble(value);
                         cell.SetCellValue(convert);
@@ -835,10 +835,11 @@ namespace Alnotor.MobileSMARTS
                                 var item = collection[nItem];
                                 Session.ActiveSession.SetWithoutEvent("Item", item);
                                 IRow rowTemplate;
-                                // Only the first item lands on the original template row, which
-                                // has not moved. Every later item is a fresh copy of the snapshot,
+                                // A single item lands on the original template row. Once rows
+                                // are shifted, the template row is moved (XSSF) or emptied (HSSF
+                                // moves its cells), so every item is a fresh copy of the snapshot,
                                 // placed one row lower each time.
-                                if (nIndex == page.Original.RowIndex)
+                                if (collection.Count == 1)
                                 {
                                     rowTemplate = page.Original.Row;
                                 }
