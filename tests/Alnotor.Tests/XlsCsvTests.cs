@@ -19,22 +19,33 @@ namespace Alnotor.Tests
     /// 007, the Excel and CSV exchange utility: its console jobs run as the program (bin/, /id,
     /// upload|download|full) on an instance made in a temp folder; its dialogs through MainForm.
     /// </summary>
-    public class XlsCsvTests
+    public class XlsCsvTests : IDisposable
     {
         const string Exe = "Alnotor.MobileSMARTS.XlsCsv.exe";
+
+        readonly string temp = Path.Combine(Path.GetTempPath(), "alnotor-xlscsv-" + Guid.NewGuid().ToString("N"));
+
+        public XlsCsvTests()
+        {
+            System.Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
+            System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, Path.Combine(temp, "data"));
+        }
+
+        public void Dispose()
+        {
+            System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, null);
+            Directory.Delete(temp, true);
+        }
 
         /// <summary>A registered instance (sample/instance) whose XlsCsv folder holds the shipped templates and the exe's config.</summary>
         class Instance
         {
             public string Id, Folder, Xls, Upload, Download, Config;
 
-            public Instance(bool inProcess = false)
+            public Instance(string temp, bool inProcess = false)
             {
-                System.Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
-                if (string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable(FolderInfo.DataDirVariable)))
-                    System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, Path.Combine(Path.GetTempPath(), "alnotor-tests-" + Guid.NewGuid().ToString("N")));
                 Id = Guid.NewGuid().ToString();
-                Folder = Path.Combine(Path.GetTempPath(), "alnotor-xlscsv-" + Guid.NewGuid().ToString("N"));
+                Folder = Path.Combine(temp, Guid.NewGuid().ToString("N"));
                 Xls = Path.Combine(Folder, "XlsCsv");
                 Upload = Path.Combine(Xls, "На терминал");
                 Download = Path.Combine(Xls, "С терминала");
@@ -120,7 +131,7 @@ namespace Alnotor.Tests
         [Fact]
         public void UploadCsvTakesProductsAndDocumentsArchivesThemAndReportsUnknownType()
         {
-            var inst = new Instance();
+            var inst = new Instance(temp);
             inst.Set("exchangeformat", "csv");
             inst.WriteEnvironment();
             File.WriteAllText(Path.Combine(inst.Upload, "products.csv"), "Id;Наименование;Штрихкод\nP1;Молоко;4600001\nP2;\"Хлеб; батон\";4600002\n");
@@ -147,7 +158,7 @@ namespace Alnotor.Tests
         [Fact]
         public void UploadXlsxTakesProductsAndDocuments()
         {
-            var inst = new Instance();
+            var inst = new Instance(temp);
             inst.Set("exchangeformat", "xlsx");
             inst.WriteEnvironment();
             inst.Book("products.xlsx", new object[] { "Id", "Name", "Barcode" }, new object[] { "P3", "Сыр", "4600003" });
@@ -168,7 +179,7 @@ namespace Alnotor.Tests
         [Fact]
         public void UploadXmlTakesTheEnvironmentFileAsConfigurationNotAsADocument()
         {
-            var inst = new Instance();
+            var inst = new Instance(temp);
             inst.Set("exchangeformat", "xml");
             inst.WriteEnvironment();
             File.WriteAllText(Path.Combine(inst.Upload, "Приход 8.xml"), "<Documents><Document /></Documents>");
@@ -182,7 +193,7 @@ namespace Alnotor.Tests
         [Fact]
         public void DownloadWritesFinishedDocumentsInEveryConfiguredFormatAndRemovesThem()
         {
-            var inst = new Instance();
+            var inst = new Instance(temp);
             inst.Set("exchangeformat", "csv");
             inst.Set("output_exchangeformat", "xlsx|xls|xml|csv");
             // An .xls download template: the shipped .xlsx one written as Excel 97-2003.
@@ -232,7 +243,7 @@ namespace Alnotor.Tests
         [Fact]
         public void FullUploadsThenDownloadsAndKeepsDocumentsWhenAsked()
         {
-            var inst = new Instance();
+            var inst = new Instance(temp);
             inst.Set("exchangeformat", "csv");
             inst.Set("notDeleteCompletedDocuments", "true");
             inst.WriteEnvironment();
@@ -301,7 +312,7 @@ namespace Alnotor.Tests
         [Fact]
         public void ExchangeParamsDialogSavesToTheConfig()
         {
-            var inst = new Instance(true);
+            var inst = new Instance(temp, true);
             WithMainForm(inst, form => Click<ExchangeParamsForm>(form, "exchangeParamsItem_Click", dialog =>
             {
                 dialog.CurrentFormat = ExchangeFormat.CsvComma;
@@ -331,7 +342,7 @@ namespace Alnotor.Tests
         [Fact]
         public void TerminalIdDialogShowsTheConnectedTerminalOrSaysNoneIs()
         {
-            var inst = new Instance(true);
+            var inst = new Instance(temp, true);
             string device = Path.Combine(inst.Folder, "android");
             Directory.CreateDirectory(device);
             File.WriteAllText(device + ".id", "TSD-42");
