@@ -257,6 +257,17 @@ namespace Alnotor.Tests
             Assert.False(File.Exists(Path.Combine(inst.Download, "Приход 5.csv")));
         }
 
+        [Fact]
+        public void FirstStartOnABaseWithoutXlsCsvFolderMakesItWithItsSettings()
+        {
+            var inst = new Instance(temp);
+            Directory.Delete(inst.Xls, true);
+
+            Assert.Equal(0, inst.Run("download"));
+
+            Assert.True(File.Exists(inst.Config));
+        }
+
         /// <summary>Runs MainForm on the instance on its own thread; act runs once the form is shown.</summary>
         static void WithMainForm(Instance inst, Action<MainForm> act)
         {

@@ -464,6 +464,7 @@ namespace Alnotor.MobileSMARTS
 			if (!File.Exists(configFilePath))
 			{
 				string existingFilePath = Application.ExecutablePath + ".config";
+				Directory.CreateDirectory(GetAppDataFolder());
 				if (File.Exists(existingFilePath))
 					File.Copy(existingFilePath, configFilePath);
 			}
