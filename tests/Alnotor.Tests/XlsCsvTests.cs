@@ -1,4 +1,5 @@
 using System;
+using System.Devices;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -357,14 +358,21 @@ namespace Alnotor.Tests
             string device = Path.Combine(inst.Folder, "android");
             Directory.CreateDirectory(device);
             File.WriteAllText(device + ".id", "TSD-42");
+            string ce = Path.Combine(inst.Folder, "ce");
+            Directory.CreateDirectory(ce);
+            new RemoteDevice(ce).DeviceRegistryLocalMachine.CreateSubKey(@"SOFTWARE\Apps\Alnotor MobileSMARTS").SetValue("DeviceId", "CE-7");
             try
             {
                 System.Environment.SetEnvironmentVariable(AndroidDevice.DeviceFolderVariable, device);
+                System.Environment.SetEnvironmentVariable(RemoteDeviceManager.DeviceFolderVariable, ce);
+                Assert.Equal("CE-7", TerminalIdShown(inst));
+                System.Environment.SetEnvironmentVariable(RemoteDeviceManager.DeviceFolderVariable, null);
                 Assert.Equal("TSD-42", TerminalIdShown(inst));
             }
             finally
             {
                 System.Environment.SetEnvironmentVariable(AndroidDevice.DeviceFolderVariable, null);
+                System.Environment.SetEnvironmentVariable(RemoteDeviceManager.DeviceFolderVariable, null);
             }
             Assert.Equal("Установите и запустите программу ТСД", TerminalIdShown(inst));
         }

@@ -128,7 +128,18 @@ namespace Alnotor.Warehouse
         /// </summary>
         public string GetConnectedDeviceId()
         {
-            // The terminal connected here is the Android device stand-in, when there is one.
+            // A Windows CE terminal over RAPI first: its id is in its registry, where 004's Terminal reads it.
+            using (var manager = new System.Devices.RemoteDeviceManager())
+            {
+                System.Devices.RemoteDevice terminal = manager.Devices.FirstConnectedDevice;
+                if (terminal != null)
+                    using (terminal)
+                    {
+                        var key = terminal.DeviceRegistryLocalMachine.OpenSubKey(@"SOFTWARE\Apps\Alnotor MobileSMARTS");
+                        return key == null ? "" : key.GetValue("DeviceId", "") as string ?? "";
+                    }
+            }
+            // Then the Android device stand-in.
             if (!AndroidDevice.IsAndroidDeviceConnected())
                 return null;
             var device = new AndroidDevice();
