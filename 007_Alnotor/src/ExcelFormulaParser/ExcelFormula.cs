@@ -10,7 +10,7 @@ namespace ExcelFormulaParser {
    /// logicals, errors, ranges), functions and subexpressions with their start and stop, arguments,
    /// operators and whitespace. Text without a leading '=' is one text operand.
    /// </summary>
-   public class ExcelFormula : IList<ExcelFormulaToken> {
+   public class ExcelFormula : IEnumerable<ExcelFormulaToken> {
       private readonly string formula;
       private readonly List<ExcelFormulaToken> tokens = new List<ExcelFormulaToken>();
 
@@ -18,10 +18,6 @@ namespace ExcelFormulaParser {
          if (formula == null) throw new ArgumentNullException("formula");
          this.formula = formula.Trim();
          Parse();
-      }
-
-      public string Formula {
-         get { return formula; }
       }
 
       private static bool IsScientificMantissa(string text) {
@@ -248,32 +244,7 @@ namespace ExcelFormulaParser {
          }
       }
 
-      #region IList<ExcelFormulaToken> (read-only)
-
-      public ExcelFormulaToken this[int index] {
-         get { return tokens[index]; }
-         set { throw new NotSupportedException(); }
-      }
-
-      public int Count {
-         get { return tokens.Count; }
-      }
-
-      public bool IsReadOnly {
-         get { return true; }
-      }
-
-      public int IndexOf(ExcelFormulaToken item) { return tokens.IndexOf(item); }
-      public bool Contains(ExcelFormulaToken item) { return tokens.Contains(item); }
-      public void CopyTo(ExcelFormulaToken[] array, int arrayIndex) { tokens.CopyTo(array, arrayIndex); }
       public IEnumerator<ExcelFormulaToken> GetEnumerator() { return tokens.GetEnumerator(); }
       IEnumerator IEnumerable.GetEnumerator() { return tokens.GetEnumerator(); }
-      public void Insert(int index, ExcelFormulaToken item) { throw new NotSupportedException(); }
-      public void RemoveAt(int index) { throw new NotSupportedException(); }
-      public void Add(ExcelFormulaToken item) { throw new NotSupportedException(); }
-      public void Clear() { throw new NotSupportedException(); }
-      public bool Remove(ExcelFormulaToken item) { throw new NotSupportedException(); }
-
-      #endregion
    }
 }

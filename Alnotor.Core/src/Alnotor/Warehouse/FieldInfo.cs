@@ -20,7 +20,6 @@ namespace Alnotor.Warehouse
 
         public string FieldName { get; set; }
         public string FieldType { get; set; }
-        public string Caption { get; set; }
 
         /// <summary>
         /// Тип .NET по имени типа поля; String для пустого или неизвестного имени.
