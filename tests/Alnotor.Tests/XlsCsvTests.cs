@@ -35,6 +35,7 @@ namespace Alnotor.Tests
         public void Dispose()
         {
             System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, null);
+            Log.SecondFilePath = null; // MainForm, run in this process, logs into the instance's folder
             Directory.Delete(temp, true);
         }
 
