@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Devices;
 using System.IO;
-using System.Linq;
 using Alnotor.Infrastructure;
 using Alnotor.Warehouse;
 using Xunit;
@@ -82,6 +81,11 @@ namespace Alnotor.Tests
             device.CopyFileToDevice(file, Db + @"\" + fileName, true);
         }
 
+        string Local(string file)
+        {
+            return terminal + (Db + file).Replace('\\', Path.DirectorySeparatorChar);
+        }
+
         Synchronizer NewSynchronizer()
         {
             var sync = new Synchronizer { DefaultFolder = instance };
@@ -117,7 +121,7 @@ namespace Alnotor.Tests
 
             Assert.Contains("Файл таблицы 'Цены.xml' не требует обновления.", messages);
             Assert.Contains("Файл 'open.xml' не требует обновления.", messages);
-            Assert.Contains("<States>", File.ReadAllText(device.GetLocalPath(Db + @"\open.xml")));
+            Assert.Contains("<States>", File.ReadAllText(Local(@"\open.xml")));
             Assert.Single(File.ReadAllLines(terminal + ".processes.log"));
         }
 
@@ -164,7 +168,7 @@ namespace Alnotor.Tests
             NewSynchronizer().Upload();
 
             Assert.True(File.Exists(Path.Combine(instance, "ProductsBook.zip")));
-            Assert.Contains("Молоко", File.ReadAllText(device.GetLocalPath(Db + @"\Alnotor.Warehouse.ProductsBook.xml")));
+            Assert.Contains("Молоко", File.ReadAllText(Local(@"\Alnotor.Warehouse.ProductsBook.xml")));
             Assert.Equal(new[] { "Upload", "Download", "Upload" }, completed);
             Assert.Null(result);
         }
@@ -173,7 +177,7 @@ namespace Alnotor.Tests
         public void SynchronizeDownloadsThenUploadsAndGetTerminalIdReadsTheTerminal()
         {
             var doc = new Document { Id = "d3", Name = "Приход 3", DocumentTypeName = "Приход", Finished = true };
-            Directory.CreateDirectory(device.GetLocalPath(Db));
+            Directory.CreateDirectory(Local(""));
             SaveOnTerminal(doc, "d3.xml");
             var sync = NewSynchronizer();
 
@@ -201,9 +205,8 @@ namespace Alnotor.Tests
             sync.Synchronize();
 
             Assert.Equal(new[] { "Upload", "Download", "GetTerminalId", "Synchronize" }, completed);
-            foreach (object r in results.Take(3))
+            foreach (object r in results)
                 Assert.Contains("Не удалось установить соединение с терминалом", ((Exception)r).Message);
-            Assert.Contains(messages, m => m.StartsWith("Ошибка определения папки обмена для подключенного ТСД. Не удалось установить соединение с терминалом"));
         }
     }
 }

@@ -44,7 +44,7 @@ namespace Alnotor.PocketSetup
 					configPath = documentsPath;
 				}
 
-				if (configItem.Text == _strNoConfiguration)
+				if (configItem == null || configItem.Text == _strNoConfiguration)
 				{
 					return true;
 				}
@@ -257,7 +257,7 @@ namespace Alnotor.PocketSetup
 				}
 				else
 				{
-					initKey.SetValue("Launch94", Path.Combine(strRemoteAppPath, "MobileSMARTS.exe"));
+					initKey.SetValue("Launch94", strRemoteAppPath + "\\MobileSMARTS.exe");
 				}
 				return true;
 			}
@@ -728,12 +728,7 @@ namespace Alnotor.PocketSetup
 					remotePath = "\\ItsUtils.dll";
 				}
 
-				string codeBase = this.GetType().Assembly.CodeBase;
-				if (codeBase.StartsWith("file:///"))
-				{
-					codeBase = codeBase.Substring("file:///".Length);
-				}
-				string assemblyDir = Path.GetDirectoryName(codeBase);
+				string assemblyDir = Path.GetDirectoryName(this.GetType().Assembly.Location);
 				string localPath = Path.Combine(assemblyDir, "itsutils.dl_");
 
 				if (!File.Exists(localPath))
