@@ -164,7 +164,7 @@ namespace Alnotor.Warehouse
         {
             tableSchema = schema;
             uploadingTableName = tableName;
-            var args = new TableExchangeEventArgs(tableName);
+            var args = new TableExchangeEventArgs();
             if (UploadingTableBegining != null)
                 UploadingTableBegining(this, args);
             uploadingRows = args.Rows ?? new RowCollection();
@@ -184,7 +184,7 @@ namespace Alnotor.Warehouse
         {
             if (uploadingRows == null)
                 throw new InvalidOperationException("Загрузка таблицы не начата.");
-            var adding = new TableExchangeEventArgs(uploadingTableName);
+            var adding = new TableExchangeEventArgs();
             if (UploadingTableRowAdding != null)
                 UploadingTableRowAdding(this, adding);
             Row row = adding.Row ?? new Row();
@@ -193,7 +193,7 @@ namespace Alnotor.Warehouse
             bool accept = true;
             if (UploadingTableRowAdded != null)
             {
-                var added = new TableExchangeEventArgs(uploadingTableName) { Row = row };
+                var added = new TableExchangeEventArgs { Row = row };
                 UploadingTableRowAdded(this, added);
                 accept = added.Handled;
                 row = added.Row ?? row;
@@ -206,7 +206,7 @@ namespace Alnotor.Warehouse
         {
             if (uploadingRows == null)
                 return;
-            var args = new TableExchangeEventArgs(uploadingTableName) { Rows = uploadingRows };
+            var args = new TableExchangeEventArgs { Rows = uploadingRows };
             if (UploadingTableEnding != null)
                 UploadingTableEnding(this, args);
             var table = new DocumentTable { Name = uploadingTableName };

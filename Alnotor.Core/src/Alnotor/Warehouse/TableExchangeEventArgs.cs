@@ -8,10 +8,6 @@ namespace Alnotor.Warehouse
     /// </summary>
     public class TableExchangeEventArgs : EventArgs
     {
-        public TableExchangeEventArgs(string tableName)
-        {
-        }
-
         public RowCollection Rows { get; set; }
         public Row Row { get; set; }
         public bool Handled { get; set; }
