@@ -1,4 +1,5 @@
 using System;
+using System.Devices;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -8,6 +9,7 @@ using System.Xml;
 using Alnotor.Infrastructure;
 using Alnotor.MobileSMARTS;
 using Alnotor.Warehouse;
+using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using Xunit;
@@ -18,22 +20,34 @@ namespace Alnotor.Tests
     /// 007, the Excel and CSV exchange utility: its console jobs run as the program (bin/, /id,
     /// upload|download|full) on an instance made in a temp folder; its dialogs through MainForm.
     /// </summary>
-    public class XlsCsvTests
+    public class XlsCsvTests : IDisposable
     {
         const string Exe = "Alnotor.MobileSMARTS.XlsCsv.exe";
+
+        readonly string temp = Path.Combine(Path.GetTempPath(), "alnotor-xlscsv-" + Guid.NewGuid().ToString("N"));
+
+        public XlsCsvTests()
+        {
+            System.Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
+            System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, Path.Combine(temp, "data"));
+        }
+
+        public void Dispose()
+        {
+            System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, null);
+            Log.SecondFilePath = null; // MainForm, run in this process, logs into the instance's folder
+            Directory.Delete(temp, true);
+        }
 
         /// <summary>A registered instance (sample/instance) whose XlsCsv folder holds the shipped templates and the exe's config.</summary>
         class Instance
         {
             public string Id, Folder, Xls, Upload, Download, Config;
 
-            public Instance(bool inProcess = false)
+            public Instance(string temp, bool inProcess = false)
             {
-                System.Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
-                if (string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable(FolderInfo.DataDirVariable)))
-                    System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, Path.Combine(Path.GetTempPath(), "alnotor-tests-" + Guid.NewGuid().ToString("N")));
                 Id = Guid.NewGuid().ToString();
-                Folder = Path.Combine(Path.GetTempPath(), "alnotor-xlscsv-" + Guid.NewGuid().ToString("N"));
+                Folder = Path.Combine(temp, Guid.NewGuid().ToString("N"));
                 Xls = Path.Combine(Folder, "XlsCsv");
                 Upload = Path.Combine(Xls, "На терминал");
                 Download = Path.Combine(Xls, "С терминала");
@@ -119,7 +133,7 @@ namespace Alnotor.Tests
         [Fact]
         public void UploadCsvTakesProductsAndDocumentsArchivesThemAndReportsUnknownType()
         {
-            var inst = new Instance();
+            var inst = new Instance(temp);
             inst.Set("exchangeformat", "csv");
             inst.WriteEnvironment();
             File.WriteAllText(Path.Combine(inst.Upload, "products.csv"), "Id;Наименование;Штрихкод\nP1;Молоко;4600001\nP2;\"Хлеб; батон\";4600002\n");
@@ -146,7 +160,7 @@ namespace Alnotor.Tests
         [Fact]
         public void UploadXlsxTakesProductsAndDocuments()
         {
-            var inst = new Instance();
+            var inst = new Instance(temp);
             inst.Set("exchangeformat", "xlsx");
             inst.WriteEnvironment();
             inst.Book("products.xlsx", new object[] { "Id", "Name", "Barcode" }, new object[] { "P3", "Сыр", "4600003" });
@@ -167,7 +181,7 @@ namespace Alnotor.Tests
         [Fact]
         public void UploadXmlTakesTheEnvironmentFileAsConfigurationNotAsADocument()
         {
-            var inst = new Instance();
+            var inst = new Instance(temp);
             inst.Set("exchangeformat", "xml");
             inst.WriteEnvironment();
             File.WriteAllText(Path.Combine(inst.Upload, "Приход 8.xml"), "<Documents><Document /></Documents>");
@@ -181,9 +195,22 @@ namespace Alnotor.Tests
         [Fact]
         public void DownloadWritesFinishedDocumentsInEveryConfiguredFormatAndRemovesThem()
         {
-            var inst = new Instance();
+            var inst = new Instance(temp);
             inst.Set("exchangeformat", "csv");
-            inst.Set("output_exchangeformat", "xlsx|xml|csv");
+            inst.Set("output_exchangeformat", "xlsx|xls|xml|csv");
+            // An .xls download template: the shipped .xlsx one written as Excel 97-2003.
+            IWorkbook xlsx, xls = new HSSFWorkbook();
+            using (var stream = File.OpenRead(Path.Combine(inst.Xls, "Templates", "Download", "Документ.xlsx")))
+                xlsx = WorkbookFactory.Create(stream);
+            ISheet from = xlsx.GetSheetAt(0), to = xls.CreateSheet();
+            foreach (IRow row in from)
+                foreach (ICell cell in row)
+                    if (cell.CellType == CellType.Formula)
+                        to.GetRow(row.RowNum).CreateCell(cell.ColumnIndex).SetCellFormula(cell.CellFormula);
+                    else
+                        (to.GetRow(row.RowNum) ?? to.CreateRow(row.RowNum)).CreateCell(cell.ColumnIndex).SetCellValue(cell.StringCellValue);
+            using (var stream = File.Create(Path.Combine(inst.Xls, "Templates", "Download", "Документ.xls")))
+                xls.Write(stream);
             var storage = inst.Storage();
             var env = new Alnotor.Warehouse.Environment { Id = "env" };
             env.DocumentTypes.Add(new DocumentType { Name = "Приход" });
@@ -201,20 +228,24 @@ namespace Alnotor.Tests
             var xml = new XmlDocument();
             xml.Load(Path.Combine(inst.Download, "Приход 1.xml"));
             Assert.Equal("P1,P2,P3", string.Join(",", xml.SelectNodes("//Item/@ProductId").Cast<XmlAttribute>().Select(a => a.Value)));
-            IWorkbook book;
-            using (var stream = File.OpenRead(Path.Combine(inst.Download, "Приход 1.xlsx")))
-                book = WorkbookFactory.Create(stream);
-            ISheet sheet = book.GetSheetAt(0);
-            Assert.Equal("Приход 1", sheet.GetRow(0).GetCell(2).StringCellValue);
-            Assert.Equal(new[] { "P1", "P2", "P3" }, Enumerable.Range(4, 3).Select(r => sheet.GetRow(r).GetCell(1).StringCellValue));
-            // The total under the item row covers every item row once the rows are inserted.
-            Assert.Equal("SUM(E5:E7)", sheet.GetRow(7).GetCell(4).CellFormula);
+            foreach (string ext in new[] { ".xlsx", ".xls" })
+            {
+                IWorkbook book;
+                using (var stream = File.OpenRead(Path.Combine(inst.Download, "Приход 1" + ext)))
+                    book = WorkbookFactory.Create(stream);
+                ISheet sheet = book.GetSheetAt(0);
+                Assert.Equal("Приход 1", sheet.GetRow(0).GetCell(2).StringCellValue);
+                Assert.Equal(new[] { "P1", "P2", "P3" }, Enumerable.Range(4, 3).Select(r => sheet.GetRow(r).GetCell(1).StringCellValue));
+                // The total under the item row covers every item row once the rows are inserted; the quantities there are numbers.
+                Assert.Equal("SUM(E5:E7)", sheet.GetRow(7).GetCell(4).CellFormula);
+                Assert.Equal(6, Enumerable.Range(4, 3).Sum(r => sheet.GetRow(r).GetCell(4).NumericCellValue));
+            }
         }
 
         [Fact]
         public void FullUploadsThenDownloadsAndKeepsDocumentsWhenAsked()
         {
-            var inst = new Instance();
+            var inst = new Instance(temp);
             inst.Set("exchangeformat", "csv");
             inst.Set("notDeleteCompletedDocuments", "true");
             inst.WriteEnvironment();
@@ -226,6 +257,17 @@ namespace Alnotor.Tests
             Assert.Equal(new[] { "Приход 5", "Приход 6" }, inst.Storage().GetDocuments(null, false).Select(d => d.Name).OrderBy(n => n));
             Assert.True(File.Exists(Path.Combine(inst.Download, "Приход 6.csv")));
             Assert.False(File.Exists(Path.Combine(inst.Download, "Приход 5.csv")));
+        }
+
+        [Fact]
+        public void FirstStartOnABaseWithoutXlsCsvFolderMakesItWithItsSettings()
+        {
+            var inst = new Instance(temp);
+            Directory.Delete(inst.Xls, true);
+
+            Assert.Equal(0, inst.Run("download"));
+
+            Assert.True(File.Exists(inst.Config));
         }
 
         /// <summary>Runs MainForm on the instance on its own thread; act runs once the form is shown.</summary>
@@ -283,7 +325,7 @@ namespace Alnotor.Tests
         [Fact]
         public void ExchangeParamsDialogSavesToTheConfig()
         {
-            var inst = new Instance(true);
+            var inst = new Instance(temp, true);
             WithMainForm(inst, form => Click<ExchangeParamsForm>(form, "exchangeParamsItem_Click", dialog =>
             {
                 dialog.CurrentFormat = ExchangeFormat.CsvComma;
@@ -313,18 +355,25 @@ namespace Alnotor.Tests
         [Fact]
         public void TerminalIdDialogShowsTheConnectedTerminalOrSaysNoneIs()
         {
-            var inst = new Instance(true);
+            var inst = new Instance(temp, true);
             string device = Path.Combine(inst.Folder, "android");
             Directory.CreateDirectory(device);
             File.WriteAllText(device + ".id", "TSD-42");
+            string ce = Path.Combine(inst.Folder, "ce");
+            Directory.CreateDirectory(ce);
+            new RemoteDevice(ce).DeviceRegistryLocalMachine.CreateSubKey(@"SOFTWARE\Apps\Alnotor MobileSMARTS").SetValue("DeviceId", "CE-7");
             try
             {
                 System.Environment.SetEnvironmentVariable(AndroidDevice.DeviceFolderVariable, device);
+                System.Environment.SetEnvironmentVariable(RemoteDeviceManager.DeviceFolderVariable, ce);
+                Assert.Equal("CE-7", TerminalIdShown(inst));
+                System.Environment.SetEnvironmentVariable(RemoteDeviceManager.DeviceFolderVariable, null);
                 Assert.Equal("TSD-42", TerminalIdShown(inst));
             }
             finally
             {
                 System.Environment.SetEnvironmentVariable(AndroidDevice.DeviceFolderVariable, null);
+                System.Environment.SetEnvironmentVariable(RemoteDeviceManager.DeviceFolderVariable, null);
             }
             Assert.Equal("Установите и запустите программу ТСД", TerminalIdShown(inst));
         }
