@@ -1,8 +1,6 @@
 using System;
-using System.IO;
 using System.Web.Services;
 using System.Web.Services.Protocols;
-using System.Xml.Linq;
 using System.Xml.Serialization;
 
 namespace Alnotor.Infrastructure
@@ -25,10 +23,7 @@ namespace Alnotor.Infrastructure
 		public static ManagerService CreateManagerService( string address )
 		{
 			if( string.IsNullOrEmpty( address ) )
-			{
-				string file = Path.Combine( FolderInfo.GetPlatformDataDir(), "MainServerSettings.xml" );
-				address = "127.0.0.1:" + ( File.Exists( file ) ? XDocument.Load( file ).Root.Element( "Port" ).Value : "10500" );
-			}
+				address = Alnotor.MobileSMARTS.ServerAdmin.ServerTree.MainServerSettings.Current.ManagerServiceAddress;
 			string url = address.Trim();
 			if( url.IndexOf( "://", StringComparison.Ordinal ) < 0 )
 				url = "http://" + url;
