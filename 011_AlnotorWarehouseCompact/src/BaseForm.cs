@@ -394,6 +394,7 @@ namespace Alnotor.Warehouse.Compact
                 }
                 else if (startOnExitHandler)
                 {
+                    startOnExitHandler = false;
                     if (this.ChangingAppFlag)
                     {
                         MainApp.CurrentApp = null;
@@ -642,6 +643,8 @@ namespace Alnotor.Warehouse.Compact
             {
                 if (MainApp.CurrentGroup != null)
                     DocumentStorage.UpdateDescriptions(MainApp.CurrentGroup.GetDocumentTypes(MainApp.Configuration.AppSettings.GetBoolean("hideDemoDocumentTypes")));
+                else
+                    DocumentStorage.UpdateDescriptions(MainApp.DataStorage.GetEnvironment().DocumentTypes);
             }
             catch (Exception e)
             {

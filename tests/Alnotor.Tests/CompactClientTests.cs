@@ -89,11 +89,58 @@ namespace Alnotor.Tests
         }
 
         [Fact]
+        public void ChangingTheBaseRunsTheExitOperationAndTheClientGoesOn()
+        {
+            AppInstance instance = MakeInstance("base1", "База 1");
+            string environment = Path.Combine(instance.Folder, StorageConnector.EnvironmentFileName);
+            File.WriteAllText(environment, File.ReadAllText(environment).Replace("<OperationList>", "<OnExitHandlerName>Вход кладовщика</OnExitHandlerName><OperationList>"));
+            Register(instance);
+            StartClient("/id base1");
+
+            WaitFor("Начало смены");
+            Click("Готово");
+            WaitFor("Вход в систему");
+            Type("123");
+            WaitFor("Выберите склад");
+            Key("Return");
+            WaitFor("Сменить базу");
+            Click("Сменить базу");
+            WaitFor("Вход кладовщика");
+            Click("Готово");
+
+            WaitFor("Выберите базу");
+            Key("Return");
+            WaitFor("Начало смены");
+            Click("Готово");
+            WaitFor("Вход в систему");
+            Type("123");
+            WaitFor("Выберите склад");
+            Key("Return");
+            WaitFor("Сменить базу");
+            Key("Return");
+            WaitFor("Готово");
+            Click("Готово");
+            WaitFor("Сменить базу");
+
+            Click("Выход");
+            WaitFor("Вход кладовщика");
+            Click("Готово");
+            Assert.True(client.WaitForExit(30000), "the client did not close");
+            Assert.Equal(0, client.ExitCode);
+        }
+
+        [Fact]
         public void WithoutIdTheUserChoosesTheInstanceLogsInByBarcodeAndSeesHisGroupsTypes()
         {
             AppInstance empty = MakeInstance("base1", "База 1");
             File.Delete(Path.Combine(empty.Folder, StorageConnector.AuthorizationFileName));
-            Register(empty, MakeInstance("base2", "База 2"));
+            AppInstance instance = MakeInstance("base2", "База 2");
+            // Иванов is in no group; the demo type gets an operation, the menu's last but one then.
+            string authorization = Path.Combine(instance.Folder, StorageConnector.AuthorizationFileName);
+            File.WriteAllText(authorization, File.ReadAllText(authorization).Replace("<GroupId>admins</GroupId>", ""));
+            string environment = Path.Combine(instance.Folder, StorageConnector.EnvironmentFileName);
+            File.WriteAllText(environment, File.ReadAllText(environment).Replace("</OperationList>", "<Operation><Name>Инвентаризация</Name><Actions><Action><Name>Пересчёт</Name><Interactive>true</Interactive></Action></Actions></Operation></OperationList>"));
+            Register(empty, instance);
             StartClient("", "<add key=\"hideDemoDocumentTypes\" value=\"true\" />");
 
             WaitFor("Выберите базу");
@@ -115,6 +162,16 @@ namespace Alnotor.Tests
             WaitFor("Готово");
             Click("Готово");
             WaitFor("Сменить базу");
+
+            // A user without a group sees every type of the configuration, the demo one too, and no other operation.
+            Click("Сменить пользователя");
+            WaitFor("Вход в систему");
+            Type("2000001");
+            WaitFor("Выберите склад");
+            Key("Return");
+            Assert.Contains("\"Приход\"", WaitFor("Сменить базу"));
+            Key("End", "Up", "Return");
+            WaitFor("Инвентаризация");
         }
 
         [Fact]

@@ -72,8 +72,8 @@ namespace Alnotor.Warehouse.Compact
 
 			foreach (Operation operation in Environment.Operations)
 			{
-				// A user of a group sees the group's document types (BaseForm.PreloadDocs).
-				if (MainApp.CurrentGroup != null && !DocumentStorage.Descriptions.Exists(t => t.Name == operation.Name))
+				// The user's document types (BaseForm.PreloadDocs): his group's, else the configuration's.
+				if (!DocumentStorage.Descriptions.Exists(t => t.Name == operation.Name))
 					continue;
 				operations.Add(operation);
 				operationsList.Items.Add(operation.Name);
