@@ -128,9 +128,14 @@ namespace Alnotor.Tests
         [Fact]
         public void FolderChosenAsConfigurationIsInstalled()
         {
-            string folder = Platform.CopyInstance(Path.Combine(temp, "config"), "config", source: Path.Combine(Platform.Root, "009_Alnotor", "example", "base")).Folder;
+            // The dialog cancelled: the instance chosen before is installed.
+            string output = Drive(Instance + " tick \"preset=Windows Mobile\" folder= setup");
+            Assert.DoesNotContain("config: <Выберите конфигурацию>", output);
+            Assert.Contains("dialog: Установка успешно завершена.", output);
+            Assert.Contains("Иванов", ReadDevice(@"\Program Files\Other\Documents\" + InstanceId(output) + @"\Alnotor.Warehouse.Environment.xml"));
 
-            string output = Drive(Instance + " tick \"preset=Windows Mobile\" \"folder=" + folder + "\" setup");
+            string folder = Platform.CopyInstance(Path.Combine(temp, "config"), "config", source: Path.Combine(Platform.Root, "009_Alnotor", "example", "base")).Folder;
+            output = Drive("tick \"preset=Windows Mobile\" \"folder=" + folder + "\" setup");
 
             Assert.Contains("config: " + folder + " / Иванов", output);
             Assert.Contains("dialog: Установка успешно завершена.", output);

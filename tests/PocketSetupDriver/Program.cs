@@ -14,7 +14,7 @@ namespace Alnotor.Tests
     /// configuration is in FOLDER, and prints its id), "serverinstance=FOLDER" (the same, reached
     /// through a Mobile SMARTS server at 127.0.0.1 on a port where none listens), "wait=MS" (events
     /// are handled for MS milliseconds), "tick" (the timer looks for a terminal), "preset=NAME", "code" (the
-    /// get-code button), "copy" (the copy button), "folder=PATH" ("<Выберите конфигурацию>", its folder dialog answered with PATH),
+    /// get-code button), "copy" (the copy button), "folder=PATH" ("<Выберите конфигурацию>", its folder dialog answered with PATH; none: cancelled),
     /// "text=FIELD=VALUE", "answer=Yes|No" (how message boxes are answered from then on), "setup"
     /// (the install button). After each step it prints the state: "panel", "preset", "code", "setup", and each
     /// message box as "dialog: TEXT". Arguments after "--" are the program's own (e.g. /id ID).

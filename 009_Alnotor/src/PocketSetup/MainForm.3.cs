@@ -899,9 +899,9 @@ namespace Alnotor.PocketSetup
         private void chooseConfigComboBox_SelectedIndexChanged(object sender, EventArgs e)
         {
             var item = chooseConfigComboBox.SelectedItem as ConfigItem;
-            // Assumes the selected item is a ConfigItem. An item of another type makes item null
-            // here.
-            if (item.Text == _strNoConfiguration)
+            if (item == null || item.Text != _strSelectConfiguration)
+                _chosenConfigItem = item;
+            if (item == null || item.Text == _strNoConfiguration)
             {
                 configAuthorLabel.Text = null;
                 configDateLabel.Text = null;
@@ -923,6 +923,8 @@ namespace Alnotor.PocketSetup
                     else
                         chooseConfigComboBox.SelectedItem = folderItem;
                 }
+                else
+                    chooseConfigComboBox.SelectedIndex = chooseConfigComboBox.Items.IndexOf(_chosenConfigItem);
             }
             else
             {

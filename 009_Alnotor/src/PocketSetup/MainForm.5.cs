@@ -19,6 +19,8 @@ namespace Alnotor.PocketSetup
         private string _strPath = "";
         private readonly string _strNoConfiguration = "<Без конфигурации>";
         private readonly string _strSelectConfiguration = "<Выберите конфигурацию>";
+        // The configuration chosen last, selected again when the folder dialog chooses none.
+        private ConfigItem _chosenConfigItem;
         private string defaultPort = "";
         private string recommendedDocPath = "";
         private List<ConfigurationFile.ConfigurationSettingsSection> differentSections = new List<ConfigurationFile.ConfigurationSettingsSection>();
