@@ -97,26 +97,14 @@ namespace Alnotor.Tests
             Register(instance);
             StartClient("/id base1");
 
-            WaitFor("Начало смены");
-            Click("Готово");
-            WaitFor("Вход в систему");
-            Type("123");
-            WaitFor("Выберите склад");
-            Key("Return");
-            WaitFor("Сменить базу");
+            LogInAsIvanov();
             Click("Сменить базу");
             WaitFor("Вход кладовщика");
             Click("Готово");
 
             WaitFor("Выберите базу");
             Key("Return");
-            WaitFor("Начало смены");
-            Click("Готово");
-            WaitFor("Вход в систему");
-            Type("123");
-            WaitFor("Выберите склад");
-            Key("Return");
-            WaitFor("Сменить базу");
+            LogInAsIvanov();
             Key("Return");
             WaitFor("Готово");
             Click("Готово");
@@ -217,6 +205,18 @@ namespace Alnotor.Tests
             File.Copy(Path.Combine(Platform.Root, "011_AlnotorWarehouseCompact", "example", "base", StorageConnector.AuthorizationFileName), Path.Combine(instance.Folder, StorageConnector.AuthorizationFileName), true);
             Click("Повторить");
             WaitFor("Начало смены");
+        }
+
+        /// <summary>From the start operation to Иванов's main menu in his first warehouse.</summary>
+        void LogInAsIvanov()
+        {
+            WaitFor("Начало смены");
+            Click("Готово");
+            WaitFor("Вход в систему");
+            Type("123");
+            WaitFor("Выберите склад");
+            Key("Return");
+            WaitFor("Сменить базу");
         }
 
         /// <summary>
