@@ -25,6 +25,9 @@ namespace Cassini
 		[DllImport("libc")]
 		private static extern int getppid();
 
+		[DllImport("libc")]
+		internal static extern void _exit(int status);
+
 		public static int Main(string[] args)
 		{
 			if (args.Length < 3)
@@ -108,8 +111,9 @@ namespace Cassini
 				catch (AppDomainUnloadedException)
 				{
 					// The application was unloaded (its files changed): end, so that Cassini.Server
-					// starts the host again and tells its owner.
-					Environment.Exit(3);
+					// starts the host again and tells its owner. At once: under Mono, Environment.Exit
+					// can wait for ever on the unload of the application's domain.
+					_exit(3);
 					return;
 				}
 
@@ -185,6 +189,13 @@ namespace Cassini
 	/// <summary>Lives in the application's domain and runs each request through ASP.NET.</summary>
 	public class AppHost : MarshalByRefObject
 	{
+		public AppHost()
+		{
+			// Once its application starts to unload (its files changed), the host ends at once:
+			// under Mono a request then in ASP.NET can wait for ever, and so can Environment.Exit.
+			AppDomain.CurrentDomain.DomainUnload += delegate { Program._exit(3); };
+		}
+
 		public override object InitializeLifetimeService()
 		{
 			return null;

@@ -77,28 +77,48 @@ namespace Alnotor.Tests
         {
             ushort dataPort = FreePort(), printPort = FreePort();
             var instance = Register("base1", AppInstanceMode.Server, dataPort, printPort);
-            StartManager();
-            service.InitializeService(null);
+            // 003 binds a base by copying the platform's service, which is in bin/ and not in the tests'
+            // folder: there a link to bin/'s. A probe in bin/'s and another in the base's copy tell
+            // which folder serves.
+            string[] names = { "DataService", "PrintService" };
+            foreach (string name in names)
+            {
+                if (!Directory.Exists(Path.Combine(FolderInfo.GetPlatformInstallDir(), name)))
+                    Process.Start("ln", string.Format("-s \"{0}\" \"{1}\"", Path.Combine(Bin, name), FolderInfo.GetPlatformInstallDir())).WaitForExit();
+                File.WriteAllText(Path.Combine(Bin, name, "probe.txt"), "bin");
+            }
+            try
+            {
+                StartManager();
+                service.InitializeService(null);
+                WaitForStatus(service.GetDataServerStatus, "base1", WebServerStatus.StatusCode.Active);
+                WaitForStatus(service.GetPrintServerStatus, "base1", WebServerStatus.StatusCode.Active);
+
+                // As 003 binds and unbinds each service, each time with a Stop and Start of its server.
+                Restart(instance.BindDataServiceToDBFolder, instance.Folders.DataServicePath, service.StopDataServer, service.StartDataServer, service.GetDataServerStatus, dataPort, "base1");
+                Restart(instance.UnbindDataServiceFromDBFolder, null, service.StopDataServer, service.StartDataServer, service.GetDataServerStatus, dataPort, "bin");
+                Restart(instance.BindPrintServiceToDBFolder, instance.Folders.PrintServicePath, service.StopPrintServer, service.StartPrintServer, service.GetPrintServerStatus, printPort, "base1");
+                Restart(instance.UnbindPrintServiceFromDBFolder, null, service.StopPrintServer, service.StartPrintServer, service.GetPrintServerStatus, printPort, "bin");
+            }
+            finally
+            {
+                foreach (string name in names)
+                    File.Delete(Path.Combine(Bin, name, "probe.txt"));
+            }
+        }
+
+        void Restart(Action bind, string boundFolder, Action<string> stop, Action<string> start, Func<string, string> status, ushort port, string probe)
+        {
+            bind();
+            if (boundFolder != null)
+                File.WriteAllText(Path.Combine(boundFolder, "probe.txt"), "base1");
+            stop("base1");
+            WaitForStatus(status, "base1", WebServerStatus.StatusCode.Inactive);
+            Assert.False(Listening(port));
+            start("base1");
             WaitForStatus(service.GetDataServerStatus, "base1", WebServerStatus.StatusCode.Active);
             WaitForStatus(service.GetPrintServerStatus, "base1", WebServerStatus.StatusCode.Active);
-
-            // As 003 binds the data service to the base's folder (a copy of the platform's, which here is
-            // bin/, not the test's folder) and restarts it: served from there.
-            Process.Start("cp", string.Format("-r \"{0}\" \"{1}\"", Path.Combine(Bin, "DataService"), instance.Folders.DataServicePath)).WaitForExit();
-            File.WriteAllText(Path.Combine(instance.Folders.DataServicePath, "probe.txt"), "base1");
-            service.StopDataServer("base1");
-            WaitForStatus(service.GetDataServerStatus, "base1", WebServerStatus.StatusCode.Inactive);
-            Assert.False(Listening(dataPort));
-            Assert.Equal(WebServerStatus.StatusCode.Active, Code(service.GetPrintServerStatus("base1")));
-            service.StartDataServer("base1");
-            WaitForStatus(service.GetDataServerStatus, "base1", WebServerStatus.StatusCode.Active);
-            Assert.Equal("base1", new WebClient().DownloadString("http://127.0.0.1:" + dataPort + "/MobileSMARTS/probe.txt"));
-
-            service.StopPrintServer("base1");
-            WaitForStatus(service.GetPrintServerStatus, "base1", WebServerStatus.StatusCode.Inactive);
-            Assert.False(Listening(printPort));
-            service.StartPrintServer("base1");
-            WaitForStatus(service.GetPrintServerStatus, "base1", WebServerStatus.StatusCode.Active);
+            Assert.Equal(probe, new WebClient().DownloadString("http://127.0.0.1:" + port + "/MobileSMARTS/probe.txt"));
         }
 
         [Fact]
