@@ -71,7 +71,7 @@ namespace Cassini
 		{
 			while (getppid() == parent)
 				Thread.Sleep(500);
-			Environment.Exit(4);
+			_exit(4);
 		}
 
 		private static void Serve(AppHost host, HttpListenerContext context, Dictionary<string, string> mapped)

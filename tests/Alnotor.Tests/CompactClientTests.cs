@@ -169,12 +169,7 @@ namespace Alnotor.Tests
             StartClient("/id base1", "<add key=\"allowMultiLogin\" value=\"true\" /><add key=\"screenwidth\" value=\"400\" /><add key=\"screenheight\" value=\"500\" />");
 
             Assert.Contains("400x500+0+0", WaitFor("Начало смены"));
-            Click("Готово");
-            WaitFor("Вход в систему");
-            Type("123");
-            WaitFor("Выберите склад");
-            Key("Return");
-            WaitFor("Сменить пользователя");
+            LogInAsIvanov();
             string ivanov = mainWindow;
 
             Click("Сменить пользователя");

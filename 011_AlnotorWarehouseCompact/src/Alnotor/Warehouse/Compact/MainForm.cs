@@ -7,9 +7,9 @@ using Alnotor.CompactForms;
 namespace Alnotor.Warehouse.Compact
 {
 	/// <summary>
-	/// Main menu: who works in which warehouse, the instance's operations (for a user of a group,
-	/// those of the group's document types), and the buttons to change the user, change the
-	/// database (Session["ChangeApp"]) or exit (Session["EndApp"]).
+	/// Main menu: who works in which warehouse, the instance's operations of the user's document
+	/// types, and the buttons to change the user, change the database (Session["ChangeApp"]) or
+	/// exit (Session["EndApp"]).
 	/// Choosing an operation runs it in ActionForm.
 	/// </summary>
 	public class MainForm : Form
