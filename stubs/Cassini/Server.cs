@@ -116,9 +116,11 @@ namespace Cassini
 					return;
 				_process = null;
 
-				// The host went down by itself (its application was unloaded): start it again (under
-				// the lock, so that a Stop meanwhile is not undone) and let the owner initialise the
-				// fresh service.
+				// The host went down by itself (its application was unloaded): unless its folder is
+				// gone, and with it all there was to serve, start it again (under the lock, so that a
+				// Stop meanwhile is not undone) and let the owner initialise the fresh service.
+				if (!Directory.Exists(_physicalPath))
+					return;
 				try
 				{
 					Start();

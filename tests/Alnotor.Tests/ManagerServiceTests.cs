@@ -112,6 +112,12 @@ namespace Alnotor.Tests
             bind();
             if (boundFolder != null)
                 File.WriteAllText(Path.Combine(boundFolder, "probe.txt"), "base1");
+            else
+            {
+                // 003 asks "Перезапустить сервис сейчас?" first: meanwhile the host of the deleted folder ends.
+                WaitFor(() => !Listening(port), "host of the unbound folder ended");
+                Thread.Sleep(2000);
+            }
             stop("base1");
             WaitForStatus(status, "base1", WebServerStatus.StatusCode.Inactive);
             Assert.False(Listening(port));
