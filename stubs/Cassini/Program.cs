@@ -111,8 +111,8 @@ namespace Cassini
 				catch (AppDomainUnloadedException)
 				{
 					// The application was unloaded (its files changed): end, so that Cassini.Server
-					// starts the host again and tells its owner. At once: under Mono, Environment.Exit
-					// can wait for ever on the unload of the application's domain.
+					// starts the host again, if its folder is still there, and tells its owner. At once:
+					// under Mono, Environment.Exit can wait for ever on the unload of the application's domain.
 					_exit(3);
 					return;
 				}
