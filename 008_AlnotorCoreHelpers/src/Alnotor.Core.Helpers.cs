@@ -152,9 +152,10 @@ namespace Alnotor.Core.Helpers
         /// </returns>
         private static FileSystemAccessRule GetGrantFileSystemAccessRule()
         {
-            // WorldSid is the Everyone group; a null domain is accepted for this well-known SID.
-            var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-            return new FileSystemAccessRule(sid, FileSystemRights.FullControl, AccessControlType.Allow);
+            // BuiltinUsersSid is the local Users group; a null domain is accepted for this well-known
+            // SID. Modify lets them read, write and delete, but not change permissions or owner.
+            var sid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+            return new FileSystemAccessRule(sid, FileSystemRights.Modify, AccessControlType.Allow);
         }
 
         /// <summary>
