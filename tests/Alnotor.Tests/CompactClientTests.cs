@@ -235,12 +235,12 @@ namespace Alnotor.Tests
                 serializer.Serialize(stream, instances.ToList());
         }
 
-        /// <summary>Starts a copy of the client (its libraries from bin/) whose .config holds the given appSettings.</summary>
+        /// <summary>Starts a copy of the client (its libraries from bin/) whose .config, with comments as a hand-edited one has, holds the given appSettings.</summary>
         void StartClient(string args, string settings = "")
         {
             string exe = Path.Combine(root, "Alnotor.Warehouse.Compact.exe");
             File.Copy(Path.Combine(Platform.Bin, "Alnotor.Warehouse.Compact.exe"), exe);
-            File.WriteAllText(exe + ".config", "<configuration><appSettings>" + settings + "</appSettings></configuration>");
+            File.WriteAllText(exe + ".config", "<configuration><!-- the client's settings --><appSettings>" + settings + "</appSettings><!-- end --></configuration>");
             var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false };
             info.EnvironmentVariables["ALNOTOR_DATA_DIR"] = Path.Combine(root, "data");
             info.EnvironmentVariables["MONO_IOMAP"] = "all";

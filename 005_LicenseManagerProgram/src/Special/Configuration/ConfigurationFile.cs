@@ -40,10 +40,12 @@ namespace Special.Configuration
                 if (config == null)
                     throw new ArgumentException("File does not contain <configuration> section.");
                 ConfigurationSettingsSection ss;
-                // Each child element becomes a section; a repeated element name makes sections.Add
-                // throw ArgumentException.
+                // Each child element becomes a section (comments and text are skipped); a repeated
+                // element name makes sections.Add throw ArgumentException.
                 foreach (XmlNode node in config.ChildNodes)
                 {
+                    if (node.NodeType != XmlNodeType.Element)
+                        continue;
                     if (node.Name == "appSettings")
                         ss = new AppSettingsSection();
                     else
