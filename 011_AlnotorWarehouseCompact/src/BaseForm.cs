@@ -61,13 +61,14 @@ namespace Alnotor.Warehouse.Compact
 
                 int w = 240;
                 int h = 320;
+                int value;
                 string settingsSW = MainApp.Configuration.AppSettings["screenwidth"];
-                if (!String.IsNullOrEmpty(settingsSW))
-                    Int32.TryParse(settingsSW, out w);
+                if (!String.IsNullOrEmpty(settingsSW) && Int32.TryParse(settingsSW, out value))
+                    w = value;
 
                 string settingsSH = MainApp.Configuration.AppSettings["screenheight"];
-                if (!String.IsNullOrEmpty(settingsSH))
-                    Int32.TryParse(settingsSH, out h);
+                if (!String.IsNullOrEmpty(settingsSH) && Int32.TryParse(settingsSH, out value))
+                    h = value;
 
                 Size = new System.Drawing.Size(w, h);
             }

@@ -203,7 +203,10 @@ namespace Alnotor.Warehouse.Compact
 				{
 					current.Invoke((ThreadStart)(() =>
 					{
+						Image previous = current.logoBox.Image;
 						current.logoBox.Image = logo;
+						if (previous != null)
+							previous.Dispose();
 
 					}));
 				}
