@@ -555,10 +555,16 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
                 }
                 finally
                 {
+                    // The tree and the service's state are read again whether the start succeeded
+                    // or not: the stop before it may have changed them.
+                    UpdateServerTree(false);
 
                     this.Dispatcher.Invoke((Action)delegate()
                     {
                         Mouse.OverrideCursor = null;
+                        OnPropertyChanged("MainServerServiceStartReady");
+                        OnPropertyChanged("MainServerServiceStarted");
+                        OnPropertyChanged("WinServiceStatus");
                     });
 
                     NoPendingOperation = true;
