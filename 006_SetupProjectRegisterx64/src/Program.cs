@@ -40,9 +40,12 @@ namespace SetupProject.Register.x64
                             process.EnableRaisingEvents = true;
                             try
                             {
-                                // The helper returns without waiting, so regasm's exit code and
-                                // output are never observed.
+                                // The helper waits for regasm to end, reading its output so that
+                                // a full pipe cannot stall it; its exit code is not observed.
                                 process.Start();
+                                process.BeginErrorReadLine();
+                                process.StandardOutput.ReadToEnd();
+                                process.WaitForExit();
                             }
                             catch (Exception)
                             {
@@ -65,7 +68,12 @@ namespace SetupProject.Register.x64
                             process.EnableRaisingEvents = true;
                             try
                             {
+                                // Waits, as for install, so that the files stay until regasm
+                                // has unregistered them.
                                 process.Start();
+                                process.BeginErrorReadLine();
+                                process.StandardOutput.ReadToEnd();
+                                process.WaitForExit();
                             }
                             catch (Exception)
                             {
