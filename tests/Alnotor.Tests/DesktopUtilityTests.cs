@@ -167,6 +167,9 @@ namespace Alnotor.Tests
             Assert.Equal(1, settings.MaxUpdateSize);
             Assert.Throws<Exception>(() => settings.MaxUpdateSize = settings.BookSizeForUpdate + 1);
             Assert.Equal("21 KKKKK XX.XXX Y", settings.WeightBarcodeExample);
+            // Prefix, code and check digit leave 13 - 2 - 5 - 1 = 5 digits for the weight.
+            Assert.Throws<Exception>(() => settings.WeightAfterComma = 6);
+            Assert.Equal(3, settings.WeightAfterComma);
             settings.WeightProductCodeLen = 9;
             Assert.Equal("неверный ШК", settings.WeightBarcodeExample);
 

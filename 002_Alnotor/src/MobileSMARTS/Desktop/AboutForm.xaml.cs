@@ -93,14 +93,14 @@ namespace Alnotor.MobileSMARTS.Desktop
         private string GenerateVersionText() {
             var builder = new StringBuilder();
 
-            builder.AppendFormat("Версия приложения: {0}", App.AppDescription.AppVersion).AppendLine();
+            builder.AppendFormat("Версия приложения: {0}", App.AppDescription?.AppVersion).AppendLine();
             builder.AppendFormat("Версия MSI платформы: {0}", Infrastructure.PlatformComponents.GetMsiPlatformVersion()).AppendLine();
             builder.AppendFormat("Версия инфраструктуры: {0}", Infrastructure.PlatformComponents.GetInfrastuctureComponentVersion()).AppendLine();
             builder.AppendFormat("Версия COM: {0}", Infrastructure.PlatformComponents.GetConnectorComponentVersion()).AppendLine();
             builder.AppendFormat("Версия 1C COM: {0}", Infrastructure.PlatformComponents.GetOneCComponentVersion()).AppendLine();
 
             // Server versions are queried only in server mode. Each call is limited to 4000 ms.
-            if (App.AppSettings.ServerMode) {
+            if (IsServerMode) {
                 string versionString = "";
                 try {
                     ManagerService service = ManagerService.CreateManagerService(App.AppSettings.MSServerAddress);
@@ -138,7 +138,7 @@ namespace Alnotor.MobileSMARTS.Desktop
 
         public Infrastructure.AppInstanceSettings.AppModeView ModeView {
             get {
-                if (Instance == null)
+                if (Instance == null || App.AppSettings == null)
                     return null;
                 return App.AppSettings.ModeView;
             }

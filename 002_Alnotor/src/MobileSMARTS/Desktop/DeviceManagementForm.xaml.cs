@@ -215,11 +215,10 @@ namespace Alnotor.MobileSMARTS.Desktop
 		/// </summary>
 		private void RefreshData(bool silent = false)
 		{
-			// The check and the increment are separate steps, so the counter only guards calls
-			// made one after another, such as a timer tick while a load is in progress.
-			if (refreshing > 0)
+			// The check and the increment are one step, so a timer tick and a user refresh cannot
+			// both start a load.
+			if (Interlocked.CompareExchange(ref refreshing, 1, 0) != 0)
 				return;
-			Interlocked.Increment(ref refreshing);
 			if (!silent)
 				Initialized = false;
 			servEx = null;
@@ -263,15 +262,17 @@ namespace Alnotor.MobileSMARTS.Desktop
 				catch (Exception ex)
 				{
 					// The error is only recorded here; the grid and message panel hide once
-					// Initialized is raised.
+					// the properties are signalled below.
 					servEx = ex;
 				}
 				finally
 				{
 					Interlocked.Decrement(ref refreshing);
 				}
-				// This runs after either outcome so the loading indicator always clears.
-				Initialized = true;
+				// This runs after either outcome so the loading indicator always clears; every
+				// property is signalled, as the error may change while Initialized stays true.
+				initialized = true;
+				OnPropertyChanged();
 				this.Dispatcher.Invoke(() =>
 				{
 					Focus();

@@ -82,7 +82,7 @@ namespace Alnotor.MobileSMARTS.Desktop
         /// The limit uses the current prefix and code length, so loading order matters: prefix and
         /// code length are set before this value.
         /// </summary>
-        public int WeightAfterComma { get { return weightAfterComma; } set { if (value < 0 || value > 13 - weightPrfx.Length + 1 + weightProductCodeLen) throw new Exception("Неверное число знаков после запятой"); weightAfterComma = value; OnPropertyChanged(""); } }
+        public int WeightAfterComma { get { return weightAfterComma; } set { if (value < 0 || value > 13 - weightPrfx.Length - 1 - weightProductCodeLen) throw new Exception("Неверное число знаков после запятой"); weightAfterComma = value; OnPropertyChanged(""); } }
         public int WeightProductCodeLen { get { return weightProductCodeLen; } set { if (value < 2 || value > 9) throw new Exception("Неверная длина кода продукта"); weightProductCodeLen = value; OnPropertyChanged(""); } }
         public string WeightBarcodeExample
         {
@@ -240,7 +240,9 @@ namespace Alnotor.MobileSMARTS.Desktop
             }
             else if (!(e.Parameter is bool) || ((bool)e.Parameter == false))
             {
+                e.Handled = true;
                 ApplicationCommands.Close.Execute(null, this.Parent as IInputElement);
+                return;
             }
 
             // Reached on "Yes" from the prompt or on Save; when there are no changes this is
@@ -310,13 +312,12 @@ namespace Alnotor.MobileSMARTS.Desktop
                     // values below then override them.
                     settings.ProductUpdatesAvaible = env.ProductSchema.ProductsXmlSizeForSupportUpdates > 0
                         && env.ProductSchema.UpdateMaxSize > 0;
-                    // Bytes to megabytes. The division happens before the cast, so fractions are
-                    // dropped, e.g. 1572864 bytes gives 1.
-                    settings.BookSizeForUpdate = (decimal)(env.ProductSchema.ProductsXmlSizeForSupportUpdates / 1048576);
+                    // Bytes to megabytes, fractions kept, e.g. 1572864 bytes gives 1.5.
+                    settings.BookSizeForUpdate = (decimal)env.ProductSchema.ProductsXmlSizeForSupportUpdates / 1048576;
                     // Set after BookSizeForUpdate because this setter checks against it; if the
                     // stored max is larger it throws and the outer catch leaves the form not
                     // initialized.
-                    settings.MaxUpdateSize = (decimal)(env.ProductSchema.UpdateMaxSize / 1048576);
+                    settings.MaxUpdateSize = (decimal)env.ProductSchema.UpdateMaxSize / 1048576;
 
                     //настройки справочника
                     try
@@ -362,8 +363,10 @@ namespace Alnotor.MobileSMARTS.Desktop
 
                     Initialized = true;
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Log.Write("Загрузка настроек справочника номенклатуры", ex);
+                    MessageBox.Show("Не удалось загрузить настройки!\r\n" + ex.Message, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }

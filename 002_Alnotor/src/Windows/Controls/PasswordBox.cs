@@ -19,6 +19,7 @@ namespace Alnotor.Windows.Controls
 			InitializeComponent();
 			passwordBox.GotFocus += passwordBox_GotFocus;
 			passwordBox.LostFocus += passwordBox_LostFocus;
+			passwordBox.PasswordChanged += passwordBox_LostFocus;
 		}
 
 		private void passwordBox_GotFocus(object sender, RoutedEventArgs e)
@@ -52,12 +53,14 @@ namespace Alnotor.Windows.Controls
 		}
 
 		/// <summary>
-		/// Copies the new value into the inner box; a null new value clears it.
+		/// Copies the new value into the inner box, unless it already holds it (as after typing); a
+		/// null new value clears it.
 		/// </summary>
 		private static void OnPasswordPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
 			PasswordBox pb = d as PasswordBox;
-			pb.passwordBox.Password = e.NewValue as string;
+			if (pb.passwordBox.Password != (e.NewValue as string))
+				pb.passwordBox.Password = e.NewValue as string;
 		}
 	}
 }
