@@ -279,11 +279,9 @@ namespace Alnotor.MobileSMARTS.Desktop
             if (!result.HasValue || !result.Value)
                 return;
             var s = win.SelectedBase;
-            // The null assignment is overwritten on the next line, so newSelectedBase always
-            // becomes the dialog's choice.
-            if (s.Equals(selected))
-                newSelectedBase = null;
-            newSelectedBase = s;
+            // Confirming the connected base again is no change: newSelectedBase stays null.
+            if (!s.Equals(selected) || newSelectedBase != null)
+                newSelectedBase = s;
             OnPropertyChanged("");
         }
 

@@ -126,6 +126,7 @@ namespace Alnotor.MobileSMARTS.Desktop
 			    if (v82Key != null)
                 {
 				    string v82CLSID = v82Key.GetValue("").ToString();
+				    v82Key.Close();
 				    Microsoft.Win32.RegistryKey v82CLSID32Key = null;
 				    try
 				    {
@@ -142,6 +143,7 @@ namespace Alnotor.MobileSMARTS.Desktop
 				    if (v82CLSID32Key != null)
                     {
 					    onecpath = v82CLSID32Key.GetValue("").ToString();
+					    v82CLSID32Key.Close();
 				    }
 				    if (string.IsNullOrEmpty(onecpath) || !File.Exists(onecpath))
                     {
@@ -183,6 +185,7 @@ namespace Alnotor.MobileSMARTS.Desktop
 			{
 				var v81Key = crRoot.OpenSubKey(@"Applications\1cestart.exe\shell\open\command");
 				onecpathcommand = v81Key.GetValue("").ToString();
+				v81Key.Close();
 				// The command line usually quotes the executable, so the text between the first
 				// pair of quotes is the path.
 				var parts = onecpathcommand.Split('"');

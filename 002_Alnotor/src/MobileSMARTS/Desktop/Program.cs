@@ -80,8 +80,9 @@ namespace Alnotor.MobileSMARTS.Desktop
                         return null;
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Write("Поиск базы Mobile SMARTS", ex);
                 return null;
             }
         }
@@ -486,8 +487,9 @@ namespace Alnotor.MobileSMARTS.Desktop
                 groups = connector.GetUserGroups();
                 users = connector.GetUsers();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.Write("Не удалось получить пользователей", ex);
             }
         }
 
@@ -527,8 +529,9 @@ namespace Alnotor.MobileSMARTS.Desktop
                 connector.SelectCurrentApp(App.Instance.Id);
                 env = connector.GetEnvironment();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.Write("Не удалось получить конфигурацию", ex);
             }
         }
 
@@ -597,8 +600,10 @@ namespace Alnotor.MobileSMARTS.Desktop
                 app.DispatcherUnhandledException += new DispatcherUnhandledExceptionEventHandler(app_DispatcherUnhandledException);
                 app.Run();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.Write("Запуск приложения", ex);
+                MessageBox.Show(string.Format("Не удалось запустить приложение!\r\n{0}", ex.Message), "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -671,7 +676,7 @@ namespace Alnotor.MobileSMARTS.Desktop
     }
 
     /// <summary>
-    /// Keeps an environment cache separate from App.Environment. Unlike App, failures here are
+    /// Keeps an environment cache separate from App.Environment. As in App, failures here are
     /// logged.
     /// </summary>
     public class CommonData
