@@ -49,7 +49,7 @@ namespace Alnotor.Infrastructure.Forms
             string destFile = Path.Combine(Path.GetTempPath(),"MobileSMARTS.msi");
 
             if (string.IsNullOrEmpty(ServerPath))
-                ServerPath = "http://vendor.example/downloads/MobileSMARTS.msi";
+                ServerPath = "https://vendor.example/downloads/MobileSMARTS.msi";
 
             _downloadFile(ServerPath, destFile, DownloadFileType.MobileSmartsPlatform);
 
@@ -65,13 +65,14 @@ namespace Alnotor.Infrastructure.Forms
 
         private void wc_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
             DownloadFileType fileType = (DownloadFileType)e.UserState;
             switch (fileType)
             {
                 case DownloadFileType.MobileSmartsPlatform:
                     Dispatcher.BeginInvoke(new System.Action(() =>
                     {
-                        complited = true;
+                        complited = e.Error == null && !e.Cancelled;
                         Close();
                     }));
                     break;
