@@ -33,20 +33,26 @@ namespace Alnotor.Infrastructure.Forms
         {
             // Closing first keeps at most one window and one dispatcher thread alive per call.
             CloseInThread();
+            // Set once the window is shown (or failed), so that a CloseInThread right after this call finds it.
+            ManualResetEvent shown = new ManualResetEvent(false);
             Thread thr = new Thread(() =>
             {
                 try
                 {
                     current = new ProgressForm();
+                    // Closing the window shuts its dispatcher down, which ends the loop below and the thread.
+                    current.Closed += (s, e) => System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Background);
                     current.Show();
-                    // Blocks this thread until its dispatcher shuts down; Close alone does not end
-                    // the loop, so the background flag is what lets the process exit.
+                    shown.Set();
+                    // Blocks this thread until its dispatcher shuts down (when the window closes); the
+                    // background flag lets the process exit while it is open.
                     System.Windows.Threading.Dispatcher.Run(); // Entering WPF Thread's message loop                            
                 }
                 catch
                 {
                     //Тут конечно вообще паника должна быть. Но, мы имеем дело с ProgressForm - значит
                     //на нас  возложена только функция установки. А это вспомогательная информация.
+                    shown.Set();
                 }
             });
             // WPF windows require an STA thread.
@@ -54,6 +60,7 @@ namespace Alnotor.Infrastructure.Forms
             thr.Priority = ThreadPriority.AboveNormal;
             thr.IsBackground = true;
             thr.Start();
+            shown.WaitOne();
         }
 
         #endregion
