@@ -133,6 +133,7 @@ namespace System.Windows
                 // a deeper subtree beats a later sibling.
                 foreach (var childElement in (element as Panel).Children)
                 {
+                    if (childElement is TChild) return childElement as TChild;
                     if (childElement is FrameworkElement)
                     {
                         var result = (childElement as FrameworkElement).FindChild<TChild>();
