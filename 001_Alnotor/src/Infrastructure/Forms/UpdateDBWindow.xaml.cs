@@ -148,10 +148,14 @@
         bool result = SelectedTemplate.UpdateByTemplate(Instance, backupCheck.IsChecked.Value, false, (InstallationProcessCallBack)null, out message);
         Mouse.OverrideCursor = null;
 
-        // A failed update shows nothing here. The window closes in both cases.
+        // The window closes in both cases.
         if (result)
         {
           MessageBox.Show(string.Format("База данных Mobile SMARTS обновлена!\r\n{0}", message), "Обновление базы данных Mobile SMARTS", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+        }
+        else
+        {
+          MessageBox.Show(string.Format("База данных Mobile SMARTS НЕ обновлена!\r\n{0}", message), "Обновление базы данных Mobile SMARTS", MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
 
