@@ -171,7 +171,7 @@ namespace Alnotor.Infrastructure.Forms
                 if(appTemplates == null)
                     appTemplates = mgr.GetAppTemplateList();
 
-                if (appTemplates.Count > 0)
+                if (appTemplates.Count > 0 && SelectedTemplate == null)
                     SelectedTemplate = appTemplates[0];
 
                 return appTemplates;
@@ -399,6 +399,11 @@ namespace Alnotor.Infrastructure.Forms
                     {
                         Mouse.OverrideCursor = null;
                         Alnotor.Log.Write("AddNewWindow::FinishCreating: Get AppInstanceInfo failed", ex);
+                        MessageBox.Show("Не удалось подключиться к базе на сервере.\r\n" + ex.Message,
+                        "Подключение базы MobileSMARTS",
+                        MessageBoxButton.OK, MessageBoxImage.Warning);
+                        ResultAppInstance = null;
+                        ResultSettings = null;
                     }
                 }
                 

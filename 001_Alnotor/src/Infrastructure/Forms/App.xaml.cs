@@ -195,9 +195,8 @@ namespace Alnotor.Infrastructure.Forms
             private void _processCommandLineArg(string arg)
             {
                 char[] trimChars = new char[] { '=' };
-                // An argument without '=' becomes a name with an empty value. RemoveEmptyEntries
-                // drops empty pieces, so "name=" also gives an empty value.
-                var nameValArr = arg.Split(trimChars, StringSplitOptions.RemoveEmptyEntries);
+                // An argument without '=' becomes a name with an empty value, as does "name=".
+                var nameValArr = arg.Split(trimChars);
                 if (nameValArr == null || nameValArr.Length < 1)
                     return;
                 string value = "";

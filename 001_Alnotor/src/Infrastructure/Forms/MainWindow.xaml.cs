@@ -157,20 +157,26 @@ namespace Alnotor.Infrastructure.Forms
       ProgressForm.OpenInThread();
 
       TemplateInstallCallbacks tic = null;
-      if (adtrNew.InstallByTemplate(newInstance, settings, ProgressForm.InstallationProcessCallBack, out tic))
+      try
       {
-        manager.AddInstance(newInstance);
-        newInstance.SaveSettings(settings);
+        if (adtrNew.InstallByTemplate(newInstance, settings, ProgressForm.InstallationProcessCallBack, out tic))
+        {
+          manager.AddInstance(newInstance);
+          newInstance.SaveSettings(settings);
 
-        if (tic != null)
-          tic.OnAfterInstall(newInstance, settings, false);
+          if (tic != null)
+            tic.OnAfterInstall(newInstance, settings, false);
+        }
+        else
+        {
+          ProgressForm.CloseInThread();
+          MessageBox.Show("Установка отменена правилами шаблона.\r\nПодробнее см. в логе", "Установка базы MobileSMARTS", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
       }
-      else
+      finally
       {
         ProgressForm.CloseInThread();
-        MessageBox.Show("Установка отменена правилами шаблона.\r\nПодробнее см. в логе", "Установка базы MobileSMARTS", MessageBoxButton.OK, MessageBoxImage.Warning);
       }
-      ProgressForm.CloseInThread();
     }
     private AppDescriptionTemplateReference GetSameInstalledTemplate(AppDescriptionTemplateReference adtrNew)
     {

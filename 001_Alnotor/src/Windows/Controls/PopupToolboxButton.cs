@@ -103,6 +103,7 @@ namespace Alnotor.Windows.Controls
         {
             // workaround to remove empty space between Button and ContextMenu controls
             ContextMenu newContextMenu = new ContextMenu();
+            newContextMenu.Closed += new RoutedEventHandler(ContextMenu_Closed);
 
             // new ItemsControl can't contain items form another ItemsControl
             // so we need to copy the items into an array and remove them from original ContextMenu
