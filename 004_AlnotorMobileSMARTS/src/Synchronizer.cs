@@ -249,8 +249,8 @@ namespace Alnotor.MobileSMARTS
                 {
                     terminal.Dispose();
                     terminal = null;
-                    _terminalDeviceId = null;
                 }
+                _terminalDeviceId = null;
                 if (Terminal.CanConnect())
                 {
                     terminal = new Terminal();
@@ -573,7 +573,7 @@ namespace Alnotor.MobileSMARTS
                         return false;
                 }
                 string[] files = pocketPc.EnumFiles(clientDir, "*.exe");
-                if(files == null) OnProgress(0, "Список файлов = null", false);
+                if(files == null) { OnProgress(0, "Список файлов = null", false); return false; }
 
                 string exeFile = null;
                 foreach (string f in files)

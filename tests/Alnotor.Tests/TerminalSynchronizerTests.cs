@@ -188,7 +188,17 @@ namespace Alnotor.Tests
             Assert.True(File.Exists(Path.Combine(instance, "d3.xml")));
             Assert.True(device.DeviceFileExists(Db + @"\open.xml"));
             Assert.False(device.DeviceFileExists(Db + @"\d3.xml"));
-            Assert.Equal("TSD-001", sync.GetTerminalId());
+
+            // Another terminal in the dock, whose exchange folder is another instance's.
+            string other = Path.Combine(temp, "base2");
+            Directory.CreateDirectory(other);
+            AppsManager.SaveObjectToFile(new AppInstanceInfo { Id = "base2", Name = "Склад 2", AppId = "MobileSMARTS.Warehouse" }, Path.Combine(other, "appInfo.xml"));
+            sync.SetTerminalFolders(new System.Collections.Hashtable { { "TSD-002", other } });
+            device.DeviceRegistryLocalMachine.CreateSubKey(@"SOFTWARE\Apps\Alnotor MobileSMARTS").SetValue("DeviceId", "TSD-002");
+            sync.Upload();
+
+            Assert.True(device.DeviceFileExists(@"\Program Files\MobileSMARTS\Documents\base2\appInfo.xml"));
+            Assert.Equal("TSD-002", sync.GetTerminalId());
         }
 
         [Fact]
