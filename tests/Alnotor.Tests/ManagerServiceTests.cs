@@ -128,6 +128,21 @@ namespace Alnotor.Tests
         }
 
         [Fact]
+        public void ADataServerWhoseUpdateServiceFailsDoesNotStayUp()
+        {
+            ushort dataPort = FreePort(), printPort = FreePort();
+            var instance = Register("base1", AppInstanceMode.Server, dataPort, printPort);
+            // The base's own copy of the data service, one without the update service.
+            Process.Start("cp", string.Format("-r \"{0}\" \"{1}\"", Path.Combine(Bin, "DataService"), instance.Folders.DataServicePath)).WaitForExit();
+            File.Delete(Path.Combine(instance.Folders.DataServicePath, "UpdateService.asmx"));
+            StartManager();
+            service.InitializeService(null);
+
+            WaitForStatus(service.GetDataServerStatus, "base1", WebServerStatus.StatusCode.Error);
+            Assert.False(Listening(dataPort));
+        }
+
+        [Fact]
         public void AnInstanceRegisteredOrRemovedLaterStartsOrStopsItsServers()
         {
             StartManager();
@@ -149,6 +164,9 @@ namespace Alnotor.Tests
         {
             ushort dataPort = FreePort(), printPort = FreePort();
             var instance = Register("base1", AppInstanceMode.Server, dataPort, printPort);
+            // 64 more bases, in Database mode: a reload updates 65 at once
+            for (int n = 0; n < 64; n++)
+                new AppsManager().AddInstance(CopyInstance(Path.Combine(temp, "db" + n), "db" + n));
             StartManager();
             service.InitializeService(null);
             WaitForStatus(service.GetPrintServerStatus, "base1", WebServerStatus.StatusCode.Active);

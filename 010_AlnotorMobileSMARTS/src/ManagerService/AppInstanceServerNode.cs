@@ -615,19 +615,18 @@ namespace Alnotor.MobileSMARTS.ManagerService
                     DataServiceWebClient lDataService = new DataServiceWebClient("localhost", _dataServer.Port);
                     lDataService.Timeout = _waitServiceRespondTimeout;
                     lDataService.InitializeService(lSettings);
+
+                    UpdateServiceWebClient lUpdateService = new UpdateServiceWebClient("localhost", _dataServer.Port);
+                    lUpdateService.Timeout = _waitServiceRespondTimeout;
+                    lUpdateService.InitializeService(lSettings);
                 }
                 catch
                 {
-                    // A failed data service initialisation stops the host so it is not left
-                    // running uninitialised; the update service below has no such guard, so its
-                    // failure leaves the host running with the started flag still false.
+                    // A failed data or update service initialisation stops the host so it is not
+                    // left running uninitialised with the started flag still false.
                     _dataServer.Stop();
                     throw;
                 }
-
-                UpdateServiceWebClient lUpdateService = new UpdateServiceWebClient("localhost", _dataServer.Port);
-                lUpdateService.Timeout = _waitServiceRespondTimeout;
-                lUpdateService.InitializeService(lSettings);
 
                 _dataServerStarted = true;
 

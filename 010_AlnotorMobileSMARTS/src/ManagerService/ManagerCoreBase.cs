@@ -183,7 +183,8 @@ namespace Alnotor.MobileSMARTS.ManagerService
 
 		public virtual string GetServerAppInstanceInfos(string serverAddress)
 		{
-		    return AppsManager.SaveObjectToString(_instances.GetServerInstanceInfoList(serverAddress));
+		    lock (_lockInstances)
+		        return AppsManager.SaveObjectToString(_instances.GetServerInstanceInfoList(serverAddress));
 		}
 
 		public virtual string GetAppInstanceInfoById(string serverAddress, string id)
@@ -417,8 +418,11 @@ namespace Alnotor.MobileSMARTS.ManagerService
                                              };
                         ThreadPool.QueueUserWorkItem(threadMeth, i);
                     }
-                    if (arrWait.Length > 0)
-                        WaitHandle.WaitAll(arrWait);
+                    foreach (AutoResetEvent wait in arrWait)
+                    {
+                        wait.WaitOne();
+                        wait.Close();
+                    }
 
 
                     _appsMonitor.UpdateWatchers(appInstances);
