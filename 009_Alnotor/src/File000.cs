@@ -59,18 +59,23 @@ namespace Alnotor
         /// </summary>
         public File000(string strFileName)
         {
-            // The stream is closed only when every read succeeds. An exception from a reader
-            // leaves the file handle open.
+            // The stream is closed also when a reader throws, so the file is not left locked.
             _stream = File.OpenRead(strFileName);
-            _ReadHeader();
-            _ReadStrings();
-            _ReadDirs();
-            _ReadFiles();
-            _ReadRegHives();
-            _ReadRegKeys();
-            _ReadLinks();
-            _stream.Close();
-            _stream.Dispose();
+            try
+            {
+                _ReadHeader();
+                _ReadStrings();
+                _ReadDirs();
+                _ReadFiles();
+                _ReadRegHives();
+                _ReadRegKeys();
+                _ReadLinks();
+            }
+            finally
+            {
+                _stream.Close();
+                _stream.Dispose();
+            }
         }
 
         /// <summary>
@@ -262,40 +267,40 @@ namespace Alnotor
             _header.offProvider = (ushort)nSize;
             nSize += _bProvider.Length;
 
-            // Counts and offsets are cast without a range check, so a table with more than 65535
-            // entries wraps its count.
+            // Counts are cast without a range check, so a table with more than 65535 entries
+            // wraps its count.
             _header.cStrings = (ushort)Strings.Count;
-            _header.offStrings = (ushort)nSize;
+            _header.offStrings = (uint)nSize;
 
             foreach (CabCEString ceString in Strings)
                 nSize += ceString.Size;
 
             _header.cDirs = (ushort)Dirs.Count;
-            _header.offDirs = (ushort)nSize;
+            _header.offDirs = (uint)nSize;
 
             foreach (CabCEDirectory ceDir in Dirs)
                 nSize += ceDir.Size;
 
             _header.cFiles = (ushort)Files.Count;
-            _header.offFiles = (ushort)nSize;
+            _header.offFiles = (uint)nSize;
 
             foreach (CabCEFile ceMyFile in Files)
                 nSize += ceMyFile.Size;
 
             _header.cRegHives = (ushort)Hives.Count;
-            _header.offRegHives = (ushort)nSize;
+            _header.offRegHives = (uint)nSize;
 
             foreach (CabCERegHive ceHive in Hives)
                 nSize += ceHive.Size;
 
             _header.cRegKeys = (ushort)Keys.Count;
-            _header.offRegKeys = (ushort)nSize;
+            _header.offRegKeys = (uint)nSize;
 
             foreach (CabCERegKey ceKey in Keys)
                 nSize += ceKey.Size;
 
             _header.cLinks = (ushort)Links.Count;
-            _header.offLinks = (ushort)nSize;
+            _header.offLinks = (uint)nSize;
 
             foreach (CabCELink ceLink in Links)
                 nSize += ceLink.Size;
