@@ -83,6 +83,13 @@ namespace Alnotor.Tests
             Assert.Contains("panel: wait", Drive("tick", connected: false));
             Assert.Contains("panel: main", Drive("tick"));
             Assert.Contains("panel: android", Drive("tick", connected: false, android: terminal));
+
+            // An Android terminal, then a Windows one plugged in: the next tick sets the Windows one up.
+            string android = Path.Combine(temp, "android");
+            Directory.CreateDirectory(android);
+            Directory.Delete(terminal, true);
+            string[] panels = Drive("tick connect tick", android: android).Split('\n').Where(l => l.StartsWith("panel: ")).ToArray();
+            Assert.Equal(new[] { "panel: android", "panel: android", "panel: main" }, panels);
         }
 
         [Fact]
@@ -103,6 +110,10 @@ namespace Alnotor.Tests
         {
             // The install writes the form's values into the program's config template: start from the one built.
             File.Copy(Path.Combine(Platform.Root, "009_Alnotor", "SetupFiles", "MobileSMARTS.exe.config"), Path.Combine(DriverDir, "MobileSMARTS.exe.config"), true);
+            // The instance's own installer config, its registry keys after a comment.
+            Directory.CreateDirectory(Path.Combine(temp, "instance", "Client Installer"));
+            File.WriteAllText(Path.Combine(temp, "instance", "Client Installer", "MobileSMARTS.exe.xml"),
+                "<config><registry><!-- сканер --><key key=\"HKEY_LOCAL_MACHINE\\SOFTWARE\\Scanner\"><!-- включен --><value name=\"Enabled\" value=\"1\" type=\"System.Int32\" /></key></registry></config>");
             string output = Drive(Instance + " tick \"preset=Windows Mobile\" text=checkConnectionBox=45 setup");
             string id = InstanceId(output);
             Assert.Contains("config: Склад 1 / Иванов", output);
@@ -117,12 +128,21 @@ namespace Alnotor.Tests
             Assert.Equal("Windows Mobile", ReadDevice(app + @"\MobileSMARTS.preset").Trim());
             Assert.Equal(app + @"\MobileSMARTS.exe", device.DeviceRegistryLocalMachine.OpenSubKey("Init").GetValue("Launch94", null));
             Assert.Equal(0, device.DeviceRegistryCurrentUser.OpenSubKey(@"ControlPanel\Volume").GetValue("Key", null));
+            Assert.Equal(1, device.DeviceRegistryLocalMachine.OpenSubKey(@"SOFTWARE\Scanner").GetValue("Enabled", null));
             Assert.Contains("Иванов", ReadDevice(Path.Combine(app + @"\Documents\" + id, "Alnotor.Warehouse.Environment.xml")));
             Assert.Contains(id, ReadDevice(Path.Combine(app + @"\Documents\" + id, "appInfo.xml")));
             Assert.Contains("start " + app, File.ReadAllText(terminal + ".processes.log"));
 
             // Connected again, the terminal's model is taken from the preset it was installed with.
             Assert.Contains("preset: Windows Mobile", Drive("tick"));
+        }
+
+        [Fact]
+        public void ModelChosenAfterTheInstanceIsDisconnectedLoadsItsSettings()
+        {
+            string output = Drive(Instance + " tick unregister \"preset=Windows Mobile\"");
+
+            Assert.Equal("preset: Windows Mobile", output.Split('\n').Last(l => l.StartsWith("preset: ")).Trim());
         }
 
         [Fact]
@@ -165,6 +185,24 @@ namespace Alnotor.Tests
             Assert.Equal(manifest.Length, BitConverter.ToInt32(manifest, 8)); // cbLength
             Assert.Contains(@"\Program Files\Adapted\MobileSMARTS.exe", text);
             Assert.DoesNotContain("Other", text);
+        }
+
+        [Fact]
+        public void CabDescriptionPast64KbReadsBackItsRegistry()
+        {
+            // A client cab's description (.000) with enough file names to put its registry tables past 64 KB.
+            Type file000 = System.Reflection.Assembly.LoadFrom(Path.Combine(DriverDir, "Alnotor.PocketSetup.exe")).GetType("Alnotor.File000");
+            object description = Activator.CreateInstance(file000, "Alnotor MobileSMARTS", "Alnotor");
+            for (int i = 0; i < 2000; i++)
+                file000.GetMethod("AddString").Invoke(description, new object[] { @"\Program Files\Other\Alnotor.Compact.Core." + i + ".dll" });
+            Assert.True((bool)file000.GetMethod("AddKey").Invoke(description, new object[] { @"HKEY_LOCAL_MACHINE\SOFTWARE\Apps\Alnotor MobileSMARTS", "Path", @"\Program Files\Other\MobileSMARTS.exe" }));
+            string path = Path.Combine(temp, "client.000");
+            Assert.True((bool)file000.GetMethod("Save").Invoke(description, new object[] { path }));
+
+            object read = Activator.CreateInstance(file000, path);
+            object key = ((System.Collections.IList)file000.GetField("Keys").GetValue(read))[0];
+            var data = (System.Collections.Generic.Dictionary<string, object>)key.GetType().GetField("Data").GetValue(key);
+            Assert.Equal(@"\Program Files\Other\MobileSMARTS.exe", data["Path"]);
         }
 
         [Fact]

@@ -12,7 +12,9 @@ namespace Alnotor.Tests
     /// (Application.StartupPath) is this one, where the presets and setup files are laid. Each
     /// argument is one step: "instance=FOLDER" (registers an installed instance "Склад 1" whose
     /// configuration is in FOLDER, and prints its id), "serverinstance=FOLDER" (the same, reached
-    /// through a Mobile SMARTS server at 127.0.0.1 on a port where none listens), "wait=MS" (events
+    /// through a Mobile SMARTS server at 127.0.0.1 on a port where none listens), "unregister" (the
+    /// registered instances are disconnected, as the database manager does), "connect" (the folder
+    /// named by ALNOTOR_RAPI_DEVICE is made: the Windows terminal is plugged in), "wait=MS" (events
     /// are handled for MS milliseconds), "tick" (the timer looks for a terminal), "preset=NAME", "code" (the
     /// get-code button), "copy" (the copy button), "folder=PATH" ("<Выберите конфигурацию>", its folder dialog answered with PATH; none: cancelled),
     /// "text=FIELD=VALUE", "answer=Yes|No" (how message boxes are answered from then on), "setup"
@@ -65,6 +67,12 @@ namespace Alnotor.Tests
                 {
                     case "instance": Console.WriteLine("instance: " + InstallInstance(value, false)); continue;
                     case "serverinstance": Console.WriteLine("instance: " + InstallInstance(value, true)); continue;
+                    case "unregister":
+                        var apps = new Infrastructure.AppsManager();
+                        foreach (var registered in apps.GetAppInstances(true).ToArray())
+                            apps.RemoveInstance(registered);
+                        break;
+                    case "connect": System.IO.Directory.CreateDirectory(Environment.GetEnvironmentVariable("ALNOTOR_RAPI_DEVICE")); break;
                     case "wait":
                         for (DateTime end = DateTime.Now.AddMilliseconds(int.Parse(value)); DateTime.Now < end; System.Threading.Thread.Sleep(20))
                             Application.DoEvents();

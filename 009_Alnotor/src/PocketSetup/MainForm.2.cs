@@ -583,6 +583,7 @@ namespace Alnotor.PocketSetup
 				{
 					path = appKey.GetValue("InstallDir", "") as string;
 				}
+				appKey.Close();
 				return path;
 			}
 			catch
@@ -616,6 +617,7 @@ namespace Alnotor.PocketSetup
 				catch
 				{
 				}
+				appKey.Close();
 			}
 			catch
 			{
@@ -884,7 +886,7 @@ namespace Alnotor.PocketSetup
 
 				string installRoot = GetRemoteAppPath(rapi);
 
-				foreach (XmlElement keyElement in registryElement.ChildNodes)
+				foreach (XmlElement keyElement in registryElement.SelectNodes("*"))
 				{
 					bool important = true;
 					try
@@ -955,7 +957,7 @@ namespace Alnotor.PocketSetup
 							throw new ApplicationException(string.Format("Не удалось создать ключ реестра: '{0}'.", keyPath));
 						}
 
-						foreach (XmlElement valueElement in keyElement.ChildNodes)
+						foreach (XmlElement valueElement in keyElement.SelectNodes("*"))
 						{
 							XmlAttribute nameAttr = valueElement.Attributes["name"];
 							XmlAttribute valueAttr = valueElement.Attributes["value"];

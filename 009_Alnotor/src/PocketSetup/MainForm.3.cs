@@ -60,7 +60,7 @@ namespace Alnotor.PocketSetup
                 // Each key is handled in its own try block, so one bad key does not stop the
                 // others. However, values already written to a key before its failure stay
                 // written.
-                foreach (XmlElement e in regNode.ChildNodes)
+                foreach (XmlElement e in regNode.SelectNodes("*"))
                 {
                     // Set before the try block so the catch can read it. The flag is true unless
                     // the attribute is "false", so a key that fails before its attribute is read
@@ -125,7 +125,7 @@ namespace Alnotor.PocketSetup
                             throw new ApplicationException(String.Format("Не удалось создать ключ реестра: '{0}'.", keyAttr.Value));
                         }
 
-                        foreach (XmlElement e2 in e.ChildNodes)
+                        foreach (XmlElement e2 in e.SelectNodes("*"))
                         {
                             XmlAttribute na = e2.Attributes["name"];
                             XmlAttribute va = e2.Attributes["value"];
@@ -195,6 +195,7 @@ namespace Alnotor.PocketSetup
                                 key.SetValue(strName, value);
                             }
                         }
+                        key.Close();
                     }
                     catch (Exception ex)
                     {
@@ -239,7 +240,7 @@ namespace Alnotor.PocketSetup
                 System.Windows.Forms.Application.DoEvents();
             }
 
-            foreach (XmlElement fileNode in filesNode.ChildNodes)
+            foreach (XmlElement fileNode in filesNode.SelectNodes("*"))
             {
                 XmlAttribute fromAttr = fileNode.Attributes["from"];
                 if (fromAttr == null || fromAttr.Value == null || fromAttr.Value == "")
@@ -278,7 +279,7 @@ namespace Alnotor.PocketSetup
                 if (from.StartsWith("device:"))
                 {
                     from = from.ToLower().Replace("%targetdir%", remoteAppPath);
-                    from = from.Replace("{%install root%}", remoteAppPath);
+                    from = from.Replace("{%install root%}", remoteAppPath).Replace("%install root%", remoteAppPath);
 
                     string device_from = from.Replace("device:", "");
 
@@ -397,10 +398,12 @@ namespace Alnotor.PocketSetup
             ProcessStartInfo installFrameworkStartInfo = new ProcessStartInfo(activeSyncPath, configaru);
             installFrameworkStartInfo.WorkingDirectory = appPath;
 
-            Process installFrameworkProcess = Process.Start(installFrameworkStartInfo);
-            // Blocks the UI thread until the installer exits, and returns its exit code.
-            installFrameworkProcess.WaitForExit();
-            return installFrameworkProcess.ExitCode;
+            using (Process installFrameworkProcess = Process.Start(installFrameworkStartInfo))
+            {
+                // Blocks the UI thread until the installer exits, and returns its exit code.
+                installFrameworkProcess.WaitForExit();
+                return installFrameworkProcess.ExitCode;
+            }
         }
 
         private int InstallNetResources(RemoteDevice rapi, string appPath, string activeSyncPath)
@@ -512,9 +515,11 @@ namespace Alnotor.PocketSetup
 
                 ProcessStartInfo NetResourcesStartInfo = new ProcessStartInfo(activeSyncPath, configaru);
                 NetResourcesStartInfo.WorkingDirectory = appPath;
-                Process NetResourcesProcess = Process.Start(NetResourcesStartInfo);
-                NetResourcesProcess.WaitForExit();
-                return NetResourcesProcess.ExitCode;
+                using (Process NetResourcesProcess = Process.Start(NetResourcesStartInfo))
+                {
+                    NetResourcesProcess.WaitForExit();
+                    return NetResourcesProcess.ExitCode;
+                }
             }
             catch (Exception ex)
             {
@@ -568,13 +573,12 @@ namespace Alnotor.PocketSetup
                         DateTime d1 = DateTime.Now;
                         rapi.CopyFileToDevice(from, to, true);
                         DateTime d2 = DateTime.Now;
-                        double time = (d2 - d1).TotalMilliseconds;
+                        // A copy faster than the clock's resolution counts as 1 ms.
+                        double time = Math.Max((d2 - d1).TotalMilliseconds, 1);
                         if (bytesInSec == 0)
                         {
                             // The first sample sets the rate directly in bytes per second.
                             // Example: 200000 bytes in 400 ms gives 200000 / 400 * 1000 = 500000.
-                            // When the copy takes 0 ms, the double division yields infinity and
-                            // the int cast does not give a meaningful rate.
                             bytesInSec = (int)((new FileInfo(from)).Length / time * 1000);
                         }
                         else
@@ -813,7 +817,7 @@ namespace Alnotor.PocketSetup
                         }
                     }
 
-                    foreach (XmlElement path_element in docStorage.ChildNodes)
+                    foreach (XmlElement path_element in docStorage.SelectNodes("*"))
                     {
                         if (path_element.Name == "path")
                         {
@@ -947,6 +951,8 @@ namespace Alnotor.PocketSetup
                             _mode = Mode.AppId;
                             Infrastructure.AppsManager apps = new Infrastructure.AppsManager();
                             var app = apps.FindById(item.AppInstanceId);
+                            if (app == null)
+                                break;
                             var settings = app.GetSettings();
                             if (settings.ServerMode)
                                 LoadServerEnvironment(settings.GetDataServerAddress());
@@ -1216,6 +1222,7 @@ namespace Alnotor.PocketSetup
                 }
 
                 string deviceCode = key.GetValue("DeviceId", "") as String;
+                key.Close();
                 return deviceCode;
             }
             finally

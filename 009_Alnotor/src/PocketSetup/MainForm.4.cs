@@ -85,8 +85,8 @@ namespace Alnotor.PocketSetup
                     case TSD_Type.Win:
                         {
                             // The Windows setup steps run only when the state changes from no
-                            // terminal to a connected one, not on every tick while the terminal
-                            // stays connected.
+                            // terminal or an Android one to a connected Windows one, not on every
+                            // tick while the terminal stays connected.
                             if (terminalAvaible == false)
                             {
                                 Cursor = Cursors.WaitCursor;
@@ -104,9 +104,10 @@ namespace Alnotor.PocketSetup
                         break;
 
                     case TSD_Type.Android:
-                        // Unlike the Windows branch, this branch sets the flag and panels again on
-                        // every tick, with no other setup.
-                        terminalAvaible = true;
+                        // Unlike the Windows branch, this branch sets the panels again on every
+                        // tick, with no other setup. The flag stays false, so a Windows terminal
+                        // found on a later tick is set up.
+                        terminalAvaible = false;
                         waitPanel.Visible = false;
                         mainPanel.Visible = false;
                         androidPanel.Visible = true;

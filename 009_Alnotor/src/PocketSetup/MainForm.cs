@@ -297,6 +297,8 @@ namespace Alnotor.PocketSetup
             
             AppsManager manager = new AppsManager();
             AppInstance instanceId = manager.FindById(item.AppInstanceId);
+            if (null == instanceId)
+                return;
 
             AppInstanceSettings cacheSettings = instanceId.CacheSettings;
             if (!cacheSettings.ServerMode)
@@ -723,7 +725,7 @@ namespace Alnotor.PocketSetup
                     // This loop waits for the terminal to finish its own install. It repeats until
                     // the remote install path resolves and exists on the device. Only Cancel
                     // leaves it, so a path that never appears keeps the prompt coming back.
-                    while (string.IsNullOrEmpty(concatPath))
+                    while (string.IsNullOrEmpty(concatPath) || !refdev.DeviceFileExists(concatPath))
                     {
                         concatPath = GetRemoteAppPath(refdev);
                         if (string.IsNullOrEmpty(concatPath) || !refdev.DeviceFileExists(concatPath))
@@ -827,7 +829,7 @@ namespace Alnotor.PocketSetup
                             Type type = ex.GetBaseException().GetType();
                             if (type == typeof(COMException))
                             {
-                                ExternalException comEx = (ExternalException)ex;
+                                ExternalException comEx = (ExternalException)ex.GetBaseException();
                                 // Error code -2147014843 is treated as the expected outcome of the
                                 // reboot call: the terminal shuts down before it replies. Any
                                 // other error, COM or not, asks the user to reboot by hand.
