@@ -185,11 +185,36 @@ namespace Alnotor.Tests
             inst.Set("exchangeformat", "xml");
             inst.WriteEnvironment();
             File.WriteAllText(Path.Combine(inst.Upload, "Приход 8.xml"), "<Documents><Document /></Documents>");
+            // Products by an upload template whose row has a child element carrying a placeholder attribute.
+            string templates = Path.Combine(inst.Xls, "Templates", "Upload");
+            Directory.CreateDirectory(templates);
+            File.WriteAllText(Path.Combine(templates, "products.xml"), "<Products><Product isMSRow=\"1\" Id=\"{Id}\"><Name Value=\"{Name}\" /><Barcode>{Barcode}</Barcode></Product></Products>");
+            File.WriteAllText(Path.Combine(inst.Upload, "products.xml"), "<Products><Product Id=\"P5\"><Name Value=\"Кефир\" /><Barcode>4600005</Barcode></Product></Products>");
 
             Assert.Equal(0, inst.Run("upload"));
 
             Assert.Equal("Приход", inst.Storage().GetDocuments(null, false).Single(d => d.Name == "Приход 8").DocumentTypeName);
             Assert.True(File.Exists(Path.Combine(inst.Upload, "Alnotor.Warehouse.Environment.xml")));
+            Assert.Equal("Кефир", inst.Storage().GetProducts().Products.FindById("P5").Name);
+        }
+
+        [Fact]
+        public void UploadCsvByTemplateTakesSectionsClosedByALoneLineInTheTemplatesOrder()
+        {
+            var inst = new Instance(temp);
+            inst.Set("exchangeformat", "csv");
+            inst.WriteEnvironment();
+            string templates = Path.Combine(inst.Xls, "Templates", "Upload");
+            Directory.CreateDirectory(templates);
+            File.WriteAllText(Path.Combine(templates, "Приход.csv"), "#Document\nName;Appointment\n#DeclaredItems\nProductId;DeclaredQuantity\n");
+            // Section names the template does not know: the sections are taken in the template's order.
+            File.WriteAllText(Path.Combine(inst.Upload, "Приход 7.csv"), "#Шапка\nПриход 7;Рампа\n#\n#Строки\nP1;5\nP2;2\n#\n");
+
+            Assert.Equal(0, inst.Run("upload"));
+
+            var doc = inst.Storage().GetDocuments(null, false).Single(d => d.Name == "Приход 7");
+            Assert.Equal("Рампа", doc.Appointment);
+            Assert.Equal(new[] { "P1:5", "P2:2" }, doc.DeclaredItems.Select(i => i.ProductId + ":" + i.DeclaredQuantity));
         }
 
         [Fact]
@@ -203,6 +228,13 @@ namespace Alnotor.Tests
             using (var stream = File.OpenRead(Path.Combine(inst.Xls, "Templates", "Download", "Документ.xlsx")))
                 xlsx = WorkbookFactory.Create(stream);
             ISheet from = xlsx.GetSheetAt(0), to = xls.CreateSheet();
+            // A formula with an operator, a number and two arguments beside the totals, a row under them, and page breaks below the item row.
+            from.GetRow(5).CreateCell(5).SetCellFormula("ROUND(D6+E6,2)");
+            from.CreateRow(6).CreateCell(1).SetCellValue("Принял:");
+            from.SetRowBreak(5);
+            from.SetRowBreak(6);
+            to.SetRowBreak(5);
+            to.SetRowBreak(6);
             foreach (IRow row in from)
                 foreach (ICell cell in row)
                     if (cell.CellType == CellType.Formula)
@@ -211,6 +243,8 @@ namespace Alnotor.Tests
                         (to.GetRow(row.RowNum) ?? to.CreateRow(row.RowNum)).CreateCell(cell.ColumnIndex).SetCellValue(cell.StringCellValue);
             using (var stream = File.Create(Path.Combine(inst.Xls, "Templates", "Download", "Документ.xls")))
                 xls.Write(stream);
+            using (var stream = File.Create(Path.Combine(inst.Xls, "Templates", "Download", "Документ.xlsx")))
+                xlsx.Write(stream);
             var storage = inst.Storage();
             var env = new Alnotor.Warehouse.Environment { Id = "env" };
             env.DocumentTypes.Add(new DocumentType { Name = "Приход" });
@@ -238,8 +272,46 @@ namespace Alnotor.Tests
                 Assert.Equal(new[] { "P1", "P2", "P3" }, Enumerable.Range(4, 3).Select(r => sheet.GetRow(r).GetCell(1).StringCellValue));
                 // The total under the item row covers every item row once the rows are inserted; the quantities there are numbers.
                 Assert.Equal("SUM(E5:E7)", sheet.GetRow(7).GetCell(4).CellFormula);
+                Assert.Equal("ROUND(D8+E8,2)", sheet.GetRow(7).GetCell(5).CellFormula);
                 Assert.Equal(6, Enumerable.Range(4, 3).Sum(r => sheet.GetRow(r).GetCell(4).NumericCellValue));
+                // Every page break below the item row moves down by the two inserted rows.
+                Assert.Equal(new[] { 7, 8 }, sheet.RowBreaks.OrderBy(b => b));
             }
+        }
+
+        [Fact]
+        public void ProductsUploadReadsAFileAnotherProgramHoldsOpenForReading()
+        {
+            var inst = new Instance(temp);
+            string products = Path.Combine(inst.Upload, "products.csv");
+            File.WriteAllText(products, "Id;Name\nP7;Сок\n");
+            var converter = new CsvConverter(new ComBasedStorageAccessProvider(inst.Storage()));
+            converter.UploadFolder = inst.Upload;
+            converter.UploadTemplatesFolder = Path.Combine(inst.Xls, "Templates", "Upload");
+
+            using (new FileStream(products, FileMode.Open, FileAccess.Read, FileShare.Read))
+                converter.ImportProductsAndUpload(true);
+
+            Assert.Equal("Сок", inst.Storage().GetProducts().Products.FindById("P7").Name);
+        }
+
+        [Fact]
+        public void CsvExportByTemplateKeepsSectionHeadersAndDoublesQuotesInValues()
+        {
+            string templates = Path.Combine(temp, "templates"), download = Path.Combine(temp, "download");
+            Directory.CreateDirectory(templates);
+            Directory.CreateDirectory(download);
+            File.WriteAllText(Path.Combine(templates, "Приход.csv"), "#{Document}\nName;Appointment\n#{Document.CurrentItems}\nProductId;CurrentQuantity\n");
+            var converter = new CsvConverter(null);
+            converter.DownloadFolder = download;
+            converter.DownloadTemplatesFolder = templates;
+            var doc = Finished("Приход 1", "Труба 1/2\"");
+            doc.Appointment = "Рампа \"Север\"";
+
+            converter.ConvertDocumentDownload(doc);
+
+            Assert.Equal(new[] { "#{Document}", "Name;Appointment", "\"Приход 1\";\"Рампа \"\"Север\"\"\"", "#{Document.CurrentItems}", "ProductId;CurrentQuantity", "\"Труба 1/2\"\"\";\"1\"" },
+                File.ReadAllLines(Path.Combine(download, "Приход 1.csv")));
         }
 
         [Fact]
@@ -326,19 +398,38 @@ namespace Alnotor.Tests
         public void ExchangeParamsDialogSavesToTheConfig()
         {
             var inst = new Instance(temp, true);
-            WithMainForm(inst, form => Click<ExchangeParamsForm>(form, "exchangeParamsItem_Click", dialog =>
+            // New exchange folders: the upload one holds the configuration and a document, the download one is not made yet.
+            string upload = Path.Combine(temp, "на терминал"), download = Path.Combine(temp, "с терминала");
+            Directory.CreateDirectory(upload);
+            inst.WriteEnvironment();
+            File.Move(Path.Combine(inst.Upload, "Alnotor.Warehouse.Environment.xml"), Path.Combine(upload, "Alnotor.Warehouse.Environment.xml"));
+            File.WriteAllText(Path.Combine(upload, "Приход 9.csv"), "ProductId,DeclaredQuantity\nP1,4\n");
+            inst.Storage().UploadDocument(Finished("Приход 10", "P1"));
+            WithMainForm(inst, form =>
             {
-                dialog.CurrentFormat = ExchangeFormat.CsvComma;
-                dialog.CheckLine = "#####";
-                dialog.NotDeleteCompletedDocuments = true;
-                dialog.OverwriteExistingCells = false;
-                ((Button)dialog.AcceptButton).PerformClick();
-                return true;
-            }));
+                Click<ExchangeParamsForm>(form, "exchangeParamsItem_Click", dialog =>
+                {
+                    dialog.CurrentFormat = ExchangeFormat.CsvComma;
+                    dialog.ToTerminalPath = upload;
+                    dialog.FromTerminalPath = download;
+                    dialog.CheckLine = "#####";
+                    dialog.NotDeleteCompletedDocuments = true;
+                    dialog.OverwriteExistingCells = false;
+                    ((Button)dialog.AcceptButton).PerformClick();
+                    return true;
+                });
+                var synchronizer = (Synchronizer)typeof(MainForm).GetField("synchronizer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                synchronizer.Upload();
+                synchronizer.Download();
+            });
             Assert.Equal("csvcomma", inst.Get("exchangeformat"));
             Assert.Equal("#####", inst.Get("checkLine"));
             Assert.Equal("True", inst.Get("notDeleteCompletedDocuments"));
             Assert.Equal("False", inst.Get("overwriteCells"));
+            // The exchange runs on the new folders at once: the document is archived in the new upload folder's archive.
+            Assert.Single(inst.Storage().GetDocuments(null, false), d => d.Name == "Приход 9");
+            Assert.Single(Directory.GetFiles(Path.Combine(upload, "Архив"), "*Приход 9.csv"));
+            Assert.True(File.Exists(Path.Combine(download, "Приход 10.csv")));
         }
 
         static string TerminalIdShown(Instance inst)

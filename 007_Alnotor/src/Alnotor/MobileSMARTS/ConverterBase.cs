@@ -1448,8 +1448,9 @@ namespace Alnotor.MobileSMARTS
                 if (r != null)
                 {
                     // The processor's return value decides whether the provider treats the row as
-                    // handled.
+                    // handled; the row it leaves is the one the provider stores.
                     bool process = uploadTableProcessor.OnPostTableRow(uploadTableInfo, ref r);
+                    e.Row = r;
                     e.Handled = process;
                 }
                 else
@@ -2259,6 +2260,8 @@ namespace Alnotor.MobileSMARTS
                         if (processor != null)
                             processor.OnPostImport(docType, doc);
                     }
+                    else
+                        throw new Exception(string.Format("Не удалось открыть файл документа '{0}'", file));
                 }
 
                 if (doc == null)

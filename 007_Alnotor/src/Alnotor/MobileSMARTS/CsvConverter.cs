@@ -201,17 +201,18 @@ namespace Alnotor.MobileSMARTS
 
                     if (line.StartsWith("#"))
                     {
-                        // A closing "#" moves on to the next template section only when sections
-                        // are being counted and the fallback DeclaredItems section is not in use.
-                        // Past the last section there is none, and data that follows starts a
-                        // DeclaredItems section of its own.
+                        // A closing "#" moves on to the section after the one it closes, only when
+                        // sections are being counted and the fallback DeclaredItems section is not
+                        // in use. The index is left as the header set it, so a header that follows
+                        // the close takes the same section. Past the last section there is none,
+                        // and data that follows starts a DeclaredItems section of its own.
                         if (line.Length == 1)
                         {
                             // обрабатывем закрывающую секцию ############
                             // нас больше не интересуют поля и позиции этой секции
-                            if (curSectionIndex >= 0 && !declaredItemsSection)
+                            if (curSectionIndex >= 0 && !declaredItemsSection && section != null)
                             {
-                                section = docTemplate.Sections[++curSectionIndex];
+                                section = docTemplate.Sections[docTemplate.Sections.IndexOf(section) + 1];
                             }
                         }
                             // начало секции
@@ -342,7 +343,7 @@ namespace Alnotor.MobileSMARTS
 
                             // With a template, a row that has fewer fields than the section
                             // expects stops the import with an error naming the section.
-                            var expected = docTemplate.Sections[curSectionIndex];
+                            var expected = section;
                             if (expected != null && array.Count < expected.Items.Count)
                                 throw new Exception(string.Format("В заголовке секции: {0} не хватает кол-ва полей", expected.Name));
                         }
@@ -490,6 +491,7 @@ namespace Alnotor.MobileSMARTS
                         realStrNum++;
                         if (line.TrimStart().StartsWith("#"))
                         {
+                            wr.WriteLine(line);
                             currStr++;
 
                             int sectionOpenChar = line.IndexOf('{');
@@ -713,9 +715,9 @@ namespace Alnotor.MobileSMARTS
                                                     if (docItemColumnValue == null)
                                                         docItemColumnValue = string.Empty;
 
-                                                    // Every cell is wrapped in quotes, but quotes inside
-                                                    // the value are not doubled here.
-                                                    row[i] = "\"" + docItemColumnValue.ToString() + "\"";
+                                                    // Every cell is wrapped in quotes, and quotes inside
+                                                    // the value are doubled.
+                                                    row[i] = "\"" + docItemColumnValue.ToString().Replace("\"", "\"\"") + "\"";
                                                 }
                                             }
 
@@ -782,12 +784,11 @@ namespace Alnotor.MobileSMARTS
                                                                     }
                                                                 }
                                                             }
-                                                            // Quotes inside the value are not doubled here
-                                                            // either, unlike WriteDocElements and
-                                                            // ConvertNewDocument.
+                                                            // Quotes inside the value are doubled, as in
+                                                            // WriteDocElements and ConvertNewDocument.
                                                             string docItemColumnValueStr = Convert.ToString(docItemColumnValue);
 
-                                                            docItemColumnValueStr = "\"" + docItemColumnValueStr + "\"";
+                                                            docItemColumnValueStr = "\"" + docItemColumnValueStr.Replace("\"", "\"\"") + "\"";
 
                                                             row[i] = docItemColumnValueStr;
                                                         }

@@ -29,11 +29,14 @@ namespace Alnotor.MobileSMARTS
                 // logged, and the provider is marked not initialised instead of throwing.
                 if (direction != ExchangeDirection.Both)
                 {
-                    // Writing uses FileMode.Create, so an existing file is overwritten.
+                    // Writing uses FileMode.Create, so an existing file is overwritten. Reading asks
+                    // for read access only, so a read-only file, or one another program holds open
+                    // for reading, can still be read.
                     var fileMode = (direction == ExchangeDirection.From) ? FileMode.Open : FileMode.Create;
+                    var fileAccess = (direction == ExchangeDirection.From) ? FileAccess.Read : FileAccess.Write;
                     try
                     {
-                        fileStream = new FileStream(Filename, fileMode);
+                        fileStream = new FileStream(Filename, fileMode, fileAccess);
                     }
                     catch (Exception ex)
                     {
@@ -89,10 +92,11 @@ namespace Alnotor.MobileSMARTS
             }
             catch (Exception ex)
             {
+                // A read error is logged and passed on, so callers do not take it for the end of
+                // the file.
                 Log.Write("CsvDataProvider::RetrieveData failed", ex);
+                throw;
             }
-            // A read error and the end of the file both return null, so callers cannot tell them
-            // apart.
             return null;
         }
 

@@ -1056,6 +1056,17 @@ namespace Alnotor.MobileSMARTS
                             case ExcelFormulaTokenSubtype.Stop:
                                 newFormula.Append(')');
                                 break;
+                            // Operators, constants and argument separators are written back as
+                            // they were: text in quotes, an intersection as a space.
+                            case ExcelFormulaTokenSubtype.Text:
+                                newFormula.Append('"').Append(token.Value.Replace("\"", "\"\"")).Append('"');
+                                break;
+                            case ExcelFormulaTokenSubtype.Intersection:
+                                newFormula.Append(' ');
+                                break;
+                            default:
+                                newFormula.Append(token.Value);
+                                break;
                         }
                     }
                     cell.SetCellFormula(newFormula.ToString());
@@ -1156,6 +1167,15 @@ namespace Alnotor.MobileSMARTS
                                     break;
                                 case ExcelFormulaTokenSubtype.Stop:
                                     newFormula.Append(')');
+                                    break;
+                                case ExcelFormulaTokenSubtype.Text:
+                                    newFormula.Append('"').Append(token.Value.Replace("\"", "\"\"")).Append('"');
+                                    break;
+                                case ExcelFormulaTokenSubtype.Intersection:
+                                    newFormula.Append(' ');
+                                    break;
+                                default:
+                                    newFormula.Append(token.Value);
                                     break;
                             }
                         }

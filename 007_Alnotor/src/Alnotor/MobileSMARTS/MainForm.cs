@@ -1443,12 +1443,19 @@ namespace Alnotor.MobileSMARTS
         if (synchronizer.UploadFolder != f.ToTerminalPath)
         {
           synchronizer.UploadFolder = f.ToTerminalPath;
+          // The converters and the archive folder follow the new folder, made as Init makes it.
+          synchronizer.UploadArchiveFolder = Path.Combine(f.ToTerminalPath, "Архив");
+          Directory.CreateDirectory(synchronizer.UploadArchiveFolder);
+          xlsConverter.UploadFolder = xlsxConverter.UploadFolder = xmlConverter.UploadFolder = csvConverter.UploadFolder = csvCommaConverter.UploadFolder = f.ToTerminalPath;
           cf.AppSettings["uploadFolder"] = f.ToTerminalPath;
           paramsChanged = true;
         }
         if (synchronizer.DownloadFolder != f.FromTerminalPath)
         {
 					synchronizer.DownloadFolder = f.FromTerminalPath;
+          synchronizer.DownloadArchiveFolder = Path.Combine(f.FromTerminalPath, "Архив");
+          Directory.CreateDirectory(synchronizer.DownloadArchiveFolder);
+          xlsConverter.DownloadFolder = xlsxConverter.DownloadFolder = xmlConverter.DownloadFolder = csvConverter.DownloadFolder = csvCommaConverter.DownloadFolder = f.FromTerminalPath;
           cf.AppSettings["downloadFolder"] = f.FromTerminalPath;
           paramsChanged = true;
         }

@@ -960,6 +960,7 @@ namespace Alnotor.MobileSMARTS
                                 Log.Write(string.Format("Загрузка документа '{0} - {1}'", doc.Id, doc.Name), exc);
                                 OnProgress(0, string.Format("Загрузка документа '{0}' в формат '{1}' не удалась! {2}\r\nПодробнее смотрите файл лога ошибок!", doc.Name, dataConverter.GetExtension(), exc.Message), true);
                                 isError = true;
+                                exception = exc;
                             }
                         }
                         else

@@ -59,7 +59,7 @@ namespace Alnotor.Data.Convertion
                     if (body.StartsWith("{") && body.EndsWith("}"))
                     {
                         schemaElements.Add(body);
-                        schemaForFill.Add(new SchemaElementDescription(attr.Name, true, body));
+                        schemaForFill.Add(new SchemaElementDescription(attr.Name, true, body) { OwnerName = root.Name });
                     }
                 }
             }
@@ -121,6 +121,11 @@ namespace Alnotor.Data.Convertion
             public string ElementName { get; set; }
             public bool Attribute { get; set; }
             public string Template { get; set; }
+            /// <summary>
+            /// For an attribute: the name of the element that carries it, the row element or one of
+            /// its descendants.
+            /// </summary>
+            public string OwnerName { get; set; }
         }
         private List<SchemaElementDescription> schemaForTable = null;
 
@@ -180,7 +185,10 @@ namespace Alnotor.Data.Convertion
                 {
                     if (schemaElem.Attribute)
                     {
-                        data.Add(row.GetAttribute(schemaElem.ElementName));
+                        // The attribute is read from the element that carries it in the template:
+                        // the row itself, or else its first descendant with that name.
+                        XmlElement owner = row.Name == schemaElem.OwnerName ? row : row.GetElementsByTagName(schemaElem.OwnerName)[0] as XmlElement;
+                        data.Add(owner == null ? null : owner.GetAttribute(schemaElem.ElementName));
                     }
                     else
                     {
