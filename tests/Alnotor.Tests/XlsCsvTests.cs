@@ -318,15 +318,16 @@ namespace Alnotor.Tests
         public void FullUploadsThenDownloadsAndKeepsDocumentsWhenAsked()
         {
             var inst = new Instance(temp);
-            inst.Set("exchangeformat", "csv");
+            inst.Set("exchangeformat", "csvcomma");
             inst.Set("notDeleteCompletedDocuments", "true");
             inst.WriteEnvironment();
-            File.WriteAllText(Path.Combine(inst.Upload, "Приход 5.csv"), "ProductId;DeclaredQuantity\nP1;8\n");
+            File.WriteAllText(Path.Combine(inst.Upload, "Приход 5.csv"), "ProductId,DeclaredQuantity\nP1,8\n");
             inst.Storage().UploadDocument(Finished("Приход 6", "P1"));
 
             Assert.Equal(0, inst.Run("full"));
 
             Assert.Equal(new[] { "Приход 5", "Приход 6" }, inst.Storage().GetDocuments(null, false).Select(d => d.Name).OrderBy(n => n));
+            Assert.Equal(8m, inst.Storage().GetDocuments(null, false).Single(d => d.Name == "Приход 5").DeclaredItems.Single().DeclaredQuantity);
             Assert.True(File.Exists(Path.Combine(inst.Download, "Приход 6.csv")));
             Assert.False(File.Exists(Path.Combine(inst.Download, "Приход 5.csv")));
         }

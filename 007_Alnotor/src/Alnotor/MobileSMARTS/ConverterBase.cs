@@ -618,15 +618,16 @@ namespace Alnotor.MobileSMARTS
         /// , их мы выбрасываем для ускорения разбора - это задание программ разбора строк(сепараторов) 
         /// </summary>
         /// <param name="value"></param>
+        /// <param name="separator">the data file's separator for its own field row; none: TemplateStringSeparator</param>
         /// <returns></returns>
-        protected List<string> ReadAndFormatFieldsString(string value)
+        protected List<string> ReadAndFormatFieldsString(string value, char? separator = null)
         {
             // An empty field line is rejected with an exception, even though the message is passed
             // as the parameter name. LoadDocTemplate skips empty lines before calling, so this is
             // reached only from other callers.
             if (string.IsNullOrEmpty(value))
                 throw new ArgumentNullException("Строка со списком полей не может быть пустой.");
-            ArrayList strings = CsvParser.ParseLine(value, TemplateStringSeparator);
+            ArrayList strings = CsvParser.ParseLine(value, separator ?? TemplateStringSeparator);
             if (strings == null || strings.Count == 0)
                 return null;
             // Trailing cells that are empty or whitespace are dropped, while empty cells in the
@@ -802,11 +803,12 @@ namespace Alnotor.MobileSMARTS
         /// </summary>
         /// <param name="parentSection"></param>
         /// <param name="strLineText"></param>
-        protected virtual void FillDocumentTemplateItemInfo(DocumentTemplateSectionInfo parentSection, string strLineText)
+        /// <param name="separator">as for ReadAndFormatFieldsString</param>
+        protected virtual void FillDocumentTemplateItemInfo(DocumentTemplateSectionInfo parentSection, string strLineText, char? separator = null)
         {
             if (parentSection == null)
                 throw new ArgumentNullException("parentSection");
-            List<string> fields = this.ReadAndFormatFieldsString(strLineText);
+            List<string> fields = this.ReadAndFormatFieldsString(strLineText, separator);
             if (fields != null && fields.Count > 0)
             {
                 foreach (var field in fields)

@@ -285,7 +285,7 @@ namespace Alnotor.MobileSMARTS
                             // DeclaredItems section, whose fields come from this first line. That
                             // line is not counted in rowIndex.
                             var new_section = new DocumentTemplateSectionInfo("DeclaredItems");
-                            FillDocumentTemplateItemInfo(new_section, line);
+                            FillDocumentTemplateItemInfo(new_section, line, Separator);
                             section = new_section;
                             declaredItemsSection = true;
                             continue;
@@ -315,7 +315,7 @@ namespace Alnotor.MobileSMARTS
                             // becomes an item, its name cleaned of braces and quotes and moved
                             // from an old name to the current one, while the name as written is
                             // kept for export.
-                            var array = ReadAndFormatFieldsString(line);
+                            var array = ReadAndFormatFieldsString(line, Separator);
                             if (array == null || array.Count == 0)
                                 continue;
 
