@@ -197,7 +197,7 @@ namespace Alnotor.Tests
 
             Assert.Contains("База 1", WaitFor("Повторить"));
 
-            File.Copy(Path.Combine(Platform.Root, "011_AlnotorWarehouseCompact", "example", "base", StorageConnector.AuthorizationFileName), Path.Combine(instance.Folder, StorageConnector.AuthorizationFileName), true);
+            File.Copy(Path.Combine(Platform.Root, "Alnotor.Warehouse.Compact", "example", "base", StorageConnector.AuthorizationFileName), Path.Combine(instance.Folder, StorageConnector.AuthorizationFileName), true);
             Click("Повторить");
             WaitFor("Начало смены");
         }
@@ -223,7 +223,7 @@ namespace Alnotor.Tests
         /// </summary>
         AppInstance MakeInstance(string id, string name)
         {
-            return Platform.CopyInstance(Path.Combine(root, id), id, name, Path.Combine(Platform.Root, "011_AlnotorWarehouseCompact", "example", "base"));
+            return Platform.CopyInstance(Path.Combine(root, id), id, name, Path.Combine(Platform.Root, "Alnotor.Warehouse.Compact", "example", "base"));
         }
 
         void Register(params AppInstance[] instances)

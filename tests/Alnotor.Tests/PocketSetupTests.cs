@@ -109,7 +109,7 @@ namespace Alnotor.Tests
         public void InstallsClientConfigPresetAutorunAndRegistryOnTheTerminal()
         {
             // The install writes the form's values into the program's config template: start from the one built.
-            File.Copy(Path.Combine(Platform.Root, "009_Alnotor", "SetupFiles", "MobileSMARTS.exe.config"), Path.Combine(DriverDir, "MobileSMARTS.exe.config"), true);
+            File.Copy(Path.Combine(Platform.Root, "Alnotor.PocketSetup", "SetupFiles", "MobileSMARTS.exe.config"), Path.Combine(DriverDir, "MobileSMARTS.exe.config"), true);
             // The instance's own installer config, its registry keys after a comment.
             Directory.CreateDirectory(Path.Combine(temp, "instance", "Client Installer"));
             File.WriteAllText(Path.Combine(temp, "instance", "Client Installer", "MobileSMARTS.exe.xml"),
@@ -154,7 +154,7 @@ namespace Alnotor.Tests
             Assert.Contains("dialog: Установка успешно завершена.", output);
             Assert.Contains("Иванов", ReadDevice(@"\Program Files\Other\Documents\" + InstanceId(output) + @"\Alnotor.Warehouse.Environment.xml"));
 
-            string folder = Platform.CopyInstance(Path.Combine(temp, "config"), "config", source: Path.Combine(Platform.Root, "009_Alnotor", "example", "base")).Folder;
+            string folder = Platform.CopyInstance(Path.Combine(temp, "config"), "config", source: Path.Combine(Platform.Root, "Alnotor.PocketSetup", "example", "base")).Folder;
             output = Drive("tick \"preset=Windows Mobile\" \"folder=" + folder + "\" setup");
 
             Assert.Contains("config: " + folder + " / Иванов", output);
@@ -211,7 +211,7 @@ namespace Alnotor.Tests
             // The README's 010 start: the manager service starts the instance's data server (the DataService stand-in).
             string folder = Path.Combine(temp, "server-base");
             Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(Path.Combine(Platform.Root, "009_Alnotor", "example", "base")))
+            foreach (string file in Directory.GetFiles(Path.Combine(Platform.Root, "Alnotor.PocketSetup", "example", "base")))
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             ushort managerPort = Platform.FreePort(), dataPort = Platform.FreePort();
             System.Environment.SetEnvironmentVariable(FolderInfo.DataDirVariable, Path.Combine(temp, "data"));
