@@ -341,7 +341,7 @@ namespace Alnotor.Licensing.LM
 
 				// Only the number of distinct licence Uids matters. Entries lacking a Uid or a
 				// file path are not counted.
-				var licsarr = Devices.Where(d => (d.ParentLicense != null && !String.IsNullOrEmpty(d.ParentLicense.Uid) && !String.IsNullOrEmpty(d.ParentLicense.FilePath))).GroupBy(d => d.ParentLicense.Uid).Select((g) => { return new k<List<DeviceLicensingInfo>, string>(g.ToList(), g.First().ParentLicense.Uid); }).ToList();
+				var licsarr = Devices.Where(d => (d.ParentLicense != null && !String.IsNullOrEmpty(d.ParentLicense.Uid) && !String.IsNullOrEmpty(d.ParentLicense.FilePath))).GroupBy(d => d.ParentLicense.Uid).Select((g) => { return new Pair<List<DeviceLicensingInfo>, string>(g.ToList(), g.First().ParentLicense.Uid); }).ToList();
 				if (licsarr.Count > 1)
 				{
 					return true;

@@ -1,9 +1,9 @@
 namespace Alnotor.Licensing.LM
 {
 	/// <summary>A pair of values.</summary>
-	public class k<T1, T2>
+	public class Pair<T1, T2>
 	{
-		public k(T1 first, T2 second)
+		public Pair(T1 first, T2 second)
 		{
 			First = first;
 			Second = second;
