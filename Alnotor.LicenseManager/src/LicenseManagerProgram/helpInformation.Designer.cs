@@ -28,7 +28,7 @@ namespace LicenseManagerProgram
 			this.okButton.TabIndex = 0;
 			this.okButton.Text = "OK";
 			this.okButton.UseVisualStyleBackColor = true;
-			this.okButton.Click += new System.EventHandler(this.button1_Click);
+			this.okButton.Click += new System.EventHandler(this.okButton_Click);
 			// 
 			// helpInformation
 			// 

@@ -16,7 +16,7 @@ namespace LicenseManagerProgram
 		/// <summary>
 		/// Closes the window and gives no result to the caller.
 		/// </summary>
-		private void button1_Click(object sender, EventArgs e)
+		private void okButton_Click(object sender, EventArgs e)
 		{
 			this.Close();
 

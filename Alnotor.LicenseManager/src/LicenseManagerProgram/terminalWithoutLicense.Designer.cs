@@ -65,7 +65,7 @@ namespace LicenseManagerProgram
             this.Cancel.TabIndex = 2;
             this.Cancel.Text = "Отмена";
             this.Cancel.UseVisualStyleBackColor = false;
-            this.Cancel.Click += new System.EventHandler(this.button2_Click);
+            this.Cancel.Click += new System.EventHandler(this.Cancel_Click);
             // 
             // terminalWithoutLicense
             // 

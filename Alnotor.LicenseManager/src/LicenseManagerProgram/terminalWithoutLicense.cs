@@ -19,7 +19,7 @@ namespace LicenseManagerProgram
 
         #region главные кнопки
 
-        private void button2_Click(object sender, EventArgs e)
+        private void Cancel_Click(object sender, EventArgs e)
         {
             TerminalId = null;
             // Emptying the table makes the lookup on close find nothing, so cancelling yields null
