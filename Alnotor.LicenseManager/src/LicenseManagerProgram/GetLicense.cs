@@ -380,7 +380,7 @@ namespace LicenseManagerProgram
 		private void tbCode_KeyPress(object sender, KeyPressEventArgs e)
 		{
 			// Enter submits the key without the wait message that the button shows.
-			if (e.KeyChar == (char)13)
+			if (e.KeyChar == (char)Keys.Enter)
 			{
 				TryGetLicense();
 			}
