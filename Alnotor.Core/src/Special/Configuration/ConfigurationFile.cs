@@ -51,7 +51,7 @@ namespace Special.Configuration
                     else
                         ss = new ConfigurationSettingsSection(node.Name);
                     sections.Add(ss.Name, ss);
-                    ParseAppSettingsSection(ss, node);
+                    ParseSettingsSection(ss, node);
                 }
             }
             this.fileName = fileName;
@@ -113,7 +113,7 @@ namespace Special.Configuration
             get { return fileName; }
         }
 
-        void ParseAppSettingsSection(ConfigurationSettingsSection section, XmlNode settingsNode)
+        void ParseSettingsSection(ConfigurationSettingsSection section, XmlNode settingsNode)
         {
             foreach (XmlNode node in settingsNode.ChildNodes)
             {
