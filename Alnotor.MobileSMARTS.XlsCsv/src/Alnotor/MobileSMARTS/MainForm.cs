@@ -1292,10 +1292,9 @@ namespace Alnotor.MobileSMARTS
         downloadButton.Enabled = true;
         progressBar.Value = 100;
 
-				var wrzi = e as WorkCompleteInfo;
-				if (wrzi.Result != null && typeof(Exception).IsAssignableFrom(wrzi.Result.GetType()))
+				if (e.Result != null && typeof(Exception).IsAssignableFrom(e.Result.GetType()))
         {
-					Exception error = wrzi.Result as Exception;
+					Exception error = e.Result as Exception;
           AddException(error);
           ShowInfoPanel(false, "При синхронизации возникли ошибки");
           statusBar.Text = "Ошибка";
@@ -1310,7 +1309,7 @@ namespace Alnotor.MobileSMARTS
               this.BringToFront();
             }
           }
-          else if(wrzi.Result is Alnotor.Licensing.MissingDeviceIdException)
+          else if(e.Result is Alnotor.Licensing.MissingDeviceIdException)
           {
             TerminalIdForm f = new TerminalIdForm(synchronizer);
             f.Description = "У вас нет лицензии на использование обмена данными для данного терминала.  Чтобы получить лицензию, отправьте код устройства, показанный ниже, в электронном письме к вашему продавцу с просьбой подготовить и прислать вам файл лицензии.\r\n" +
