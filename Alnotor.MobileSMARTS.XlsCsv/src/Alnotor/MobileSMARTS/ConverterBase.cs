@@ -645,12 +645,12 @@ namespace Alnotor.MobileSMARTS
             {
                 if (list == null)
                     list = new List<string>();
-                string value1 = strings[j] as string;
-                if (!string.IsNullOrEmpty(value1))
-                    value1 = value1.Trim();
+                string field = strings[j] as string;
+                if (!string.IsNullOrEmpty(field))
+                    field = field.Trim();
                 else
-                    value1 = "{null}";
-                list.Add(value1);//{null},Type... - и обработать {null}
+                    field = "{null}";
+                list.Add(field);//{null},Type... - и обработать {null}
             }
             return list;
         }
@@ -1002,14 +1002,14 @@ namespace Alnotor.MobileSMARTS
                 if (!File.Exists(templateFilename))
                     throw new Exception(string.Format("Шаблон документа '{0}' отсутствует!", doc.DocumentTypeName));
                 
-                // emptyTemplate is true when a template file was loaded. In that case no section
+                // templateLoaded is true when a template file was loaded. In that case no section
                 // header lines are written, and the file's own layout stands. Only the generated
                 // default template writes headers.
-                bool emptyTemplate = true;
+                bool templateLoaded = true;
                 DocumentTemplateInfo template = this.LoadDocTemplate(templateFilename);
                 if (template == null)
                 {
-                    emptyTemplate = false;
+                    templateLoaded = false;
                     template = this.CreateDefaultDownloadTemplate(docType);
                     if (template == null)
                         throw new Exception("Валидный файл шаблона документа отсутствует");
@@ -1122,7 +1122,7 @@ namespace Alnotor.MobileSMARTS
                             // Этап 4
                             // выводим основные заголовки Сообщений и Правил в журнал и файл - если нет документа - будет ненормальное отображение для этого?
                             // но я делаю любой файл, поэтому добавляем шапку обязательно, даже для ерунды
-                            if (!emptyTemplate)
+                            if (!templateLoaded)
                                 this.WriteSectionHeader(section);
 
                             this.IterateWriting(section, expandables);

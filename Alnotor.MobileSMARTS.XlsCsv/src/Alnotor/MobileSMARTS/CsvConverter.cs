@@ -566,16 +566,16 @@ namespace Alnotor.MobileSMARTS
                                             // position.
                                             for (int i = 0; i < arr.Count; i++)
                                             {
-                                                string fieldValue1 = arr[i] as string;
-                                                fieldValue1=fieldValue1.Trim();
+                                                string fieldName = arr[i] as string;
+                                                fieldName=fieldName.Trim();
 
-                                                if (fieldValue1 != "")
+                                                if (fieldName != "")
                                                 {
                                                     //выравниваем новое название колонок
-                                                    if (fieldValue1 == "Имя")
-                                                        fieldValue1 = "Name";
+                                                    if (fieldName == "Имя")
+                                                        fieldName = "Name";
                                                     fieldsOrder.Add(i);
-                                                    fieldsValue.Add(fieldValue1);
+                                                    fieldsValue.Add(fieldName);
                                                 }
                                             }
                                         }

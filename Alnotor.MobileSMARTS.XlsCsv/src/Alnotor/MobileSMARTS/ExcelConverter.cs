@@ -294,13 +294,13 @@ namespace Alnotor.MobileSMARTS
                 {
                     return null;
                 }
-                var xlsxConverter = ExchangeHelper.BuildAssembly(strContent, _listExcludeAssemblies);
-                if (xlsxConverter == null)
+                var assembly = ExchangeHelper.BuildAssembly(strContent, _listExcludeAssemblies);
+                if (assembly == null)
                 {
                     return null;
                 }
                 var inter = typeof (IXlsDocumentConverter);
-                foreach (var type in xlsxConverter.GetTypes())
+                foreach (var type in assembly.GetTypes())
                 {
                     if (inter.IsAssignableFrom(type))
                     {
@@ -361,17 +361,17 @@ namespace Alnotor.MobileSMARTS
             
             // Excel limits sheet names to 31 characters and does not allow ':' in them. For that
             // reason the time uses dots and the name is cut at 31.
-            var b = string.Format("{0} {1}", doc.DocumentTypeName, doc.CreateDate.ToString("dd.MM.yy HH.mm.ss"));
-            if (b.Length > 31)
+            var sheetName = string.Format("{0} {1}", doc.DocumentTypeName, doc.CreateDate.ToString("dd.MM.yy HH.mm.ss"));
+            if (sheetName.Length > 31)
             {
-                b = b.Substring(0, 31);
+                sheetName = sheetName.Substring(0, 31);
             }
             ISheet sheet = workBook.GetSheetAt(0);
             if (sheet == null)
             {
                 throw new Exception("Нет листов в книге");
             }
-            workBook.SetSheetName(0, b);
+            workBook.SetSheetName(0, sheetName);
             
             // Заполнить лист.
             FillWorksheet(doc, sheet);

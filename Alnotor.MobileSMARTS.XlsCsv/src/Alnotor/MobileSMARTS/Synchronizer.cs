@@ -1051,7 +1051,7 @@ namespace Alnotor.MobileSMARTS
 
             _connector.EnableProductsSearch();
             // The current app is read back from the connector, so the result reflects its
-            // selection rather than strStrId's argument.
+            // selection rather than the strId argument.
             _appInstance = _connector.GetCurrentApp();
             return _appInstance;
         }

@@ -340,10 +340,10 @@ namespace Alnotor.Data.Convertion
                 docName = string.Format("Документ {0}", DateTime.Now.ToString("dd.MM.yyyy HH.mm"));
             else
             {
-                char[] symbolicNames = Path.GetInvalidFileNameChars();
-                foreach (char rune in symbolicNames)
+                char[] invalidChars = Path.GetInvalidFileNameChars();
+                foreach (char c in invalidChars)
                 {
-                    docName = docName.Replace(rune, '.');
+                    docName = docName.Replace(c, '.');
                 }
             }
             string filename = docName + GetExtension();
