@@ -227,8 +227,7 @@ namespace Alnotor.Data
                 }
 
                 CompiledExpression expression = CompiledExpression.Compile(body);
-                object result = expression.Evaluate(this);
-                return result;
+                return expression.Evaluate(this);
             }
             catch (Exception ex)
             {

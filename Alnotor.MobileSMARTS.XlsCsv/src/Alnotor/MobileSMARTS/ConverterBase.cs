@@ -1523,10 +1523,9 @@ namespace Alnotor.MobileSMARTS
             {
                 // This is a direct cast, so a provider of another type throws InvalidCastException
                 // instead of returning null.
-                T connector = (T)storageAccessProvider;
-                return connector;
+                return (T)storageAccessProvider;
             }
-            return default(T);
+            return null;
         }
 
         /// <summary>

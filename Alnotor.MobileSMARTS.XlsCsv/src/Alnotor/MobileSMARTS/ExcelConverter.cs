@@ -217,8 +217,7 @@ namespace Alnotor.MobileSMARTS
                 {
                     return dstSheet.CreateRow(nDstRow);
                 }
-                var row = SheetUtil.CopyRow(_sheet, srcRow.RowNum, dstSheet, nDstRow);
-                return row;
+                return SheetUtil.CopyRow(_sheet, srcRow.RowNum, dstSheet, nDstRow);
             }
 
             /// <summary>
@@ -338,8 +337,7 @@ namespace Alnotor.MobileSMARTS
             // Read through a stream that is closed at once: the file stays free to be written over.
             using (var stream = new FileStream(strFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                var workbook = WorkbookFactory.Create(stream);
-                return workbook;
+                return WorkbookFactory.Create(stream);
             }
         }
 

@@ -241,9 +241,7 @@ namespace Alnotor.MobileSMARTS
             }
 
             // Null also when the file does not parse or holds some other type.
-            var qualityPolicy = LoadObjectFromFile(fileName) as Alnotor.Warehouse.QuantityPolicyCollection;
-
-            return qualityPolicy;
+            return LoadObjectFromFile(fileName) as Alnotor.Warehouse.QuantityPolicyCollection;
         }
 
         #region Licensing
@@ -799,8 +797,7 @@ namespace Alnotor.MobileSMARTS
                 return null;
             }
 
-            var document = LoadObjectFromFile(fileName) as Alnotor.Warehouse.Document;
-            return document;
+            return LoadObjectFromFile(fileName) as Alnotor.Warehouse.Document;
         }
 
         private bool notDeleteCompletedDocuments = false;

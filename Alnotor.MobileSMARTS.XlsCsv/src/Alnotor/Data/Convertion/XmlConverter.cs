@@ -346,8 +346,7 @@ namespace Alnotor.Data.Convertion
                     docName = docName.Replace(c, '.');
                 }
             }
-            string filename = docName + GetExtension();
-            return filename;
+            return docName + GetExtension();
         }
 
         private void ExportTemplateElement(XmlElement templRoot, XmlElement destRoot, XmlDocument destDocument)
