@@ -210,7 +210,7 @@ namespace ExcelFormulaParser {
             i++;
          }
          if (token.Length > 0)
-            raw.Add(new ExcelFormulaToken(token.ToString(), inString ? ExcelFormulaTokenType.Operand : ExcelFormulaTokenType.Operand,
+            raw.Add(new ExcelFormulaToken(token.ToString(), ExcelFormulaTokenType.Operand,
                inString ? ExcelFormulaTokenSubtype.Text : ExcelFormulaTokenSubtype.Nothing));
 
          // Second pass: whitespace between operands is the intersection operator, + and - are
