@@ -588,7 +588,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
 
                 // The web service reference is refreshed right after saving, so later calls see
                 // the new settings.
-                _serverManager.UpteWebServiceReference();
+                _serverManager.UpdateWebServiceReference();
 
                 // A stopped or missing service needs no restart; the new settings take effect when
                 // it next starts.

@@ -38,7 +38,7 @@ namespace Alnotor.Tests
             MainServerSettings.Current.Port = port;
             MainServerSettings.Current.Save();
             Assert.Contains(port.ToString(), File.ReadAllText(Path.Combine(temp, "data", MainServerSettings.FileName)));
-            manager.UpteWebServiceReference();
+            manager.UpdateWebServiceReference();
             WaitFor(() => manager.GetPrintServiceStatus(node.Instance).Code == WebServerStatus.StatusCode.Active, "print server active");
 
             // A database's settings: a password, saved to its settings.xml.

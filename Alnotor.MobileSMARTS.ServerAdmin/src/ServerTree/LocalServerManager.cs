@@ -19,11 +19,11 @@ namespace Alnotor.MobileSMARTS.ServerAdmin.ServerTree
 
         public LocalServerManager()
         {
-            UpteWebServiceReference();
+            UpdateWebServiceReference();
         }
 
         /// <summary>Points the manager service client at the address of the saved main server settings.</summary>
-        public void UpteWebServiceReference()
+        public void UpdateWebServiceReference()
         {
             _managerService = ManagerService.CreateManagerService(MainServerSettings.Current.ManagerServiceAddress);
         }
