@@ -974,8 +974,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
         /// </summary>
         public ServerAppTreeNode SelectedAppTreeNode {
             get {
-                ServerAppTreeNode n = TreeViewServers.SelectedItem as ServerAppTreeNode;
-                return n;
+                return TreeViewServers.SelectedItem as ServerAppTreeNode;
             }
         }
 
