@@ -416,7 +416,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
         }
         #endregion
 
-        #region arrow pointed Дёргаем севис
+        #region Дёргаем севис
         public void ButtonStartWinService_Click(object sender, RoutedEventArgs e)
         {
             try
