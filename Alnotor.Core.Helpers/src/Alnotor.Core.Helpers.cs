@@ -83,34 +83,34 @@ namespace Alnotor.Core.Helpers
             // sections are not read or written here.
             var rawdescriptor =
                 new RawSecurityDescriptor(objectSecurity.GetSecurityDescriptorSddlForm(AccessControlSections.Access));
-            var list = new List<CommonAce>();
-            var list2 = new List<CommonAce>();
-            var list3 = new List<CommonAce>();
-            var list4 = new List<CommonAce>();
-            var list5 = new List<CommonAce>();
+            var explicitDenyAces = new List<CommonAce>();
+            var explicitDenyObjectAces = new List<CommonAce>();
+            var inheritedAces = new List<CommonAce>();
+            var explicitAllowAces = new List<CommonAce>();
+            var explicitAllowObjectAces = new List<CommonAce>();
             // Each entry goes to exactly one bucket by inherited flag and type; entries of any
             // other type land nowhere, so the count check below catches them.
             foreach (CommonAce commonAce2 in rawdescriptor.DiscretionaryAcl)
             {
                 if ((commonAce2.AceFlags & AceFlags.Inherited) == AceFlags.Inherited)
                 {
-                    list3.Add(commonAce2);
+                    inheritedAces.Add(commonAce2);
                 }
                 else
                 {
                     switch (commonAce2.AceType)
                     {
                         case AceType.AccessAllowed:
-                            list4.Add(commonAce2);
+                            explicitAllowAces.Add(commonAce2);
                             break;
                         case AceType.AccessAllowedObject:
-                            list5.Add(commonAce2);
+                            explicitAllowObjectAces.Add(commonAce2);
                             break;
                         case AceType.AccessDenied:
-                            list.Add(commonAce2);
+                            explicitDenyAces.Add(commonAce2);
                             break;
                         case AceType.AccessDeniedObject:
-                            list2.Add(commonAce2);
+                            explicitDenyObjectAces.Add(commonAce2);
                             break;
                     }
                 }
@@ -120,13 +120,13 @@ namespace Alnotor.Core.Helpers
             // Capacity is the old entry count; index tracks the insert position across all five
             // lists.
             var newDacl = new RawAcl(rawdescriptor.DiscretionaryAcl.Revision, rawdescriptor.DiscretionaryAcl.Count);
-            list.ForEach(x => newDacl.InsertAce(index++, x));
-            list2.ForEach(x => newDacl.InsertAce(index++, x));
-            list4.ForEach(x => newDacl.InsertAce(index++, x));
-            list5.ForEach(x => newDacl.InsertAce(index++, x));
+            explicitDenyAces.ForEach(x => newDacl.InsertAce(index++, x));
+            explicitDenyObjectAces.ForEach(x => newDacl.InsertAce(index++, x));
+            explicitAllowAces.ForEach(x => newDacl.InsertAce(index++, x));
+            explicitAllowObjectAces.ForEach(x => newDacl.InsertAce(index++, x));
             // Inherited entries go last, after all explicit ones, matching canonical order:
             // explicit deny, explicit allow, then inherited.
-            list3.ForEach(x => newDacl.InsertAce(index++, x));
+            inheritedAces.ForEach(x => newDacl.InsertAce(index++, x));
 
             // A smaller count means some entries were dropped, so the original DACL is kept rather
             // than writing a shorter one.
