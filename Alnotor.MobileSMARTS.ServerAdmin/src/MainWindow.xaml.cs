@@ -416,7 +416,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
         }
         #endregion
 
-        #region arrow pointed Дёргаем севис
+        #region Дёргаем севис
         public void ButtonStartWinService_Click(object sender, RoutedEventArgs e)
         {
             try
@@ -588,7 +588,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
 
                 // The web service reference is refreshed right after saving, so later calls see
                 // the new settings.
-                _serverManager.UpteWebServiceReference();
+                _serverManager.UpdateWebServiceReference();
 
                 // A stopped or missing service needs no restart; the new settings take effect when
                 // it next starts.
@@ -974,8 +974,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
         /// </summary>
         public ServerAppTreeNode SelectedAppTreeNode {
             get {
-                ServerAppTreeNode n = TreeViewServers.SelectedItem as ServerAppTreeNode;
-                return n;
+                return TreeViewServers.SelectedItem as ServerAppTreeNode;
             }
         }
 
