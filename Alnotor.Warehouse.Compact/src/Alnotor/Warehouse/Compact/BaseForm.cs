@@ -848,18 +848,18 @@ namespace Alnotor.Warehouse.Compact
                 if (this.Focused)
                     return this;
                 else
-                    return FindFC(this.Controls);
+                    return FindFocusedControl(this.Controls);
             }
         }
 
-        private System.Windows.Forms.Control FindFC(System.Windows.Forms.Control.ControlCollection cols)
+        private System.Windows.Forms.Control FindFocusedControl(System.Windows.Forms.Control.ControlCollection cols)
         {
             foreach (System.Windows.Forms.Control ctrl in cols)
             {
                 if (ctrl.Focused)
                     return ctrl;
-                System.Windows.Forms.Control fctrl = FindFC(ctrl.Controls);
-                if (fctrl != null) return fctrl;
+                System.Windows.Forms.Control focusedControl = FindFocusedControl(ctrl.Controls);
+                if (focusedControl != null) return focusedControl;
             }
             return null;
         }

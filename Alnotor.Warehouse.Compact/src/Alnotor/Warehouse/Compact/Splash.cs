@@ -82,15 +82,15 @@ namespace Alnotor.Warehouse.Compact
 
 			label3.Text = LR.Get("подождите");
 
-			Type objql = typeof(MainApp);
+			Type mainAppType = typeof(MainApp);
 			string versionInfo = String.Empty;
-			if (objql.Assembly.GetName().Version.Revision > 999)
+			if (mainAppType.Assembly.GetName().Version.Revision > 999)
 			{
-				versionInfo = "r. " + objql.Assembly.GetName().Version.Revision.ToString();
+				versionInfo = "r. " + mainAppType.Assembly.GetName().Version.Revision.ToString();
 			}
 			else
 			{
-				versionInfo = objql.Assembly.GetName().Version.ToString();
+				versionInfo = mainAppType.Assembly.GetName().Version.ToString();
 			}
 			versionlabel.Text = versionInfo;
 		}

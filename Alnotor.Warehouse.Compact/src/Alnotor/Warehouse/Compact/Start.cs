@@ -140,12 +140,12 @@ namespace Alnotor.Warehouse.Compact
 		[LoaderOptimizationAttribute(LoaderOptimization.MultiDomainHost)]
 		public static void Main(string[] args)
 		{
-			bool runningInstance;
+			bool createdNew;
 
-			// runningInstance is false when the mutex already existed, meaning another copy holds
+			// createdNew is false when the mutex already existed, meaning another copy holds
 			// it.
-			var mutexsecond = new System.Threading.Mutex(false, MUTEX_MOBILESMARTS, out runningInstance);
-			if (!runningInstance)
+			var instanceMutex = new System.Threading.Mutex(false, MUTEX_MOBILESMARTS, out createdNew);
+			if (!createdNew)
 			{
 				return;
 			}
@@ -157,7 +157,7 @@ namespace Alnotor.Warehouse.Compact
 			{
 				// The handle is closed only after the whole run, including every multi-user cycle,
 				// so the name stays taken for the process lifetime.
-				mutexsecond.Close();
+				instanceMutex.Close();
 			}
 		}
 
@@ -255,12 +255,11 @@ namespace Alnotor.Warehouse.Compact
 				return true;
 			}
 			Process[] allProcesses = Process.GetProcesses();
-			// This holds the current process id, not a session id; it only keeps this process from
-			// matching itself.
-			int currentSessionId = Process.GetCurrentProcess().Id;
+			// It only keeps this process from matching itself.
+			int currentProcessId = Process.GetCurrentProcess().Id;
 			foreach (var p in allProcesses)
 			{
-				if (p.Id != currentSessionId)
+				if (p.Id != currentProcessId)
 				{
 					if (p.ProcessName.ToLower() == "mobilesmarts" ||
 						p.MainWindowTitle.ToLower() == "mobile smarts pc")
