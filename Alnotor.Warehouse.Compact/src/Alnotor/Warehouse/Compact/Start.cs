@@ -169,8 +169,7 @@ namespace Alnotor.Warehouse.Compact
 		[STAThread]
 		private static void Main2(string[] args)
 		{
-			string startupPath = string.Empty;
-			startupPath = Application.StartupPath;
+			string startupPath = Application.StartupPath;
 
 			// Localisation must be set up before the first LR.Get call, including the messages in
 			// CheckRDPCopies.
@@ -269,8 +268,7 @@ namespace Alnotor.Warehouse.Compact
 						// message is shown instead.
 						try
 						{
-							System.IntPtr hServer = IntPtr.Zero;
-							hServer = OpenServer("");
+							System.IntPtr hServer = OpenServer("");
 							if (hServer != IntPtr.Zero)
 							{
 								IntPtr ptrSessionUserName = IntPtr.Zero;
@@ -301,8 +299,7 @@ namespace Alnotor.Warehouse.Compact
 
 		public static System.IntPtr OpenServer(string Name)
 		{
-			IntPtr server = WTSOpenServer(Name);
-			return server;
+			return WTSOpenServer(Name);
 		}
 
 
@@ -332,10 +329,10 @@ namespace Alnotor.Warehouse.Compact
 					if (currApp.Working)
 					{
 						Thread thrStopApp = new Thread(
-							(ThreadStart)(() =>
+							() =>
 							{
 								currApp.Stop(new ActionEventArgs("", ApplicationState.Startup));
-							}));
+							});
 						NightWatch.AddThreadRef(thrStopApp);
 						thrStopApp.Start();
 					}
