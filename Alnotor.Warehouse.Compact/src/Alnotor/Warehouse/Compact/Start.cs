@@ -140,12 +140,12 @@ namespace Alnotor.Warehouse.Compact
 		[LoaderOptimizationAttribute(LoaderOptimization.MultiDomainHost)]
 		public static void Main(string[] args)
 		{
-			bool runningInstance;
+			bool createdNew;
 
-			// runningInstance is false when the mutex already existed, meaning another copy holds
+			// createdNew is false when the mutex already existed, meaning another copy holds
 			// it.
-			var mutexsecond = new System.Threading.Mutex(false, MUTEX_MOBILESMARTS, out runningInstance);
-			if (!runningInstance)
+			var instanceMutex = new System.Threading.Mutex(false, MUTEX_MOBILESMARTS, out createdNew);
+			if (!createdNew)
 			{
 				return;
 			}
@@ -157,7 +157,7 @@ namespace Alnotor.Warehouse.Compact
 			{
 				// The handle is closed only after the whole run, including every multi-user cycle,
 				// so the name stays taken for the process lifetime.
-				mutexsecond.Close();
+				instanceMutex.Close();
 			}
 		}
 
@@ -169,8 +169,7 @@ namespace Alnotor.Warehouse.Compact
 		[STAThread]
 		private static void Main2(string[] args)
 		{
-			string startupPath = string.Empty;
-			startupPath = Application.StartupPath;
+			string startupPath = Application.StartupPath;
 
 			// Localisation must be set up before the first LR.Get call, including the messages in
 			// CheckRDPCopies.
@@ -255,12 +254,11 @@ namespace Alnotor.Warehouse.Compact
 				return true;
 			}
 			Process[] allProcesses = Process.GetProcesses();
-			// This holds the current process id, not a session id; it only keeps this process from
-			// matching itself.
-			int currentSessionId = Process.GetCurrentProcess().Id;
+			// It only keeps this process from matching itself.
+			int currentProcessId = Process.GetCurrentProcess().Id;
 			foreach (var p in allProcesses)
 			{
-				if (p.Id != currentSessionId)
+				if (p.Id != currentProcessId)
 				{
 					if (p.ProcessName.ToLower() == "mobilesmarts" ||
 						p.MainWindowTitle.ToLower() == "mobile smarts pc")
@@ -270,8 +268,7 @@ namespace Alnotor.Warehouse.Compact
 						// message is shown instead.
 						try
 						{
-							System.IntPtr hServer = IntPtr.Zero;
-							hServer = OpenServer("");
+							System.IntPtr hServer = OpenServer("");
 							if (hServer != IntPtr.Zero)
 							{
 								IntPtr ptrSessionUserName = IntPtr.Zero;
@@ -302,8 +299,7 @@ namespace Alnotor.Warehouse.Compact
 
 		public static System.IntPtr OpenServer(string Name)
 		{
-			IntPtr server = WTSOpenServer(Name);
-			return server;
+			return WTSOpenServer(Name);
 		}
 
 
@@ -333,10 +329,10 @@ namespace Alnotor.Warehouse.Compact
 					if (currApp.Working)
 					{
 						Thread thrStopApp = new Thread(
-							(ThreadStart)(() =>
+							() =>
 							{
 								currApp.Stop(new ActionEventArgs("", ApplicationState.Startup));
-							}));
+							});
 						NightWatch.AddThreadRef(thrStopApp);
 						thrStopApp.Start();
 					}
