@@ -382,20 +382,20 @@ namespace Alnotor.PocketSetup
         /// </summary>
         private int InstallFrameworkFromActiveSync(string appPath, string activeSyncPath)
         {
-            string configaru = "";
+            string iniArgs = "";
             // Each ini path is quoted so that folders containing spaces stay one argument. The
             // chosen system picks which resource ini is passed along with the framework ini.
-            configaru += "\"" + Path.Combine(appPath, "installframework.ini") + "\"";
+            iniArgs += "\"" + Path.Combine(appPath, "installframework.ini") + "\"";
             if (this.versionBox.SelectedItem.ToString() == "WinCE")
             {
-                configaru += " \"" + Path.Combine(appPath, "installresourcesce.ini") + "\"";
+                iniArgs += " \"" + Path.Combine(appPath, "installresourcesce.ini") + "\"";
             }
             else
             {
-                configaru += " \"" + Path.Combine(appPath, "installresourcesmobile.ini") + "\"";
+                iniArgs += " \"" + Path.Combine(appPath, "installresourcesmobile.ini") + "\"";
             }
 
-            ProcessStartInfo installFrameworkStartInfo = new ProcessStartInfo(activeSyncPath, configaru);
+            ProcessStartInfo installFrameworkStartInfo = new ProcessStartInfo(activeSyncPath, iniArgs);
             installFrameworkStartInfo.WorkingDirectory = appPath;
 
             using (Process installFrameworkProcess = Process.Start(installFrameworkStartInfo))
@@ -485,27 +485,27 @@ namespace Alnotor.PocketSetup
                 }
 
                 //используем файлы ресурсов установленной версии фреймворка
-                string configaru = "";
+                string iniArgs = "";
                 if (ver == "2.0")
                 {
                     if (this.versionBox.SelectedItem.ToString() == "WinCE")
                     {
-                        configaru = "\"" + Path.Combine(appPath, "installresourcesce.ini") + "\"";
+                        iniArgs = "\"" + Path.Combine(appPath, "installresourcesce.ini") + "\"";
                     }
                     else
                     {
-                        configaru = "\"" + Path.Combine(appPath, "installresourcesmobile.ini") + "\"";
+                        iniArgs = "\"" + Path.Combine(appPath, "installresourcesmobile.ini") + "\"";
                     }
                 }
                 else if (ver == "3.5")
                 {
                     if (this.versionBox.SelectedItem.ToString() == "WinCE")
                     {
-                        configaru = "\"" + Path.Combine(appPath, "installresourcesce35.ini") + "\"";
+                        iniArgs = "\"" + Path.Combine(appPath, "installresourcesce35.ini") + "\"";
                     }
                     else
                     {
-                        configaru = "\"" + Path.Combine(appPath, "installresourcesmobile35.ini") + "\"";
+                        iniArgs = "\"" + Path.Combine(appPath, "installresourcesmobile35.ini") + "\"";
                     }
                 }
                 else
@@ -513,7 +513,7 @@ namespace Alnotor.PocketSetup
                     return 2;
                 }
 
-                ProcessStartInfo NetResourcesStartInfo = new ProcessStartInfo(activeSyncPath, configaru);
+                ProcessStartInfo NetResourcesStartInfo = new ProcessStartInfo(activeSyncPath, iniArgs);
                 NetResourcesStartInfo.WorkingDirectory = appPath;
                 using (Process NetResourcesProcess = Process.Start(NetResourcesStartInfo))
                 {
@@ -799,7 +799,7 @@ namespace Alnotor.PocketSetup
                 }
 
                 XmlElement docStorage = doc.DocumentElement["documentStorage"];
-                bool enablePascellSelection = true;
+                bool enableSelection = true;
 
                 whdocsBox.Items.Clear();
                 if (docStorage != null)
@@ -810,7 +810,7 @@ namespace Alnotor.PocketSetup
                         try
                         {
                             // A value that cannot be parsed leaves selection enabled.
-                            enablePascellSelection = Boolean.Parse(enaleSelect.Value);
+                            enableSelection = Boolean.Parse(enaleSelect.Value);
                         }
                         catch
                         {
@@ -850,7 +850,7 @@ namespace Alnotor.PocketSetup
                     whdocsBox.Items.Add("\\Flash File Store\\Documents");
                 }
 
-                groupBox7.Enabled = enablePascellSelection;        
+                groupBox7.Enabled = enableSelection;        
             }
 
             ShowHideServerPath(showServerPath);

@@ -172,8 +172,8 @@ namespace Alnotor.PocketSetup
                         + "Вы выбрали \"Documents\" внутри папки установки программы! Это может привести к некорректной работе программы в случае использования большого "
                         + "справочника номенклатуры или крупных документов. Все равно продолжить установку?";
                     Log.Write(msgw);
-                    DialogResult dregg = MessageBox.Show(msgw, this.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Hand);
-                    if (DialogResult.Yes != dregg)
+                    DialogResult answer = MessageBox.Show(msgw, this.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Hand);
+                    if (DialogResult.Yes != answer)
                         return false;
                 }
 
@@ -191,8 +191,8 @@ namespace Alnotor.PocketSetup
                         "Это может привести к некорректной работе программы в случае использования большого "
                         + "справочника номенклатуры или крупных документов. Все равно продолжить установку?", docpath);
                     Log.Write(msgw);
-                    DialogResult dregg = MessageBox.Show(msgw, this.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Hand);
-                    if (DialogResult.Yes != dregg)
+                    DialogResult answer = MessageBox.Show(msgw, this.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Hand);
+                    if (DialogResult.Yes != answer)
                         return false;
                 }
 
@@ -681,12 +681,12 @@ namespace Alnotor.PocketSetup
                     else
                         aSyncfileName = iniFileName;
 
-                    bool yymade_ok;
+                    bool cabCreated;
                     if (!String.IsNullOrEmpty(preset_root))
                     {
                         // Для адаптированных МУ, дополнительно создаем cab и ini из шаблона
-                        yymade_ok = CreateNewCab("Other", preset_root);
-                        if (!yymade_ok)
+                        cabCreated = CreateNewCab("Other", preset_root);
+                        if (!cabCreated)
                         {
                             MessageBox.Show("Не удалось создать cab или ini файл " + aSyncfileName + " для установки. Установка невозможна!", this.Text, MessageBoxButtons.OK, MessageBoxIcon.Hand);
                             return;
