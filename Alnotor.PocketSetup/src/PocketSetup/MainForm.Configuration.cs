@@ -161,7 +161,6 @@ namespace Alnotor.PocketSetup
 
                                 value = Convert.ChangeType(strValue, type);
                             }
-                            Encoding encoding = Encoding.GetEncoding("UTF-16");
 
                             if (value is string)
                             {
@@ -1115,9 +1114,8 @@ namespace Alnotor.PocketSetup
                 return;
             }
 
-            string someDir = path; // CONFIGURATION PATH       
-            string envirFilePath = Path.Combine(someDir, "Alnotor.Warehouse.Environment.xml");
-            string autorFilePath = Path.Combine(someDir, "Alnotor.Warehouse.Authorization.xml");
+            string envirFilePath = Path.Combine(path, "Alnotor.Warehouse.Environment.xml");
+            string autorFilePath = Path.Combine(path, "Alnotor.Warehouse.Authorization.xml");
             
             // Both files are required. If either is missing, the configuration is cleared rather
             // than half-loaded.

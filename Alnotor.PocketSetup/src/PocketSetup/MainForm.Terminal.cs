@@ -207,7 +207,7 @@ namespace Alnotor.PocketSetup
 
             // With no current environment, setup is allowed only when the selected item is the
             // no-configuration entry, or when nothing is chosen (Setup then asks whether to go on).
-            if ((object)currentEnvironment == null)
+            if (currentEnvironment == null)
             {
                 ConfigItem item = chooseConfigComboBox.SelectedItem as ConfigItem;
                 if (item != null && item.Text != _strNoConfiguration)
