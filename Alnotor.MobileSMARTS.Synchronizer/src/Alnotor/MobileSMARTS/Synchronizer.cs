@@ -1257,7 +1257,7 @@ namespace Alnotor.MobileSMARTS
             try
             {
                 AppInstanceInfo appInfo;
-                string termMainFolder, termDocFolder, termLicenseFolder;
+                string termMainFolder, termDocFolder, termDatabaseFolder;
 
                 try
                 {
@@ -1289,27 +1289,27 @@ namespace Alnotor.MobileSMARTS
                     // The database folder is the documents folder plus appInfo.Id. Books,
                     // documents and tables all go there, while licenses go to the application
                     // folder.
-                    termLicenseFolder = System.IO.Path.Combine(termDocFolder, appInfo.Id);
+                    termDatabaseFolder = System.IO.Path.Combine(termDocFolder, appInfo.Id);
 
-                    VerifyTerminalFolders(new string[] { termDocFolder, termLicenseFolder});
+                    VerifyTerminalFolders(new string[] { termDocFolder, termDatabaseFolder});
 
                     // Reference books go before documents. update.txt is written last, after every
                     // other file is on the device, and the client starts only after that.
-                    UploadFile(ENVIRONMENT_FILENAME, termLicenseFolder);
-                    UploadFile(PALLETS_BOOK_FILENAME, termLicenseFolder);
-                    UploadFile(CLASSIFICATORS_BOOK_FILENAME, termLicenseFolder);
-                    UploadFile(AUTH_FILENAME, termLicenseFolder);
+                    UploadFile(ENVIRONMENT_FILENAME, termDatabaseFolder);
+                    UploadFile(PALLETS_BOOK_FILENAME, termDatabaseFolder);
+                    UploadFile(CLASSIFICATORS_BOOK_FILENAME, termDatabaseFolder);
+                    UploadFile(AUTH_FILENAME, termDatabaseFolder);
 
-                    UploadProductsBook(termLicenseFolder);
+                    UploadProductsBook(termDatabaseFolder);
 
-                    UploadDocuments(termLicenseFolder);
-                    UploadDocumentDescriptions(termLicenseFolder);
+                    UploadDocuments(termDatabaseFolder);
+                    UploadDocumentDescriptions(termDatabaseFolder);
 
-                    UploadTables(termLicenseFolder);
-                    UploadCommonFiles(termLicenseFolder);
+                    UploadTables(termDatabaseFolder);
+                    UploadCommonFiles(termDatabaseFolder);
                     UploadLicenses(termMainFolder, appInfo);
 
-                    WriteUpdateFile(ExchangeFolder, termLicenseFolder);
+                    WriteUpdateFile(ExchangeFolder, termDatabaseFolder);
 
                     if(RunClient(termMainFolder))
                         OnProgress(10, "Запуск клиента.", false);
