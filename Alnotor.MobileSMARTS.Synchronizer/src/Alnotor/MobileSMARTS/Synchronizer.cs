@@ -1040,8 +1040,7 @@ namespace Alnotor.MobileSMARTS
         Document LoadLocalDocumentSafe(string fileName)
         {
             if (!CheckLocalFileIsDocumentFile(fileName)) return null;
-            var doc = LoadObjectFromFile(fileName) as Document;
-            return doc;
+            return LoadObjectFromFile(fileName) as Document;
         }
         private void UploadDocuments(string remoteDatabasePath)
         {
