@@ -89,10 +89,10 @@ namespace Alnotor.MobileSMARTS.ManagerService
             {
                 try
                 {
-                    UriBuilder ub = new UriBuilder(webManagerAddress.Scheme, webManagerAddress.Host, (int)InstanceSettings.ServerSettings.DataService.Port, "/MobileSMARTS/DataStorage.asmx");
+                    UriBuilder ub = new UriBuilder(webManagerAddress.Scheme, webManagerAddress.Host, InstanceSettings.ServerSettings.DataService.Port, "/MobileSMARTS/DataStorage.asmx");
                     result.IsDataServerEnabled = true;
                     result.DataServerUrl = ub.ToString();
-                    result.DataServerPort = (int)InstanceSettings.ServerSettings.DataService.Port;
+                    result.DataServerPort = InstanceSettings.ServerSettings.DataService.Port;
                 }
                 catch
                 { }
@@ -107,11 +107,11 @@ namespace Alnotor.MobileSMARTS.ManagerService
             {
                 try
                 {
-                    UriBuilder ub = new UriBuilder(webManagerAddress.Scheme, webManagerAddress.Host, (int)InstanceSettings.ServerSettings.PrintService.Port, "/MobileSMARTS/PrintingService.asmx");
+                    UriBuilder ub = new UriBuilder(webManagerAddress.Scheme, webManagerAddress.Host, InstanceSettings.ServerSettings.PrintService.Port, "/MobileSMARTS/PrintingService.asmx");
 
                     result.PrintServerUrl = ub.ToString();
                     result.IsPrintServerEnabled = true;
-                    result.PrintServerPort = (int)InstanceSettings.ServerSettings.PrintService.Port;
+                    result.PrintServerPort = InstanceSettings.ServerSettings.PrintService.Port;
                 }
                 catch { }
             }
