@@ -961,15 +961,13 @@ namespace Alnotor.MobileSMARTS.ManagerService
         {
             string lVerString = GetServiceDllVersionString(Path.Combine(Path.Combine(hostPath, "bin"), serviceDllName));
             
-            Server lServer = new Server(
+            return new Server(
                 port,
                 serverName,
                 urlPath,
                 hostPath,
                 lVerString,
                 isData);
-
-            return lServer;
         }
 
         /// <summary>

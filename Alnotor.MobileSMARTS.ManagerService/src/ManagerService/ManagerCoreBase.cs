@@ -227,8 +227,7 @@ namespace Alnotor.MobileSMARTS.ManagerService
                 if (!File.Exists(fileName))
                     throw new Exception(string.Format("Файл описания базы данных с идентификатором {0} не найден.", id));
 
-                byte[] bytes = File.ReadAllBytes(fileName);
-                return bytes;
+                return File.ReadAllBytes(fileName);
             }
 		}
 
