@@ -36,9 +36,9 @@ namespace Alnotor.MobileSMARTS
 	[XmlInclude(typeof(System.Object[]))]
     public class DataServiceWebClient : SoapHttpClientProtocol
 	{
-		public DataServiceWebClient( string server, int portVal )
+		public DataServiceWebClient( string server, int port )
 		{
-			this.Url = string.Format( "http://{0}:{1}/MobileSMARTS/DataStorage.asmx", server, portVal );
+			this.Url = string.Format( "http://{0}:{1}/MobileSMARTS/DataStorage.asmx", server, port );
 		}
 
 		[SoapDocumentMethod("http://alnotor.ru/EasyWarehouse/InitializeService", RequestNamespace = "http://alnotor.ru/EasyWarehouse", ResponseNamespace = "http://alnotor.ru/EasyWarehouse", Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
