@@ -152,8 +152,7 @@ namespace Alnotor.Windows.Controls
 				{
 					// Window.TitleProperty is read from any DependencyObject. The header stays
 					// null if the title was never set.
-					var title = (e.Parameter as DependencyObject).GetValue(Window.TitleProperty) as string;
-					item.Header = title;
+					item.Header = (e.Parameter as DependencyObject).GetValue(Window.TitleProperty) as string;
 				}
 				else item.Header = e.Parameter.ToString();
 
@@ -263,10 +262,9 @@ namespace Alnotor.Windows.Controls
 
 			object itemsSource;
 			object selectedItem;
-			var pSelSrc = e.Parameter as SelectionSource;
-			if (pSelSrc != null)
+			var selSrc = e.Parameter as SelectionSource;
+			if (selSrc != null)
 			{
-				var selSrc = pSelSrc;
 				itemsSource = selSrc.ItemsSource;
 				selectedItem = selSrc.SelectedItem;
 			}

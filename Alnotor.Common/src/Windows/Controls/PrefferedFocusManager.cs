@@ -171,9 +171,7 @@ namespace Alnotor.Windows.Controls
 			{
 				// The tree is searched depth-first in pre-order, and the first flagged element
 				// wins.
-				var res = EnumerateVisualTree(fef).Where(vc => vc != null && GetIsPrefferedFocus(vc as DependencyObject)).FirstOrDefault();
-
-				return res;
+				return EnumerateVisualTree(fef).Where(vc => vc != null && GetIsPrefferedFocus(vc as DependencyObject)).FirstOrDefault();
 			}
 		}
 

@@ -23,15 +23,13 @@ namespace Alnotor.MobileSMARTS.Desktop
 
         public string AboutHeader {
             get {
-                var description = App.GetInstanceDescription(false);
-                return description;
+                return App.GetInstanceDescription(false);
             }
         }
 
         public string AppDescriptionText {
             get {
-                var description = App.GetAppDescription(true);
-                return description;
+                return App.GetAppDescription(true);
             }
         }
 

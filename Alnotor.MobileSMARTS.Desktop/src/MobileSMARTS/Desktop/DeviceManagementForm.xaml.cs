@@ -168,8 +168,7 @@ namespace Alnotor.MobileSMARTS.Desktop
 					var users = App.Users;
 					if (users == null)
 						return null;
-					var curu = users.FindById(Main.UserId);
-					return curu;
+					return users.FindById(Main.UserId);
 				}
 			}
 

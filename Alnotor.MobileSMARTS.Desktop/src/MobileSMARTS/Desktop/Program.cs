@@ -221,8 +221,7 @@ namespace Alnotor.MobileSMARTS.Desktop
         public static string Get1CBaseFolder()
         {
             // Throws when Instance is null because Instance.Folder is read without a check.
-            string base1CFolderPath = System.IO.Path.Combine(Instance.Folder, App.AdditionalBasesDefaultFolderName);
-            return base1CFolderPath;
+            return System.IO.Path.Combine(Instance.Folder, App.AdditionalBasesDefaultFolderName);
         }
 
         /// <summary>
