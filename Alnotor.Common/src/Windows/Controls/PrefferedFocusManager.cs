@@ -73,12 +73,12 @@ namespace Alnotor.Windows.Controls
                     ii.GotKeyboardFocus += ii_GotKeyboardFocus;
                     // This handler is subscribed to LostKeyboardFocus. It records the element that
                     // was losing focus, e.OldFocus, as the preferred target for the next time.
-                    ii.LostKeyboardFocus += ii_PreviewLostKeyboardFocus;
+                    ii.LostKeyboardFocus += ii_LostKeyboardFocus;
                 }
                 else
                 {
                     ii.GotKeyboardFocus -= ii_GotKeyboardFocus;
-                    ii.LostKeyboardFocus -= ii_PreviewLostKeyboardFocus;
+                    ii.LostKeyboardFocus -= ii_LostKeyboardFocus;
                 }
             }
         }
@@ -99,7 +99,7 @@ namespace Alnotor.Windows.Controls
                     // The element is not loaded yet, so focusing waits for Loaded. The handler
                     // removes itself so that it runs only once.
                     RoutedEventHandler deferredFocus = null;
-                    deferredFocus = (param0, param1) =>
+                    deferredFocus = (s, args) =>
                     {
                         fe.Loaded -= deferredFocus;
                         FocusPrefferedElement(fe);
@@ -109,7 +109,7 @@ namespace Alnotor.Windows.Controls
             }
         }
 
-        private static void ii_PreviewLostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
+        private static void ii_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
             DependencyObject dobj = sender as DependencyObject;
             dobj.SetValue(PrefferedFocusElementProperty, e.OldFocus);
@@ -142,7 +142,7 @@ namespace Alnotor.Windows.Controls
 			else
 			{
 				RoutedEventHandler deferredFocus = null;
-				deferredFocus = (param0, param1) =>
+				deferredFocus = (s, args) =>
 				{
 					pfe.Loaded -= deferredFocus;
 					pfe.Focus();

@@ -395,10 +395,10 @@ namespace Alnotor.MobileSMARTS.Desktop
 
             // The product schema is written through the storage connector for the current app, and
             // the app settings are saved separately afterwards.
-            var code = new Warehouse.StorageConnector();
-            code.SelectCurrentApp(App.Instance.Id);
+            var connector = new Warehouse.StorageConnector();
+            connector.SelectCurrentApp(App.Instance.Id);
 
-            code.SetProductSchema(env.ProductSchema);
+            connector.SetProductSchema(env.ProductSchema);
 
             //настройки справочника
             var appSett = App.AppSettings;

@@ -238,9 +238,9 @@ namespace Alnotor.MobileSMARTS.Desktop
             // common starter.
             if (oneCBase.OneCVersion == "8.1")
             {
-                OneCInstance instances = OneCInstance.LoadCurrentPlatform(8, 1);
-                if (instances != null)
-                    executableFilePath = instances.Path;
+                OneCInstance instance = OneCInstance.LoadCurrentPlatform(8, 1);
+                if (instance != null)
+                    executableFilePath = instance.Path;
             }
             else
                 executableFilePath = OneCInstance.Find1CEStartPath();
