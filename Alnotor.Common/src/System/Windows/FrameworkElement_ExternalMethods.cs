@@ -42,7 +42,7 @@ namespace System.Windows
 
             if (element.TemplatedParent is TParent) return element.TemplatedParent as TParent;
 
-            TParent parent = default(TParent); //Возможно нам повезет, и мы найдем нужного родителя на следующем уровне
+            TParent parent = null; //Возможно нам повезет, и мы найдем нужного родителя на следующем уровне
 
             // Logical ancestors are searched in full before the templated branch is tried, which
             // makes this a depth-first search where the logical chain always has priority.
@@ -71,7 +71,7 @@ namespace System.Windows
 
             // Null means no match on any path; the walk stops at an element whose Parent and
             // TemplatedParent are both null or not framework elements.
-            return default(TParent); //Если мы вернули null то нужного родителя не нашли
+            return null; //Если мы вернули null то нужного родителя не нашли
         }
 
         //Метод FindParent
@@ -90,7 +90,7 @@ namespace System.Windows
 
             if (element.TemplatedParent is TParent) return element.TemplatedParent as TParent; //Возможно он в шаблоне, где указан как TemplatedParent. Нетак ли?
 
-            TParent parent = default(TParent); //Возможно нам повезет, и мы найдем нужного родителя на следующем уровне
+            TParent parent = null; //Возможно нам повезет, и мы найдем нужного родителя на следующем уровне
 
             var elementParent = element.Parent as FrameworkElement; //Самый вероятный путь.
             if (elementParent != null)
@@ -108,7 +108,7 @@ namespace System.Windows
                 if (parent != null) return parent;
             }
 
-            return default(TParent); //Если мы вернули null то нужного родителя не нашли
+            return null; //Если мы вернули null то нужного родителя не нашли
         }
 
         //Метод FindChild
@@ -142,7 +142,7 @@ namespace System.Windows
                 }
             }
 
-            return default(TChild);
+            return null;
         }
 
         //Метод FindResource
@@ -171,7 +171,7 @@ namespace System.Windows
                 if (res != null) return res;
             }
 
-            return default(TResource);            
+            return null;            
         }
     }    
 }
