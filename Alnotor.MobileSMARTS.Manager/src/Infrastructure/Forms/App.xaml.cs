@@ -291,7 +291,7 @@ namespace Alnotor.Infrastructure.Forms
                 return;
             KeyEventArgs eArgs = e as KeyEventArgs;
             // Enter moves focus to the next control, as Tab does, except in the cases below.
-            if (eArgs.Key == Key.Return || eArgs.Key == Key.Return)
+            if (eArgs.Key == Key.Return)
             {
                 UIElement ue = e.OriginalSource as UIElement;
                 TextBox tb = ue as TextBox;

@@ -66,7 +66,7 @@ namespace Alnotor.Infrastructure.Forms
             if (!(sender is TextBox))
                 return;
 
-            if (e.Key == Key.Return || e.Key == Key.Return)
+            if (e.Key == Key.Return)
             {
                 BindingExpression b = (sender as TextBox).GetBindingExpression(TextBox.TextProperty);
                 if (b != null)
