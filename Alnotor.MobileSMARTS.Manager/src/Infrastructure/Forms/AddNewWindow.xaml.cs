@@ -426,8 +426,7 @@ namespace Alnotor.Infrastructure.Forms
 
                 try
                 {
-                    AppInstanceSettings aiset = AppInstanceSettings.LoadSettings(settPath);
-                    return aiset;
+                    return AppInstanceSettings.LoadSettings(settPath);
                 }
                 catch (System.Exception ex)
                 {
@@ -449,8 +448,7 @@ namespace Alnotor.Infrastructure.Forms
 
             if (ByRemoteConnection)
             {
-                AppInstanceSettings ainset = AppInstanceSettings.CreateNewForRemoteConnection();
-                return ainset;
+                return AppInstanceSettings.CreateNewForRemoteConnection();
             }
 
             return new AppInstanceSettings();

@@ -351,8 +351,7 @@ namespace Alnotor.Infrastructure.Forms
         {
             try
             {
-                Assembly asm = ResolveAssembly(new AssemblyName(args.Name));
-                return asm;
+                return ResolveAssembly(new AssemblyName(args.Name));
             }
             catch
             {

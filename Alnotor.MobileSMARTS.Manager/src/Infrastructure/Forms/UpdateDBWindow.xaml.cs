@@ -145,7 +145,7 @@
         // The update runs synchronously on the UI thread, so the wait cursor is set for the whole
         // application.
         Mouse.OverrideCursor = Cursors.Wait;
-        bool result = SelectedTemplate.UpdateByTemplate(Instance, backupCheck.IsChecked.Value, false, (InstallationProcessCallBack)null, out message);
+        bool result = SelectedTemplate.UpdateByTemplate(Instance, backupCheck.IsChecked.Value, false, null, out message);
         Mouse.OverrideCursor = null;
 
         // The window closes in both cases.
