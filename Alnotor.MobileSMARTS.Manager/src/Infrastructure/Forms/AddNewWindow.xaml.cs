@@ -126,7 +126,7 @@ namespace Alnotor.Infrastructure.Forms
             get
             {
                 if (State == 1)
-                    return rbutton1.IsChecked == true;
+                    return byFolderRadio.IsChecked == true;
                 return false;
             }
         }
@@ -136,7 +136,7 @@ namespace Alnotor.Infrastructure.Forms
             get
             {
                 if (State == 1)
-                    return rbutton2.IsChecked == true;
+                    return byTemplateRadio.IsChecked == true;
                 return false;
             }
         }
@@ -145,7 +145,7 @@ namespace Alnotor.Infrastructure.Forms
         {
             get
             {
-                return rbutton3.IsChecked == true;
+                return remoteConnectionRadio.IsChecked == true;
             }
         }
         
