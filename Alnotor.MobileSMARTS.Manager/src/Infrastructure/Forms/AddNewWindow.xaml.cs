@@ -318,8 +318,8 @@ namespace Alnotor.Infrastructure.Forms
                 {
                     ProgressForm.OpenInThread();
 
-                    bool installMessage = SelectedTemplate.InstallByTemplate(ai, set, ProgressForm.InstallationProcessCallBack, out Tic);
-                    if (!installMessage)
+                    bool installed = SelectedTemplate.InstallByTemplate(ai, set, ProgressForm.InstallationProcessCallBack, out Tic);
+                    if (!installed)
                     {
                         Tic = null;
                         ProgressForm.CloseInThread();

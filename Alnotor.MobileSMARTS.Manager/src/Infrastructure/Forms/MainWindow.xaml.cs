@@ -431,11 +431,11 @@ namespace Alnotor.Infrastructure.Forms
     {
       treeContent = new ObservableCollection<InstanceGroup>();
 
-      var groupedI = manager.GetAppInstances(refresh);
+      var allInstances = manager.GetAppInstances(refresh);
 
       var errorInstances = new List<InstanceDisplay>();
 
-      var instances = GetCustomInstances(groupedI, (inst, instSettings) => !instSettings.ServerMode, errorInstances);
+      var instances = GetCustomInstances(allInstances, (inst, instSettings) => !instSettings.ServerMode, errorInstances);
       if (instances.Count > 0)
       {
         var group = new InstanceGroup();
@@ -443,7 +443,7 @@ namespace Alnotor.Infrastructure.Forms
         group.AppInstances = instances;
         treeContent.Add(group);
       }
-      instances = GetCustomInstances(groupedI, (inst, instSettings) => instSettings.LocalServerMode, errorInstances);
+      instances = GetCustomInstances(allInstances, (inst, instSettings) => instSettings.LocalServerMode, errorInstances);
       if (instances.Count > 0)
       {
         var group = new InstanceGroup();
@@ -452,7 +452,7 @@ namespace Alnotor.Infrastructure.Forms
         treeContent.Add(group);
       }
 
-      instances = GetCustomInstances(groupedI, (inst, instSettings) => instSettings.RemoteServerMode, errorInstances);
+      instances = GetCustomInstances(allInstances, (inst, instSettings) => instSettings.RemoteServerMode, errorInstances);
       if (instances.Count > 0)
       {
         var group = new InstanceGroup();
