@@ -126,7 +126,7 @@ namespace Alnotor.Infrastructure.Forms
             get
             {
                 if (State == 1)
-                    return rbutton1.IsChecked == true;
+                    return byFolderRadio.IsChecked == true;
                 return false;
             }
         }
@@ -136,7 +136,7 @@ namespace Alnotor.Infrastructure.Forms
             get
             {
                 if (State == 1)
-                    return rbutton2.IsChecked == true;
+                    return byTemplateRadio.IsChecked == true;
                 return false;
             }
         }
@@ -145,7 +145,7 @@ namespace Alnotor.Infrastructure.Forms
         {
             get
             {
-                return rbutton3.IsChecked == true;
+                return remoteConnectionRadio.IsChecked == true;
             }
         }
         
@@ -318,8 +318,8 @@ namespace Alnotor.Infrastructure.Forms
                 {
                     ProgressForm.OpenInThread();
 
-                    bool installMessage = SelectedTemplate.InstallByTemplate(ai, set, ProgressForm.InstallationProcessCallBack, out Tic);
-                    if (!installMessage)
+                    bool installed = SelectedTemplate.InstallByTemplate(ai, set, ProgressForm.InstallationProcessCallBack, out Tic);
+                    if (!installed)
                     {
                         Tic = null;
                         ProgressForm.CloseInThread();
@@ -426,8 +426,7 @@ namespace Alnotor.Infrastructure.Forms
 
                 try
                 {
-                    AppInstanceSettings aiset = AppInstanceSettings.LoadSettings(settPath);
-                    return aiset;
+                    return AppInstanceSettings.LoadSettings(settPath);
                 }
                 catch (System.Exception ex)
                 {
@@ -449,8 +448,7 @@ namespace Alnotor.Infrastructure.Forms
 
             if (ByRemoteConnection)
             {
-                AppInstanceSettings ainset = AppInstanceSettings.CreateNewForRemoteConnection();
-                return ainset;
+                return AppInstanceSettings.CreateNewForRemoteConnection();
             }
 
             return new AppInstanceSettings();

@@ -291,7 +291,7 @@ namespace Alnotor.Infrastructure.Forms
                 return;
             KeyEventArgs eArgs = e as KeyEventArgs;
             // Enter moves focus to the next control, as Tab does, except in the cases below.
-            if (eArgs.Key == Key.Return || eArgs.Key == Key.Return)
+            if (eArgs.Key == Key.Return)
             {
                 UIElement ue = e.OriginalSource as UIElement;
                 TextBox tb = ue as TextBox;
@@ -351,8 +351,7 @@ namespace Alnotor.Infrastructure.Forms
         {
             try
             {
-                Assembly asm = ResolveAssembly(new AssemblyName(args.Name));
-                return asm;
+                return ResolveAssembly(new AssemblyName(args.Name));
             }
             catch
             {
